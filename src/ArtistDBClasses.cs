@@ -1,0 +1,10 @@
+[System.Serializable]
+public class ArrayIndexes
+{
+    public int[] indexes;
+}
+
+public class Artist
+{
+    public string Name;
+}

@@ -1,0 +1,11 @@
+/*
+ * Component with no behaviour; its only member is an empty constructor.
+ */
+using UnityEngine;
+
+public class ButtonNavScripts : MonoBehaviour
+  {
+    public ButtonNavScripts ()
+      {
+      }
+  }

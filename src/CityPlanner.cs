@@ -1,0 +1,10 @@
+using UnityEngine;
+
+public class CityPlanner {
+
+	private static CityPlanner instance;
+
+	public CityPlanner(){
+
+	}
+}

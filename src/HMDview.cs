@@ -1,0 +1,8 @@
+/*
+ * Declares a component with no fields or behaviour of its own.
+ */
+using UnityEngine;
+
+public class HMDview : MonoBehaviour
+{
+}

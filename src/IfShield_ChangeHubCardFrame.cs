@@ -1,0 +1,10 @@
+using UnityEngine;
+
+public class IfShield_ChangeHubCardFrame : MonoBehaviour
+{
+    public float[] leftBannerSquareRatios;
+
+    private void Start()
+    {
+    }
+}

@@ -1,0 +1,71 @@
+using System;
+using UnityEngine;
+
+	
+public class Minimap_Real3D : MonoBehaviour
+{
+    public Surfer surfer;
+    public Camera cam;
+    public GameObject surferMarker;
+    public float camX;
+    public float camExtraZ; //This is the amount that the camera is backed up to account for
+
+
+
+
+    private TrackServer.Node[] rings;
+
+    public float yScreenOffset = -0.03f;
+    public float maxScreenSizePercentage = 0.3f;
+
+    private bool hasStarted = false;
+
+
+
+    // Use this for initialization
+    private void OnEnable()
+    {
+        Messenger.AddListener("GameplayStart", new Callback(this.OnGameplayStart));
+    }
+
+    private void OnDisable()
+    {
+        Messenger.RemoveListener("GameplayStart", new Callback(this.OnGameplayStart));
+    }
+
+    private void OnGameplayStart()
+    {
+        this.rings = Highway.Instance.rings;
+        this.hasStarted = true;
+    }
+
+
+	public Transform minimapMarker;
+    // Update is called once per frame
+    private void Update()
+    {
+        if (!this.hasStarted)
+        {
+            return;
+        }
+        float ringPos = SongSync.Playhead.ringPos;
+        int num = (int)ringPos; //floats to int just drops the remainder
+        int num2 = Mathf.Min(this.rings.Length - 1, num + 1);
+        Vector3 startPos = this.rings[num].straightPos;
+        Vector3 endPos = this.rings[num2].straightPos;
+        Vector3 vector = Vector3.Lerp(startPos, endPos, ringPos - (float)num);
+        if (surfer.isJumping)
+        {
+            vector.y += surfer.jumpHeight;
+        }
+        cam.transform.localPosition = new Vector3(camX, vector.y, vector.z + camExtraZ);
+        this.surferMarker.transform.localPosition = vector;
+
+        float proposedWidth = Mathf.Min(minimapMarker.transform.localPosition.x * 2, maxScreenSizePercentage);
+        float proposedHeight = Mathf.Min((1 - ((minimapMarker.transform.localPosition.y + yScreenOffset))) * 2, maxScreenSizePercentage); //RECTS are weird, top and left corner starts, bottom and right corner contract, because of course that's how they work
+        proposedWidth = Math.Min(proposedWidth, proposedHeight);
+        proposedHeight = Math.Min(proposedWidth, proposedHeight);
+        cam.rect = new Rect(minimapMarker.transform.localPosition.x - proposedWidth * 0.5f, minimapMarker.transform.localPosition.y + yScreenOffset - proposedHeight * 0.5f, proposedWidth, proposedHeight); 
+
+    }
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+
+public class ShaderReferencer : MonoBehaviour
+{
+	public Shader[] shaders;
+
+	void Start()
+	{
+	}
+}

@@ -1,0 +1,16 @@
+using UnityEngine;
+using SongSync;
+
+public class SkyScreenSetter_ExtraCam : MonoBehaviour 
+{
+
+	public SkyscreenSetter skyscreenSetter;
+
+	private void OnPreRender()
+	{
+		
+		skyscreenSetter.UpdateShadersIfNeeded();
+
+	}
+
+}

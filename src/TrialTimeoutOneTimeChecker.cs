@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public class TrialTimeoutOneTimeChecker : MonoBehaviour 
+{
+	void Start () {
+		TrialManager.Instance.CheckForTimeout();
+	}
+}
