@@ -1,0 +1,44 @@
+// The console player: builds the first scene (the object holding PrePreLoader), runs the frame loop headless until
+// Application.Quit or a limit, and builds each scene that the game loads from the table in Scenes.cs.
+// Its own flags: --frames N, --seconds S (game time limits), --realtime (frames paced to the clock),
+// --folder DIR (the working folder). Every argument is also passed on to the game's command line.
+using System;
+using System.IO;
+using System.Threading;
+using UnityEngine;
+
+public static class Program
+{
+	public static int Main(string[] args)
+	{
+		bool realtime = false;
+		for (int i = 0; i < args.Length; i++)
+		{
+			if (args[i] == "--frames" && i + 1 < args.Length) EngineLoop.frameLimit = int.Parse(args[++i]);
+			else if (args[i] == "--seconds" && i + 1 < args.Length) EngineLoop.timeLimit = float.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture);
+			else if (args[i] == "--realtime") realtime = true;
+			else if (args[i] == "--folder" && i + 1 < args.Length)
+			{
+				Directory.CreateDirectory(args[++i]);
+				Directory.SetCurrentDirectory(args[i]);
+				Application.SetBaseFolder(args[i]);
+			}
+		}
+		Scenes.Register();
+		UnityEngine.SceneManagement.SceneManager.LoadNow(Scenes.First);
+		var pace = System.Diagnostics.Stopwatch.StartNew();
+		int frames = 0;
+		while (EngineLoop.Frame())
+		{
+			frames++;
+			if (realtime)
+			{
+				double wait = frames / 60.0 - pace.Elapsed.TotalSeconds;
+				if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
+			}
+		}
+		Console.Out.WriteLine("Player stopped after " + Time.frameCount + " frames, " + Time.time.ToString("0.00") + " s of game time" + (EngineLoop.quitRequested ? " (Application.Quit)." : " (limit reached)."));
+		Console.Out.Flush();
+		return 0;
+	}
+}
