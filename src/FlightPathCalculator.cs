@@ -3,8 +3,8 @@ using UnityEngine;
 public class FlightPathCalculator
 {
 	float minJumpTime;
-	float minJumpVel;
-	float gracePeriodBeforeGravity;
+	float minJumpVel = 8f;
+	float gracePeriodBeforeGravity = 0.05f;
 	bool allowPositiveYVel;
 	bool isElite;
 

@@ -55,7 +55,7 @@ public class FlightPlanPrescanner {
 		for (int i = 0; i < pJumps.Length; i++) {
 			veryJumpy_TotalAirTime += pJumps[i].airDuration;
 		}
-		veryJumpy_AverageAirTime = veryJumpy_TotalAirTime / pJumps.Length;
+		veryJumpy_AverageAirTime = pJumps.Length > 0 ? veryJumpy_TotalAirTime / pJumps.Length : 0f;
 
 		pJumps = PrecalcOptimalJumps(3.0f);
 		if (pJumps.Length < songMinutes) {

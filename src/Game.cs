@@ -206,8 +206,8 @@ public class Game
 
     public enum Skins { Black, White }
 
-    public enum Modes { Tricky, Puzzle, Duel, Visualizer, NA }
-    public enum VisualizerModes { Kaleid, Breaker }
+    public enum Modes { Tricky, Puzzle, Duel, Visualizer, NA, Gameplay, Endless, normal, Arcade }
+    public enum VisualizerModes { Kaleid, Breaker, Main }
 
     public enum Leagues { MonoClassic, Casual, Pro, Elite, NA }
     public enum ControlMethod { gamepad, mouse, keyboard, touch }
@@ -711,8 +711,6 @@ public class Game
         Highway.Instance.MarkOptimalJumps(bestJumps);
 
         Messenger<TrackServer.Node[]>.Broadcast("HighwayBuilt_ModTime", Highway.Instance.rings, MessengerMode.DONT_REQUIRE_LISTENER);
-        Messenger<TrackServer.Node[]>.Broadcast("HighwayBuilt_EarlyOne", Highway.Instance.rings, MessengerMode.DONT_REQUIRE_LISTENER);
-        Messenger<TrackServer.Node[]>.Broadcast("HighwayBuilt", Highway.Instance.rings, MessengerMode.DONT_REQUIRE_LISTENER);
     }
 
     public void SetBlocks(TrafficGenerator.Block[] bs)
@@ -856,6 +854,7 @@ public class Game
 
         highwayBuilt = true;
         blocks = TrafficGenerator.Build(Highway.Instance.rings);
+        Debug.Log("Ride built: " + Highway.Instance.rings.Length + " rings, " + blocks.Length + " blocks, " + bestJumps.Length + " best jumps (ring:airtime) " + string.Join(" ", bestJumps.Select(j => j.highwayRing + ":" + j.airDuration.ToString("0.00"))));
 
         Messenger<LoadingStages>.Broadcast("UpdateLoadingStage", LoadingStages.mod2, MessengerMode.DONT_REQUIRE_LISTENER);
         if (allowWaits)

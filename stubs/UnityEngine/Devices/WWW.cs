@@ -143,7 +143,7 @@ namespace UnityEngine
 
 		public Dictionary<string, string> headers
 		{
-			get { return new Dictionary<string, string> { { "Content-Type", hasBinary ? "multipart/form-data; boundary=\"" + boundary + "\"" : "application/x-www-form-urlencoded" } }; }
+			get { return new Dictionary<string, string> { { "Content-Type", hasBinary ? "multipart/form-data; boundary=" + boundary : "application/x-www-form-urlencoded" } }; }
 		}
 
 		public byte[] data

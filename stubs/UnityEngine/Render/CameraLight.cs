@@ -1,5 +1,7 @@
 // Stand-in for the Unity engine's Camera (real perspective/orthographic projection math), Light, Skybox and scene render settings.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -19,7 +21,22 @@ namespace UnityEngine
 		public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
 		public DepthTextureMode depthTextureMode { get; set; }
 
-		public static Camera[] allCameras { get { return FindObjectsOfType<Camera>(); } }
+		static readonly List<Camera> registry = new List<Camera>();
+		Camera() { registry.Add(this); }
+		internal override Component CloneComponent()
+		{
+			var c = (Camera)base.CloneComponent();
+			registry.Add(c);
+			return c;
+		}
+		public static Camera[] allCameras
+		{
+			get
+			{
+				registry.RemoveAll(c => !c);
+				return registry.Where(c => c.isActiveAndEnabled).ToArray();
+			}
+		}
 		public static int allCamerasCount { get { return allCameras.Length; } }
 		public static Camera main
 		{
