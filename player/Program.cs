@@ -1,6 +1,6 @@
 // The console player: builds the first scene (the object holding PrePreLoader), runs the frame loop headless until
 // Application.Quit or a limit, and builds each scene that the game loads from the table in Scenes.cs.
-// Its own flags: --frames N, --seconds S (game time limits), --realtime (frames paced to the clock),
+// Its own flags: --frames N, --seconds S (game time limits), --fast (frames not paced to 60 a second),
 // --folder DIR (the working folder). Every argument is also passed on to the game's command line.
 using System;
 using System.IO;
@@ -11,12 +11,12 @@ public static class Program
 {
 	public static int Main(string[] args)
 	{
-		bool realtime = false;
+		bool realtime = true;
 		for (int i = 0; i < args.Length; i++)
 		{
 			if (args[i] == "--frames" && i + 1 < args.Length) EngineLoop.frameLimit = int.Parse(args[++i]);
 			else if (args[i] == "--seconds" && i + 1 < args.Length) EngineLoop.timeLimit = float.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture);
-			else if (args[i] == "--realtime") realtime = true;
+			else if (args[i] == "--fast") realtime = false;
 			else if (args[i] == "--folder" && i + 1 < args.Length)
 			{
 				Directory.CreateDirectory(args[++i]);

@@ -104,7 +104,7 @@ public class GameplayLauncher : MonoBehaviour {
 				break;
 		}
 		if(curSong != null){
-			ASDatabase.instance.GetCachedArt(curSong.localDatabaseImageHash);
+			ASDatabase.instance.GetCachedArt(curSong.localDatabaseImageHash, false);
 			ASDatabase.instance.RecordRideSettings(curSong,ModeSelect.selectedModeScript,RingDesignManager.selectedSkinRelativePath);
 		}
 		Debug.Log("latelatelauncher starting Game.LaunchGame time:" + Time.realtimeSinceStartup);

@@ -56,7 +56,7 @@ public class HotseatPlayerNames : MonoBehaviour
         }
         else
         {
-            List<string> localUsernames = ASDatabase.instance.GetLocalUsernames();
+            string[] localUsernames = ASDatabase.instance.GetLocalUsernames();
 
             // insert a new data option for every username found
             foreach (string username in localUsernames)

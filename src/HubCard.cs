@@ -429,7 +429,7 @@ public class HubCard : MonoBehaviour
                     Texture2D albumArt = ASDatabase.instance.GetBigAlbumArt(portraitSong_.localDatabaseImageHash, portraitSong_.Path);
                     if (albumArt == null)
                     {
-                        albumArt = ASDatabase.instance.GetCachedArt(portraitSong_.localDatabaseImageHash);
+                        albumArt = ASDatabase.instance.GetCachedArt(portraitSong_.localDatabaseImageHash, false);
                     }
                     if (albumArt == null)
                     {
@@ -492,7 +492,7 @@ public class HubCard : MonoBehaviour
                     Texture2D albumArt = ASDatabase.instance.GetBigAlbumArt(song4.localDatabaseImageHash, song4.Path);
                     if (albumArt == null)
                     {
-                        albumArt = ASDatabase.instance.GetCachedArt(song4.localDatabaseImageHash);
+                        albumArt = ASDatabase.instance.GetCachedArt(song4.localDatabaseImageHash, false);
                     }
                     if (albumArt != null)
                     {
@@ -520,7 +520,7 @@ public class HubCard : MonoBehaviour
                     quickButtons[quickButtonIndex].buttomText.SetTheText(song4.Name);
                     quickButtons[quickButtonIndex].topText.SetTheText(song4.artist.Name);
 
-                    Texture2D albumArt = ASDatabase.instance.GetCachedArt(song4.localDatabaseImageHash);
+                    Texture2D albumArt = ASDatabase.instance.GetCachedArt(song4.localDatabaseImageHash, false);
                     if (albumArt != null)
                     {
                         quickButtons[quickButtonIndex].image.GetComponent<Renderer>().material.mainTexture = albumArt;

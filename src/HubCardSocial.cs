@@ -331,7 +331,7 @@ public class HubCardSocial : MonoBehaviour {
 						//without a trump texture = small albumart
 						Texture2D songTex = ASDatabase.instance.GetBigAlbumArt (song.localDatabaseImageHash, song.Path);
 						if (songTex == null)
-							songTex = ASDatabase.instance.GetCachedArt (song.localDatabaseImageHash);
+							songTex = ASDatabase.instance.GetCachedArt (song.localDatabaseImageHash, false);
 						if (songTex != null) {
 							songTexture.GetComponent<Renderer> ().material.mainTexture = songTex;
 						}

@@ -72,7 +72,7 @@ public class NamedPipeServer : MonoBehaviour
 					if (queryParams.Get("limit") != null && int.TryParse(queryParams.Get("limit"), out parsedLimit))
 						limit = parsedLimit;
 
-					var songs = ASDatabase.instance.GetRecentSongs(limit);
+					var songs = ASDatabase.instance.GetRecentSongs(limit, false);
 					var isGameplayScene = Application.loadedLevelName == "GameplayTricky";
 
 					var result = new AS2.ExtendedEntities.RecentSongsResult() {

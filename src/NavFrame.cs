@@ -100,7 +100,7 @@ public class NavFrame : MonoBehaviour
 	{
 		shuttingDown = true;
 		SongLoader.instance.cancelDownloading();
-		cppDispose();
+		try { cppDispose(); } catch (DllNotFoundException) { MediaPlayer.Instance.Dispose(); }
 		SongLoader.DeleteCachedWebSongFiles();
 		ASDatabase.instance.Save();
 	}
@@ -267,17 +267,17 @@ public class NavFrame : MonoBehaviour
 		string defaultMode = "mods/mono";
 		defaultMode = "mono";
 		string defaultSkin = "/skins/stadium";
-		ModeSelect.SetModeScript(defaultMode, useShortPath: false);
-		RingDesignManager.SetSkinPath(defaultSkin, useShortPath: true);
+		ModeSelect.SetModeScript(defaultMode);
+		RingDesignManager.SetSkinPath(defaultSkin);
 		if (!string.IsNullOrEmpty(previousMode) && !string.IsNullOrEmpty(previousSkin))
 		{
 			if (!string.IsNullOrEmpty(previousSkin))
 			{
-				RingDesignManager.SetSkinPath(previousSkin, useShortPath: true);
+				RingDesignManager.SetSkinPath(previousSkin);
 			}
 			if (!string.IsNullOrEmpty(previousMode))
 			{
-				ModeSelect.SetModeScript(previousMode, useShortPath: true);
+				ModeSelect.SetModeScript(previousMode);
 				string modCode;
 				try
 				{
@@ -289,14 +289,14 @@ public class NavFrame : MonoBehaviour
 				}
 				if (modCode == null)
 				{
-					ModeSelect.SetModeScript(defaultMode, useShortPath: true);
+					ModeSelect.SetModeScript(defaultMode);
 				}
 			}
 		}
 		else
 		{
-			RingDesignManager.SetSkinPath(defaultSkin, useShortPath: true);
-			ModeSelect.SetModeScript(defaultMode, useShortPath: true);
+			RingDesignManager.SetSkinPath(defaultSkin);
+			ModeSelect.SetModeScript(defaultMode);
 		}
 	}
 
@@ -421,7 +421,7 @@ public class NavFrame : MonoBehaviour
 			if (Radio.radioSongs != null && Radio.radioSongs.Count > 0)
 			{
 				Debug.Log("setting song to current song of the day");
-				Music.Instance.SetCurrentSong(Radio.radioSongs[0], discrete: false);
+				Music.Instance.SetCurrentSong(Radio.radioSongs[0], discreetly: false);
 			}
 			else
 			{
@@ -437,7 +437,7 @@ public class NavFrame : MonoBehaviour
 				}
 				if (song != null)
 				{
-					Music.Instance.SetCurrentSong(song, discrete: false);
+					Music.Instance.SetCurrentSong(song, discreetly: false);
 				}
 				else
 				{
@@ -481,7 +481,7 @@ public class NavFrame : MonoBehaviour
 			}
 		}
 		yield return new WaitForEndOfFrame();
-		Music.Instance.Pause(forceStop: true);
+		Music.Instance.Pause(shouldPause: true);
 		Music.Instance.Stop();
 		Debug.Log("GoToScene_GameplayCO 1");
 		if (!(Time.realtimeSinceStartup - timeGoToScene_Gameplay_Clicked > 2f))

@@ -689,6 +689,7 @@ public class SongLoader2 : MonoBehaviour {
         if(fastDecoder == null) {
             fastDecoder = new BackgroundWorker();
             fastDecoder.WorkerReportsProgress = false;
+            fastDecoder.WorkerSupportsCancellation = true;
             fastDecoder.DoWork += new DoWorkEventHandler(DecodeSongSums);
             fastDecoder.RunWorkerCompleted += new RunWorkerCompletedEventHandler(DoneDecodingSongSums);
         }

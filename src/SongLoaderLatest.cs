@@ -63,7 +63,7 @@ public class SongLoaderLatest : MonoBehaviour
 
 	void Awake()
 	{
-		SongLoaderLatest.busy = false;
+		SongLoader.busy = false;
 		if(SongLoaderLatest.instance != null)
 		{
 			Logger.LogError("second instance of SongLoader created. Oops");
@@ -137,7 +137,7 @@ public class SongLoaderLatest : MonoBehaviour
 		DisplaySongText(theSong);
 		StopCoroutine("SongSelected");
 		StopCoroutine("FastDecodeSong");
-		busy = false;
+		SongLoader.busy = false;
 
 		yield return StartCoroutine("SongSelected", theSong);		
 	}
@@ -942,7 +942,7 @@ public class SongLoaderLatest : MonoBehaviour
         //clean up Ash gen related content
         if (this.shouldAbortVideoPrescan == true)
         {
-            didAbortLastSongLoad = true;
+            SongLoader.didAbortLastSongLoad = true;
             CoherentYoutubeHandler.youtubeInitialAnalysisInProgress = false;
         }
         else
@@ -1043,6 +1043,7 @@ public class SongLoaderLatest : MonoBehaviour
 		{			
 			fastDecoder = new BackgroundWorker();
 			fastDecoder.WorkerReportsProgress = false;
+			fastDecoder.WorkerSupportsCancellation = true;
 			fastDecoder.DoWork += SongLoaderLatest.DecodeSongSums;
 			fastDecoder.RunWorkerCompleted += SongLoaderLatest.DoneDecodingSongSums;
 		}

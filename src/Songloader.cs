@@ -1050,6 +1050,7 @@ public class SongLoader : MonoBehaviour {
         {
             fastDecoder = new BackgroundWorker();
             fastDecoder.WorkerReportsProgress = false;
+            fastDecoder.WorkerSupportsCancellation = true;
             fastDecoder.DoWork += DecodeSongSums;
             fastDecoder.RunWorkerCompleted += DoneDecodingSongSums;
         }

@@ -184,7 +184,7 @@ namespace UnityEngine
 			SceneManagement.SceneManager.ProcessPendingLoad();
 			Input.EndFrame();
 			if (frameLimit >= 0 && Time.frameCount >= frameLimit) return false;
-			if (timeLimit >= 0f && Time.realtimeSinceStartup >= timeLimit) return false;
+			if (timeLimit >= 0f && Time.time >= timeLimit) return false;
 			return !quitRequested;
 		}
 

@@ -13,7 +13,7 @@ namespace UnityEngine
 	public static partial class Time
 	{
 		static readonly Stopwatch clock = Stopwatch.StartNew();
-		static double frameStartReal, frameStartSim;
+		static double frameStartReal;
 		// Each frame takes at least this long in game time; a slower frame takes its real duration.
 		public static float minimumFrameTime = 1f / 60f;
 		public static float deltaTime { get; private set; }
@@ -28,13 +28,13 @@ namespace UnityEngine
 		public static float timeScale = 1f;
 		public static float timeSinceLevelLoad { get { return time - levelLoadTime; } }
 		internal static float levelLoadTime;
-		public static float realtimeSinceStartup { get { return (float)(frameStartSim + (clock.Elapsed.TotalSeconds - frameStartReal)); } }
+		// The wall clock since the start.
+		public static float realtimeSinceStartup { get { return (float)clock.Elapsed.TotalSeconds; } }
 
 		internal static void BeginFrame()
 		{
 			double now = clock.Elapsed.TotalSeconds;
 			double dt = frameCount == 0 ? 0.0 : Math.Max(minimumFrameTime, now - frameStartReal);
-			frameStartSim += now - frameStartReal > dt ? now - frameStartReal : dt;
 			frameStartReal = now;
 			frameCount++;
 			unscaledDeltaTime = (float)dt;

@@ -9,7 +9,7 @@ public partial class ObjReader : MonoBehaviour
 	public static ObjReader instance;
 	public bool combineMultipleGroups = true, useSubmeshesWhenCombining = true, useSuppliedNormals, computeTangents;
 
-	class Part
+	partial class Part
 	{
 		public string group, name;
 		public List<int[]> faces = new List<int[]>();

@@ -1,0 +1,7 @@
+// skeleton
+using UnityEngine;
+
+public class AttachToHighway : MonoBehaviour
+{
+	public SongSync.HighwayPosition playhead;
+}

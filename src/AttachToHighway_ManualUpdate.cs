@@ -1,0 +1,6 @@
+// skeleton
+using UnityEngine;
+
+public class AttachToHighway_ManualUpdate : MonoBehaviour
+{
+}

@@ -1,0 +1,6 @@
+// skeleton
+using UnityEngine;
+
+public class Rail_WavingWater : MonoBehaviour
+{
+}
