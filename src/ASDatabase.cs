@@ -552,7 +552,7 @@ public class ASDatabase
 				{
 					selectSongFromFullpath = new SQLiteQuery(db, str_selectSongFromFullpath);
 				}
-				selectSongFromFullpath.Bind(theSong.Path.ToLower());
+				selectSongFromFullpath.Bind(theSong.Path);
 				if (selectSongFromFullpath.Step() && !selectSongFromFullpath.IsNULL("songid"))
 					songid = selectSongFromFullpath.GetInteger("songid");
 				selectSongFromFullpath.Reset();
@@ -1546,7 +1546,7 @@ public class ASDatabase
 					}
 					artistSelectByID.Reset();
 
-					if (!sql.IsNULL("imageid") && PlayerPrefs.GetInt("DisableCoverArt", 0) > 0)
+					if (!sql.IsNULL("imageid") && PlayerPrefs.GetInt("DisableCoverArt", 0) == 0)
 					{
 						int imageid = sql.GetInteger("imageid");
 						if (selectImageStuff == null)

@@ -250,7 +250,8 @@ public class CharacterManager
 		stayingrid_permanent,
 		deletesingle,
 		deletecolumn,
-		deleteall
+		deleteall,
+		none
 	} ;
 
 

@@ -22,12 +22,12 @@ public class DisableByScene : MonoBehaviour
 	{
 		// The handler is subscribed only while enabled, and OnDisable removes it, so a disabled or
 		// destroyed object gets no load events.
-		SceneManager.sceneLoaded += OnLevelFinishedLoading;
+		UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnLevelFinishedLoading;
 	}
 
 	void OnDisable()
 	{
-		SceneManager.sceneLoaded -= OnLevelFinishedLoading;
+		UnityEngine.SceneManagement.SceneManager.sceneLoaded -= OnLevelFinishedLoading;
 	}
 
 	void OnLevelFinishedLoading(Scene scene, LoadSceneMode sceneMode)

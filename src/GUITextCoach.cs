@@ -57,13 +57,13 @@ public class GUITextCoach : MonoBehaviour
 			OnResolutionChanged();
 		}
 
-		SceneManager.sceneLoaded += OnLevelFinishedLoading;
+		UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnLevelFinishedLoading;
 	}
 	private void OnDisable()
 	{
 		Messenger.RemoveListener("ResolutionChanged", OnResolutionChanged);
 
-		SceneManager.sceneLoaded -= OnLevelFinishedLoading;
+		UnityEngine.SceneManagement.SceneManager.sceneLoaded -= OnLevelFinishedLoading;
 
 	}
 

@@ -31,7 +31,7 @@ public class GameSocket : MonoBehaviour
 		inLobby = false;
 	}
 
-	List<Follower> followers;
+	List<Follower> followers = new List<Follower>();
     public List<Follower> GetFollowers()
     {
         return followers;

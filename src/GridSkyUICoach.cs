@@ -117,14 +117,14 @@ public class GridSkyUICoach : MonoBehaviour
 		Messenger<int>.AddListener("PendingSceneChangeAlert", OnPendingSceneChangeAlert);
 		Messenger<Texture2D>.AddListener("SetBackgroundScreenshot", OnSetBackgroundScreenshot);
 
-		SceneManager.sceneLoaded += OnLevelFinishedLoading;
+		UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnLevelFinishedLoading;
 	}
 	void OnDisable()
 	{
 		Messenger<int>.RemoveListener("PendingSceneChangeAlert", OnPendingSceneChangeAlert);
 		Messenger<Texture2D>.RemoveListener("SetBackgroundScreenshot", OnSetBackgroundScreenshot);
 
-		SceneManager.sceneLoaded -= OnLevelFinishedLoading;
+		UnityEngine.SceneManagement.SceneManager.sceneLoaded -= OnLevelFinishedLoading;
 	}
 
 

@@ -20,12 +20,12 @@ public class HMDPositionReporter : MonoBehaviour
 
     void OnEnable()
     {
-        SceneManager.sceneLoaded += OnLevelFinishedLoading; // called when the scene is loaded
+        UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnLevelFinishedLoading; // called when the scene is loaded
     }
 
     void OnDisable()
     {
-        SceneManager.sceneLoaded -= OnLevelFinishedLoading;
+        UnityEngine.SceneManagement.SceneManager.sceneLoaded -= OnLevelFinishedLoading;
     }
 
     private void Start()

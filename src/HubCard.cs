@@ -539,7 +539,7 @@ public class HubCard : MonoBehaviour
 
         if (portraitSong != null && !string.IsNullOrEmpty(portraitSong.Link))
         {
-            songContent.youtubeButton.AddValueChangedDelegate(SoundCloudButtonPortraitSongSelectedDelegate);
+            songContent.youtubeButton.SetValueChangedDelegate(SoundCloudButtonPortraitSongSelectedDelegate);
         }
         else
         {

@@ -380,6 +380,7 @@ public class HubCardSocial : MonoBehaviour {
 					modDir = new System.IO.DirectoryInfo(ModeSelect.GetFullModPath(imgPath));
 
 					entries.Add(new RowData(modDir, song, entry.workshopid));
+					rowNum++;
 				} else {
 					Debug.LogError("HubCardSocial - button not found");
 				} 
@@ -416,7 +417,6 @@ public class HubCardSocial : MonoBehaviour {
 				}
 
 
-				rowNum++;
 
 			}
 

@@ -62,7 +62,7 @@ public class HubManager : MonoBehaviour
         Messenger.AddListener("SettingsClosed", OnSettingsClosed);
         Messenger.AddListener("VideoPrescanAborted", OnVideoPrescanAborted);
         Messenger.AddListener("VideoPrescanStartedAS2", OnVideoPrescanStartedAS2);
-        SceneManager.sceneLoaded += OnLevelFinishedLoading;
+        UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnLevelFinishedLoading;
         StartCoroutine(ShowServerMessageCO());
     }
 
@@ -79,7 +79,7 @@ public class HubManager : MonoBehaviour
         Messenger.RemoveListener("SettingsClosed", OnSettingsClosed);
         Messenger.RemoveListener("VideoPrescanAborted", OnVideoPrescanAborted);
         Messenger.RemoveListener("VideoPrescanStartedAS2", OnVideoPrescanStartedAS2);
-        SceneManager.sceneLoaded -= OnLevelFinishedLoading;
+        UnityEngine.SceneManagement.SceneManager.sceneLoaded -= OnLevelFinishedLoading;
     }
 
     private void OnLevelFinishedLoading(Scene scene, LoadSceneMode mode)

@@ -117,7 +117,7 @@ public class LegMover : MonoBehaviour
   void OnTrickStarted(int i)
   {
     isTricking = true;
-    if(SkinManager.camType == SkinManager.CAMERATYPE.OUT_OF_BOARD)
+    if(SkinManager.camType == SkinManager.CAMTYPE.third)
     {
       ShowLegs(false);
     }
@@ -125,7 +125,7 @@ public class LegMover : MonoBehaviour
   void OnTrickEnded(int i, int j)
   {
     isTricking = false;
-    if(SkinManager.camType == SkinManager.CAMERATYPE.OUT_OF_BOARD)
+    if(SkinManager.camType == SkinManager.CAMTYPE.third)
     {
       ShowLegs(true);
     }
@@ -145,7 +145,7 @@ public class LegMover : MonoBehaviour
   void OnPlayerLanded()
   {
     isTricking = false;
-    if(SkinManager.camType == SkinManager.CAMERATYPE.OUT_OF_BOARD)
+    if(SkinManager.camType == SkinManager.CAMTYPE.third)
     {
         ShowLegs(true);
     }
@@ -153,7 +153,7 @@ public class LegMover : MonoBehaviour
     
   public void ShowLegs(bool show)
   {
-    if (isTricking && SkinManager.camType == SkinManager.CAMERATYPE.OUT_OF_BOARD)
+    if (isTricking && SkinManager.camType == SkinManager.CAMTYPE.third)
     {
       show = false;
     }

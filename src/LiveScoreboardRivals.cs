@@ -39,7 +39,7 @@ public class LiveScoreboardRivals : MonoBehaviour {
         Messenger.AddListener("GameplayStart", OnGameplayStart);
         Messenger<float>.AddListener("ScoreUpdated", OnScoreUpdated);
         Messenger.AddListener("EndCleanup", OnEndCleanup);
-        SceneManager.sceneLoaded += OnLevelFinishedLoading;
+        UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnLevelFinishedLoading;
     }
 
     void OnDisable()
@@ -48,7 +48,7 @@ public class LiveScoreboardRivals : MonoBehaviour {
         Messenger.RemoveListener("GameplayStart", OnGameplayStart);
         Messenger<float>.RemoveListener("ScoreUpdated", OnScoreUpdated);
         Messenger.RemoveListener("EndCleanup", OnEndCleanup);
-        SceneManager.sceneLoaded -= OnLevelFinishedLoading;
+        UnityEngine.SceneManagement.SceneManager.sceneLoaded -= OnLevelFinishedLoading;
         hasUpdatedOnce = false;
     }
 

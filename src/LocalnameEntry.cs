@@ -30,7 +30,7 @@ public class LocalnameEntry : MonoBehaviour
 
 	IEnumerator Start() {
 		HotseatPlayerNames.currentLocalScoreUsername = LocalnameEntry.localNameEnteredAtBootup;
-		SceneManager.LoadSceneAsync("PreTitleScreen");
+		UnityEngine.SceneManagement.SceneManager.LoadSceneAsync("PreTitleScreen");
 		yield break;
 	}
 

@@ -24,7 +24,7 @@ public class LuaAssetBundle
 
 		public string path { get { return _path; } }
 
-		public Scene scene { get { return SceneManager.GetSceneByPath (_path); } }
+		public Scene scene { get { return UnityEngine.SceneManagement.SceneManager.GetSceneByPath (_path); } }
 
 		public LuaSceneRequest (AsyncOperation ao, string path)
 			: base (ao)
@@ -89,7 +89,7 @@ public class LuaAssetBundle
 			throw new KeyNotFoundException ("Asset bundle does not contain the specified path: " + path);
 		}
 
-		return new LuaSceneRequest (SceneManager.LoadSceneAsync (path, LoadSceneMode.Additive), path);
+		return new LuaSceneRequest (UnityEngine.SceneManagement.SceneManager.LoadSceneAsync (path, LoadSceneMode.Additive), path);
 	}
 
 	#region Pass-throughs

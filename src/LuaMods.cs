@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using InControl;
 using Coherent.UI;
 using Ionic.Zip;
-using SongSync;
+using static SongSync;
 
 public partial class LuaMods : MonoBehaviour
 {

@@ -60,12 +60,12 @@ public class NavBarFader : MonoBehaviour
 
 	private void OnEnable()
 	{
-		SceneManager.sceneLoaded += OnLevelFinishedLoading;
+		UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnLevelFinishedLoading;
 	}
 
 	private void OnDisable()
 	{
-		SceneManager.sceneLoaded -= OnLevelFinishedLoading;
+		UnityEngine.SceneManagement.SceneManager.sceneLoaded -= OnLevelFinishedLoading;
 	}
 
 	private void OnScoreboardRollingIn()

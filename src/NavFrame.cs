@@ -462,7 +462,7 @@ public class NavFrame : MonoBehaviour
 			yield break;
 		}
 		bool shallNotPass = false;
-		if (SteamUserFriends.GameVersion == SteamUserFriends.GameVersions.free || (SteamUserFriends.GameVersion == SteamUserFriends.GameVersions.retaildemo && SteamUserFriends.instance.GetDemoSongsRemaining() < 1))
+		if (SteamUserFriends.GameVersion == SteamUserFriends.GameVersions.free || (SteamUserFriends.GameVersion == SteamUserFriends.GameVersions.demo && SteamUserFriends.instance.GetDemoSongsRemaining() < 1))
 		{
 			shallNotPass = true;
 			Song currentSong = Music.Instance.GetCurrentSong();

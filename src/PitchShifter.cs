@@ -7,7 +7,7 @@ using UnityEngine;
 
 public class PitchShifter : MonoBehaviour {
 
-    public Range pitchRange;
+    public PigeonCoopToolkit.Utillities.Range pitchRange;
     public AudioSource src;
 
     void Start()

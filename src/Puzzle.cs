@@ -404,7 +404,7 @@ public class Puzzle : MonoBehaviour
 
     public void LaunchFlyup(int row, int col, int type)
     {
-        flyups.Launch(row, col, type);
+        flyups.Launch(row, col, type, 0, 1);
     }
 
     int CollectAllMatchesReal(float scoreMultiplier, int matchCol, bool mayPlayMatchSound = true)

@@ -40,9 +40,6 @@ public class RenderSettingsSetter : MonoBehaviour
 		if(!hasStarted || !SkinManager.allowFogColorEffectWhenJumping || !allowJumpFogEffect)
 			return;
 
-		if(Game.Instance.skin != SkinManager.SkinMode.Sandbox)
-			return;
-
 		if(surfer.isJumping)
 		{
 			if(surfer.airSeconds > 1.0f && !prev_isJumping)

@@ -7,7 +7,7 @@ using UnityStandardAssets.ImageEffects;
 using MovementEffects;
 using LuaInterface;
 using System.Linq;
-using LuaInterface.LuaAPI;
+using static LuaInterface.LuaAPI;
 using UnityEngine.Rendering;
 
 	public class SceneManager : MonoBehaviour {
@@ -2531,7 +2531,7 @@ using UnityEngine.Rendering;
 					}
 					else if (mp == null) // if mp is null, we can recreate it here
 					{
-						mp = new Loader.MeshPointer(mesh);
+						mp = new Loader.MeshPointer(mesh, null);
 					}
 				}
 			}
@@ -2609,7 +2609,7 @@ using UnityEngine.Rendering;
 				
 					if (meshPointer != null)
 					{
-						blendMeshes.Add(new MorpherMulti.MorphTarget(meshPointer));
+						blendMeshes.Add(new MorpherMulti.MorphTarget(meshPointer, null));
 					}
 					else
 					{
@@ -2666,7 +2666,7 @@ using UnityEngine.Rendering;
 
 				f.sharedMesh = mm.m_Mesh;
 				mesh = mm.m_Mesh;
-				mp = new Loader.MeshPointer(mesh);	// we still need a meshpointer to tell the Loader/SceneManager to call KillMesh later on (like when the mesh is no longer used, somewhere).
+				mp = new Loader.MeshPointer(mesh, null);	// we still need a meshpointer to tell the Loader/SceneManager to call KillMesh later on (like when the mesh is no longer used, somewhere).
 				gotHandMadeMesh = true;
 				object recalcEveryFrame = table["recalculateNormalsEveryFrame"];
 				
@@ -2695,7 +2695,7 @@ using UnityEngine.Rendering;
 				else
 				{
 					mesh = new Mesh();
-					mp = new Loader.MeshPointer(mesh);
+					mp = new Loader.MeshPointer(mesh, null);
 					
 					if (dynValue.Type == LuaType.Nil)
 					{
@@ -4039,7 +4039,7 @@ using UnityEngine.Rendering;
 
 		public void SetBlockFlashes(LuaTable table)
 		{
-			Loader.instance.AsyncLoadTextureThenBroadcastTo(table["texture"], "SetBeatFlashTexture");
+			Loader.instance.AsyncLoadTextureThenBroadcastTo(table["texture"], "SetBeatFlashTexture", TextureWrapMode.Repeat, true);
 			
 			LuaValue sizeScaler = table.GetValue("sizescaler");
 			if(sizeScaler.Type == LuaType.Number)
@@ -4063,7 +4063,7 @@ using UnityEngine.Rendering;
 
 		public string GetModeName()
 		{
-			ModeSelect.SkinCollection mode = ModeSelect.GetCurrentMode();
+			ModeSelect.Mode mode = ModeSelect.GetCurrentMode();
 			return mode.dir.Name.ToLower();
 		}
 
@@ -4155,7 +4155,7 @@ using UnityEngine.Rendering;
 					Loader.instance.AsyncLoadTextureInto(
 						table["texture"], 
 						this.defaultHotloadHolder, 
-						chainspans.GetComponent<Renderer>().sharedMaterial 
+						chainspans.GetComponent<Renderer>().sharedMaterial, null
 						);
 				}
 				
@@ -4214,7 +4214,7 @@ using UnityEngine.Rendering;
 						Loader.instance.AsyncLoadTextureInto(
 							cb["texture"], 
 							this.defaultHotloadHolder, 
-							trafficManager.material 
+							trafficManager.material, null
 							);
 					}
 					
@@ -4269,7 +4269,7 @@ using UnityEngine.Rendering;
 						Loader.instance.AsyncLoadTextureInto(
 							gs["texture"], 
 							this.defaultHotloadHolder, 
-							trafficManager.materialSpike 
+							trafficManager.materialSpike, null
 							);
 					}
 
@@ -4556,7 +4556,7 @@ using UnityEngine.Rendering;
 					
 					Game.Instance.waterTextureName = szTexture;
 
-					Loader.instance.AsyncLoadTextureThenBroadcastTo(waterTextureValue, "WaterTextureChanged");
+					Loader.instance.AsyncLoadTextureThenBroadcastTo(waterTextureValue, "WaterTextureChanged", TextureWrapMode.Repeat, true);
 				}
 				
 

@@ -84,6 +84,7 @@ public static class SkinManager
         first_jumpthird,
         first_trickthird,
         third_trickjumpthird,
+        firstperson,
     }
     public static int numVisibleBlocksRequestedByMod = 0;
     public static bool allowFogColorEffectWhenJumping = true;

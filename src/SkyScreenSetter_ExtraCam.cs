@@ -1,5 +1,5 @@
 using UnityEngine;
-using SongSync;
+using static SongSync;
 
 public class SkyScreenSetter_ExtraCam : MonoBehaviour 
 {

@@ -1,6 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
-using SongSync;
+using static SongSync;
 
 
 public class SkyscreenSetter : MonoBehaviour

@@ -538,6 +538,10 @@ public class Socialboard : MonoBehaviour
 
                 rows.Sort((sbe1, sbe2) => sbe2.rivaldatetime.CompareTo(sbe1.rivaldatetime)); //newest first.
                 break;
+            case "dethrones":
+                rows = SocialContent.instance.socialBoards["dethrones"];
+                tabIndex = 2;
+                break;
         }
 
         tabs[tabIndex].nextUp = NavFrame.instance.GetTabCompass(1);
@@ -803,6 +807,7 @@ public class Socialboard : MonoBehaviour
         boards["popular"] = new GameObject("board_popular");
         boards["popularMyMode"] = new GameObject("board_popularMyMode");
         boards["feed"] = new GameObject("board_feed");
+        boards["dethrones"] = new GameObject("board_dethrones");
 
         foreach (var kvp in boards)
         {

@@ -39,11 +39,11 @@ public class SteamUserFriends : MonoBehaviour
 	private int playerprefs_rides_started;
 	private static bool hasReceivedUserStats;
 
-	protected Callback<UserStatsReceived_t> m_UserStatsReceived;
-	protected Callback<GameOverlayActivated_t> m_GameOverlayActivated;
-	protected Callback<GamepadTextInputDismissed_t> m_GamepadTextInputDismissed;
-	protected Callback<HTML_StartRequest_t> m_BrowserStartRequest;
-	protected Callback<HTML_NeedsPaint_t> m_BrowserNeedsPaint;
+	protected Steamworks.Callback<UserStatsReceived_t> m_UserStatsReceived;
+	protected Steamworks.Callback<GameOverlayActivated_t> m_GameOverlayActivated;
+	protected Steamworks.Callback<GamepadTextInputDismissed_t> m_GamepadTextInputDismissed;
+	protected Steamworks.Callback<HTML_StartRequest_t> m_BrowserStartRequest;
+	protected Steamworks.Callback<HTML_NeedsPaint_t> m_BrowserNeedsPaint;
 	private CallResult<HTML_BrowserReady_t> m_OnCreateBrowser;
 	
 	public static bool busyUsingSteamDaisywheel = false;
@@ -390,12 +390,12 @@ public class SteamUserFriends : MonoBehaviour
 
 
         # region register callbacks
-        m_UserStatsReceived = Callback<UserStatsReceived_t>.Create(OnUserStatsReceived);
-        m_GameOverlayActivated = Callback<GameOverlayActivated_t>.Create(OnGameOverlayActivated);
-        m_GamepadTextInputDismissed = Callback<GamepadTextInputDismissed_t>.Create(OnGamepadTextInputDismissed);
+        m_UserStatsReceived = Steamworks.Callback<UserStatsReceived_t>.Create(OnUserStatsReceived);
+        m_GameOverlayActivated = Steamworks.Callback<GameOverlayActivated_t>.Create(OnGameOverlayActivated);
+        m_GamepadTextInputDismissed = Steamworks.Callback<GamepadTextInputDismissed_t>.Create(OnGamepadTextInputDismissed);
         m_OnCreateBrowser = CallResult<HTML_BrowserReady_t>.Create(OnCreateBrowser);
-        m_BrowserStartRequest = Callback<HTML_StartRequest_t>.Create(OnBrowserStartRequest);
-        m_BrowserNeedsPaint = Callback<HTML_NeedsPaint_t>.Create(OnBrowserNeedsPaint);
+        m_BrowserStartRequest = Steamworks.Callback<HTML_StartRequest_t>.Create(OnBrowserStartRequest);
+        m_BrowserNeedsPaint = Steamworks.Callback<HTML_NeedsPaint_t>.Create(OnBrowserNeedsPaint);
         #endregion
 
 

@@ -4,7 +4,7 @@
  * gameplay start, stored definitions are reused when cameras render to texture.
  */
 using System.Collections.Generic;
-using LuaMods;
+using static LuaMods;
 using UnityEngine;
 
 public class VisualizerScreens : MonoBehaviour

@@ -96,12 +96,12 @@ public class player2D : MonoBehaviour {
 	bool ScoreNode( JumpDuck_TrackBuilder.NodeAction nodeAction )
 	{
 		if( ( nodeAction == JumpDuck_TrackBuilder.NodeAction.jump && playerstate == PLAYERSTATE.jumping )
-		|| (nodeActions[iCurrentRing] == JumpDuck_TrackBuilder.NodeAction.duck && playerstate == PLAYERSTATE.ducking  ) )
+		|| (nodeAction == JumpDuck_TrackBuilder.NodeAction.duck && playerstate == PLAYERSTATE.ducking  ) )
 		{
 			score++;//our score is based on the ring just behind us
 			return true; //is already scored
 		}
-		else if( nodeActions[iCurrentRing] != JumpDuck_TrackBuilder.NodeAction.jump && nodeActions[iCurrentRing] != JumpDuck_TrackBuilder.NodeAction.duck && playerstate == PLAYERSTATE.normal ){
+		else if( nodeAction != JumpDuck_TrackBuilder.NodeAction.jump && nodeAction != JumpDuck_TrackBuilder.NodeAction.duck && playerstate == PLAYERSTATE.normal ){
 			efficiency++;
 			return true; //is already scored
 		}

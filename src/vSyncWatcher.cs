@@ -19,12 +19,12 @@ public class vSyncWatcher : MonoBehaviour
 
 	private void OnEnable()
 	{
-		SceneManager.sceneLoaded += OnLevelFinishedLoading;
+		UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnLevelFinishedLoading;
 	}
 
 	private void OnDisable()
 	{
-		SceneManager.sceneLoaded -= OnLevelFinishedLoading;
+		UnityEngine.SceneManagement.SceneManager.sceneLoaded -= OnLevelFinishedLoading;
 	}
 
 	private void OnLevelFinishedLoading(Scene scene, LoadSceneMode mode)

@@ -6,7 +6,7 @@ public partial class CoherentUIView : MonoBehaviour
 {
 	public string Page;
 	public bool ReceivesInput;
-	public bool ClickToFocus = true;
+	public bool ClickToFocus;
 	public bool FlipY;
 	public Coherent.UI.UnityViewListener Listener = new Coherent.UI.UnityViewListener();
 	public Coherent.UI.View View;

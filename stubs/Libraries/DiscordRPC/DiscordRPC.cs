@@ -24,12 +24,10 @@ public static partial class DiscordRPC
 		public string smallImageText;
 	}
 
-	public static string ApplicationId;
 	public static RichPresence LastPresence;
 
 	public static void Initialize(string applicationId, ref EventHandlers handlers, bool autoRegister, string optionalSteamId)
 	{
-		ApplicationId = applicationId;
 	}
 
 	public static void UpdatePresence(ref RichPresence presence)

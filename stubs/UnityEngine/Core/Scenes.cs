@@ -118,4 +118,12 @@ namespace UnityEngine.SceneManagement
 		}
 		internal static void ResetState() { loadedScenes.Clear(); pending.Clear(); activeScene = null; loadingSceneName = null; }
 	}
+
+	public static class SceneUtility
+	{
+		public static string GetScenePathByBuildIndex(int index)
+		{
+			return index >= 0 && index < SceneManager.SceneTable.Count ? new Scene(SceneManager.SceneTable[index].Key).path : "";
+		}
+	}
 }

@@ -129,6 +129,7 @@ namespace UnityEngine
 		}
 		public static string graphicsDeviceVersion { get { return "Stand-in 1.0"; } }
 		public static int graphicsMemorySize { get { return 1024; } }
+		public static int systemMemorySize { get { return (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes >> 20); } }
 		public static bool supportsImageEffects { get { return true; } }
 		public static bool SupportsTextureFormat(TextureFormat format) { return true; }
 	}

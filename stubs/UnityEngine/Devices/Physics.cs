@@ -52,7 +52,10 @@ namespace UnityEngine
 
 	public partial class BoxCollider : Collider { }
 	public partial class SphereCollider : Collider { }
-	public partial class MeshCollider : Collider { }
+	public partial class MeshCollider : Collider
+	{
+		public Mesh sharedMesh { get; set; }
+	}
 
 	public partial class Rigidbody : Component
 	{
