@@ -8,7 +8,7 @@ public static class Scenes
 {
 	public const string First = "Boot";
 
-	static void Add(string name, Action build) { SceneManager.SceneTable.Add(new System.Collections.Generic.KeyValuePair<string, Action>(name, build)); }
+	static void Add(string name, Action build) { UnityEngine.SceneManagement.SceneManager.SceneTable.Add(new System.Collections.Generic.KeyValuePair<string, Action>(name, build)); }
 	static GameObject Make(string name, params Type[] scripts)
 	{
 		var go = new GameObject(name);
@@ -18,7 +18,7 @@ public static class Scenes
 
 	public static void Register()
 	{
-		if (SceneManager.SceneTable.Count > 0) return;
+		if (UnityEngine.SceneManagement.SceneManager.SceneTable.Count > 0) return;
 		Add(First, () => Make("PrePreLoader", typeof(PrePreLoader)));
 		Add("FramerateQualityChecker", () => Make("FramerateQualityChecker", typeof(FramerateQualityChecker)));
 		Add("PreTitleScreen", () => { });

@@ -37,6 +37,8 @@ public class BeatFlashes : MonoBehaviour
 			GameObject go = flashPrefab != null ? (GameObject)Instantiate(flashPrefab) : GameObject.CreatePrimitive(PrimitiveType.Quad);
 			go.transform.parent = transform;
 			Renderer r = go.GetComponent<Renderer>();
+			if (r != null && r.sharedMaterial == null)
+				r.sharedMaterial = new Material(Shader.Find("Particles/Additive"));
 			if (r != null)
 				materials[i] = r.material;
 			baseSize = go.transform.localScale;

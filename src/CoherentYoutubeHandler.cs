@@ -34,6 +34,12 @@ public class CoherentYoutubeHandler : MonoBehaviour
     /// </summary>
     public static object youtubeVideoState_locker = new object();
 
+    // Page state codes (YouTube player API): 1 is playing, when the audio stream carries the video's frames.
+    public enum YoutubeVideoState
+    {
+        GOT_ONE_FRAME = 1
+    }
+
     /// <summary>
     /// Read when the iframe is ready and when the cache file is written, so it must hold the
     /// current video before the view loads.
@@ -331,6 +337,7 @@ public class CoherentYoutubeHandler : MonoBehaviour
     /// </summary>
     public static void WriteYashLocally(float[] sums, float duration)
     {
+        Directory.CreateDirectory(Application.dataPath + "/cache/yash");
         FileStream outfile = System.IO.File.Open(Application.dataPath + "/cache/yash/youtube_" + youtubeVideoID + ".yash", FileMode.Create, FileAccess.Write);
         if (outfile != null)
         {

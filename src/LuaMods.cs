@@ -1096,7 +1096,7 @@ public partial class LuaMods : MonoBehaviour
         catch (Exception e)
         {
             Logger.LogError("LuaMod OnTrafficCreated error: " + e.ToString());
-            Messenger<string>.Broadcast("LuaMod OnTrafficCreated error", e.ToString(), MessengerMode.DONT_REQUIRE_LISTENER);
+            Messenger<string>.Broadcast("LuaModError", e.ToString(), MessengerMode.DONT_REQUIRE_LISTENER);
         }
         Debug.Log("Lua, time spent OnTrafficCreated:" + (Time.realtimeSinceStartup - srt));
         OnRequestTrackReshaping();
@@ -1147,7 +1147,7 @@ public partial class LuaMods : MonoBehaviour
                                 }
 
                                 node.funkyrot = false;
-                                var funkyRot = nodeTable["funyrot"];
+                                var funkyRot = nodeTable["funkyrot"];
                                 if (funkyRot is bool)
                                 {
                                     node.funkyrot = (bool)funkyRot;
@@ -2244,7 +2244,7 @@ public partial class LuaMods : MonoBehaviour
             catch (Exception e)
             {
                 Logger.LogError("LuaMod lateupdate error: " + e.ToString());
-                Messenger<string>.Broadcast("LuaModError lateupdate:", e.ToString(), MessengerMode.DONT_REQUIRE_LISTENER);
+                Messenger<string>.Broadcast("LuaModError", e.ToString(), MessengerMode.DONT_REQUIRE_LISTENER);
             }
 
         }

@@ -19,12 +19,13 @@ public class NamedPipeServer : MonoBehaviour
 	public static bool allowCommandServer = false;
 
 	public static volatile NamedPipeServer instance;
+	private static volatile System.Net.HttpListener listener;
 
 	public static void ThreadListenForCommands()
 	{
 		try
 		{
-			System.Net.HttpListener listener = new System.Net.HttpListener();
+			listener = new System.Net.HttpListener();
 			listener.Prefixes.Add("http://127.0.0.1:"+commandServerPort+"/");
 			listener.Prefixes.Add("http://localhost:"+commandServerPort+"/");
 			listener.Start();
@@ -104,7 +105,9 @@ public class NamedPipeServer : MonoBehaviour
 		if (pipeServerThread != null)
 		{
 			Console.WriteLine("[HTTP Listener] Cancelling thread");
-			pipeServerThread.Abort();
+			// Closing the listener ends the GetContext wait with an exception, which ends the thread.
+			if (listener != null)
+				listener.Close();
 		}
 	}
 

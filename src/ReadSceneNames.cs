@@ -14,7 +14,7 @@ public static class ReadSceneNames
 	{
 		get
 		{
-			int count = SceneManager.sceneCountInBuildSettings;
+			int count = UnityEngine.SceneManagement.SceneManager.sceneCountInBuildSettings;
 			if (indices == null || indices.Count != count)
 			{
 				indices = new Dictionary<string, int>();

@@ -164,6 +164,8 @@ public class RideStatsRecorder : MonoBehaviour
 			currentJumpStats.potentialPoints > ScorecardFinal.bestExecutedJump.potentialPoints))
 		{
 			ScorecardFinal.bestExecutedJump = currentJumpStats;
+			ScorecardFinal.bestExecutedJump.trickCompletedCounts = (int[])currentJumpStats.trickCompletedCounts.Clone();
+			ScorecardFinal.bestExecutedJump.trickAttemptedCounts = (int[])currentJumpStats.trickAttemptedCounts.Clone();
 		}
 		
 		if(!Game.Instance.settings.unlockedElite && Game.Instance.settings.finishedTutorialPro &&

@@ -233,7 +233,7 @@ public class RingDesignManager : MonoBehaviour
     {
         FindSkins(null);
 
-        if (RingDesignManager.selectedSkinRelativePath.StartsWith(relativePath))
+        if (RingDesignManager.selectedSkinRelativePath != null && RingDesignManager.selectedSkinRelativePath.StartsWith(relativePath))
         {
             return;
         }

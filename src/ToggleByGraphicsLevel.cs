@@ -1,6 +1,6 @@
 /*
- * Marks an object as wanted only between two graphics levels; WaterSurfaceCubes reads the range and
- * turns itself off outside it.
+ * Keeps its object only between two graphics levels: at start, outside the range the object is
+ * switched off. WaterSurfaceCubes also reads the range and turns itself off outside it.
  */
 using UnityEngine;
 
@@ -8,4 +8,11 @@ public class ToggleByGraphicsLevel : MonoBehaviour
 {
 	public int minGraphicsLevel = 0;
 	public int maxGraphicsLevel = 10;
+
+	void Start()
+	{
+		long level = Game.Instance.graphicsLevel;
+		if (level > maxGraphicsLevel || level < minGraphicsLevel)
+			gameObject.SetActive(false);
+	}
 }

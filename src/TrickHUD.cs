@@ -163,17 +163,16 @@ public class TrickHUD : MonoBehaviour {
 	
 	void PrintPoints( float points )
 	{
-		textMesh.text = displayedScore.ToString("#,#");
+		textMesh.text = ((int)points).ToString("#,#");
     }
 		
 	public void ShowPendingScore(int score)
 	{
 		if( score != displayedScore )
 		{
-			displayedScore = score;
-			
 			iTween.Stop(gameObject);
 			iTween.ValueTo(gameObject, iTween.Hash("from", (float)displayedScore, "to", (float)score, "time", .6, "onUpdate", "PrintPoints"));   
+			displayedScore = score;
 		}
 	}
 	

@@ -235,7 +235,7 @@ public class TutorialPopups : MonoBehaviour
     // tutorials
 	void Awake()
 	{
-		useTutorial=false;
+		useTutorial=!Game.Instance.skipTutorial && !Game.Instance.settings.basicTrainingDone;
 	}
 	
 	IEnumerator Start()
@@ -1138,6 +1138,11 @@ public class TutorialPopups : MonoBehaviour
 		Invoke("ExplainingTricks1_StartsPause", 1.5f);
 	}
 	
+	void ExplainingTricks1_StartsPause()
+	{
+		StartCoroutine(ExplainingTricks1_StartsPauseCO());
+	}
+	
 	void ChallengeNoLines1()
 	{
 		ShowHowToJumpImage(true);
@@ -1212,6 +1217,12 @@ public class TutorialPopups : MonoBehaviour
 		LaunchPopup("You can do 4 different tricks while in the air.", 6);
 		
 		ShowYesNo_OnPopup(true, "OK", "ExplainingTricks2");
+	}
+	
+	void ExplainingTricks2()
+	{
+		UnPause();
+		LaunchPopup_ExplainTrick();
 	}
 	
 	IEnumerator DelayedMoveRight()
@@ -1533,7 +1544,7 @@ public class TutorialPopups : MonoBehaviour
 		Messenger.Broadcast("TutorialChallengeComplete");
 		CancelInvoke("RepeatPopup");
 		waitingForBackflip=false;
-		Invoke("SetupBlocks", 0.5f);
+		Invoke("ExplainBChallenge", 0.5f);
 	}
 	
 	void ExplainBChallenge()

@@ -79,7 +79,7 @@ namespace UnityEngine
 			var c = (Component)Activator.CreateInstance(type, true);
 			c.gameObject = this;
 			components.Add(c);
-			if (c is MonoBehaviour mb)
+			if (c is MonoBehaviour mb && !isAsset)
 			{
 				EngineLoop.Register(mb);
 				if (activeInHierarchy) mb.Activate();

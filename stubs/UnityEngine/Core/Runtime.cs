@@ -160,6 +160,8 @@ namespace UnityEngine
 	public static partial class Resources
 	{
 		public static readonly Dictionary<string, Action<GameObject>> Prefabs = new Dictionary<string, Action<GameObject>>();
+		// Sets up a prefab that the table above does not name (the player gives it the script named like the prefab).
+		public static Action<string, GameObject> DefaultPrefab;
 		static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
 		public static T Load<T>(string path) where T : Object { return (T)Load(path, typeof(T)); }
 		public static Object Load(string path) { return Load(path, typeof(GameObject)); }
@@ -173,6 +175,7 @@ namespace UnityEngine
 			{
 				var go = new GameObject(leaf, true);
 				if (Prefabs.TryGetValue(path, out Action<GameObject> setup)) setup(go);
+				else DefaultPrefab?.Invoke(path, go);
 				o = go;
 			}
 			else if (typeof(Component).IsAssignableFrom(type)) o = ((GameObject)Load(path, typeof(GameObject))).GetComponent(type);

@@ -9,6 +9,12 @@ public partial class ObjReader : MonoBehaviour
 	public static ObjReader instance;
 	public bool combineMultipleGroups = true, useSubmeshesWhenCombining = true, useSuppliedNormals, computeTangents;
 
+	void Awake()
+	{
+		if (instance == null)
+			instance = this;
+	}
+
 	partial class Part
 	{
 		public string group, name;

@@ -1,0 +1,1 @@
+-- The default mode (mono): it changes nothing, so the ride keeps the game's built-in rules.

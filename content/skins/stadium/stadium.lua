@@ -1,0 +1,1 @@
+-- The default skin (stadium): it builds nothing, so the ride keeps the game's built-in scenery.
