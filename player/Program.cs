@@ -24,6 +24,7 @@ public static class Program
 				Application.SetBaseFolder(args[i]);
 			}
 		}
+		InstallContent(Path.Combine(AppContext.BaseDirectory, "content"), Directory.GetCurrentDirectory());
 		Scenes.Register();
 		UnityEngine.SceneManagement.SceneManager.LoadNow(Scenes.First);
 		var pace = System.Diagnostics.Stopwatch.StartNew();
@@ -40,5 +41,18 @@ public static class Program
 		Console.Out.WriteLine("Player stopped after " + Time.frameCount + " frames, " + Time.time.ToString("0.00") + " s of game time" + (EngineLoop.quitRequested ? " (Application.Quit)." : " (limit reached)."));
 		Console.Out.Flush();
 		return 0;
+	}
+
+	// The game's default mode and skin ship beside it (mods/, skins/ in the install folder): copy what is missing.
+	static void InstallContent(string from, string to)
+	{
+		if (!Directory.Exists(from)) return;
+		foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+		{
+			string target = Path.Combine(to, Path.GetRelativePath(from, file));
+			if (File.Exists(target)) continue;
+			Directory.CreateDirectory(Path.GetDirectoryName(target));
+			File.Copy(file, target);
+		}
 	}
 }
