@@ -1,7 +1,9 @@
 // The console player: builds the first scene (the object holding PrePreLoader), runs the frame loop headless until
 // Application.Quit or a limit, and builds each scene that the game loads from the table in Scenes.cs.
 // Its own flags: --frames N, --seconds S (game time limits), --fast (frames not paced to 60 a second),
-// --folder DIR (the working folder). Every argument is also passed on to the game's command line.
+// --folder DIR (the working folder), --song PATH (picks that song in the hub, as the song browser does),
+// --launch (then presses the hub's launch button), --at SECONDS KEY (presses a key at that game time).
+// Every argument is also passed on to the game's command line.
 using System;
 using System.IO;
 using System.Threading;
@@ -11,12 +13,22 @@ public static class Program
 {
 	public static int Main(string[] args)
 	{
-		bool realtime = true;
+		bool realtime = true, launch = false;
+		string song = null;
 		for (int i = 0; i < args.Length; i++)
 		{
 			if (args[i] == "--frames" && i + 1 < args.Length) EngineLoop.frameLimit = int.Parse(args[++i]);
 			else if (args[i] == "--seconds" && i + 1 < args.Length) EngineLoop.timeLimit = float.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture);
 			else if (args[i] == "--fast") realtime = false;
+			else if (args[i] == "--song" && i + 1 < args.Length) song = Path.GetFullPath(args[++i]);
+			else if (args[i] == "--launch") launch = true;
+			else if (args[i] == "--at" && i + 2 < args.Length)
+			{
+				var key = (KeyCode)Enum.Parse(typeof(KeyCode), args[i + 2], true);
+				EngineLoop.Schedule(float.Parse(args[i + 1], System.Globalization.CultureInfo.InvariantCulture), () => Input.SetKey(key, true));
+				EngineLoop.Schedule(float.Parse(args[i + 1], System.Globalization.CultureInfo.InvariantCulture) + 0.1f, () => Input.SetKey(key, false));
+				i += 2;
+			}
 			else if (args[i] == "--folder" && i + 1 < args.Length)
 			{
 				Directory.CreateDirectory(args[++i]);
@@ -26,6 +38,18 @@ public static class Program
 		}
 		InstallContent(Path.Combine(AppContext.BaseDirectory, "content"), Directory.GetCurrentDirectory());
 		Scenes.Register();
+		UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, mode) =>
+		{
+			if (scene.name != "Hub" || song == null) return;
+			string path = song;
+			song = null;
+			EngineLoop.Schedule(1f, () =>
+			{
+				Debug.Log("Player: picking song " + path);
+				Music.Instance.SetCurrentSong(Music.Instance.GetSongWithMetaData(path));
+				if (launch) EngineLoop.Schedule(0.5f, () => NavFrame.instance.GoToScene_Gameplay());
+			});
+		};
 		UnityEngine.SceneManagement.SceneManager.LoadNow(Scenes.First);
 		var pace = System.Diagnostics.Stopwatch.StartNew();
 		int frames = 0;
