@@ -16,6 +16,11 @@ public class GameSocket : MonoBehaviour
     public bool readyToLaunch = false;
     public bool launching = false;
 
+    void Awake()
+    {
+        Instance = this;
+    }
+
     void SendLobbyStatus()
     {
          

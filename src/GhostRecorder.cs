@@ -53,7 +53,11 @@ public class GhostRecorder : MonoBehaviour
 	{
 		if (nodes == null || !Game.Instance.gameplayStarted)
 			return;
-		int currRing = Mathf.Min(SongSync.Playhead.iCurrentRing, nodes.Length - 1);
+		// reading the playhead can end the song (SongEnded), which hands the nodes to the bank
+		int currRing = SongSync.Playhead.iCurrentRing;
+		if (nodes == null)
+			return;
+		currRing = Mathf.Min(currRing, nodes.Length - 1);
 		while (lastRecordedRing <= currRing)
 		{
 			nodes[lastRecordedRing].strafe = surfer.strafe;

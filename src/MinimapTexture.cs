@@ -256,7 +256,7 @@ public class MinimapTexture : MonoBehaviour
 		List<Vector2> markerPoints = new List<Vector2>();
 		List<Color> markerColors = new List<Color>();
 		float sampleInterval = Mathf.Max(1f, rings.Length / (float)width);
-		int lastRingIndex = 0;
+		int lastRingIndex = -1;
 
         for (int i = 0; i < width; ++i)
 		{

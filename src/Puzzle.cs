@@ -74,6 +74,13 @@ public class Puzzle : MonoBehaviour
     void Awake()
     {
         Messenger.AddListener("GameplayModeSet", new Callback(OnGameplayModeSet));
+        Messenger<TrackServer.Node[]>.AddListener("HighwayBuilt_EarlyOne", OnHighwayBuilt_EarlyOne);
+    }
+
+    // the grid is set up once the mode's rules are read and before the blocks are placed in lanes
+    void OnHighwayBuilt_EarlyOne(TrackServer.Node[] rings)
+    {
+        Init();
     }
 
     void OnGameplayModeSet()
@@ -225,6 +232,7 @@ public class Puzzle : MonoBehaviour
         Messenger.RemoveListener("PlayerCrashLanded", new Callback(OnPlayerCrashLanded));
         Messenger.RemoveListener("PlayerFailedToJump", new Callback(OnPlayerFailedToJump));
         Messenger.RemoveListener("GameplayModeSet", new Callback(OnGameplayModeSet));
+        Messenger<TrackServer.Node[]>.RemoveListener("HighwayBuilt_EarlyOne", OnHighwayBuilt_EarlyOne);
         Messenger<int, int, Vector3>.RemoveListener("TrafficCollected", new Callback<int, int, Vector3>(OnTrafficCollected));
         Messenger<float>.RemoveListener("ScoreMultiplierAttained", new Callback<float>(OnScoreMultiplierAttained));
         Messenger.RemoveListener("ClearScoreMultiplier", new Callback(OnClearScoreMultiplier));

@@ -20,16 +20,24 @@ public class SurferTricks : MonoBehaviour
 	public float trickDuration = 1f;
 	public TrickHUD_Manager trickHUDManager;
 
-	private Surfer surfer;
+	private Surfer _surfer;
 	private bool isLaunchTrick;
 	private int tricksThisJump;
 	private int heldAtTakeoff;
 	private int prevHeld;
 	private bool wasCharging;
 
-	void Awake()
+	// the Surfer may be added after this component, so it is looked up on first use
+	private Surfer surfer
 	{
-		surfer = GetComponent<Surfer>();
+		get
+		{
+			if (_surfer == null)
+			{
+				_surfer = GetComponent<Surfer>();
+			}
+			return _surfer;
+		}
 	}
 
 	void Start()
