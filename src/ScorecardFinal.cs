@@ -75,6 +75,7 @@ public static class ScorecardFinal
 			mod_BonusLines = new string[] { "No greys hit: x" + stealth.ToString("0.##") };
 		}
 		finalizedAndNew = true;
+		Debug.Log("Final score: " + finalScore + " (raw " + raw + ")");
 	}
 
 	public static void FinalizeScoreFromMod(int rawScore, string[] bonusLines, int score)
@@ -84,6 +85,7 @@ public static class ScorecardFinal
 		finalScore = score;
 		scoreFinalizedByLua = true;
 		finalizedAndNew = true;
+		Debug.Log("Final score from the mode: " + score + " (raw " + rawScore + ")");
 	}
 
 	public static byte[] BuildRunShape256()

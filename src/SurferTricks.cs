@@ -1,7 +1,7 @@
 /*
  * The surfer's tricks. Tricks 1 to 4 are held on the trick buttons (gamepad actions 1-4, or the mouse:
  * left 1, right 2, both 3). Holding one on the water charges it (the surfer crouches and heads for the
- * wake); in the air the held trick starts, if the mode enables it and its time (CharacterManager trick
+ * wake); in the air the held trick starts (after a finished trick, once the buttons were let go), if the mode enables it and its time (CharacterManager trick
  * duration x time scaler) fits the air time left, else it is downgraded to a shorter one when the mode
  * allows. A trick that runs its full time is done: "TrickDone" with its points, which go to the trick
  * HUD's pending score for the landing. Landing in the middle of a trick is a crash (Surfer), unless
@@ -26,6 +26,7 @@ public class SurferTricks : MonoBehaviour
 	private int heldAtTakeoff;
 	private int prevHeld;
 	private bool wasCharging;
+	private bool waitForRelease;
 
 	// the Surfer may be added after this component, so it is looked up on first use
 	private Surfer surfer
@@ -104,6 +105,7 @@ public class SurferTricks : MonoBehaviour
 		{
 			trickID = -1;
 			tricksThisJump = 0;
+			waitForRelease = false;
 			heldAtTakeoff = held;
 			CharacterManager cm = CharacterManager.Instance;
 			if (cm.canJump && Game.Instance.gameplayStarted)
@@ -137,6 +139,14 @@ public class SurferTricks : MonoBehaviour
 		}
 
 		int held = GetTrickIDForCurrentButtons();
+		if (held == 0)
+		{
+			waitForRelease = false;
+		}
+		else if (waitForRelease)
+		{
+			return;
+		}
 		bool launch = tricksThisJump == 0 && heldAtTakeoff > 0 && CharacterManager.Instance.autoStartLaunchTricksForHeldButtons;
 		if (launch)
 		{
@@ -207,6 +217,7 @@ public class SurferTricks : MonoBehaviour
 		trickID = -1;
 		trickTimer = 0f;
 		isLaunchTrick = false;
+		waitForRelease = true;
 		if (trickHUDManager != null)
 		{
 			trickHUDManager.ReportTrickFinish(points);

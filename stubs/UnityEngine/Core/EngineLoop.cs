@@ -112,7 +112,8 @@ namespace UnityEngine
 				object y = top.Current;
 				r.frame = Time.frameCount;
 				r.waitingFor = null; r.endOfFrame = false; r.waitUntil = 0f; r.realtime = false;
-				if (y is IEnumerator nested) { r.stack.Push(nested); continue; }
+				// A WWW here is done when made; the routine still resumes the next frame, as after a real download.
+				if (y is IEnumerator nested && !(y is WWW)) { r.stack.Push(nested); continue; }
 				if (y is WaitForSeconds ws) r.waitUntil = Time.time + ws.seconds;
 				else if (y is WaitForSecondsRealtime wr) { r.waitUntil = Time.realtimeSinceStartup + wr.waitTime; r.realtime = true; }
 				else if (y is WaitForEndOfFrame) r.endOfFrame = true;
@@ -183,8 +184,8 @@ namespace UnityEngine
 			behaviours.RemoveAll(b => b.destroyed);
 			SceneManagement.SceneManager.ProcessPendingLoad();
 			Input.EndFrame();
-			if (frameLimit >= 0 && Time.frameCount >= frameLimit) return false;
-			if (timeLimit >= 0f && Time.time >= timeLimit) return false;
+			// A limit that runs out closes the game as its window's close button would.
+			if ((frameLimit >= 0 && Time.frameCount >= frameLimit) || (timeLimit >= 0f && Time.time >= timeLimit)) Application.Quit();
 			return !quitRequested;
 		}
 

@@ -1,0 +1,193 @@
+// Scoreboards against the game-server stand-in (stubs/GameServer), started by the test on 127.0.0.1.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using UnityEngine;
+using Debug = UnityEngine.Debug;
+using Xunit;
+
+// The game-server stand-in as a process on a free port; its log is what it printed (one line per request).
+sealed class StandInServer : IDisposable
+{
+	readonly Process process;
+	readonly List<string> lines = new List<string>();
+	public readonly string Url;
+
+	public StandInServer()
+	{
+		string tests = AppContext.BaseDirectory;
+		while (!File.Exists(Path.Combine(tests, "Tests.csproj"))) tests = Path.GetDirectoryName(tests.TrimEnd('/'));
+		string dll = Path.Combine(tests, "..", "stubs", "GameServer", Path.GetRelativePath(tests, AppContext.BaseDirectory), "GameServer.dll");
+		var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+		psi.ArgumentList.Add(dll);
+		psi.ArgumentList.Add("0");
+		process = Process.Start(psi);
+		process.OutputDataReceived += (s, e) => { lock (lines) { if (e.Data != null) lines.Add(e.Data); Monitor.PulseAll(lines); } };
+		process.BeginOutputReadLine();
+		lock (lines)
+			if (lines.Count == 0) Monitor.Wait(lines, 30000);
+		Assert.True(lines.Count > 0 && lines[0].StartsWith("listening on "), "server did not start");
+		Url = lines[0].Substring("listening on ".Length);
+	}
+
+	public string Log { get { Thread.Sleep(200); lock (lines) return string.Join("\n", lines); } }
+
+	public void Dispose()
+	{
+		if (!process.HasExited) process.Kill(true);
+		process.WaitForExit(5000);
+		process.Dispose();
+	}
+}
+
+static class Net
+{
+	public static int FreePort()
+	{
+		var l = new TcpListener(IPAddress.Loopback, 0);
+		l.Start();
+		int port = ((IPEndPoint)l.LocalEndpoint).Port;
+		l.Stop();
+		return port;
+	}
+
+	// A mono 16-bit PCM wav of the given length.
+	public static void Wav(string path, float seconds)
+	{
+		int rate = 22050, n = (int)(rate * seconds);
+		using (var w = new BinaryWriter(File.Create(path)))
+		{
+			w.Write("RIFF".ToCharArray()); w.Write(36 + n * 2); w.Write("WAVEfmt ".ToCharArray()); w.Write(16);
+			w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+			w.Write("data".ToCharArray()); w.Write(n * 2);
+			for (int i = 0; i < n; i++) w.Write((short)(Math.Sin(i * 0.05) * 8000 * (i / 4000 % 2 == 0 ? 1 : 0.2)));
+		}
+	}
+
+	// A fresh working folder with the engine reset, as for a new start of the game.
+	public static string FreshGame()
+	{
+		string dir = PlayerRun.NewFolder();
+		Directory.SetCurrentDirectory(dir);
+		Application.SetBaseFolder(dir);
+		EngineLoop.Reset();
+		PlayerPrefs.Reload();
+		return dir;
+	}
+
+	public static bool Until(Func<bool> done, double seconds = 20)
+	{
+		var clock = Stopwatch.StartNew();
+		while (clock.Elapsed.TotalSeconds < seconds)
+		{
+			EngineLoop.Frame();
+			if (done()) return true;
+			Thread.Sleep(2);
+		}
+		return false;
+	}
+}
+
+public class OnlineTests
+{
+	// Steam login against the server, the singletons UIGamepadManager makes for the boards, and a chosen song and mode.
+	static Song OnlineGame(string baseUrl)
+	{
+		string dir = Net.FreshGame();
+		AS2.Globals.BaseUrl = baseUrl;
+		GameObject steam = new GameObject("SteamManager");
+		steam.AddComponent<SteamManagerAS2>();
+		steam.AddComponent<SteamUserFriends>();
+		LeaderboardContents.instance = new GameObject("LeaderboardContents").AddComponent<LeaderboardContents>();
+		LiveScoreboardRivals.instance = new GameObject("LiveScoreboardRivals").AddComponent<LiveScoreboardRivals>();
+		LeaderboardData.instance = new LeaderboardData();
+		Net.Until(() => SteamUserFriends.instance.hasCheckedIfLoggonOn, 5);
+		Net.Until(() => false, 0.2);
+		string path = Path.Combine(dir, "Ride Song.wav");
+		Net.Wav(path, 4f);
+		Song song = Music.Instance.GetSongWithMetaData(path);
+		Music.Instance.SetCurrentSong(song);
+		ModeSelect.selectedModeScript = new ModeSelect.Mode { dir = new DirectoryInfo(Path.Combine(dir, "mods", "Mono")) };
+		ModeSelect.liveCode = "-- the ridden mode";
+		LeaderboardData.instance.setSong(song.Path, song.artist.Name, song.Name, (int)song.durationMilliseconds, "Mono", ModeSelect.liveCode, 11, null, song.Link);
+		return song;
+	}
+
+	// As Game.OnSongEnded sends a finished ride.
+	static void SendRide(Song song, int score)
+	{
+		int parsed = LeaderboardContents.instance.numTimesParsedLeaderboards;
+		LeaderboardData.instance.setScore(SteamUserFriends.instance.username, song.Name, song.artist.Name, score, 0, 1, (int)(song.DurationSeconds * 1000), 2,
+			new byte[256], new float[] { 0f, score / 2f, score }, song.Link, null, song.pictureUrl);
+		Assert.True(Net.Until(() => LeaderboardContents.instance.numTimesParsedLeaderboards > parsed), "no reply to the ride");
+	}
+
+	// The song's public board as a fresh start of the game fetches it (LeaderboardBoard asks getNmEntries, then each row).
+	static List<LeaderboardBoard.LeaderboardEntry> FetchBoard()
+	{
+		UnityEngine.Object.Destroy(LeaderboardContents.instance.gameObject);
+		LeaderboardContents.instance = new GameObject("LeaderboardContents").AddComponent<LeaderboardContents>();
+		Assert.Equal(-1, LeaderboardData.instance.getNmEntries(0));
+		Assert.True(Net.Until(() => LeaderboardContents.instance.numTimesParsedLeaderboards > 0), "no board fetched");
+		var rows = new List<LeaderboardBoard.LeaderboardEntry>();
+		for (int i = 0, n = LeaderboardData.instance.getNmEntries(0); i < n; i++) rows.Add(LeaderboardContents.instance.leaderboardGetEntry(i, 0));
+		return rows;
+	}
+
+	[Fact]
+	public void TwoRidesOfASongComeBackBestFirstOnItsBoard()
+	{
+		using (var server = new StandInServer())
+		{
+			Song song = OnlineGame(server.Url);
+			Assert.NotEqual("", SteamUserFriends.instance.sessionToken);
+			SendRide(song, 1200);
+			SendRide(song, 3400);
+			List<LeaderboardBoard.LeaderboardEntry> board = FetchBoard();
+			Assert.Equal(new[] { 3400, 1200 }, board.ConvertAll(e => e.score));
+			Assert.Equal(SteamUserFriends.instance.steamid, board[0].steamid);
+			Assert.Equal(SteamUserFriends.instance.username, board[0].name);
+			Assert.Equal(new[] { 0f, 1700f, 3400f }, board[0].scoreHistory);
+			Assert.Contains("POST /as/airgame_rides20.php 200", server.Log);
+		}
+	}
+
+	[Fact]
+	public void WithTheServerDownARideAndAFetchEndInTheErrorPath()
+	{
+		var log = new List<string>();
+		Action<string, string, LogType> hook = (line, trace, type) => { lock (log) log.Add(line); };
+		Debug.LogWritten += hook;
+		try
+		{
+			Song song = OnlineGame("http://127.0.0.1:" + Net.FreePort());
+			SendRide(song, 5000);
+			var clock = Stopwatch.StartNew();
+			Assert.Empty(FetchBoard());
+			Assert.True(clock.Elapsed.TotalSeconds < 10, "the fetch waited on the failed ride");
+			Assert.Contains(log, l => l.Contains("WWW error:"));
+			Assert.Contains(log, l => l.Contains("error parsing scores from xml"));
+			Assert.False(AS2.Globals.LeaderboardIsBusy);
+		}
+		finally { Debug.LogWritten -= hook; }
+	}
+
+	// The login, then the picked song's board from the hub, go to the server named by +baseurl.
+	[Fact]
+	public void BaseUrlFlagSendsLoginAndTheSongsBoardFetchToTheServer()
+	{
+		using (var server = new StandInServer())
+		{
+			string dir = PlayerRun.NewFolder(), song = Path.Combine(dir, "Hub Tune.wav");
+			Net.Wav(song, 4f);
+			string output = PlayerRun.Run(dir, "+noperformancetest", "+baseurl", server.Url, "--song", song, "--seconds", "9");
+			Assert.Contains("Player stopped", output);
+			Assert.Contains("POST /as/airgame_steamAuthenticate4.php 200", server.Log);
+			Assert.Contains("POST /as/airgame_rides20.php 200", server.Log);
+		}
+	}
+}
