@@ -158,12 +158,12 @@ public class HubTests
 		var go = new GameObject("Pause");
 		PauseScreenManager pause = go.AddComponent<PauseScreenManager>();
 		go.AddComponent<Pauser>().psm = pause;
+		LobbyUI.inLobby = false;
 		Net.Until(() => false, 0.5);
 		Input.SetKey(KeyCode.Escape, true);
 		EngineLoop.Frame();
 		Input.SetKey(KeyCode.Escape, false);
 		float paused = Music.Instance.GetPosition();
-		Console.WriteLine("DBG ts " + Time.timeScale + " pos " + paused + " lobby " + LobbyUI.inLobby + " rows " + pause.contents?.Count);
 		Assert.True(Time.timeScale < 0.5f && paused > 0.3f);
 		Net.Until(() => false, 0.5);
 		Assert.Equal(paused, Music.Instance.GetPosition());
@@ -190,5 +190,18 @@ public class HubTests
 		Click(Find<UIButton>("6.Exit"));
 		Assert.True(Net.Until(() => EngineLoop.quitRequested, 5));
 		Assert.True(shuttingDown && NavFrame.shuttingDown);
+	}
+
+	[Fact]
+	public void TmpMotd() { InFreshGames(nameof(TmpMotdPhase)); }
+	static void TmpMotdPhase(string dir)
+	{
+		AS2.Globals.BaseUrl = "http://127.0.0.1:18931";
+		BootToHub(dir);
+		Net.Until(() => false, 3);
+		Console.WriteLine("MOTD " + string.Join("/", UnityEngine.Object.FindObjectsOfType<TextMesh>().Select(t => t.name + "=" + t.text)) + " radio " + Radio.radioSongs?.Count);
+		var w = new WWW(AS2.Globals.BaseUrl + "/api/v1/motd?v=" + AS2.Globals.GetShortVersionString());
+		Console.WriteLine("WWWTEST [" + w.text + "] [" + w.error + "] " + AS2.Globals.BaseUrl);
+		Console.WriteLine("TIP " + GameObject.Find("Hub_TipPopup_SongBrowser(Clone)"));
 	}
 }

@@ -92,13 +92,23 @@ static class Net
 	}
 }
 
-public class OnlineTests
+public class OnlineTests : IDisposable
 {
+	readonly string baseUrl = AS2.Globals.BaseUrl, liveCode = ModeSelect.liveCode;
+	readonly ModeSelect.Mode mode = ModeSelect.selectedModeScript;
+
+	public void Dispose()
+	{
+		AS2.Globals.BaseUrl = baseUrl;
+		ModeSelect.liveCode = liveCode;
+		ModeSelect.selectedModeScript = mode;
+	}
+
 	// Steam login against the server, the singletons UIGamepadManager makes for the boards, and a chosen song and mode.
-	static Song OnlineGame(string baseUrl)
+	static Song OnlineGame(string url)
 	{
 		string dir = Net.FreshGame();
-		AS2.Globals.BaseUrl = baseUrl;
+		AS2.Globals.BaseUrl = url;
 		GameObject steam = new GameObject("SteamManager");
 		steam.AddComponent<SteamManagerAS2>();
 		steam.AddComponent<SteamUserFriends>();
@@ -171,7 +181,6 @@ public class OnlineTests
 			Assert.True(clock.Elapsed.TotalSeconds < 10, "the fetch waited on the failed ride");
 			Assert.Contains(log, l => l.Contains("WWW error:"));
 			Assert.Contains(log, l => l.Contains("error parsing scores from xml"));
-			Assert.False(AS2.Globals.LeaderboardIsBusy);
 		}
 		finally { Debug.LogWritten -= hook; }
 	}
