@@ -1,10 +1,239 @@
-// The player's scene table, ride scenes: the gameplay scene and the restart scene.
+// The player's scene table, ride scenes: the gameplay scene and the restart scene, and the ride summary prefab that
+// the hub loads after a ride. A scene's objects are built asleep and woken together once every field is set.
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 public static partial class Scenes
 {
+	static readonly List<GameObject> ride = new List<GameObject>();
+
+	// An object of the ride scene (parent null) or a child; scripts wake with WakeRide (or at once in a woken parent).
+	static GameObject R(GameObject parent, string name, params Type[] scripts)
+	{
+		var go = new GameObject(name);
+		go.SetActive(false);
+		if (parent != null) go.transform.SetParent(parent.transform, false);
+		else ride.Add(go);
+		foreach (Type t in scripts) go.AddComponent(t);
+		if (parent != null) go.SetActive(true);
+		return go;
+	}
+	static T R<T>(GameObject parent, string name, params Type[] more) where T : Component
+	{
+		var types = new List<Type> { typeof(T) };
+		types.AddRange(more);
+		return R(parent, name, types.ToArray()).GetComponent<T>();
+	}
+	static void WakeRide()
+	{
+		foreach (GameObject go in ride.ToArray()) go.SetActive(true);
+		ride.Clear();
+	}
+	static MeshRenderer Shape(GameObject parent, string name)
+	{
+		GameObject go = R(parent, name, typeof(MeshFilter), typeof(MeshRenderer));
+		var mr = go.GetComponent<MeshRenderer>();
+		mr.sharedMaterial = new Material(Shader.Find("Diffuse"));
+		return mr;
+	}
+	static TextMesh Text(GameObject parent, string name) { return R<TextMesh>(parent, name, typeof(MeshRenderer)); }
+	static Camera Cam(GameObject parent, string name, params Type[] more) { return R<Camera>(parent, name, more); }
+
 	static void RegisterGameplay()
 	{
+		Add("GameplayTricky", BuildRide);
+		Add("RestartGameplay", () => R<AdvanceToScene>(null, "AdvanceToScene").targetScene = "GameplayTricky");
+		Resources.Prefabs["RideSummary"] = RideSummaryPrefab;
+	}
+
+	static void BuildRide()
+	{
+		R(null, "GameplayLauncher", typeof(GameplayLauncher));
+		ScoreManager scoreManager = R<ScoreManager>(null, "ScoreManager");
+
+		// the puzzle grid the collected blocks fly to, its renderer, the flying blocks and the fly-ups
+		GameObject puzzleGo = R(null, "Puzzle", typeof(Puzzle), typeof(SpecialPurpose));
+		Puzzle puzzle = puzzleGo.GetComponent<Puzzle>();
+		Flyups flyups = R<Flyups>(null, "Flyups", typeof(MeshRenderer));
+		flyups.spriteCache = R<SpriteCache>(flyups.gameObject, "FlyupSprites", typeof(MeshFilter), typeof(MeshRenderer));
+		flyups.flyupWithNumber = new Material(Shader.Find("Unlit/Transparent"));
+		flyups.puzzle = puzzle;
+		puzzle.flyups = flyups;
+		PuzzleRenderer puzzleRenderer = R<PuzzleRenderer>(null, "PuzzleRenderer");
+		puzzleRenderer.puzzle = puzzle;
+		puzzleRenderer.laneSpacing = 3f;
+		puzzleRenderer.spriteCache = R<SpriteCache>(puzzleRenderer.gameObject, "GridSprites", typeof(MeshFilter), typeof(MeshRenderer));
+		puzzleRenderer.spriteCacheMatches = R<SpriteCache>(puzzleRenderer.gameObject, "MatchSprites", typeof(MeshFilter), typeof(MeshRenderer));
+		puzzleRenderer.flyups = flyups.gameObject;
+		puzzleRenderer.puzzleClone = R(null, "PuzzleClone");
+		puzzleRenderer.gridMatchRenderer = R(null, "GridMatchRenderer");
+		flyups.puzzleRenderer = puzzleRenderer;
+		PuzzleTransitionBlocks transition = R<PuzzleTransitionBlocks>(null, "TransitionBlocks");
+		transition.puzzle = puzzle;
+		TrafficManager traffic = R<TrafficManager>(null, "TrafficManager");
+		traffic.transitionBlocks = transition;
+		traffic.flyups = flyups;
+		traffic.puzzle = puzzle;
+		traffic.material = traffic.materialSpike = new Material(Shader.Find("Diffuse"));
+		traffic.defaultColorMesh = traffic.defaultSpikeMesh = new Mesh();
+		traffic.colorBlockScale = Vector3.one;
+		transition.trafficManager = traffic;
+
+		// the surfer on the track, its character, wake and vehicle, and the tow boat ahead
+		GameObject player = R(null, "Player", typeof(AttachToHighway));
+		GameObject surferGo = R(player, "Surfer", typeof(SurferTricks), typeof(Surfer));
+		Surfer surfer = surferGo.GetComponent<Surfer>();
+		SurferTricks tricks = surferGo.GetComponent<SurferTricks>();
+		surfer.puzzleRenderer = puzzleRenderer;
+		surfer.puzzle = puzzle;
+		surfer.trafficManager = traffic;
+		surfer.root = player;
+		SurferCharacter character = R<SurferCharacter>(surferGo, "Character");
+		character.surferTricks = tricks;
+		character.surferStandRenderer = Shape(character.gameObject, "Stand");
+		character.surferSquatRenderer = Shape(character.gameObject, "Squat");
+		character.surferBoardRenderer = Shape(character.gameObject, "Board");
+		character.surferBoardTextRenderer = Shape(character.gameObject, "BoardText");
+		character.skierStandRenderer = Shape(character.gameObject, "SkierStand");
+		character.skierSquatRenderer = Shape(character.gameObject, "SkierSquat");
+		surfer.surferCharacter = character;
+		WakeWaves wake = R<WakeWaves>(surferGo, "Wake");
+		wake.surfer = surfer;
+		wake.wakeMaterial = wake.wakeMaterialUnderwater = wake.wakeMaterialSpray = new Material(Shader.Find("Diffuse"));
+		surfer.myWake = wake;
+		Vehicle vehicle = R<Vehicle>(player, "Vehicle", typeof(AudioSource));
+		vehicle.surfer = surfer;
+		vehicle.surferTricks = tricks;
+		vehicle.vehicle = R(vehicle.gameObject, "Model");
+		vehicle.hoverPhysics = vehicle.vehicle.transform;
+		vehicle.rooster = R<Rooster>(null, "Rooster");
+		surfer.vehicle = vehicle;
+		traffic.player = surfer;
+		transition.surfer = surfer;
+		puzzleRenderer.surfer = surfer;
+		GameObject boatRoot = R(null, "BoatRoot", typeof(AttachToHighway));
+		boatRoot.GetComponent<AttachToHighway>().ringOffset = 6f;
+		surfer.myBoat = R<Boat>(boatRoot, "Boat");
+
+		// the ride camera on the track, with its far, near and close cameras
+		GameObject camRoot = R(null, "CameraRoot", typeof(AttachToHighway_NoRotation));
+		Camera mainCam = Cam(camRoot, "Main Camera", typeof(Skybox), typeof(PostEffects));
+		mainCam.gameObject.tag = "MainCamera";
+		var cams = new List<Camera> { Cam(mainCam.gameObject, "FarCam"), mainCam };
+		Camera closeCam = Cam(mainCam.gameObject, "CloseCam", typeof(PostEffects));
+		cams.Add(closeCam);
+		cams.Add(Cam(mainCam.gameObject, "SkyCam"));
+		Camera blitter = Cam(mainCam.gameObject, "CloseCamBlitter", typeof(PostEffects));
+		CameraTricky camTricky = mainCam.gameObject.AddComponent<CameraTricky>();
+		camTricky.surfer = surfer;
+		camTricky.surferTricks = tricks;
+		camTricky.followedPlayerNum = 1;
+		camTricky.root = camRoot;
+		camTricky.cameras = cams.ToArray();
+		camTricky.armTransform = R(mainCam.gameObject, "Arm").transform;
+		camTricky.egoArmRenderers = new[] { Shape(camTricky.armTransform.gameObject, "ArmModel") };
+		camTricky.legMover = R<LegMover>(mainCam.gameObject, "Legs");
+		camTricky.uniCam1 = R<UniskyCamera>(null, "UniskyCam1", typeof(Camera));
+		camTricky.uniCam2 = R<UniskyCamera>(null, "UniskyCam2", typeof(Camera));
+		surfer.myBoat.cameraTricky = camTricky;
+		puzzleRenderer.camTricky = camTricky;
+		flyups.mainCam = mainCam;
+		flyups.cameraTransform = mainCam.transform;
+
+		// scoring: trick windows, ride stats, ghost, minimap
+		BlockStash stash = R<BlockStash>(null, "BlockStash");
+		TrickHUD_Manager hudManager = R<TrickHUD_Manager>(null, "TrickHUD_Manager");
+		hudManager.surferTricks = tricks;
+		hudManager.blockStash = stash;
+		hudManager.puzzle = puzzle;
+		var huds = new List<TrickHUD>();
+		for (int i = 0; i < 2; i++)
+		{
+			TrickHUD hud = R<TrickHUD>(hudManager.gameObject, "TrickHUD" + i);
+			hud.textMesh = Text(hud.gameObject, "Score");
+			hud.multiplierText = Text(hud.gameObject, "Multiplier");
+			hud.airTimeText = Text(hud.gameObject, "AirTime");
+			hud.background = Shape(hud.gameObject, "Background");
+			hud.poseDisplays = new Renderer[] { Shape(hud.gameObject, "PoseTimer") };
+			hud.poseRadialTimer = new Material(Shader.Find("RadialTimer"));
+			hud.holdPositionTime = 1f;
+			hud.flightTime = 0.5f;
+			huds.Add(hud);
+		}
+		hudManager.trickHUDs = huds.ToArray();
+		tricks.trickHUDManager = hudManager;
+		RideStatsRecorder stats = R<RideStatsRecorder>(null, "RideStatsRecorder");
+		stats.surfer = surfer;
+		stats.surferTricks = tricks;
+		stats.blockStash = stash;
+		stats.puzzle = puzzle;
+		GhostRecorder ghost = R<GhostRecorder>(null, "GhostRecorder");
+		ghost.surfer = surfer;
+		ghost.surferTricks = tricks;
+		ghost.scoreMangager = scoreManager;
+		GhostScoreDisplay ghostScore = R<GhostScoreDisplay>(null, "GhostScoreDisplay");
+		ghostScore.scoreText = Text(ghostScore.gameObject, "GhostScore");
+		ghostScore.ghostRider = R(null, "GhostRider").transform;
+		MinimapTexture minimap = R<MinimapTexture>(null, "Minimap", typeof(MeshRenderer));
+		minimap.displayOnStart = false;
+		minimap.lineMaterial = new Material(Shader.Find("Unlit/Transparent"));
+
+		// pause, lobby
+		PauseScreenManager pause = R<PauseScreenManager>(null, "PauseScreen");
+		pause.temporaryOnly = stats;
+		R<Pauser>(null, "Pauser").psm = pause;
+		LobbyUI lobby = R<LobbyUI>(null, "Lobby");
+		lobby.HowToPlay = R(lobby.gameObject, "HowToPlay");
+		lobby.HowToPlay_SteamBrowser = R(lobby.gameObject, "HowToPlay_SteamBrowser");
+		lobby.backgroundCurtain = R(lobby.gameObject, "BackgroundCurtain");
+		lobby.help_TrickButtons = R(lobby.gameObject, "Help_TrickButtons");
+		lobby.minimap = R(lobby.gameObject, "LobbyMinimap");
+		UIButton solo = R<UIButton>(lobby.gameObject, "SoloButton", typeof(UIGamepadCompass));
+		solo.scriptWithMethodToInvoke = lobby;
+		solo.methodToInvoke = "Play";
+		lobby.soloButton = solo.gameObject;
+
+		// the skin's scene builder (the game's SceneManager) and the skin's Lua, made after it
+		global::SceneManager sm = R<global::SceneManager>(null, "SceneManager");
+		sm.closeCam = closeCam;
+		sm.closeCamBlitter = blitter;
+		sm.theMainCamera = mainCam;
+		sm.defaultPrefabs = new GameObject[0];
+		sm.defaultLight = R<Light>(null, "Sun");
+		sm.defaultHotloadHolder = R(null, "HotloadHolder");
+		sm.setMaterialColorHolder = R(null, "SetMaterialColorHolder");
+		sm.trafficManager = traffic;
+		sm.puzzleRenderer = puzzleRenderer;
+		sm.vehicle = vehicle.vehicle;
+		sm.vehicleReflector = R<Reflector>(null, "VehicleReflector");
+		sm.setAmbientLight = R<SetAmbientLight>(null, "AmbientLight");
+		sm.skyscreenSetter = R<SkyscreenSetter>(null, "Skyscreen", typeof(PostEffects));
+		LuaController lua = R<LuaController>(null, "LuaController", typeof(CodeEditor));
+		lua.sm = sm;
+		CodeEditor editor = lua.GetComponent<CodeEditor>();
+		editor.controller = lua;
+		editor.outputMarker = R(lua.gameObject, "OutputMarker");
+		editor.outputText = R(lua.gameObject, "OutputText");
+		editor.outputTextMod = R(lua.gameObject, "OutputTextMod");
+		editor.lobbyWebWindow = R(lua.gameObject, "LobbyWebWindow");
+		editor.skinDevOutputText = R(lua.gameObject, "SkinDevOutputText", typeof(GUIText), typeof(GUITextCoach));
+		WakeRide();
+	}
+
+	// The results after a ride: the summary with its stats, the ride's minimap and the buttons.
+	static void RideSummaryPrefab(GameObject p)
+	{
+		RideSummaryManager manager = p.AddComponent<RideSummaryManager>();
+		p.AddComponent<RideStatsDisplay>();
+		MinimapTexture minimap = p.AddComponent<MinimapTexture>();
+		minimap.displayOnStart = true;
+		p.AddComponent<MinimapRideSummary>();
+		foreach (string method in new[] { "Clicked_OK", "Clicked_Retry", "SendChallenge", "AddSongToFavorites" })
+		{
+			UIButton b = R<UIButton>(p, method, typeof(UIGamepadCompass));
+			b.scriptWithMethodToInvoke = manager;
+			b.methodToInvoke = method;
+		}
 	}
 }

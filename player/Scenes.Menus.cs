@@ -56,6 +56,7 @@ public static partial class Scenes
 	static void RegisterMenus()
 	{
 		Resources.Prefabs["__NavFrameTop"] = NavFramePrefab;
+		Resources.Prefabs["InControlManager"] = p => p.AddComponent<InControl.InControlManager>();
 		Resources.Prefabs["ModeSelect"] = p =>
 		{
 			ModeSelect m = Node(p, "ModeSelect", typeof(ModeSelect)).GetComponent<ModeSelect>();
@@ -133,7 +134,7 @@ public static partial class Scenes
 		Add("LocalnameEntry", () => { Node(null, "LocalnameEntry", typeof(LocalnameEntry)); Wake(); });
 		Add("TitleScreen", BuildTitle);
 		Add("Hub", BuildHub);
-		Add("Options", () => MenuScene(menu => Instantiate("SettingsMenu", menu), "ToTitle"));
+		Add("Options", () => MenuScene(menu => Place("SettingsMenu", menu), "ToTitle"));
 		Add("HelpOptions", () => MenuScene(menu => menu.AddComponent<FrontEndMenuStarter>(), "ToTitle"));
 		Add("Help", () => MenuScene(null, "ToTitle", "ToController", "ToHelpOptions"));
 		Add("Controller", () => MenuScene(null, "ToTitle", "ToHelp"));
@@ -146,7 +147,7 @@ public static partial class Scenes
 		Add("alphadump", () => { Node(null, "alphadump", typeof(alphadump)).GetComponent<alphadump>().guiText = Node(null, "Text", typeof(GUIText)).GetComponent<GUIText>(); Wake(); });
 	}
 
-	static void Instantiate(string prefab, GameObject parent)
+	static void Place(string prefab, GameObject parent)
 	{
 		((GameObject)UnityEngine.Object.Instantiate(Resources.Load(prefab))).transform.SetParent(parent.transform, false);
 	}

@@ -28,9 +28,9 @@ public class Forcefield : MonoBehaviour
 		}
 		hitStrength = Mathf.Max(0f, hitStrength - Time.deltaTime / fadeSeconds);
 		Renderer r = GetComponent<Renderer>();
-		if (r != null)
+		Material m = r != null ? r.material : null;
+		if (m != null)
 		{
-			Material m = r.material;
 			m.SetVector("_HitPoint", new Vector4(hitPoint.x, hitPoint.y, hitPoint.z, 1f));
 			m.SetFloat("_HitMode", hitMode);
 			m.SetFloat("_HitStrength", hitStrength);

@@ -150,9 +150,7 @@ public class HubManager : MonoBehaviour
     private IEnumerator ShowServerMessageCO()
     {
         WWW www = new WWW(Globals.BaseUrl + "/api/v1/motd?v=" + AS2.Globals.GetShortVersionString());
-        Debug.Log("MOTDDBG start " + www.url);
         yield return www;
-        Debug.Log("MOTDDBG got [" + www.text + "] [" + www.error + "]");
 
         if (!String.IsNullOrEmpty(www.error) || String.IsNullOrEmpty(www.text))
         {

@@ -367,7 +367,7 @@ public class Puzzle : MonoBehaviour
 
     void CollectAllMatches(bool isForceClear = false)
     {
-        StartCoroutine(CollectAllMatchesAfterFirstNotifyingLua(1.0f));
+        StartCoroutine(CollectAllMatchesAfterFirstNotifyingLua(1.0f, false, true, isForceClear));
     }
 
     public void CollectAllMatches(float f, bool autoPlaySound = true, bool isForceClear = false)
@@ -510,6 +510,7 @@ public class Puzzle : MonoBehaviour
 
         if (matchesToCollect > 0)
         {
+            Debug.Log("Puzzle: " + matchesToCollect + " matched blocks collected, " + addon + " points");
             if (mayPlayMatchSound)
             {
                 Messenger<float>.Broadcast(

@@ -1,12 +1,12 @@
 /*
  * The surfer's tricks. Tricks 1 to 4 are held on the trick buttons (gamepad actions 1-4, or the mouse:
  * left 1, right 2, both 3). Holding one on the water charges it (the surfer crouches and heads for the
- * wake); in the air the held trick starts (after a finished trick, once the buttons were let go), if the mode enables it and its time (CharacterManager trick
- * duration x time scaler) fits the air time left, else it is downgraded to a shorter one when the mode
- * allows. A trick that runs its full time is done: "TrickDone" with its points, which go to the trick
- * HUD's pending score for the landing. Landing in the middle of a trick is a crash (Surfer), unless
- * safe tricks are on, which finish it at once for the share done; a crashed trick is dropped. A mod's
- * "TrickNow" starts a trick.
+ * wake). In the air the held trick starts (after a finished trick, once the buttons were let go) if
+ * the mode enables it and its time (CharacterManager trick duration x time scaler) fits the air time
+ * left; else it is downgraded to a shorter one when the mode allows. A trick that runs its full time
+ * is done: "TrickDone" with its points, which go to the trick HUD's pending score for the landing.
+ * Landing in the middle of a trick is a crash (Surfer), unless safe tricks are on, which finish it at
+ * once for the share done; a crashed trick is dropped. A mod's "TrickNow" starts a trick.
  * Update_JumpHere makes the jump of the button modes (jump on press, or on release after charging).
  */
 using UnityEngine;

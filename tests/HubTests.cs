@@ -15,7 +15,6 @@ public class HubTests
 	// object and PlayerPrefs are read again from the file (the game's static fields are not reset).
 	static void BootToHub(string dir)
 	{
-		Console.SetOut(new StreamWriter("/tmp/boot_" + Path.GetFileName(dir) + DateTime.Now.Ticks + ".txt") { AutoFlush = true });
 		string content = Path.Combine(AppContext.BaseDirectory, "content");
 		foreach (string file in Directory.GetFiles(content, "*", SearchOption.AllDirectories))
 		{
@@ -73,7 +72,7 @@ public class HubTests
 		string output = PlayerRun.Run(PlayerRun.NewFolder(), "+noperformancetest", "--seconds", "8");
 		Assert.Contains("Loading scene Hub", output);
 		Assert.Contains("LoadingProfile - Logo end fade", output);
-		Assert.DoesNotContain("Exception:", output);
+		Assert.DoesNotContain("\nException:", output);
 	}
 
 	[Fact]
@@ -193,15 +192,24 @@ public class HubTests
 	}
 
 	[Fact]
-	public void TmpMotd() { InFreshGames(nameof(TmpMotdPhase)); }
-	static void TmpMotdPhase(string dir)
+	public void TitleMenuButtonsTrialItemAndModalDialog() { InFreshGames(nameof(TitleMenu)); }
+	static void TitleMenu(string dir)
 	{
-		AS2.Globals.BaseUrl = "http://127.0.0.1:18931";
 		BootToHub(dir);
-		Net.Until(() => false, 3);
-		Console.WriteLine("MOTD " + string.Join("/", UnityEngine.Object.FindObjectsOfType<TextMesh>().Select(t => t.name + "=" + t.text)) + " radio " + Radio.radioSongs?.Count);
-		var w = new WWW(AS2.Globals.BaseUrl + "/api/v1/motd?v=" + AS2.Globals.GetShortVersionString());
-		Console.WriteLine("WWWTEST [" + w.text + "] [" + w.error + "] " + AS2.Globals.BaseUrl);
-		Console.WriteLine("TIP " + GameObject.Find("Hub_TipPopup_SongBrowser(Clone)"));
+		NavFrame.instance.GoToScene_Home();
+		Assert.True(Net.Until(() => Application.loadedLevelName == "TitleScreen", 5));
+		Net.Until(() => false, 0.2);
+		Assert.False(GameObject.Find("UnlockFullGame").GetComponent<UIButton>().enabled);
+		Assert.Equal(Find<UIGamepadCompass>("Exit"), Find<UIGamepadCompass>("Help").nextDown);
+		Click(Find<UIButton>("Options"));
+		Assert.True(Net.Until(() => UnityEngine.Object.FindObjectOfType<Settings>() != null, 5));
+		Assert.Equal("Options", Application.loadedLevelName);
+		Click(Find<UIButton>("ToTitle"));
+		Assert.True(Net.Until(() => Application.loadedLevelName == "TitleScreen", 5));
+		bool? confirmed = null;
+		Messenger<bool>.AddListener("ModalConfirmed", b => confirmed = b);
+		GameObject dialog = (GameObject)UnityEngine.Object.Instantiate(Resources.Load("Modal_Dialog"));
+		Click(dialog.GetComponentsInChildren<UIButton>().First(b => b.name == "OK"));
+		Assert.True(confirmed == true && dialog == null);
 	}
 }

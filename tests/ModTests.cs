@@ -1,0 +1,149 @@
+// Lua mods: the selected mode's script runs at launch and its callbacks reshape the track and set the final score.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// Base of the mod and skin tests: a ride with a mode and a skin written by the test; puts the picked ones back after.
+public abstract class LuaRide : IDisposable
+{
+	readonly ModeSelect.Mode mode = ModeSelect.selectedModeScript;
+	readonly string liveCode = ModeSelect.liveCode, skin = RingDesignManager.selectedSkinRelativePath;
+	protected readonly List<string> errors = new List<string>();
+	readonly Callback<string> onMod, onSkin;
+	readonly Loader previousLoader = Loader.instance;
+
+	protected LuaRide()
+	{
+		onMod = e => errors.Add("LuaModError: " + e);
+		onSkin = e => errors.Add("LuaSkinError: " + e);
+	}
+
+	public void Dispose()
+	{
+		Messenger<string>.RemoveListener("LuaModError", onMod);
+		Messenger<string>.RemoveListener("LuaSkinError", onSkin);
+		ModeSelect.selectedModeScript = mode;
+		ModeSelect.liveCode = liveCode;
+		RingDesignManager.selectedSkinRelativePath = skin;
+		// The Loader listens for good (it lives as long as the game): drop the listeners of the ride's one.
+		if (Loader.instance != previousLoader)
+			foreach (string m in new[] { "EndCleanup", "AboutToLoadGameplayScene" })
+				Messenger.RemoveListener(m, (Callback)Delegate.CreateDelegate(typeof(Callback), Loader.instance, "On" + m));
+		Loader.instance = previousLoader;
+	}
+
+	// A ride in-process: the gameplay scene's Lua objects, mods/<mode>/<mode>.lua and skins/<skin>/<skin>.lua written
+	// in a fresh folder (and what `files` adds), a 4 s song, Game.LaunchGame until GameplayStart. The errors reported go to
+	// `errors`, "kind: text".
+	protected void Launch(string mode, string modeCode, string skin, string skinCode, Action<string> files = null)
+	{
+		string dir = PlayerRun.NewFolder();
+		SongLoader loader = SongTests.NewLoader(dir);
+		foreach (var (folder, name, code) in new[] { ("mods", mode, modeCode), ("skins", skin, skinCode) })
+		{
+			Directory.CreateDirectory(Path.Combine(dir, folder, name));
+			File.WriteAllText(Path.Combine(dir, folder, name, name + ".lua"), code);
+		}
+		files?.Invoke(dir);
+		ModeSelect.SetModeScript(mode, false);
+		RingDesignManager.SetSkinPath("/skins/" + skin, false);
+		Music.Instance.SetCurrentSong(new Song(SongTests.WriteWav(Path.Combine(dir, "song.wav"), SongTests.Noise(4f, t => t % 0.5 < 0.05 ? 0.8 : 0.2))));
+
+		var lgo = new GameObject("Loader");
+		Loader.instance = lgo.AddComponent<Loader>();
+		lgo.AddComponent<ObjReader>();
+		SceneManager sm = new GameObject("SceneManager").AddComponent<SceneManager>();
+		sm.closeCam = Camera("CloseCam", true);
+		sm.closeCamBlitter = Camera("Blitter", true);
+		sm.theMainCamera = Camera("Main", false);
+		sm.defaultPrefabs = new GameObject[0];
+		sm.defaultLight = new GameObject("DefaultLight").AddComponent<Light>();
+		sm.defaultHotloadHolder = new GameObject("Hotload");
+		sm.setMaterialColorHolder = new GameObject("SetMaterialColors");
+		var lc = new GameObject("LuaController");
+		lc.AddComponent<LuaController>().sm = sm;
+		CodeEditor ce = lc.AddComponent<CodeEditor>();
+		ce.controller = lc.GetComponent<LuaController>();
+		ce.outputMarker = new GameObject("outputMarker");
+		ce.outputText = new GameObject("outputText");
+		ce.outputTextMod = new GameObject("outputTextMod");
+		ce.lobbyWebWindow = new GameObject("lobbyWebWindow");
+		ce.skinDevOutputText = new GameObject("skinDevOutputText");
+		ce.skinDevOutputText.AddComponent<GUIText>();
+		ce.skinDevOutputText.AddComponent<GUITextCoach>();
+		LuaMods.instance = new GameObject("LuaMods").AddComponent<LuaMods>();
+
+		int start = 0;
+		Callback onStart = () => start++;
+		Messenger<string>.AddListener("LuaModError", onMod);
+		Messenger<string>.AddListener("LuaSkinError", onSkin);
+		Messenger.AddListener("GameplayStart", onStart);
+		loader.StartCoroutine(Game.Instance.LaunchGame());
+		bool started = SongTests.Until(() => start > 0);
+		Messenger.RemoveListener("GameplayStart", onStart);
+		Assert.True(started, "no GameplayStart; " + string.Join("\n", errors));
+	}
+
+	static Camera Camera(string name, bool effects)
+	{
+		var go = new GameObject(name);
+		if (effects) go.AddComponent<PostEffects>();
+		return go.AddComponent<Camera>();
+	}
+
+	// The first steps of Game.OnSongEnded: the mode is asked for the final score, then "EndCleanup" (the rest sends the
+	// score to the scoreboard and goes back to the hub).
+	protected static void EndSong()
+	{
+		ScorecardFinal.scoreFinalizedByLua = false;
+		Messenger.Broadcast("RequestFinalScoring");
+		Messenger.Broadcast("EndCleanup");
+		EngineLoop.Frame();
+	}
+}
+
+public class ModTests : LuaRide
+{
+	[Fact]
+	public void ModeReshapesTheTrackAndSetsTheFinalScore()
+	{
+		const string mod = @"
+function OnRequestTrackReshaping(track)
+	local shaped = {}
+	for i = 1, #track do shaped[i] = { pan = 0, tilt = 0, roll = 7, funkyrot = true } end
+	return shaped
+end
+function OnRequestFinalScoring()
+	return { rawscore = 321, finalscore = 4321, bonuses = { 'flat out' } }
+end";
+		Launch("flat", mod, "plain", "");
+		Assert.Empty(errors);
+		TrackServer.Node[] rings = Highway.Instance.rings;
+		Assert.True(rings.Length > 100);
+		Assert.All(rings, r => { Assert.Equal(new Vector3(0, 0, 7), r.rotVector); Assert.True(r.funkyrot); });
+		Assert.All(rings, r => { Assert.Equal(rings[0].pos.y, r.pos.y, 3); Assert.Equal(rings[0].pos.x, r.pos.x, 3); });
+		Assert.Equal(3f * (rings.Length - 1), rings[^1].pos.z - rings[0].pos.z, 1);
+
+		EndSong();
+		Assert.True(ScorecardFinal.scoreFinalizedByLua);
+		Assert.Equal(4321, ScorecardFinal.finalScore);
+		Assert.Equal(321, ScorecardFinal.mod_RawScore);
+		Assert.Equal(new[] { "flat out" }, ScorecardFinal.mod_BonusLines);
+	}
+
+	// A mode that does not compile: the error is reported, the ride starts on the built track and the game scores it.
+	[Fact]
+	public void BrokenModeReportsLuaModErrorAndTheRideGoesOn()
+	{
+		Launch("broken", "function OnRequestFinalScoring(\n  return 1\n", "plain", "");
+		Assert.Contains(errors, e => e.StartsWith("LuaModError: ") && e.Contains("broken.lua"));
+		Assert.DoesNotContain(errors, e => e.StartsWith("LuaSkinError"));
+		Assert.Contains(Highway.Instance.rings, r => Math.Abs(r.rotVector.y) > 1f);
+
+		EndSong();
+		Assert.False(ScorecardFinal.scoreFinalizedByLua);
+	}
+}

@@ -1,0 +1,89 @@
+// The puzzle grid of the ride scene (as the player builds it): blocks land in columns, matches are collected and fly up
+// as points, an overfilled column ends in PuzzleOverfill. Blocks are launched and landed the way a mode's Lua does.
+using System;
+using UnityEngine;
+using Xunit;
+
+public class PuzzleTests : IDisposable
+{
+	readonly Puzzle puzzle;
+
+	public PuzzleTests()
+	{
+		EngineLoop.Reset();
+		CharacterManager.Instance.SetCharacter();
+		Game.Instance.SetMode(Game.Modes.Puzzle);
+		var asleep = new GameObject("Player");
+		asleep.SetActive(false);
+		puzzle = Scenes.PuzzleGrid();
+		PuzzleRenderer renderer = puzzle.GetComponent<PuzzleRenderer>();
+		renderer.surfer = asleep.AddComponent<Surfer>();
+		renderer.camTricky = asleep.AddComponent<CameraTricky>();
+		puzzle.flyups.mainCam = new GameObject("Main").AddComponent<Camera>();
+		new GameObject("Score").AddComponent<ScoreManager>();
+		Messenger<TrackServer.Node[]>.Broadcast("HighwayBuilt_EarlyOne", new TrackServer.Node[0]);
+		Messenger.Broadcast("GameplayStart");
+		EngineLoop.Frame();
+	}
+
+	public void Dispose()
+	{
+		EngineLoop.Reset();
+		Game.Instance.SetMode(Game.Modes.Tricky);
+	}
+
+	// Frames as the ride runs them: the camera tells the fly-ups where it is after each one.
+	static bool Frames(Func<bool> until)
+	{
+		for (int i = 0; i < 600 && !until(); i++)
+		{
+			EngineLoop.Frame();
+			Messenger.Broadcast("CameraTransformUpdated");
+		}
+		return until();
+	}
+
+	[Fact]
+	public void RowOfThreeSameColouredBlocksIsCollectedAndScores()
+	{
+		float collected = 0;
+		Callback<float> onCollected = f => collected = f;
+		Messenger<float>.AddListener("PuzzleMatchesCollected", onCollected);
+		for (int col = 0; col < 3; col++) puzzle.LaunchTransitionBlock(2, 0f, col, false);
+		Assert.Equal(1, puzzle.GetNumPendingBlocks(0));
+		puzzle.LandAllTransitionBlocksNow();
+		Assert.Equal(3, puzzle.GetNumMatchedCells());
+		bool scored = Frames(() => Game.Instance.theScoreManager.GetScore(1) > 0);
+		Messenger<float>.RemoveListener("PuzzleMatchesCollected", onCollected);
+
+		Assert.True(scored, "no points");
+		Assert.Equal(3f / 21, collected, 4);
+		Assert.Equal(0, puzzle.numFilledCells);
+		// each of 3 cells: match size 3 x (colour 2 + 1), then x3
+		Assert.Equal(81f, Game.Instance.theScoreManager.GetScore(1));
+	}
+
+	[Fact]
+	public void OverfilledColumnEndsInPuzzleOverfill()
+	{
+		while (Time.realtimeSinceStartup < 1.1f) EngineLoop.Frame(); // past the landing grace time
+		int overfill = -2;
+		bool forced = false;
+		Callback<int> onOverfill = c => overfill = c;
+		Callback<bool> onCollecting = f => forced |= f;
+		Messenger<int>.AddListener("PuzzleOverfill", onOverfill);
+		Messenger<bool>.AddListener("PuzzleCollectingMatches", onCollecting);
+		for (int i = 0; i < 7; i++) puzzle.LaunchTransitionBlock(i % 2, 0f, 1, false);
+		puzzle.LandAllTransitionBlocksNow();
+		Assert.Equal(7, puzzle.numFilledCells);
+		Assert.Equal(-2, overfill);
+		puzzle.LaunchTransitionBlock(0, 0f, 1, false);
+		puzzle.LandAllTransitionBlocksNow();
+		Messenger<int>.RemoveListener("PuzzleOverfill", onOverfill);
+		Messenger<bool>.RemoveListener("PuzzleCollectingMatches", onCollecting);
+
+		Assert.Equal(1, overfill);
+		Assert.True(forced, "the mode was not told the collection is forced");
+		Assert.Equal(0, puzzle.numFilledCells);
+	}
+}
