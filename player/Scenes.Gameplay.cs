@@ -37,6 +37,12 @@ public static partial class Scenes
 		mr.sharedMaterial = new Material(Shader.Find("Diffuse"));
 		return mr;
 	}
+	// A prefab that a scene field points at (an asset, not in the scene), set up once.
+	static GameObject Prefab(string path, Action<GameObject> setup)
+	{
+		Resources.Prefabs[path] = setup;
+		return (GameObject)Resources.Load(path);
+	}
 	static TextMesh Text(GameObject parent, string name) { return R<TextMesh>(parent, name, typeof(MeshRenderer)); }
 	static Camera Cam(GameObject parent, string name, params Type[] more) { return R<Camera>(parent, name, more); }
 
@@ -52,24 +58,33 @@ public static partial class Scenes
 		R(null, "GameplayLauncher", typeof(GameplayLauncher));
 		ScoreManager scoreManager = R<ScoreManager>(null, "ScoreManager");
 
-		// the puzzle grid the collected blocks fly to, its renderer, the flying blocks and the fly-ups
-		GameObject puzzleGo = R(null, "Puzzle", typeof(Puzzle), typeof(SpecialPurpose));
+		// the puzzle grid the collected blocks fly to, with its renderer, the flying blocks and the powerups; the fly-ups
+		GameObject puzzleGo = R(null, "Puzzle", typeof(MeshRenderer), typeof(SetMaterialRenderQueue), typeof(Puzzle), typeof(PuzzleRenderer), typeof(PuzzleTransitionBlocks), typeof(SpecialPurpose));
 		Puzzle puzzle = puzzleGo.GetComponent<Puzzle>();
 		Flyups flyups = R<Flyups>(null, "Flyups", typeof(MeshRenderer));
 		flyups.spriteCache = R<SpriteCache>(flyups.gameObject, "FlyupSprites", typeof(MeshFilter), typeof(MeshRenderer));
 		flyups.flyupWithNumber = new Material(Shader.Find("Unlit/Transparent"));
 		flyups.puzzle = puzzle;
 		puzzle.flyups = flyups;
-		PuzzleRenderer puzzleRenderer = R<PuzzleRenderer>(null, "PuzzleRenderer");
+		PuzzleRenderer puzzleRenderer = puzzleGo.GetComponent<PuzzleRenderer>();
 		puzzleRenderer.puzzle = puzzle;
 		puzzleRenderer.laneSpacing = 3f;
-		puzzleRenderer.spriteCache = R<SpriteCache>(puzzleRenderer.gameObject, "GridSprites", typeof(MeshFilter), typeof(MeshRenderer));
-		puzzleRenderer.spriteCacheMatches = R<SpriteCache>(puzzleRenderer.gameObject, "MatchSprites", typeof(MeshFilter), typeof(MeshRenderer));
+		puzzleRenderer.cellWidth = puzzleRenderer.cellWidthMatched = 2.4f;
+		puzzleRenderer.cellHeight = puzzleRenderer.cellHeightMatched = 0.85f;
+		puzzleRenderer.rowSpacing = 1f;
+		puzzleRenderer.ringOffsetFar = 10f;
+		puzzleRenderer.ringOffsetClose = puzzleRenderer.ringOffsetFirst = 4f;
+		puzzleRenderer.spriteCache = R<SpriteCache>(puzzleGo, "GridSprites", typeof(MeshFilter), typeof(MeshRenderer));
+		puzzleRenderer.spriteCacheMatches = R<SpriteCache>(puzzleGo, "MatchSprites", typeof(MeshFilter), typeof(MeshRenderer));
+		puzzleRenderer.prefabPuzzleRow = Prefab("Gameplay/PuzzleRow", p => p.AddComponent<AttachToHighway_ManualUpdate>());
 		puzzleRenderer.flyups = flyups.gameObject;
-		puzzleRenderer.puzzleClone = R(null, "PuzzleClone");
-		puzzleRenderer.gridMatchRenderer = R(null, "GridMatchRenderer");
+		puzzleRenderer.puzzleClone = Shape(null, "PuzzleClone").gameObject;
+		puzzleRenderer.gridMatchRenderer = Shape(null, "GridMatchRenderer").gameObject;
+		puzzleRenderer.gridMatchRenderer.AddComponent<SetMaterialRenderQueue>();
+		puzzleRenderer.gridMaterialWhite = puzzleRenderer.gridMaterialBlack = new Material(Shader.Find("Grid"));
+		puzzleRenderer.gridMatchMaterialWhite = puzzleRenderer.gridMatchMaterialBlack = new Material(Shader.Find("GridMatch"));
 		flyups.puzzleRenderer = puzzleRenderer;
-		PuzzleTransitionBlocks transition = R<PuzzleTransitionBlocks>(null, "TransitionBlocks");
+		PuzzleTransitionBlocks transition = puzzleGo.GetComponent<PuzzleTransitionBlocks>();
 		transition.puzzle = puzzle;
 		TrafficManager traffic = R<TrafficManager>(null, "TrafficManager");
 		traffic.transitionBlocks = transition;
@@ -133,7 +148,19 @@ public static partial class Scenes
 		camTricky.cameras = cams.ToArray();
 		camTricky.armTransform = R(mainCam.gameObject, "Arm").transform;
 		camTricky.egoArmRenderers = new[] { Shape(camTricky.armTransform.gameObject, "ArmModel") };
-		camTricky.legMover = R<LegMover>(mainCam.gameObject, "Legs");
+		LegMover legs = R<LegMover>(mainCam.gameObject, "Legs");
+		legs.surfer = surfer;
+		legs.Leg = Shape(legs.gameObject, "Leg").transform;
+		legs.minimalLeg = R(legs.gameObject, "MinimalLeg").transform;
+		legs.minimalLegRenderers = new Renderer[0];
+		legs.skiLegL = Shape(legs.gameObject, "SkiLegL").transform;
+		legs.skiLegR = Shape(legs.gameObject, "SkiLegR").transform;
+		legs.landingTransform = R(legs.gameObject, "Landing").transform;
+		legs.skiLegL_LandingTransform = R(legs.gameObject, "SkiLegL_Landing").transform;
+		legs.skiLegR_LandingTransform = R(legs.gameObject, "SkiLegR_Landing").transform;
+		legs.LeftLane = R(legs.gameObject, "LeftLane").transform;
+		legs.RightLane = R(legs.gameObject, "RightLane").transform;
+		camTricky.legMover = legs;
 		camTricky.uniCam1 = R<UniskyCamera>(null, "UniskyCam1", typeof(Camera));
 		camTricky.uniCam2 = R<UniskyCamera>(null, "UniskyCam2", typeof(Camera));
 		surfer.myBoat.cameraTricky = camTricky;
@@ -193,6 +220,7 @@ public static partial class Scenes
 		solo.scriptWithMethodToInvoke = lobby;
 		solo.methodToInvoke = "Play";
 		lobby.soloButton = solo.gameObject;
+		if (Array.IndexOf(Environment.GetCommandLineArgs(), "--launch") >= 0) PressWhenShown(solo);
 
 		// the skin's scene builder (the game's SceneManager) and the skin's Lua, made after it
 		global::SceneManager sm = R<global::SceneManager>(null, "SceneManager");
@@ -219,6 +247,20 @@ public static partial class Scenes
 		editor.lobbyWebWindow = R(lua.gameObject, "LobbyWebWindow");
 		editor.skinDevOutputText = R(lua.gameObject, "SkinDevOutputText", typeof(GUIText), typeof(GUITextCoach));
 		WakeRide();
+	}
+
+	// Started with --launch, the player also clicks the lobby's play button once the lobby shows it.
+	static void PressWhenShown(UIButton button)
+	{
+		Callback press = null;
+		press = () =>
+		{
+			Messenger.RemoveListener("GameplayStart", press);
+			if (!button || !button.gameObject.activeInHierarchy) return;
+			Debug.Log("Player: pressing " + button.name);
+			button.OnInput(new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.TAP });
+		};
+		Messenger.AddListener("GameplayStart", press);
 	}
 
 	// The results after a ride: the summary with its stats, the ride's minimap and the buttons.

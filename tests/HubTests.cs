@@ -11,8 +11,7 @@ using Xunit;
 public class HubTests
 {
 	// Starts the game in the folder as the player does (content installed, quality test already done) and runs it to
-	// the hub, until the song card has set the focus. Booting again in a folder is a restart: the engine forgets every
-	// object and PlayerPrefs are read again from the file (the game's static fields are not reset).
+	// the hub, until the song card has set the focus.
 	static void BootToHub(string dir)
 	{
 		string content = Path.Combine(AppContext.BaseDirectory, "content");

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -29,7 +28,7 @@ public abstract class LuaRide : IDisposable
 		ModeSelect.liveCode = liveCode;
 		RingDesignManager.selectedSkinRelativePath = skin;
 		// The Loader listens for good (it lives as long as the game): drop the listeners of the ride's one.
-		if (Loader.instance != previousLoader)
+		if (!ReferenceEquals(Loader.instance, previousLoader))
 			foreach (string m in new[] { "EndCleanup", "AboutToLoadGameplayScene" })
 				Messenger.RemoveListener(m, (Callback)Delegate.CreateDelegate(typeof(Callback), Loader.instance, "On" + m));
 		Loader.instance = previousLoader;

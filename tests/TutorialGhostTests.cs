@@ -9,11 +9,21 @@ using Xunit;
 
 public class TutorialGhostTests : IDisposable
 {
+	readonly bool youtube = CoherentYoutubeHandler.currentSongIsYoutube, blockRPC = Game.Instance.settings.blockRPC;
+	readonly bool skipTutorial = Game.Instance.skipTutorial, trainingDone = Game.Instance.settings.basicTrainingDone;
+	readonly int trainingLevel = Game.Instance.settings.trainingLevel;
+	readonly Game.Leagues league = Game.Instance.GetLeague();
+
 	public void Dispose()
 	{
 		SongSync.SkinPlayDelay = null;
-		CoherentYoutubeHandler.currentSongIsYoutube = true;
-		Game.Instance.settings.blockRPC = false;
+		CoherentYoutubeHandler.currentSongIsYoutube = youtube;
+		Game.Instance.settings.blockRPC = blockRPC;
+		Game.Instance.skipTutorial = skipTutorial;
+		Game.Instance.settings.basicTrainingDone = trainingDone;
+		Game.Instance.settings.trainingLevel = trainingLevel;
+		Game.Instance.SetLeague(league);
+		TutorialPopups.useTutorial = false;
 		LobbyUI.inLobby = true;
 		Game.Instance.gameplayStarted = Game.Instance.gameIsRunning = false;
 		Music.Instance.Stop();
@@ -25,9 +35,9 @@ public class TutorialGhostTests : IDisposable
 		Game.Instance.BuildTrack(new Song("t.wav") { DurationSeconds = 20 }, Enumerable.Range(0, 860).Select(i => 1f + i % 11 * 0.1f).ToArray(), FlightPathCalculator.Instance);
 	}
 
-	// One ride of the current song as GameplayLauncher starts it (Game.LaunchGame, then Play in the lobby) until the ghost is
-	// stored. Points come between frames, 100 every 20 frames on the first ride, 70 every 30 on the next, which checks each
-	// frame that the ghost shows the first ride's score at the ring reached. Gives player 1's score per ring passed.
+	// One ride of the current song as GameplayLauncher starts it (Game.LaunchGame, then Play in the lobby) until its ghost is
+	// stored, with points between frames: 100 every 20 frames on the first ride, 70 every 30 on a ride that checks, each frame,
+	// that the ghost shows `ghost`'s score at the ring reached. Gives player 1's score per ring passed.
 	static List<int> Ride(SongLoader loader, ScoreManager score, TextMesh ghostText, List<int> ghost, string path)
 	{
 		var stored = GhostBank.Instance.GetGhost(path);
