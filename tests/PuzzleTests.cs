@@ -1,4 +1,4 @@
-// The puzzle grid of the ride scene (as the player builds it): blocks land in columns, matches are collected and fly up
+// The puzzle grid of the ride scene: blocks land in columns, matches are collected and fly up
 // as points, an overfilled column ends in PuzzleOverfill. Blocks are launched and landed the way a mode's Lua does.
 using System;
 using UnityEngine;
@@ -8,6 +8,8 @@ public class PuzzleTests : IDisposable
 {
 	readonly Puzzle puzzle;
 
+	// The grid as the ride scene holds it: grid, renderer and flying blocks on one object, the match overlay, the clone,
+	// the fly-ups; the surfer and camera asleep.
 	public PuzzleTests()
 	{
 		EngineLoop.Reset();
@@ -15,15 +17,35 @@ public class PuzzleTests : IDisposable
 		Game.Instance.SetMode(Game.Modes.Puzzle);
 		var asleep = new GameObject("Player");
 		asleep.SetActive(false);
-		puzzle = Scenes.PuzzleGrid();
-		PuzzleRenderer renderer = puzzle.GetComponent<PuzzleRenderer>();
-		renderer.surfer = asleep.AddComponent<Surfer>();
-		renderer.camTricky = asleep.AddComponent<CameraTricky>();
+		GameObject go = Sprites("Puzzle", typeof(SetMaterialRenderQueue), typeof(Puzzle), typeof(PuzzleRenderer), typeof(PuzzleTransitionBlocks));
+		puzzle = go.GetComponent<Puzzle>();
+		PuzzleRenderer r = go.GetComponent<PuzzleRenderer>();
+		r.puzzle = go.GetComponent<PuzzleTransitionBlocks>().puzzle = puzzle;
+		r.spriteCache = go.GetComponent<SpriteCache>();
+		r.gridMatchRenderer = Sprites("Matches", typeof(SetMaterialRenderQueue));
+		r.spriteCacheMatches = r.gridMatchRenderer.GetComponent<SpriteCache>();
+		r.puzzleClone = Sprites("Clone");
+		r.gridMaterialBlack = r.gridMatchMaterialBlack = new Material(Shader.Find("Grid"));
+		r.prefabPuzzleRow = new GameObject("Row", typeof(AttachToHighway_ManualUpdate));
+		r.laneSpacing = 3f;
+		r.surfer = asleep.AddComponent<Surfer>();
+		r.camTricky = asleep.AddComponent<CameraTricky>();
+		puzzle.flyups = Sprites("Flyups", typeof(Flyups)).GetComponent<Flyups>();
+		puzzle.flyups.puzzle = puzzle;
+		puzzle.flyups.puzzleRenderer = r;
+		puzzle.flyups.spriteCache = puzzle.flyups.GetComponent<SpriteCache>();
 		puzzle.flyups.mainCam = new GameObject("Main").AddComponent<Camera>();
 		new GameObject("Score").AddComponent<ScoreManager>();
 		Messenger<TrackServer.Node[]>.Broadcast("HighwayBuilt_EarlyOne", new TrackServer.Node[0]);
 		Messenger.Broadcast("GameplayStart");
 		EngineLoop.Frame();
+	}
+
+	static GameObject Sprites(string name, params Type[] scripts)
+	{
+		var go = new GameObject(name, typeof(MeshFilter), typeof(MeshRenderer), typeof(SpriteCache));
+		foreach (Type t in scripts) go.AddComponent(t);
+		return go;
 	}
 
 	public void Dispose()
