@@ -255,12 +255,12 @@ public static partial class Scenes
 		Callback press = null;
 		press = () =>
 		{
-			Messenger.RemoveListener("GameplayStart", press);
+			Messenger.RemoveListener("GameplayStart_LateOne", press);
 			if (!button || !button.gameObject.activeInHierarchy) return;
 			Debug.Log("Player: pressing " + button.name);
 			button.OnInput(new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.TAP });
 		};
-		Messenger.AddListener("GameplayStart", press);
+		Messenger.AddListener("GameplayStart_LateOne", press);
 	}
 
 	// The results after a ride: the summary with its stats, the ride's minimap and the buttons.

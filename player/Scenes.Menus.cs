@@ -362,6 +362,8 @@ public static partial class Scenes
 		social.tabCompass = tabs.transform.GetChild(0).GetComponent<UIGamepadCompass>();
 		GameObject boards = Node(boardGo, "Boards");
 		Label(boards, social.leaderboard.noEntriesTextName);
+		Node(boards, "EntriesCompassParent", typeof(UIGamepadCompass));
+		Node(boards, "TabsCompassParent", typeof(UIGamepadCompass));
 		foreach (string name in new[] { "boardpublic", "boardregion", "boardfriends" })
 		{
 			LeaderboardBoard b = Node(boards, name, typeof(LeaderboardBoard)).GetComponent<LeaderboardBoard>();

@@ -30,8 +30,13 @@ public class TutorialGhostTests : IDisposable
 		EngineLoop.Reset();
 	}
 
-	static void BuildTrack()
+	// An engine in a fresh folder with a 20 s track built as Game.LaunchGame builds it.
+	static void NewTrack()
 	{
+		string dir = PlayerRun.NewFolder();
+		Directory.SetCurrentDirectory(dir);
+		Application.SetBaseFolder(dir);
+		EngineLoop.Reset();
 		Game.Instance.BuildTrack(new Song("t.wav") { DurationSeconds = 20 }, Enumerable.Range(0, 860).Select(i => 1f + i % 11 * 0.1f).ToArray(), FlightPathCalculator.Instance);
 	}
 
@@ -105,9 +110,7 @@ public class TutorialGhostTests : IDisposable
 	[Fact]
 	public void BestJumpKeepsItsTrickCountsAfterTheNextJump()
 	{
-		Directory.SetCurrentDirectory(PlayerRun.NewFolder());
-		EngineLoop.Reset();
-		BuildTrack();
+		NewTrack();
 		Game.Instance.SetLeague(Game.Leagues.Casual);
 		var go = new GameObject("stats");
 		RideStatsRecorder stats = go.AddComponent<RideStatsRecorder>();
@@ -159,9 +162,7 @@ public class TutorialGhostTests : IDisposable
 	[Fact]
 	public void TrainingLevelMovesOnWhenItsChallengeIsMet()
 	{
-		Directory.SetCurrentDirectory(PlayerRun.NewFolder());
-		EngineLoop.Reset();
-		BuildTrack();
+		NewTrack();
 		Game g = Game.Instance;
 		g.skipTutorial = g.settings.basicTrainingDone = false;
 		g.settings.trainingLevel = 0;
