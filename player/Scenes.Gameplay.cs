@@ -206,6 +206,18 @@ public static partial class Scenes
 		minimap.displayOnStart = false;
 		minimap.lineMaterial = new Material(Shader.Find("Unlit/Transparent"));
 
+		// the "in a row" and "MISS" texts of the traffic
+		TrafficXInARow inARow = R<TrafficXInARow>(null, "TrafficXInARow");
+		inARow.textMesh = inARow.missText = R<GUIText>(inARow.gameObject, "Text");
+		inARow.displayThresholds = new[] { 10, 25, 50, 100 };
+		inARow.textSuffix = " IN A ROW";
+		inARow.displayTime = 1f;
+		TrafficMISSText miss = R<TrafficMISSText>(null, "TrafficMISSText");
+		miss.textMesh = R<GUIText>(miss.gameObject, "Text");
+		miss.missString = "MISS";
+		miss.displayTime = 0.5f;
+		miss.cam = mainCam;
+
 		// pause, lobby
 		PauseScreenManager pause = R<PauseScreenManager>(null, "PauseScreen");
 		pause.temporaryOnly = stats;
@@ -263,19 +275,51 @@ public static partial class Scenes
 		Messenger.AddListener("GameplayStart_LateOne", press);
 	}
 
-	// The results after a ride: the summary with its stats, the ride's minimap and the buttons.
+	// The results after a ride: the summary text, the stats of the best jump, the ride's minimap with its jump
+	// labels, and the buttons (OK, retry, challenge, favourite).
 	static void RideSummaryPrefab(GameObject p)
 	{
 		RideSummaryManager manager = p.AddComponent<RideSummaryManager>();
-		p.AddComponent<RideStatsDisplay>();
-		MinimapTexture minimap = p.AddComponent<MinimapTexture>();
-		minimap.displayOnStart = true;
-		p.AddComponent<MinimapRideSummary>();
-		foreach (string method in new[] { "Clicked_OK", "Clicked_Retry", "SendChallenge", "AddSongToFavorites" })
+		manager.popupRootParent = p;
+		manager.summaryText = R<GUITextCoach>(p, "Summary", typeof(GUIText));
+		GameObject button(string name, string method)
 		{
-			UIButton b = R<UIButton>(p, method, typeof(UIGamepadCompass));
+			UIButton b = R<UIButton>(p, name, typeof(UIGamepadCompass));
 			b.scriptWithMethodToInvoke = manager;
 			b.methodToInvoke = method;
+			return b.gameObject;
 		}
+		manager.OKButton = button("OK", "Clicked_OK");
+		manager.retryButton = button("Retry", "Clicked_Retry");
+		manager.challengeButton = button("Challenge", "SendChallenge");
+		manager.favoriteButton = button("Favorite", "AddSongToFavorites");
+		manager.challengeSentText = R(p, "ChallengeSent");
+		manager.challengeSentText.SetActive(false);
+		RideStatsDisplay stats = p.AddComponent<RideStatsDisplay>();
+		SpriteText label(string name) { return R<SpriteText>(p, name); }
+		stats.tricks = new SpriteText[4];
+		stats.trickPoints = new SpriteText[4];
+		for (int i = 0; i < 4; i++)
+		{
+			stats.tricks[i] = label("Trick" + (i + 1));
+			stats.trickPoints[i] = label("TrickPoints" + (i + 1));
+		}
+		stats.blocksCarried = label("BlocksCarried");
+		stats.blocksBonus = label("BlocksBonus");
+		stats.bestJumpPoints = label("BestJumpPoints");
+		stats.numJumps = label("NumJumps");
+		stats.finalScore = label("FinalScore");
+		MinimapTexture minimap = p.AddComponent<MinimapTexture>();
+		minimap.displayOnStart = true;
+		minimap.lineMaterial = new Material(Shader.Find("Unlit/Transparent"));
+		MinimapRideSummary jumps = p.AddComponent<MinimapRideSummary>();
+		jumps.minimap = minimap;
+		jumps.lineMaterial = minimap.lineMaterial;
+		jumps.airTimeTextPrefab = Prefab("Gameplay/AirTimeText", t => R<SpriteText>(t, "Text"));
+		jumps.jumpPointsText_Parent = R(p, "JumpPoints").transform;
+		jumps.spriteText_Heading = label("Heading");
+		jumps.spriteText_BlocksPoints = label("BlocksPoints");
+		jumps.spriteText_TrickPoints = label("TrickPoints");
+		jumps.spriteText_FinalPoints = label("FinalPoints");
 	}
 }

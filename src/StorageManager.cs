@@ -1,6 +1,7 @@
 /*
  * Writes the game's save files (settings.bin, ...) under the persistent data folder: user content
- * in user/. One instance lives through scene changes, made by UIGamepadManager.
+ * in user/, and hands a saved settings.bin back to the game when it starts. One instance lives
+ * through scene changes, made by UIGamepadManager.
  */
 using System.IO;
 using UnityEngine;
@@ -17,6 +18,9 @@ public class StorageManager : MonoBehaviour
 	void Awake()
 	{
 		DontDestroyOnLoad(gameObject);
+		string saved = Path.Combine(Application.persistentDataPath, Content.User.ToString().ToLower(), "settings.bin");
+		if (File.Exists(saved))
+			Game.Instance.settings.unserialize(File.ReadAllBytes(saved));
 	}
 
 	public void save(Content content, string fileName, byte[] data)
