@@ -26,7 +26,7 @@ public class CommandServerTests
 		int port = Net.FreePort();
 		string dir = PlayerRun.NewFolder(), song = Path.Combine(dir, "Picked Tune.wav");
 		Net.Wav(song, 4f);
-		Task<string> player = Task.Run(() => PlayerRun.Run(dir, "+noperformancetest", "+allowcommands", "+commandsport", port.ToString(), "--song", song, "--seconds", "8"));
+		Task<string> player = Task.Run(() => PlayerRun.Run(dir, "+noperformancetest", "+baseurl", "http://127.0.0.1:9", "+allowcommands", "+commandsport", port.ToString(), "--song", song, "--seconds", "12"));
 		var codes = new List<int>();
 		string current = null;
 		while (!player.IsCompleted && current == null)
