@@ -43,26 +43,34 @@ public static partial class Scenes
 		Resources.Prefabs[path] = setup;
 		return (GameObject)Resources.Load(path);
 	}
+	static GameObject Sprites(GameObject parent, string name, params Type[] scripts)
+	{
+		var types = new List<Type> { typeof(MeshFilter), typeof(MeshRenderer), typeof(SpriteCache) };
+		types.AddRange(scripts);
+		return R(parent, name, types.ToArray());
+	}
 	static TextMesh Text(GameObject parent, string name) { return R<TextMesh>(parent, name, typeof(MeshRenderer)); }
 	static Camera Cam(GameObject parent, string name, params Type[] more) { return R<Camera>(parent, name, more); }
 
 	static void RegisterGameplay()
 	{
 		Add("GameplayTricky", BuildRide);
-		Add("RestartGameplay", () => R<AdvanceToScene>(null, "AdvanceToScene").targetScene = "GameplayTricky");
+		Add("RestartGameplay", () => { R(null, "RestartGameplay", typeof(RestartGameplay)); WakeRide(); });
 		Resources.Prefabs["RideSummary"] = RideSummaryPrefab;
 	}
 
 	static void BuildRide()
 	{
+		R(null, "UIGamepadManager", typeof(UIManager), typeof(UIGamepadManager));
 		R(null, "GameplayLauncher", typeof(GameplayLauncher));
 		ScoreManager scoreManager = R<ScoreManager>(null, "ScoreManager");
 
-		// the puzzle grid the collected blocks fly to, with its renderer, the flying blocks and the powerups; the fly-ups
-		GameObject puzzleGo = R(null, "Puzzle", typeof(MeshRenderer), typeof(SetMaterialRenderQueue), typeof(Puzzle), typeof(PuzzleRenderer), typeof(PuzzleTransitionBlocks), typeof(SpecialPurpose));
+		// the puzzle grid the collected blocks fly to: grid (its sprites), renderer, flying blocks and powerups on one
+		// object, the match overlay, the clone; the fly-ups
+		GameObject puzzleGo = Sprites(null, "Puzzle", typeof(SetMaterialRenderQueue), typeof(Puzzle), typeof(PuzzleRenderer), typeof(PuzzleTransitionBlocks), typeof(SpecialPurpose));
 		Puzzle puzzle = puzzleGo.GetComponent<Puzzle>();
-		Flyups flyups = R<Flyups>(null, "Flyups", typeof(MeshRenderer));
-		flyups.spriteCache = R<SpriteCache>(flyups.gameObject, "FlyupSprites", typeof(MeshFilter), typeof(MeshRenderer));
+		Flyups flyups = Sprites(null, "Flyups", typeof(Flyups)).GetComponent<Flyups>();
+		flyups.spriteCache = flyups.GetComponent<SpriteCache>();
 		flyups.flyupWithNumber = new Material(Shader.Find("Unlit/Transparent"));
 		flyups.puzzle = puzzle;
 		puzzle.flyups = flyups;
@@ -74,13 +82,12 @@ public static partial class Scenes
 		puzzleRenderer.rowSpacing = 1f;
 		puzzleRenderer.ringOffsetFar = 10f;
 		puzzleRenderer.ringOffsetClose = puzzleRenderer.ringOffsetFirst = 4f;
-		puzzleRenderer.spriteCache = R<SpriteCache>(puzzleGo, "GridSprites", typeof(MeshFilter), typeof(MeshRenderer));
-		puzzleRenderer.spriteCacheMatches = R<SpriteCache>(puzzleGo, "MatchSprites", typeof(MeshFilter), typeof(MeshRenderer));
+		puzzleRenderer.spriteCache = puzzleGo.GetComponent<SpriteCache>();
+		puzzleRenderer.gridMatchRenderer = Sprites(null, "GridMatches", typeof(SetMaterialRenderQueue));
+		puzzleRenderer.spriteCacheMatches = puzzleRenderer.gridMatchRenderer.GetComponent<SpriteCache>();
+		puzzleRenderer.puzzleClone = Shape(null, "PuzzleClone").gameObject;
 		puzzleRenderer.prefabPuzzleRow = Prefab("Gameplay/PuzzleRow", p => p.AddComponent<AttachToHighway_ManualUpdate>());
 		puzzleRenderer.flyups = flyups.gameObject;
-		puzzleRenderer.puzzleClone = Shape(null, "PuzzleClone").gameObject;
-		puzzleRenderer.gridMatchRenderer = Shape(null, "GridMatchRenderer").gameObject;
-		puzzleRenderer.gridMatchRenderer.AddComponent<SetMaterialRenderQueue>();
 		puzzleRenderer.gridMaterialWhite = puzzleRenderer.gridMaterialBlack = new Material(Shader.Find("Grid"));
 		puzzleRenderer.gridMatchMaterialWhite = puzzleRenderer.gridMatchMaterialBlack = new Material(Shader.Find("GridMatch"));
 		flyups.puzzleRenderer = puzzleRenderer;

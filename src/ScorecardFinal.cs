@@ -75,7 +75,7 @@ public static class ScorecardFinal
 			mod_BonusLines = new string[] { "No greys hit: x" + stealth.ToString("0.##") };
 		}
 		finalizedAndNew = true;
-		Debug.Log("Final score: " + finalScore + " (raw " + raw + ")");
+		Debug.Log("Final score: " + finalScore + " (raw " + raw + ", " + colorsHit + " colour blocks and " + greysHit + " greys hit)");
 	}
 
 	public static void FinalizeScoreFromMod(int rawScore, string[] bonusLines, int score)

@@ -32,7 +32,9 @@ public class SongSelector_SongPane : MonoBehaviour
 
 	public static IEnumerator SongSelected(Song song, bool discreetly)
 	{
-		if (song == null)
+		// The hub's song card selects the song it shows; picking the current song again changes nothing.
+		Song current = Music.Instance.GetCurrentSong();
+		if (song == null || (current != null && current.Path == song.Path))
 			yield break;
 		Music.Instance.SetCurrentSong(song, discreetly);
 		yield return null;

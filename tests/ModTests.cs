@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -106,31 +107,38 @@ public abstract class LuaRide : IDisposable
 
 public class ModTests : LuaRide
 {
+	// From the player: the mode picked last time (playerprefs) is ridden on a 4 s song; at GameplayStart the mode reads the
+	// track back and prints what it finds, at the song's end the game logs the score the mode gave.
 	[Fact]
-	public void ModeReshapesTheTrackAndSetsTheFinalScore()
+	public void RideFromThePlayerTakesTheModesTrackShapeAndFinalScore()
 	{
-		const string mod = @"
+		string dir = PlayerRun.NewFolder();
+		Directory.CreateDirectory(Path.Combine(dir, "mods", "flat"));
+		File.WriteAllText(Path.Combine(dir, "mods", "flat", "flat.lua"), @"
 function OnRequestTrackReshaping(track)
 	local shaped = {}
 	for i = 1, #track do shaped[i] = { pan = 0, tilt = 0, roll = 7, funkyrot = true } end
 	return shaped
 end
+function OnSkinLoaded()
+	local track, rolled, low, high = GetTrack(), 0, math.huge, -math.huge
+	for i = 1, #track do
+		if track[i].roll == 7 and track[i].funkyrot then rolled = rolled + 1 end
+		low, high = math.min(low, track[i].pos.y), math.max(high, track[i].pos.y)
+	end
+	print('flat: ' .. rolled .. ' of ' .. #track .. ' rings rolled, heights within ' .. (high - low))
+end
 function OnRequestFinalScoring()
 	return { rawscore = 321, finalscore = 4321, bonuses = { 'flat out' } }
-end";
-		Launch("flat", mod, "plain", "");
-		Assert.Empty(errors);
-		TrackServer.Node[] rings = Highway.Instance.rings;
-		Assert.True(rings.Length > 100);
-		Assert.All(rings, r => { Assert.Equal(new Vector3(0, 0, 7), r.rotVector); Assert.True(r.funkyrot); });
-		Assert.All(rings, r => { Assert.Equal(rings[0].pos.y, r.pos.y, 3); Assert.Equal(rings[0].pos.x, r.pos.x, 3); });
-		Assert.Equal(3f * (rings.Length - 1), rings[^1].pos.z - rings[0].pos.z, 1);
-
-		EndSong();
-		Assert.True(ScorecardFinal.scoreFinalizedByLua);
-		Assert.Equal(4321, ScorecardFinal.finalScore);
-		Assert.Equal(321, ScorecardFinal.mod_RawScore);
-		Assert.Equal(new[] { "flat out" }, ScorecardFinal.mod_BonusLines);
+end");
+		File.WriteAllLines(Path.Combine(dir, "playerprefs.txt"), new[] { "Audiosurf2PreviousMode\tsflat", "Audiosurf2PreviousSkin\ts%2Fskins%2Fstadium" });
+		string wav = SongTests.WriteWav(Path.Combine(dir, "song.wav"), SongTests.Noise(4f, t => t % 0.5 < 0.05 ? 0.8 : 0.2));
+		string output = PlayerRun.Run(dir, "+noperformancetest", "+baseurl", "http://127.0.0.1:9", "--song", wav, "--launch", "--seconds", "18");
+		int rings = int.Parse(Regex.Match(output, @"Ride built: (\d+) rings").Groups[1].Value);
+		Assert.True(rings > 100);
+		Assert.Contains("flat: " + rings + " of " + rings + " rings rolled, heights within 0\n", output);
+		Assert.Contains("Final score from the mode: 4321 (raw 321)", output);
+		Assert.DoesNotMatch("LuaMod .*error", output);
 	}
 
 	// A mode that does not compile: the error is reported, the ride starts on the built track and the game scores it.

@@ -1,6 +1,9 @@
 // The puzzle grid of the ride scene: blocks land in columns, matches are collected and fly up
 // as points, an overfilled column ends in PuzzleOverfill. Blocks are launched and landed the way a mode's Lua does.
 using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -63,6 +66,20 @@ public class PuzzleTests : IDisposable
 			Messenger.Broadcast("CameraTransformUpdated");
 		}
 		return until();
+	}
+
+	// Two bursts of beats 2.5 s apart: the blocks hit in the middle lane stack up in the middle column and are collected
+	// once no block has come for the collection time; the fly-ups bring their points to the final score.
+	[Fact]
+	public void PlayerRidesAndCollectsTheMatchesOfTheGridIntoTheScore()
+	{
+		string dir = PlayerRun.NewFolder();
+		string song = SongTests.WriteWav(Path.Combine(dir, "puzzle.wav"), SongTests.Noise(14f, t => t < 3 ? 0.05 : (t < 5.5 || t >= 8 && t < 10.5) && t % 0.25 < 0.03 ? 0.9 : 0.3));
+		string output = PlayerRun.Run(dir, "+noperformancetest", "+baseurl", "http://127.0.0.1:9", "--song", song, "--launch", "--seconds", "45");
+		var matches = Regex.Matches(output, @"Puzzle: (\d+) matched blocks collected, (\d+) points");
+		Assert.NotEmpty(matches);
+		Assert.All(matches, m => Assert.True(int.Parse(m.Groups[1].Value) >= 3));
+		Assert.Contains("Final score: " + matches.Sum(m => int.Parse(m.Groups[2].Value)) + " (raw", output);
 	}
 
 	[Fact]

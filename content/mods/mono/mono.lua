@@ -1,1 +1,2 @@
--- The default mode (mono): it changes nothing, so the ride keeps the game's built-in rules.
+-- The default mode (mono): it asks for the game's built-in gameplay settings (traffic on, the puzzle grid) and changes nothing else.
+GameplaySettings{}

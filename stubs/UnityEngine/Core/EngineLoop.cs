@@ -164,6 +164,7 @@ namespace UnityEngine
 		public static bool Frame()
 		{
 			Time.BeginFrame();
+			foreach (Timer t in timers.Where(t => Time.time >= t.at).ToArray()) { timers.Remove(t); t.action(); }
 			foreach (MonoBehaviour b in Live()) if (!b.started && b.isActiveAndEnabled) { b.started = true; CallMessage(b, "Start", null); }
 			foreach (MonoBehaviour b in Live()) if (b.started && b.isActiveAndEnabled) CallMessage(b, "FixedUpdate", null);
 			foreach (MonoBehaviour b in Live()) if (b.started && b.isActiveAndEnabled) CallMessage(b, "Update", null);
@@ -175,7 +176,6 @@ namespace UnityEngine
 				CallMessage(i.owner, i.method, null);
 			}
 			invokes.RemoveAll(i => i.cancelled);
-			foreach (Timer t in timers.Where(t => Time.time >= t.at).ToArray()) { timers.Remove(t); t.action(); }
 			ResumeRoutines(false);
 			foreach (MonoBehaviour b in Live()) if (b.started && b.isActiveAndEnabled) CallMessage(b, "LateUpdate", null);
 			ResumeRoutines(true);
