@@ -213,6 +213,18 @@ public static partial class Scenes
 		minimap.displayOnStart = false;
 		minimap.lineMaterial = new Material(Shader.Find("Unlit/Transparent"));
 
+		// the live scoreboard (the rider and the rivals, a row each) and the ride's sound effects
+		LiveScoreboard board = R<LiveScoreboard>(null, "LiveScoreboard");
+		board.scoreboardRow = Prefab("Gameplay/LiveScoreboardRow", row =>
+		{
+			Shape(row, "Avatar");
+			Shape(row, "Background");
+			R<GUITextCoach>(row, "Text_Name", typeof(GUIText));
+			R<GUITextCoach>(row, "Text_Score", typeof(GUIText)).broadcastReceived = GUITextCoach.BroadcastType.SetText2;
+		});
+		board.rowSpacing = new Vector3(0f, -0.05f, 0f);
+		R(null, "SoundEffectManager", typeof(SoundEffectManager));
+
 		// the "in a row" and "MISS" texts of the traffic
 		TrafficXInARow inARow = R<TrafficXInARow>(null, "TrafficXInARow");
 		inARow.textMesh = inARow.missText = R<GUIText>(inARow.gameObject, "Text");

@@ -56,6 +56,12 @@ public static partial class Scenes
 	static void RegisterMenus()
 	{
 		Resources.Prefabs["__NavFrameTop"] = NavFramePrefab;
+		Resources.Prefabs["LeaderboardEntry"] = p =>
+		{
+			Node(p, "Text_Username", typeof(UIButton), typeof(UIGamepadCompass), typeof(GUIText), typeof(SteamidHolder));
+			Node(p, "Text_Comment", typeof(UIButton), typeof(UIGamepadCompass));
+			foreach (string n in new[] { "Avatar", "ModeGraphic", "SongGraphic", "ModeIcon", "TrackShape" }) Drawn(p, n);
+		};
 		Resources.Prefabs["InControlManager"] = p => p.AddComponent<InControl.InControlManager>();
 		Resources.Prefabs["ModeSelect"] = p =>
 		{
