@@ -111,6 +111,8 @@ public static partial class Scenes
 		surfer.puzzle = puzzle;
 		surfer.trafficManager = traffic;
 		surfer.root = player;
+		surfer.maxStrafeMouse = 3.5f;	// the mouse reaches the side lanes (3 apart), and crosses the wake (6.5 out) charging a trick
+		surfer.maxStrafeMouseJump = surfer.maxStrafeJump;
 		SurferCharacter character = R<SurferCharacter>(surferGo, "Character");
 		character.surferTricks = tricks;
 		character.surferStandRenderer = Shape(character.gameObject, "Stand");
@@ -122,6 +124,7 @@ public static partial class Scenes
 		surfer.surferCharacter = character;
 		WakeWaves wake = R<WakeWaves>(surferGo, "Wake");
 		wake.surfer = surfer;
+		wake.railWaterSurface = traffic.railWaterSurface = R<Rail_WavingWater>(null, "WavingWater");
 		wake.wakeMaterial = wake.wakeMaterialUnderwater = wake.wakeMaterialSpray = new Material(Shader.Find("Diffuse"));
 		surfer.myWake = wake;
 		Vehicle vehicle = R<Vehicle>(player, "Vehicle", typeof(AudioSource));

@@ -58,8 +58,12 @@ public static partial class Scenes
 		Resources.Prefabs["__NavFrameTop"] = NavFramePrefab;
 		Resources.Prefabs["LeaderboardEntry"] = p =>
 		{
-			Node(p, "Text_Username", typeof(UIButton), typeof(UIGamepadCompass), typeof(GUIText), typeof(SteamidHolder));
-			Node(p, "Text_Comment", typeof(UIButton), typeof(UIGamepadCompass));
+			GameObject user = Node(p, "Text_Username", typeof(UIButton), typeof(UIGamepadCompass), typeof(GUIText), typeof(SteamidHolder));
+			user.AddComponent<GUITextCoach>();
+			Label(p, "Text_Score", GUITextCoach.BroadcastType.SetText2);
+			Label(Node(p, "Text_Comment", typeof(UIButton), typeof(UIGamepadCompass)), "Text", GUITextCoach.BroadcastType.SetText6);
+			Node(p, "COMMENT Button", typeof(UIButton), typeof(UIGamepadCompass));
+			Node(p, "FLAG Button", typeof(UIButton));
 			foreach (string n in new[] { "Avatar", "ModeGraphic", "SongGraphic", "ModeIcon", "TrackShape" }) Drawn(p, n);
 		};
 		Resources.Prefabs["InControlManager"] = p => p.AddComponent<InControl.InControlManager>();

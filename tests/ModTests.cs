@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
@@ -77,14 +78,18 @@ public abstract class LuaRide : IDisposable
 		LuaMods.instance = new GameObject("LuaMods").AddComponent<LuaMods>();
 
 		int start = 0;
+		var log = new List<string>();
 		Callback onStart = () => start++;
+		Action<string, string, LogType> onLog = (text, trace, type) => { if (type != LogType.Log) log.Add(text); };
 		Messenger<string>.AddListener("LuaModError", onMod);
 		Messenger<string>.AddListener("LuaSkinError", onSkin);
 		Messenger.AddListener("GameplayStart", onStart);
+		Debug.LogWritten += onLog;
 		loader.StartCoroutine(Game.Instance.LaunchGame());
 		bool started = SongTests.Until(() => start > 0);
 		Messenger.RemoveListener("GameplayStart", onStart);
-		Assert.True(started, "no GameplayStart; " + string.Join("\n", errors));
+		Debug.LogWritten -= onLog;
+		Assert.True(started, "no GameplayStart; " + string.Join("\n", errors.Concat(log)));
 	}
 
 	static Camera Camera(string name, bool effects)

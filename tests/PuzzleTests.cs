@@ -68,15 +68,14 @@ public class PuzzleTests : IDisposable
 		return until();
 	}
 
-	// Two bursts of beats 2.5 s apart: the blocks hit in the middle lane stack up in the middle column and are collected
+	// Three bursts of beats, 2.5 s apart: the blocks hit in the middle lane stack up in the middle column and are collected
 	// once no block has come for the collection time; the fly-ups bring their points to the final score.
 	[Fact]
 	public void PlayerRidesAndCollectsTheMatchesOfTheGridIntoTheScore()
 	{
 		string dir = PlayerRun.NewFolder();
-		string song = SongTests.WriteWav(Path.Combine(dir, "puzzle.wav"), SongTests.Noise(14f, t => t < 3 ? 0.05 : (t < 5.5 || t >= 8 && t < 10.5) && t % 0.25 < 0.03 ? 0.9 : 0.3));
-		string output = PlayerRun.Run(dir, "+noperformancetest", "+baseurl", "http://127.0.0.1:9", "--song", song, "--launch", "--seconds", "45");
-		File.WriteAllText("/tmp/pz/testout.txt", output); File.Copy(song, "/tmp/pz/test.wav", true);
+		string song = SongTests.WriteWav(Path.Combine(dir, "puzzle.wav"), SongTests.Noise(19f, t => t < 3 ? 0.05 : t < 15.5 && (t - 3) % 5 < 2.5 && t % 0.25 < 0.03 ? 0.9 : 0.3));
+		string output = PlayerRun.Run(dir, "+noperformancetest", "+baseurl", "http://127.0.0.1:9", "--song", song, "--launch", "--seconds", "50");
 		var matches = Regex.Matches(output, @"Puzzle: (\d+) matched blocks collected, (\d+) points");
 		Assert.NotEmpty(matches);
 		Assert.All(matches, m => Assert.True(int.Parse(m.Groups[1].Value) >= 3));
