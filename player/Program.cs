@@ -62,7 +62,7 @@ public static class Program
 				if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
 			}
 		}
-		Console.Out.WriteLine("Player stopped after " + Time.frameCount + " frames, " + Time.time.ToString("0.00") + " s of game time.");
+		Console.Out.WriteLine("Player stopped after " + Time.frameCount + " frames, " + Time.unscaledTime.ToString("0.00") + " s.");
 		Console.Out.Flush();
 		return 0;
 	}

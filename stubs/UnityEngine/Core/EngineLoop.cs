@@ -185,7 +185,7 @@ namespace UnityEngine
 			SceneManagement.SceneManager.ProcessPendingLoad();
 			Input.EndFrame();
 			// A limit that runs out closes the game as its window's close button would.
-			if ((frameLimit >= 0 && Time.frameCount >= frameLimit) || (timeLimit >= 0f && Time.time >= timeLimit)) Application.Quit();
+			if ((frameLimit >= 0 && Time.frameCount >= frameLimit) || (timeLimit >= 0f && Time.unscaledTime >= timeLimit)) Application.Quit();
 			return !quitRequested;
 		}
 
