@@ -47,6 +47,7 @@ public class TutorialGhostTests : IDisposable
 	{
 		var stored = GhostBank.Instance.GetGhost(path);
 		Game.Instance.gameplayStarted = false;	// as GameplayLauncher.Awake
+		Time.timeScale = 1f;	// as Game.Reset does when a ride's scene loads
 		loader.StartCoroutine(Game.Instance.LaunchGame());
 		EngineLoop.Run(() => Game.Instance.gameplayStarted, 600);
 		Assert.True(Game.Instance.gameplayStarted);
