@@ -2,7 +2,8 @@
 // Application.Quit or a limit, and builds each scene that the game loads from the table in Scenes.cs.
 // Its own flags: --frames N, --seconds S (game time limits), --fast (frames not paced to 60 a second),
 // --folder DIR (the working folder), --song PATH (picks that song in the hub, as the song browser does),
-// --launch (then presses the hub's launch button), --at SECONDS KEY (presses a key at that game time).
+// --launch (then presses the hub's launch button, at every visit to the hub), --at SECONDS KEY (presses a key at that
+// game time), --screen SECONDS (prints the texts that show on the screen at that time).
 // Every argument is also passed on to the game's command line.
 using System;
 using System.IO;
@@ -29,6 +30,8 @@ public static class Program
 				EngineLoop.Schedule(float.Parse(args[i + 1], System.Globalization.CultureInfo.InvariantCulture) + 0.1f, () => Input.SetKey(key, false));
 				i += 2;
 			}
+			else if (args[i] == "--screen" && i + 1 < args.Length)
+				EngineLoop.Schedule(float.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture), PrintScreen);
 			else if (args[i] == "--folder" && i + 1 < args.Length)
 			{
 				Directory.CreateDirectory(args[++i]);
@@ -42,7 +45,7 @@ public static class Program
 		{
 			if (scene.name != "Hub" || song == null) return;
 			string path = song;
-			song = null;
+			if (!launch) song = null;
 			EngineLoop.Schedule(1f, () =>
 			{
 				Debug.Log("Player: picking song " + path);
@@ -65,6 +68,17 @@ public static class Program
 		Console.Out.WriteLine("Player stopped after " + Time.frameCount + " frames, " + Time.unscaledTime.ToString("0.00") + " s.");
 		Console.Out.Flush();
 		return 0;
+	}
+
+	// What a renderer would draw as text: each active text element with its object's name.
+	static void PrintScreen()
+	{
+		Console.Out.WriteLine("Player: screen at " + Time.unscaledTime.ToString("0.00") + " s:");
+		foreach (Component c in UnityEngine.Object.FindObjectsOfType<Component>())
+		{
+			string text = c is GUIText g ? g.text : c is TextMesh m ? m.text : c is SpriteText s ? s.Text : c is UnityEngine.UI.Text t ? t.text : null;
+			if (!string.IsNullOrEmpty(text)) Console.Out.WriteLine("  " + c.name + ": " + text.Replace("\n", " | "));
+		}
 	}
 
 	// The game's default mode and skin ship beside it (mods/, skins/ in the install folder): copy what is missing.
