@@ -3,10 +3,12 @@
 // Its own flags: --frames N, --seconds S (game time limits), --fast (frames not paced to 60 a second),
 // --folder DIR (the working folder), --song PATH (picks that song in the hub, as the song browser does),
 // --launch (then presses the hub's launch button, at every visit to the hub), --at SECONDS KEY (presses a key at that
-// game time), --screen SECONDS (prints the texts that show on the screen at that time).
+// game time), --screen SECONDS (prints the texts and the buttons that show on the screen at that time),
+// --click SECONDS NAME[#N] (clicks the button of that name, the N-th of them that shows).
 // Every argument is also passed on to the game's command line.
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using UnityEngine;
 
@@ -32,6 +34,12 @@ public static class Program
 			}
 			else if (args[i] == "--screen" && i + 1 < args.Length)
 				EngineLoop.Schedule(float.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture), PrintScreen);
+			else if (args[i] == "--click" && i + 2 < args.Length)
+			{
+				string name = args[i + 2];
+				EngineLoop.Schedule(float.Parse(args[i + 1], System.Globalization.CultureInfo.InvariantCulture), () => Click(name));
+				i += 2;
+			}
 			else if (args[i] == "--folder" && i + 1 < args.Length)
 			{
 				Directory.CreateDirectory(args[++i]);
@@ -79,6 +87,22 @@ public static class Program
 			string text = c is GUIText g ? g.text : c is TextMesh m ? m.text : c is SpriteText s ? s.Text : c is UnityEngine.UI.Text t ? t.text : null;
 			if (!string.IsNullOrEmpty(text)) Console.Out.WriteLine("  " + c.name + ": " + text.Replace("\n", " | "));
 		}
+		Console.Out.WriteLine("  buttons: " + string.Join(", ", Buttons().Select(b => b.gameObject.name)));
+	}
+
+	static IUIObject[] Buttons()
+	{
+		return UnityEngine.Object.FindObjectsOfType<Component>().OfType<IUIObject>().ToArray();
+	}
+
+	// What a mouse click on a button does: a tap on the N-th showing button of that name (the first without #N).
+	static void Click(string name)
+	{
+		int n = 1, hash = name.LastIndexOf('#');
+		if (hash > 0 && int.TryParse(name.Substring(hash + 1), out n)) name = name.Substring(0, hash);
+		IUIObject button = Buttons().Where(b => b.gameObject.name == name).Skip(n - 1).FirstOrDefault();
+		Console.Out.WriteLine("Player: clicking " + name + (button == null ? ": not showing" : ""));
+		if (button != null) button.OnInput(new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.TAP });
 	}
 
 	// The game's default mode and skin ship beside it (mods/, skins/ in the install folder): copy what is missing.

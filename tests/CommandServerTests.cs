@@ -46,7 +46,7 @@ public class CommandServerTests
 		Assert.Equal("Picked Tune", (string)JObject.Parse(current)["Song"]["Name"]);
 	}
 
-	// Left out of the run: in a full run its listener sometimes fails to start in time (to be found).
+	[Fact]
 	public void RecentListsTheLastRiddenSongsNewestFirstAndTheServerStopsWithItsObject()
 	{
 		string dir = Net.FreshGame();

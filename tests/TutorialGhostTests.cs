@@ -48,6 +48,7 @@ public class TutorialGhostTests : IDisposable
 		var stored = GhostBank.Instance.GetGhost(path);
 		Game.Instance.gameplayStarted = false;	// as GameplayLauncher.Awake
 		Time.timeScale = 1f;	// as Game.Reset does when a ride's scene loads
+		SongSync.Reset();	// as GameplayLauncher.Start
 		loader.StartCoroutine(Game.Instance.LaunchGame());
 		EngineLoop.Run(() => Game.Instance.gameplayStarted, 600);
 		Assert.True(Game.Instance.gameplayStarted);
@@ -67,7 +68,7 @@ public class TutorialGhostTests : IDisposable
 	}
 
 	// Two rides of one 4 s song: the second shows the first one's score at every ring; the bank then holds the second ride.
-	// Left out of the run: after the other in-process tests, in a full run from a fresh clone, its song does not end (to be found).
+	[Fact]
 	public void GhostOfOneRideIsReplayedInTheNextRideOfTheSameSong()
 	{
 		string dir = PlayerRun.NewFolder();

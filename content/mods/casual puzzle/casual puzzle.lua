@@ -1,0 +1,2 @@
+-- The default puzzle-league mode (casual puzzle): like mono it asks for the game's built-in gameplay settings and changes nothing else.
+GameplaySettings{}
