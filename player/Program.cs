@@ -4,7 +4,8 @@
 // --folder DIR (the working folder), --song PATH (picks that song in the hub, as the song browser does),
 // --launch (then presses the hub's launch button, at every visit to the hub), --at SECONDS KEY (presses a key at that
 // game time), --screen SECONDS (prints the texts and the buttons that show on the screen at that time),
-// --click SECONDS NAME[#N] (clicks the button of that name, the N-th of them that shows).
+// --click SECONDS NAME[#N] (clicks the button of that name, the N-th of them that shows), --type SECONDS TEXT (types
+// the text on the keyboard).
 // Every argument is also passed on to the game's command line.
 using System;
 using System.IO;
@@ -38,6 +39,12 @@ public static class Program
 			{
 				string name = args[i + 2];
 				EngineLoop.Schedule(float.Parse(args[i + 1], System.Globalization.CultureInfo.InvariantCulture), () => Click(name));
+				i += 2;
+			}
+			else if (args[i] == "--type" && i + 2 < args.Length)
+			{
+				string text = args[i + 2];
+				EngineLoop.Schedule(float.Parse(args[i + 1], System.Globalization.CultureInfo.InvariantCulture), () => Input.inputString = text);
 				i += 2;
 			}
 			else if (args[i] == "--folder" && i + 1 < args.Length)

@@ -121,8 +121,9 @@ public static partial class Scenes
 			folders.listItemPrefab = row;
 			Button(folders.gameObject, "Back", folders.GetComponent<ButtonScripts>(), "Back_OnSongSelector");
 			SongSelector_SongPane pane = Node(p, "Search", typeof(SongSelector_SongPane)).GetComponent<SongSelector_SongPane>();
-			Button(pane.gameObject, "SearchBox", null, "");
-			Node(pane.gameObject, "SearchInput", typeof(TextInput)).GetComponent<TextInput>().songPane = pane;
+			TextInput search = Node(pane.gameObject, "SearchInput", typeof(TextInput)).GetComponent<TextInput>();
+			search.songPane = pane;
+			Button(pane.gameObject, "SearchBox", search, "ClearEntryText");
 			pane.resultsList = Node(pane.gameObject, "Results", typeof(UIScrollList), typeof(UIGamepadCompass)).GetComponent<UIScrollList>();
 			pane.resultItemPrefab = row;
 		};

@@ -179,6 +179,7 @@ namespace UnityEngine
 			ResumeRoutines(false);
 			foreach (MonoBehaviour b in Live()) if (b.started && b.isActiveAndEnabled) CallMessage(b, "LateUpdate", null);
 			ResumeRoutines(true);
+			GUIPass();
 			foreach (Object o in destroyQueue.ToArray()) if (o) o.DestroyNow();
 			destroyQueue.Clear();
 			behaviours.RemoveAll(b => b.destroyed);
@@ -187,6 +188,20 @@ namespace UnityEngine
 			// A limit that runs out closes the game as its window's close button would.
 			if ((frameLimit >= 0 && Time.frameCount >= frameLimit) || (timeLimit >= 0f && Time.unscaledTime >= timeLimit)) Application.Quit();
 			return !quitRequested;
+		}
+
+		// OnGUI, once for each key pressed and each character typed in this frame (KeyDown), then for the Repaint.
+		static void GUIPass()
+		{
+			var events = Enum.GetValues(typeof(KeyCode)).Cast<KeyCode>().Where(Input.GetKeyDown).Select(k => new Event { type = EventType.KeyDown, keyCode = k })
+				.Concat(Input.inputString.Select(c => new Event { type = EventType.KeyDown, character = c }))
+				.Append(new Event { type = EventType.Repaint });
+			foreach (Event e in events.ToArray())
+			{
+				Event.current = e;
+				foreach (MonoBehaviour b in Live()) if (b.started) CallMessage(b, "OnGUI", null);
+			}
+			Event.current = new Event { type = EventType.Layout };
 		}
 
 		// Runs frames until quit, a limit, or the condition holds. Returns the number of frames run.

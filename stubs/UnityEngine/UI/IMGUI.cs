@@ -1,13 +1,16 @@
-// Stand-in for the Unity engine's immediate-mode GUI: GUI, GUIStyle, GUISkin, Event; draws nothing.
+// Stand-in for the Unity engine's immediate-mode GUI: GUI, GUIStyle, GUISkin, Event; draws nothing. The engine loop
+// sends each frame's key presses and typed characters as KeyDown events, then a Repaint; a text field with the
+// keyboard focus takes the typed characters ('\b' deletes one).
 namespace UnityEngine
 {
-	public enum EventType { MouseDown = 0, KeyDown = 4, Layout = 8 }
+	public enum EventType { MouseDown = 0, KeyDown = 4, Repaint = 7, Layout = 8 }
 
 	public partial class Event
 	{
 		public static Event current { get; set; } = new Event { type = EventType.Layout };
 		public EventType type { get; set; }
 		public KeyCode keyCode { get; set; }
+		public char character { get; set; }
 	}
 
 	public partial class GUIStyleState
@@ -41,7 +44,16 @@ namespace UnityEngine
 		public static void Label(Rect position, string text) { }
 		public static void Label(Rect position, string text, GUIStyle style) { }
 		public static bool Button(Rect position, string text) { return false; }
-		public static string TextField(Rect position, string text, int maxLength) { return text; }
+		public static string TextField(Rect position, string text, int maxLength)
+		{
+			bool focused = nextControlName == focusedControl;
+			nextControlName = "";
+			char c = Event.current.character;
+			if (!focused || Event.current.type != EventType.KeyDown || c == '\0') return text;
+			text = text ?? "";
+			if (c == '\b') return text.Length > 0 ? text.Substring(0, text.Length - 1) : text;
+			return c >= ' ' && text.Length < maxLength ? text + c : text;
+		}
 		public static string TextArea(Rect position, string text) { return text; }
 		public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) { return value; }
 	}
