@@ -98,6 +98,27 @@ public class HubTests
 		Assert.Equal("other", ModeSelect.selectedModeScript.dir.Name);
 	}
 
+	// The song browser's search box is cleared by a click, takes typed text through OnGUI, and Enter searches the library.
+	[Fact]
+	public void TypedSearchInTheSongBrowserListsTheSong() { InFreshGames(nameof(TypedSearch)); }
+	static void TypedSearch(string dir)
+	{
+		BootToHub(dir);
+		string path = Path.Combine(dir, "Typed Tune.wav");
+		Net.Wav(path, 3f);
+		Music.Instance.SetCurrentSong(Music.Instance.GetSongWithMetaData(path));
+		Click(Find<UIButton>("BrowseButton"));
+		Click(Find<UIButton>("SearchBox"));
+		Input.inputString = "Typ";
+		EngineLoop.Frame();
+		Input.SetKey(KeyCode.Return, true);
+		EngineLoop.Frame();
+		Input.SetKey(KeyCode.Return, false);
+		Assert.Equal("Typ", SongSelector_SongPane.searchString);
+		Net.Until(() => false, 0.1);
+		Assert.Equal("Typed Tune", UnityEngine.Object.FindObjectOfType<SongSelector_SongPane>().results.Single().Name);
+	}
+
 	[Fact]
 	public void SettingsSavedAreReadBackAfterRestart() { InFreshGames(nameof(ChangeSettings), nameof(SettingsReadBack)); }
 	static void ChangeSettings(string dir)
