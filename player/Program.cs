@@ -2,7 +2,7 @@
 // Application.Quit or a limit, and builds each scene that the game loads from the table in Scenes.cs.
 // Its own flags: --frames N, --seconds S (game time limits), --fast (frames not paced to 60 a second),
 // --folder DIR (the working folder), --song PATH (picks that song in the hub, as the song browser does),
-// --launch (then presses the hub's launch button, at every visit to the hub), --at SECONDS KEY (presses a key at that
+// --launch [N] (then presses the hub's launch button, at each of the first N visits to the hub; 1 without N), --at SECONDS KEY (presses a key at that
 // game time), --screen SECONDS (prints the texts and the buttons that show on the screen at that time),
 // --click SECONDS NAME[#N] (clicks the button of that name, the N-th of them that shows), --type SECONDS TEXT (types
 // the text on the keyboard).
@@ -17,7 +17,8 @@ public static class Program
 {
 	public static int Main(string[] args)
 	{
-		bool realtime = true, launch = false;
+		bool realtime = true;
+		int launches = 0;
 		string song = null;
 		for (int i = 0; i < args.Length; i++)
 		{
@@ -25,7 +26,11 @@ public static class Program
 			else if (args[i] == "--seconds" && i + 1 < args.Length) EngineLoop.timeLimit = float.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture);
 			else if (args[i] == "--fast") realtime = false;
 			else if (args[i] == "--song" && i + 1 < args.Length) song = Path.GetFullPath(args[++i]);
-			else if (args[i] == "--launch") launch = true;
+			else if (args[i] == "--launch")
+			{
+				launches = 1;
+				if (i + 1 < args.Length && int.TryParse(args[i + 1], out int n)) { launches = n; i++; }
+			}
 			else if (args[i] == "--at" && i + 2 < args.Length)
 			{
 				var key = (KeyCode)Enum.Parse(typeof(KeyCode), args[i + 2], true);
@@ -60,7 +65,8 @@ public static class Program
 		{
 			if (scene.name != "Hub" || song == null) return;
 			string path = song;
-			if (!launch) song = null;
+			bool launch = launches-- > 0;
+			if (launches <= 0) song = null;
 			EngineLoop.Schedule(1f, () =>
 			{
 				Debug.Log("Player: picking song " + path);

@@ -63,6 +63,7 @@ public static partial class Scenes
 			Label(p, "Text_Score", GUITextCoach.BroadcastType.SetText2);
 			Label(Node(p, "Text_Comment", typeof(UIButton), typeof(UIGamepadCompass)), "Text", GUITextCoach.BroadcastType.SetText6);
 			Node(p, "COMMENT Button", typeof(UIButton), typeof(UIGamepadCompass));
+			Node(Node(p, "CommentInputParent"), "CommentInput", typeof(TextInput)).SetActive(false);
 			Node(p, "FLAG Button", typeof(UIButton));
 			foreach (string n in new[] { "Avatar", "ModeGraphic", "SongGraphic", "ModeIcon", "TrackShape" }) Drawn(p, n);
 		};
@@ -108,10 +109,15 @@ public static partial class Scenes
 		};
 		Resources.Prefabs["EmailTextEntry"] = p =>
 		{
-			p.AddComponent<UIListItem>();
+			UIListItem item = p.AddComponent<UIListItem>();
 			p.AddComponent<UIGamepadCompass>();
-			Node(p, "EmailInput", typeof(TextInput)).GetComponent<TextInput>().broadcastRelevantText = true;
-			Label(p, "Email");
+			TextInput input = Node(p, "EmailInput", typeof(TextInput)).GetComponent<TextInput>();
+			input.broadcastRelevantText = true;
+			input.goToEnableAfterSending = Node(p, "Saved");
+			input.goToEnableAfterSending.SetActive(false);
+			item.scriptWithMethodToInvoke = input;
+			item.methodToInvoke = "ClearEntryText";
+			Label(input.gameObject, "Email");
 		};
 		Resources.Prefabs["SongBrowser"] = p =>
 		{
@@ -307,7 +313,6 @@ public static partial class Scenes
 		coach.blurRend = Drawn(sky, "Blur").GetComponent<Renderer>();
 		coach.blurMat = new Material(Shader.Find("Blur"));
 		coach.blurMatLow = new Material(Shader.Find("BlurLow"));
-		Node(null, "EmailInput", typeof(TextInput));
 		HotseatPlayerNames names = Node(null, "LocalNames", typeof(HotseatPlayerNames)).GetComponent<HotseatPlayerNames>();
 		names.dropdown = Node(names.gameObject, "Dropdown", typeof(UnityEngine.UI.Dropdown), typeof(CanvasGroup)).GetComponent<UnityEngine.UI.Dropdown>();
 		names.inputField = Node(names.gameObject, "NewName", typeof(UnityEngine.UI.InputField), typeof(CanvasGroup)).GetComponent<UnityEngine.UI.InputField>();

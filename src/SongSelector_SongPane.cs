@@ -1,7 +1,7 @@
 /*
  * The song browser's search pane. The search text (typed through TextInput) is static, so it is kept
- * between visits; "SEARCH MUSIC" is the empty field's placeholder. While the pane is open, searching
- * is on (TextInput shows its field). DoSearch looks the text up in the local library, or in YouTube
+ * between visits; "SEARCH MUSIC" is the empty field's placeholder. While the hub shows the songs,
+ * searching is on (TextInput shows its field). DoSearch looks the text up in the local library, or in YouTube
  * address mode fetches that video's song, and lists the results; clicking one selects it. SongSelected
  * makes a song the current one (the song loader takes it from there); album art downloads are handed
  * to ArtworkDownloader.
@@ -20,9 +20,10 @@ public class SongSelector_SongPane : MonoBehaviour
 	public GameObject resultItemPrefab;
 	public Song[] results = new Song[0];
 
-	void OnEnable()
+	// The browser stays active off-screen between visits: its search field takes the keys only while the hub shows the songs.
+	void Update()
 	{
-		isSearching = true;
+		isSearching = HubManager.currentState == HubManager.HubState.songs;
 	}
 
 	void OnDisable()

@@ -1,9 +1,9 @@
 // Stand-in for the Unity engine's immediate-mode GUI: GUI, GUIStyle, GUISkin, Event; draws nothing. The engine loop
 // sends each frame's key presses and typed characters as KeyDown events, then a Repaint; a text field with the
-// keyboard focus takes the typed characters ('\b' deletes one).
+// keyboard focus takes the typed characters ('\b' deletes one) and uses up the event.
 namespace UnityEngine
 {
-	public enum EventType { MouseDown = 0, KeyDown = 4, Repaint = 7, Layout = 8 }
+	public enum EventType { MouseDown = 0, KeyDown = 4, Repaint = 7, Layout = 8, Used = 12 }
 
 	public partial class Event
 	{
@@ -51,6 +51,7 @@ namespace UnityEngine
 			char c = Event.current.character;
 			if (!focused || Event.current.type != EventType.KeyDown || c == '\0') return text;
 			text = text ?? "";
+			Event.current.type = EventType.Used;
 			if (c == '\b') return text.Length > 0 ? text.Substring(0, text.Length - 1) : text;
 			return c >= ' ' && text.Length < maxLength ? text + c : text;
 		}
