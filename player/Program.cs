@@ -1,10 +1,11 @@
 // The console player: builds the first scene (the object holding PrePreLoader), runs the frame loop headless until
 // Application.Quit or a limit, and builds each scene that the game loads from the table in Scenes.cs.
-// Its own flags: --frames N, --seconds S (game time limits), --fast (frames not paced to 60 a second),
+// Its own flags: --frames N, --seconds S (limits; all times here count from the start, on the
+// frames' clock, which goes on while the game is paused), --fast (frames not paced to 60 a second),
 // --folder DIR (the working folder), --song PATH (picks that song in the hub, as the song browser does),
 // --launch [N] (then presses the hub's launch button, at each of the first N visits to the hub; 1 without N), --at SECONDS KEY (presses a key at that
-// game time), --screen SECONDS (prints the texts and the buttons that show on the screen at that time),
-// --click SECONDS NAME[#N] (clicks the button of that name, the N-th of them that shows), --type SECONDS TEXT (types
+// time), --screen SECONDS (prints the texts and the buttons that show on the screen at that time),
+// --click SECONDS NAME[#N] (clicks the button of that name or label, the N-th of them that shows), --type SECONDS TEXT (types
 // the text on the keyboard).
 // Every argument is also passed on to the game's command line.
 using System;
@@ -97,10 +98,21 @@ public static class Program
 		Console.Out.WriteLine("Player: screen at " + Time.unscaledTime.ToString("0.00") + " s:");
 		foreach (Component c in UnityEngine.Object.FindObjectsOfType<Component>())
 		{
-			string text = c is GUIText g ? g.text : c is TextMesh m ? m.text : c is SpriteText s ? s.Text : c is UnityEngine.UI.Text t ? t.text : null;
+			string text = Text(c);
 			if (!string.IsNullOrEmpty(text)) Console.Out.WriteLine("  " + c.name + ": " + text.Replace("\n", " | "));
 		}
-		Console.Out.WriteLine("  buttons: " + string.Join(", ", Buttons().Select(b => b.gameObject.name)));
+		Console.Out.WriteLine("  buttons: " + string.Join(", ", Buttons().Select(b => b.gameObject.name + (Label(b) == null ? "" : " \"" + Label(b) + "\""))));
+	}
+
+	static string Text(Component c)
+	{
+		return c is GUIText g ? g.text : c is TextMesh m ? m.text : c is SpriteText s ? s.Text : c is UnityEngine.UI.Text t ? t.text : null;
+	}
+
+	// The first text that shows on the button.
+	static string Label(IUIObject button)
+	{
+		return button.gameObject.GetComponentsInChildren<Component>().Select(Text).FirstOrDefault(t => !string.IsNullOrEmpty(t));
 	}
 
 	static IUIObject[] Buttons()
@@ -108,12 +120,12 @@ public static class Program
 		return UnityEngine.Object.FindObjectsOfType<Component>().OfType<IUIObject>().ToArray();
 	}
 
-	// What a mouse click on a button does: a tap on the N-th showing button of that name (the first without #N).
+	// What a mouse click on a button does: a tap on the N-th showing button of that name or label (the first without #N).
 	static void Click(string name)
 	{
 		int n = 1, hash = name.LastIndexOf('#');
 		if (hash > 0 && int.TryParse(name.Substring(hash + 1), out n)) name = name.Substring(0, hash);
-		IUIObject button = Buttons().Where(b => b.gameObject.name == name).Skip(n - 1).FirstOrDefault();
+		IUIObject button = Buttons().Where(b => b.gameObject.name == name || Label(b) == name).Skip(n - 1).FirstOrDefault();
 		Console.Out.WriteLine("Player: clicking " + name + (button == null ? ": not showing" : ""));
 		if (button != null) button.OnInput(new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.TAP });
 	}

@@ -107,7 +107,9 @@ public class HubTests
 		string path = Path.Combine(dir, "Typed Tune.wav");
 		Net.Wav(path, 3f);
 		Music.Instance.SetCurrentSong(Music.Instance.GetSongWithMetaData(path));
+		Net.Until(() => !SongLoader.busy);
 		Click(Find<UIButton>("BrowseButton"));
+		Assert.Equal(HubManager.HubState.songs, HubManager.currentState);
 		Click(Find<UIButton>("SearchBox"));
 		Input.inputString = "Typ";
 		EngineLoop.Frame();

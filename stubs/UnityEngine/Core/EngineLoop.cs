@@ -155,7 +155,7 @@ namespace UnityEngine
 		{
 			return invokes.Any(i => !i.cancelled && ReferenceEquals(i.owner, owner) && (method == null || i.method == method));
 		}
-		public static void Schedule(float seconds, Action action) { timers.Add(new Timer { at = Time.time + seconds, action = action }); }
+		public static void Schedule(float seconds, Action action) { timers.Add(new Timer { at = Time.unscaledTime + seconds, action = action }); }
 		internal static void QueueDestroy(Object o) { if (!destroyQueue.Contains(o)) destroyQueue.Add(o); }
 
 		static IEnumerable<MonoBehaviour> Live() { return behaviours.ToArray().Where(b => b && b.isActiveAndEnabled); }
@@ -164,7 +164,7 @@ namespace UnityEngine
 		public static bool Frame()
 		{
 			Time.BeginFrame();
-			foreach (Timer t in timers.Where(t => Time.time >= t.at).ToArray()) { timers.Remove(t); t.action(); }
+			foreach (Timer t in timers.Where(t => Time.unscaledTime >= t.at).ToArray()) { timers.Remove(t); t.action(); }
 			foreach (MonoBehaviour b in Live()) if (!b.started && b.isActiveAndEnabled) { b.started = true; CallMessage(b, "Start", null); }
 			foreach (MonoBehaviour b in Live()) if (b.started && b.isActiveAndEnabled) CallMessage(b, "FixedUpdate", null);
 			foreach (MonoBehaviour b in Live()) if (b.started && b.isActiveAndEnabled) CallMessage(b, "Update", null);
