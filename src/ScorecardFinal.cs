@@ -3,9 +3,9 @@
  * challenge sender. Game.OnSongEnded fills the song and mode fields; a Lua mod may finalize the score
  * (FinalizeScoreFromMod), otherwise FinalizeScore takes the ScoreManager's score and applies the
  * mode's no-greys ("stealth") multiplier. RideStatsRecorder adds the jump and trick stats. The run
- * shape (256 heights of the ride's path, track plus jumps) and the score history (the score at the end
- * of each 32nd of the ride, then raw score, greys hit and final score) go to the scoreboard with the
- * score; BuildRunShapeTexture draws them back into a picture.
+ * shape (256 heights of the ride's path, track plus jumps) and the score history (time in the song and
+ * score at the end of each 32nd of the ride, in pairs, as the live rivals replay it) go to the scoreboard
+ * with the score; BuildRunShapeTexture draws them back into a picture.
  */
 using System;
 using UnityEngine;
@@ -120,16 +120,18 @@ public static class ScorecardFinal
 
 	public static float[] BuildScoreHistory()
 	{
-		float[] history = new float[historySamples + 3];
+		float[] history = new float[historySamples * 2];
 		ScoreManager sm = Game.Instance.theScoreManager;
 		TrackServer.Node[] rings = Highway.Instance.rings;
-		if (sm != null && rings != null)
+		if (sm != null && rings != null && rings.Length > 0)
 		{
-			Array.Copy(sm.GetScoreHistory(historySamples, rings.Length), history, historySamples);
+			float[] scores = sm.GetScoreHistory(historySamples, rings.Length);
+			for (int i = 0; i < historySamples; i++)
+			{
+				history[2 * i] = rings[Mathf.Min((i + 1) * rings.Length / historySamples, rings.Length - 1)].seconds;
+				history[2 * i + 1] = scores[i];
+			}
 		}
-		history[historySamples] = mod_RawScore;
-		history[historySamples + 1] = greysHit;
-		history[historySamples + 2] = finalScore;
 		return history;
 	}
 
@@ -147,12 +149,12 @@ public static class ScorecardFinal
 		const int w = 256, h = 64;
 		Texture2D tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
 		Color[] pixels = new Color[w * h];
-		int samples = scoreHistory == null ? 0 : Mathf.Max(0, scoreHistory.Length - 3);
-		float top = samples > 0 ? Mathf.Max(1f, scoreHistory[samples - 1]) : 1f;
+		int samples = scoreHistory == null ? 0 : scoreHistory.Length / 2;
+		float top = samples > 0 ? Mathf.Max(1f, scoreHistory[2 * samples - 1]) : 1f;
 		for (int x = 0; x < w; x++)
 		{
 			int y1 = x < heights.Length ? heights[x] * (h - 1) / 255 : 0;
-			float shade = samples > 0 ? 0.35f + 0.65f * Mathf.Clamp01(scoreHistory[x * samples / w] / top) : 1f;
+			float shade = samples > 0 ? 0.35f + 0.65f * Mathf.Clamp01(scoreHistory[2 * (x * samples / w) + 1] / top) : 1f;
 			for (int y = 0; y <= y1; y++)
 			{
 				pixels[y * w + x] = new Color(shade, shade, shade, 1f);
