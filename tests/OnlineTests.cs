@@ -17,7 +17,7 @@ sealed class StandInServer : IDisposable
 	readonly List<string> lines = new List<string>();
 	public readonly string Url;
 
-	public StandInServer()
+	public StandInServer(params string[] args)
 	{
 		string tests = AppContext.BaseDirectory;
 		while (!File.Exists(Path.Combine(tests, "Tests.csproj"))) tests = Path.GetDirectoryName(tests.TrimEnd('/'));
@@ -25,6 +25,7 @@ sealed class StandInServer : IDisposable
 		var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
 		psi.ArgumentList.Add(dll);
 		psi.ArgumentList.Add("0");
+		foreach (string a in args) psi.ArgumentList.Add(a);
 		process = Process.Start(psi);
 		process.OutputDataReceived += (s, e) => { lock (lines) { if (e.Data != null) lines.Add(e.Data); Monitor.PulseAll(lines); } };
 		process.BeginOutputReadLine();
@@ -197,6 +198,20 @@ public class OnlineTests : IDisposable
 			Assert.Contains("Player stopped", output);
 			Assert.Contains("POST /as/airgame_steamAuthenticate4.php 200", server.Log);
 			Assert.Contains("POST /as/airgame_rides20.php 200", server.Log);
+		}
+	}
+
+	// The next ride of a song replays the last one's score history, sent with it, as the live "Personal Best" rival.
+	[Fact]
+	public void NextRideOfASongShowsTheLastRideAsTheLivePersonalBest()
+	{
+		using (var server = new StandInServer("--sotd", "Daily|Nobody|6000|file:///nowhere.wav"))
+		{
+			string dir = PlayerRun.NewFolder(), song = Path.Combine(dir, "Rival Tune.wav");
+			Net.Wav(song, 6f);
+			string output = PlayerRun.Run(dir, "+noperformancetest", "+baseurl", server.Url, "--song", song, "--launch", "2", "--seconds", "31", "--screen", "26");
+			Assert.Contains("Text_Name: Personal Best", output.Substring(output.IndexOf("Player: screen at")));
+			Assert.DoesNotContain("\nException:", output);
 		}
 	}
 }
