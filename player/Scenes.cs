@@ -42,7 +42,23 @@ public static partial class Scenes
 		Resources.Prefabs["__NavFrameTop"] = go => Child(go, "NavFrame", typeof(NavFrame));
 
 		Add(First, () => Make("PrePreLoader", typeof(PrePreLoader)));
-		Add("FramerateQualityChecker", () => Make("FramerateQualityChecker", typeof(FramerateQualityChecker)));
+		Add("FramerateQualityChecker", () =>
+		{
+			var checker = Make("FramerateQualityChecker", typeof(FramerateQualityChecker)).GetComponent<FramerateQualityChecker>();
+			checker.message1 = Label(checker.gameObject, "Message1");
+			checker.message11 = Label(checker.gameObject, "Message11");
+			checker.message2 = Label(checker.gameObject, "Message2");
+			checker.message21 = Label(checker.gameObject, "Message21");
+			checker.substratumSky = Make("SubstratumSky");
+			checker.substratumSkyLow = Make("SubstratumSkyLow");
+			var raymarching = new Material(Shader.Find("Raymarching"));
+			checker.raymarchingRails = new GameObject[4];
+			for (int i = 0; i < 4; i++)
+			{
+				checker.raymarchingRails[i] = Drawn(null, "RaymarchingRail" + (i + 1));
+				checker.raymarchingRails[i].GetComponent<Renderer>().sharedMaterial = raymarching;
+			}
+		});
 		RegisterMenus();
 		RegisterGameplay();
 	}
