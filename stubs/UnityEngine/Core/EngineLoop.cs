@@ -190,10 +190,12 @@ namespace UnityEngine
 			return !quitRequested;
 		}
 
+		static readonly KeyCode[] allKeys = (KeyCode[])Enum.GetValues(typeof(KeyCode));
+
 		// OnGUI, once for each key pressed and each character typed in this frame (KeyDown), then for the Repaint.
 		static void GUIPass()
 		{
-			var events = Enum.GetValues(typeof(KeyCode)).Cast<KeyCode>().Where(Input.GetKeyDown).Select(k => new Event { type = EventType.KeyDown, keyCode = k })
+			var events = allKeys.Where(Input.GetKeyDown).Select(k => new Event { type = EventType.KeyDown, keyCode = k })
 				.Concat(Input.inputString.Select(c => new Event { type = EventType.KeyDown, character = c }))
 				.Append(new Event { type = EventType.Repaint });
 			foreach (Event e in events.ToArray())
