@@ -24,7 +24,7 @@ public static class Program
 		for (int i = 0; i < args.Length; i++)
 		{
 			if (args[i] == "--frames" && i + 1 < args.Length) EngineLoop.frameLimit = int.Parse(args[++i]);
-			else if (args[i] == "--seconds" && i + 1 < args.Length) EngineLoop.timeLimit = float.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture);
+			else if (args[i] == "--seconds" && i + 1 < args.Length) EngineLoop.timeLimit = Seconds(args[++i]);
 			else if (args[i] == "--fast") realtime = false;
 			else if (args[i] == "--song" && i + 1 < args.Length) song = Path.GetFullPath(args[++i]);
 			else if (args[i] == "--launch")
@@ -35,22 +35,22 @@ public static class Program
 			else if (args[i] == "--at" && i + 2 < args.Length)
 			{
 				var key = (KeyCode)Enum.Parse(typeof(KeyCode), args[i + 2], true);
-				EngineLoop.Schedule(float.Parse(args[i + 1], System.Globalization.CultureInfo.InvariantCulture), () => Input.SetKey(key, true));
-				EngineLoop.Schedule(float.Parse(args[i + 1], System.Globalization.CultureInfo.InvariantCulture) + 0.1f, () => Input.SetKey(key, false));
+				EngineLoop.Schedule(Seconds(args[i + 1]), () => Input.SetKey(key, true));
+				EngineLoop.Schedule(Seconds(args[i + 1]) + 0.1f, () => Input.SetKey(key, false));
 				i += 2;
 			}
 			else if (args[i] == "--screen" && i + 1 < args.Length)
-				EngineLoop.Schedule(float.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture), PrintScreen);
+				EngineLoop.Schedule(Seconds(args[++i]), PrintScreen);
 			else if (args[i] == "--click" && i + 2 < args.Length)
 			{
 				string name = args[i + 2];
-				EngineLoop.Schedule(float.Parse(args[i + 1], System.Globalization.CultureInfo.InvariantCulture), () => Click(name));
+				EngineLoop.Schedule(Seconds(args[i + 1]), () => Click(name));
 				i += 2;
 			}
 			else if (args[i] == "--type" && i + 2 < args.Length)
 			{
 				string text = args[i + 2];
-				EngineLoop.Schedule(float.Parse(args[i + 1], System.Globalization.CultureInfo.InvariantCulture), () => Input.inputString = text);
+				EngineLoop.Schedule(Seconds(args[i + 1]), () => Input.inputString = text);
 				i += 2;
 			}
 			else if (args[i] == "--folder" && i + 1 < args.Length)
@@ -92,6 +92,8 @@ public static class Program
 		return 0;
 	}
 
+	static float Seconds(string arg) { return float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture); }
+
 	// What a renderer would draw as text: each active text element with its object's name.
 	static void PrintScreen()
 	{
@@ -101,7 +103,7 @@ public static class Program
 			string text = Text(c);
 			if (!string.IsNullOrEmpty(text)) Console.Out.WriteLine("  " + c.name + ": " + text.Replace("\n", " | "));
 		}
-		Console.Out.WriteLine("  buttons: " + string.Join(", ", Buttons().Select(b => b.gameObject.name + (Label(b) == null ? "" : " \"" + Label(b) + "\""))));
+		Console.Out.WriteLine("  buttons: " + string.Join(", ", Buttons().Select(b => (b.gameObject.name, label: Label(b))).Select(b => b.name + (b.label == null ? "" : " \"" + b.label + "\""))));
 	}
 
 	static string Text(Component c)
