@@ -20,6 +20,19 @@ public class CommandServerTests
 		return ((int)r.StatusCode, r.Content.ReadAsStringAsync().Result);
 	}
 
+	// Tries until ok holds (or, with refusedIsOk, the connection is refused), pausing between tries: a connection
+	// made while HttpListener.Start runs can make Start throw.
+	static bool Poll(Func<bool> ok, bool refusedIsOk)
+	{
+		for (int i = 0; i < 100; i++)
+		{
+			try { if (ok()) return true; }
+			catch (AggregateException) { if (refusedIsOk) return true; }
+			Thread.Sleep(50);
+		}
+		return false;
+	}
+
 	[Fact]
 	public void AllowCommandsAnswers503UntilASongIsPickedThenTheSong()
 	{
@@ -60,7 +73,7 @@ public class CommandServerTests
 		try
 		{
 			EngineLoop.Frame();
-			Assert.True(SpinWait.SpinUntil(() => { try { return Get(url + "/songs/recent?limit=2").Item1 == 503; } catch (AggregateException) { return false; } }, 5000));
+			Assert.True(Poll(() => Get(url + "/songs/recent?limit=2").Item1 == 503, false));
 			var mode = new ModeSelect.Mode { dir = new DirectoryInfo(Path.Combine(dir, "mods", "Mono")) };
 			foreach (string name in new[] { "First", "Second", "Third" })
 			{
@@ -78,7 +91,7 @@ public class CommandServerTests
 			Assert.Equal("Third", (string)JObject.Parse(Get(url + "/songs/current").Item2)["Song"]["Name"]);
 			UnityEngine.Object.Destroy(go);
 			EngineLoop.Frame();
-			Assert.True(SpinWait.SpinUntil(() => { try { Get(url + "/songs/current"); return false; } catch (AggregateException) { return true; } }, 5000), "server still answers");
+			Assert.True(Poll(() => { Get(url + "/songs/current"); return false; }, true), "server still answers");
 		}
 		finally
 		{
