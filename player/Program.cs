@@ -6,7 +6,7 @@
 // --launch [N] (then presses the hub's launch button, at each of the first N visits to the hub; 1 without N), --at SECONDS KEY (presses a key at that
 // time), --screen SECONDS (prints the texts and the buttons that show on the screen at that time),
 // --click SECONDS NAME[#N] (clicks the button of that name or label, the N-th of them that shows), --type SECONDS TEXT (types
-// the text on the keyboard).
+// the text on the keyboard), --host NAME=http://127.0.0.1:PORT (the engine's WWW sends that host's requests to the address given).
 // Every argument is also passed on to the game's command line.
 using System;
 using System.IO;
@@ -52,6 +52,11 @@ public static class Program
 				string text = args[i + 2];
 				EngineLoop.Schedule(Seconds(args[i + 1]), () => Input.inputString = text);
 				i += 2;
+			}
+			else if (args[i] == "--host" && i + 1 < args.Length && args[i + 1].Contains('='))
+			{
+				string[] host = args[++i].Split('=', 2);
+				WWW.hosts[host[0]] = host[1];
 			}
 			else if (args[i] == "--folder" && i + 1 < args.Length)
 			{

@@ -51,6 +51,7 @@ namespace GameServer
 					case "/shield/upload_yash.php": return UploadYash(r);
 					case "/api/yashgen": return YashGen(r);
 				}
+				if (r.Path.StartsWith("/profiles/")) return Profile(ULong(r.Path.Split('/')[2]));
 				return Reply.Text("not found", "text/plain; charset=utf-8", 404);
 			}
 		}
@@ -144,6 +145,15 @@ namespace GameServer
 			if (r["email"] != null) a.Email = r["email"];
 			store.Save();
 			return Xml(new XElement("account", UserElement(a)));
+		}
+
+		// The community profile page (/profiles/<id>/?xml=1) that SteamUserFriends reads: the name and account standing; no
+		// location, which no account here holds, so the game takes the region from the language.
+		Reply Profile(ulong steamid)
+		{
+			Account a = store.AccountOf(steamid);
+			if (a == null) return Reply.Text("not found", "text/plain; charset=utf-8", 404);
+			return Xml(new XElement("profile", new XElement("steamID", Clean(a.Username)), new XElement("isLimitedAccount", 0)));
 		}
 
 		// Fetches a song's boards (title, artist, duration, mode by source or modeid), stores a comment, or with "score" submits a ride first.

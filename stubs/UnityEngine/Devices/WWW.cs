@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine's WWW and WWWForm: real requests over HttpClient and file://, finished inside the constructor.
+// Stand-in for the Unity engine's WWW and WWWForm: real requests over HttpClient and file://, finished inside the constructor;
+// a host named in WWW.hosts is reached at the address given there.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,6 +15,8 @@ namespace UnityEngine
 	{
 		static readonly HttpClient client = new HttpClient(new SocketsHttpHandler { AutomaticDecompression = DecompressionMethods.All, ConnectTimeout = TimeSpan.FromSeconds(3) }) { Timeout = TimeSpan.FromSeconds(30) };
 		byte[] data = new byte[0];
+		// Host name -> address on this machine ("http://127.0.0.1:PORT") that the player's --host flag sends that host's requests to.
+		public static readonly Dictionary<string, string> hosts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
 		public string url { get; private set; }
 		public string error { get; private set; }
@@ -48,6 +51,8 @@ namespace UnityEngine
 					else error = "Couldn't open file " + path;
 					return;
 				}
+				var uri = new Uri(url);
+				if (hosts.TryGetValue(uri.Host, out string to)) url = to.TrimEnd('/') + uri.PathAndQuery;
 				var request = new HttpRequestMessage(postData == null ? HttpMethod.Get : HttpMethod.Post, url);
 				if (postData != null)
 				{
