@@ -214,4 +214,20 @@ public class OnlineTests : IDisposable
 			Assert.DoesNotContain("\nException:", output);
 		}
 	}
+
+	// With the profile host pointed at the server, the ride's board row shows the rider's name, and the region worked out from
+	// the language (no location: english gives 400) is sent to the server's account.
+	[Fact]
+	public void HostFlagGivesBoardRowsTheRidersNameAndTheAccountItsRegion()
+	{
+		string dir = PlayerRun.NewFolder(), song = Path.Combine(dir, "Named Tune.wav");
+		using (var server = new StandInServer("--data", dir, "--sotd", "Daily|Nobody|6000|file:///nowhere.wav"))
+		{
+			Net.Wav(song, 4f);
+			string output = PlayerRun.Run(dir, "+noperformancetest", "+baseurl", server.Url, "--host", "steamcommunity.com=" + server.Url,
+				"--song", song, "--launch", "--seconds", "20", "--screen", "19");
+			Assert.Contains("Text_Username: " + Steamworks.SteamFriends.GetPersonaName(), output);
+			Assert.Contains("\"RegionId\":400", File.ReadAllText(Path.Combine(dir, "state.json")));
+		}
+	}
 }
