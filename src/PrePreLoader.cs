@@ -31,7 +31,7 @@ public class PrePreLoader : MonoBehaviour {
             File.WriteAllText("MoreFolders.json", JsonConvert.SerializeObject(new List<MoreFoldersItem>()));
         }
 
-        // Pairs name= and path= lines by position and stores each full line, prefix included, with
+        // Pairs name= and path= lines by position and stores each name and path, prefix dropped, with
         // Position -1. Nothing is migrated unless the counts match. The old file is deleted
         // afterwards, so this runs only once.
         if (File.Exists("moreFolders.txt")) //old style
@@ -46,8 +46,8 @@ public class PrePreLoader : MonoBehaviour {
                 {
                     old.Add(new MoreFoldersItem
                     {
-                        Name = names[i],
-                        Path = folders[i],
+                        Name = names[i].Substring(5),
+                        Path = folders[i].Substring(5),
                         Position = -1
                     });
                 }

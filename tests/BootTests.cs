@@ -4,19 +4,20 @@ using Xunit;
 
 public class BootTests
 {
+	// The migrated folder is a song folder: Autofind Music, switched on in the options, adds its song.
 	[Fact]
-	public void BootMigratesOldFolderListAndLoadsTitle()
+	public void BootMigratesOldFolderListAndAutofindScansIt()
 	{
-		string dir = PlayerRun.NewFolder();
-		File.WriteAllLines(Path.Combine(dir, "moreFolders.txt"), new[] { "name=Music", "path=/music", "name=Other", "path=/other" });
-		string output = PlayerRun.Run(dir, "+noperformancetest", "--frames", "5");
-		Assert.Contains("Loading scene PreTitleScreen", output);
+		string dir = PlayerRun.NewFolder(), music = Path.Combine(dir, "music");
+		Directory.CreateDirectory(music);
+		Net.Wav(Path.Combine(music, "Old Tune.wav"), 3f);
+		File.WriteAllLines(Path.Combine(dir, "moreFolders.txt"), new[] { "name=Other", "path=/other", "name=Music", "path=" + music });
+		string output = PlayerRun.Run(dir, "+noperformancetest", "--seconds", "9", "--click", "7", "5.Options", "--click", "8", "Autofind Music");
 		Assert.False(File.Exists(Path.Combine(dir, "moreFolders.txt")));
 		JArray folders = JArray.Parse(File.ReadAllText(Path.Combine(dir, "MoreFolders.json")));
-		Assert.Equal(2, folders.Count);
-		Assert.Equal("name=Other", (string)folders[1]["Name"]);
-		Assert.Equal("path=/other", (string)folders[1]["Path"]);
-		Assert.Contains("Player stopped", output);
+		Assert.Equal("Music", (string)folders[1]["Name"]);
+		Assert.Equal(music, (string)folders[1]["Path"]);
+		Assert.Contains("song scan done, 1 songs added", output);
 	}
 
 	[Fact]
