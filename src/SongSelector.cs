@@ -1,13 +1,14 @@
 /*
  * The song browser's folder view. It starts at the song folders, lists a folder's subfolders and then
  * its songs, and keeps the folders opened on the way as history tabs (tab 0 is the list of song
- * folders). Picking a folder opens it, picking a song selects it; back goes up one folder and a
- * history tab jumps back to that level. While enabled it is registered with UIGlobals, which routes
- * the browser's back buttons and list clicks here. sampleSongsOnly and songChoiceOnly are the demo
- * restrictions that other objects read.
+ * folders and one entry that lists the favourite songs). Picking a folder opens it, picking a song
+ * selects it; back goes up one folder and a history tab jumps back to that level. While enabled it is
+ * registered with UIGlobals, which routes the browser's back buttons and list clicks here.
+ * sampleSongsOnly and songChoiceOnly are the demo restrictions that other objects read.
  */
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 
 public class SongSelector : MonoBehaviour
@@ -19,6 +20,7 @@ public class SongSelector : MonoBehaviour
 	public GameObject listItemPrefab;
 	public List<string> history = new List<string>();
 	public List<string> entries = new List<string>();
+	const string favorites = "Favorites";
 
 	void OnEnable()
 	{
@@ -37,7 +39,10 @@ public class SongSelector : MonoBehaviour
 		if (history.Count == 0)
 		{
 			entries.AddRange(SongBrowser_FileSystem.GetRootFolders());
+			entries.Add(favorites);
 		}
+		else if (history[history.Count - 1] == favorites)
+			entries.AddRange(ASDatabase.instance.GetFavoriteSongs(int.MaxValue, true).Select(s => s.Path));
 		else
 		{
 			string folder = history[history.Count - 1];
@@ -60,7 +65,7 @@ public class SongSelector : MonoBehaviour
 		if (index < 0 || index >= entries.Count)
 			return;
 		string entry = entries[index];
-		if (Directory.Exists(entry))
+		if (Directory.Exists(entry) || entry == favorites)
 		{
 			history.Add(entry);
 			ShowCurrentFolder();

@@ -121,6 +121,26 @@ public class HubTests
 		Assert.Equal("Typed Tune", UnityEngine.Object.FindObjectOfType<SongSelector_SongPane>().results.Single().Name);
 	}
 
+	// A favourite is listed under the song browser's Favorites entry and picked from there like a folder's song.
+	[Fact]
+	public void FavouritePickedFromTheSongBrowser() { InFreshGames(nameof(PickFavourite)); }
+	static void PickFavourite(string dir)
+	{
+		BootToHub(dir);
+		foreach (string name in new[] { "Fav Tune", "Other Tune" })
+		{
+			Net.Wav(Path.Combine(dir, name + ".wav"), 3f);
+			Music.Instance.SetCurrentSong(Music.Instance.GetSongWithMetaData(Path.Combine(dir, name + ".wav")));
+			Net.Until(() => !SongLoader.busy);
+			if (name == "Fav Tune") ASDatabase.instance.AddSongToFavorites(Music.Instance.GetCurrentSong());
+		}
+		Click(Find<UIButton>("BrowseButton"));
+		Click(Row("Favorites"));
+		Click(Row("Fav Tune.wav"));
+		Assert.Equal("Fav Tune", Music.Instance.GetCurrentSong().Name);
+	}
+	static UIListItem Row(string text) { return UnityEngine.Object.FindObjectsOfType<UIListItem>().Single(r => r.GetComponentInChildren<GUIText>().text == text); }
+
 	[Fact]
 	public void SettingsSavedAreReadBackAfterRestart() { InFreshGames(nameof(ChangeSettings), nameof(SettingsReadBack)); }
 	static void ChangeSettings(string dir)
