@@ -3,7 +3,7 @@
  * instead). The chosen tab is static, so it outlives the panel. The boards are the LeaderboardBoard
  * children named boardpublic, boardregion and boardfriends (score universes 0, 5 and 1): the one for
  * the chosen tab is shown and rebuilt when a tab is picked, when a new song's board rolls in and when
- * fetched scores arrive; the others are hidden.
+ * fetched scores arrive (a frame later, once the fetch is no longer busy); the others are hidden.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -68,7 +68,7 @@ public class Leaderboard : MonoBehaviour
 
 	void OnFetchedUpdatedLeaderboards(List<LeaderboardBoard.LeaderboardEntry> publicScores, List<LeaderboardBoard.LeaderboardEntry> regionScores, List<LeaderboardBoard.LeaderboardEntry> friendScores)
 	{
-		RebuildBoards();
+		Invoke("RebuildBoards", 0f);
 	}
 
 	static tab TabOfBoard(string boardName)
