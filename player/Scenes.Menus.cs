@@ -101,6 +101,8 @@ public static partial class Scenes
 			Label(Button(p, "OK", dialog, "ConfirmOK").gameObject, "OKText", GUITextCoach.BroadcastType.SetText2);
 			Label(Button(p, "Cancel", dialog, "ConfirmCancel").gameObject, "CancelText", GUITextCoach.BroadcastType.SetText3);
 		};
+		// The cheat report's confirm dialog shows the flagged ride's shape too.
+		Resources.Prefabs["Modal_Dialog_CheatReport"] = p => { Resources.Prefabs["Modal_Dialog"](p); Drawn(p, "RideShape", typeof(TextureSetter)); };
 		Resources.Prefabs["DemoSotdNag_Popup"] = p =>
 		{
 			DemoSongNagPopup nag = p.AddComponent<DemoSongNagPopup>();
