@@ -390,6 +390,15 @@ public static partial class Scenes
 			b.textInput.SetActive(false);
 		}
 		social.dethroneListItem = Button<UIListItem>(go, "DethroneListItem", null, "");
+		// A dethrone row: its frame, the song and mode graphics, the rival's avatar, the video button, the song (SetText2)
+		// and rival (SetText3) texts, and the button that loads the row's song and mode.
+		GameObject row = social.dethroneListItem.gameObject;
+		row.AddComponent<UIFrameCoach>().insiderChild = Node(row, "Inside");
+		foreach (string n in new[] { "SongGraphic", "ModeGraphic", "Avatar" }) Drawn(row, n);
+		Button(row, "youtubeButton", null, "");
+		Label(row, "SongName", GUITextCoach.BroadcastType.SetText2);
+		Label(row, "Rival", GUITextCoach.BroadcastType.SetText3);
+		Button<UIListButton>(row, "LoadButton", null, "");
 		social.dethronesUIList = Node(go, "DethronesList", typeof(UIScrollList), typeof(UIGamepadCompass)).GetComponent<UIScrollList>();
 		social.challengesUIList = Node(go, "ChallengesList", typeof(UIScrollList), typeof(UIGamepadCompass)).GetComponent<UIScrollList>();
 	}
