@@ -238,8 +238,8 @@ public static partial class Scenes
 		});
 	}
 
-	// The nav frame: top tabs (hub, options with the discord button made beside it, exit), the bottom bar with the launch
-	// button, mode and skin texts, the busy spinner and the scene fader.
+	// The nav frame: top tabs (hub, songs and scores browser, options with the discord button made beside it, exit), the
+	// bottom bar with the launch button, mode and skin texts, the busy spinner and the scene fader.
 	static void NavFramePrefab(GameObject root)
 	{
 		GameObject frame = Node(root, "NavFrame");
@@ -247,14 +247,14 @@ public static partial class Scenes
 		nav.isTop = true;
 		nav.leftPanel = Node(frame, "TopPanel");
 		var tabs = new List<GUITextCoach>();
-		foreach (var tab in new[] { ("1.Hub", "GoToScene_HUB"), ("5.Options", "Clicked_Options"), ("6.Exit", "GoToScene_Exit") })
+		foreach (var tab in new[] { ("1.Hub", "GoToScene_HUB"), ("2.Songs", "GoToScene_SongBrowser"), ("5.Options", "Clicked_Options"), ("6.Exit", "GoToScene_Exit") })
 		{
 			UIButton b = Button(nav.leftPanel, tab.Item1, nav, tab.Item2);
 			tabs.Add(b.gameObject.AddComponent<GUITextCoach>());
 		}
 		nav.topTabs = tabs.ToArray();
 		nav.subTexts = new GUITextCoach[0];
-		nav.settingsCompass = tabs[1].GetComponent<UIGamepadCompass>();
+		nav.settingsCompass = tabs[2].GetComponent<UIGamepadCompass>();
 		nav.topGameplayHideObjects = new[] { Node(frame, "TopDecoration"), Node(frame, "TopObjects") };
 		nav.bottomPanel = Node(frame, "BottomBar");
 		GameObject bottomBackground = Drawn(nav.bottomPanel, "BottomBarBackground");

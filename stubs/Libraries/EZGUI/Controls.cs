@@ -222,7 +222,17 @@ public partial class UIScrollList : MonoBehaviour
 {
 	public float scrollWheelFactor = 100f;
 	public UISlider slider;
-	readonly List<IUIListObject> items = new List<IUIListObject>();
+	// The item list is not copied by Instantiate, as in the engine: a clone (a new instance id) starts its own.
+	List<IUIListObject> itemList;
+	int itemListOf;
+	List<IUIListObject> items
+	{
+		get
+		{
+			if (itemListOf != GetInstanceID()) { itemList = new List<IUIListObject>(); itemListOf = GetInstanceID(); }
+			return itemList;
+		}
+	}
 	float scrollPos;
 
 	public int Count
