@@ -214,4 +214,63 @@ public class OnlineTests : IDisposable
 			Assert.DoesNotContain("\nException:", output);
 		}
 	}
+
+	// The server's state: the local user's ride of the song (title, length in ms) with the mono mode, and a rival's
+	// dethrone of it.
+	static string ServerData(string title, int ms)
+	{
+		string dir = PlayerRun.NewFolder();
+		ulong me = 76561197970265729UL, rival = 76561197960000002UL;
+		var history = new byte[12];
+		Buffer.BlockCopy(new[] { 0f, 500f, 1000f }, 0, history, 0, 12);
+		File.WriteAllText(Path.Combine(dir, "state.json"), System.Text.Json.JsonSerializer.Serialize(new
+		{
+			Accounts = new[] { new { SteamId = rival, UserId = 1, Username = "Rival Rider" } },
+			Songs = new[] { new { Id = 1, Title = title, Artist = "", DurationMs = ms } },
+			Modes = new[] { new { Id = 1, Source = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "content", "mods", "mono", "mono.lua")), Name = "mono" } },
+			Rides = new[] { new { SongId = 1, ModeId = 1, SteamId = me, Score = 1000, Shape = Convert.ToBase64String(new byte[256]), ScoreHistory = Convert.ToBase64String(history), When = DateTime.UtcNow } },
+			Alerts = new[] { new { To = me, From = rival, Type = 0, SongId = 1, ModeId = 1, When = DateTime.UtcNow } },
+		}));
+		return dir;
+	}
+
+	// A comment typed on the user's row of the hub's board is sent, and the board shows the fetched rows with it.
+	[Fact]
+	public void ACommentOnTheBoardShowsWithTheFetchedRows()
+	{
+		using (var server = new StandInServer("--data", ServerData("Board Tune", 4000)))
+		{
+			string dir = PlayerRun.NewFolder(), song = Path.Combine(dir, "Board Tune.wav");
+			Net.Wav(song, 4f);
+			string output = PlayerRun.Run(dir, "+noperformancetest", "+baseurl", server.Url, "--song", song, "--seconds", "13",
+				"--click", "8", "COMMENT Button", "--type", "9", "Nice ride", "--at", "10", "Return", "--screen", "12");
+			string screen = output.Substring(output.IndexOf("Player: screen at"));
+			Assert.Contains("Text: Nice ride", screen);
+			Assert.DoesNotContain("Loading...", screen);
+		}
+	}
+
+	// The hub's Dethrones tab lists the rival's dethrone.
+	[Fact]
+	public void DethronesTabListsTheRivalsDethrone()
+	{
+		using (var server = new StandInServer("--data", ServerData("Lost Tune", 4000)))
+		{
+			string output = PlayerRun.Run(PlayerRun.NewFolder(), "+noperformancetest", "+baseurl", server.Url, "--seconds", "11", "--click", "8", "DethronesTab", "--screen", "10");
+			Assert.Contains("Rival: Rival Rider dethroned you!", output);
+			Assert.DoesNotContain("\nException:", output);
+		}
+	}
+
+	// The nav frame's songs tab opens the songs-and-scores browser, whose popular board keeps its rows beside the others.
+	[Fact]
+	public void SongsTabOpensTheBrowserWithThePopularBoardsRows()
+	{
+		using (var server = new StandInServer("--data", ServerData("Popular Tune", 4000)))
+		{
+			string output = PlayerRun.Run(PlayerRun.NewFolder(), "+noperformancetest", "+baseurl", server.Url, "--seconds", "14",
+				"--click", "8", "2.Songs", "--click", "11", "PopularTab", "--screen", "13");
+			Assert.Contains("SetText: Popular Tune", output.Substring(output.IndexOf("Player: screen at")));
+		}
+	}
 }
