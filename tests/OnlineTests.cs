@@ -242,8 +242,8 @@ public class OnlineTests : IDisposable
 		{
 			string dir = PlayerRun.NewFolder(), song = Path.Combine(dir, "Board Tune.wav");
 			Net.Wav(song, 4f);
-			string output = PlayerRun.Run(dir, "+noperformancetest", "+baseurl", server.Url, "--song", song, "--seconds", "13",
-				"--click", "8", "COMMENT Button", "--type", "9", "Nice ride", "--at", "10", "Return", "--screen", "12");
+			string output = PlayerRun.Run(dir, "+noperformancetest", "+baseurl", server.Url, "--song", song, "--seconds", "15",
+				"--click", "10", "COMMENT Button", "--type", "11", "Nice ride", "--at", "12", "Return", "--screen", "14");
 			string screen = output.Substring(output.IndexOf("Player: screen at"));
 			Assert.Contains("Text: Nice ride", screen);
 			Assert.DoesNotContain("Loading...", screen);
