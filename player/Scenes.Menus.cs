@@ -101,6 +101,8 @@ public static partial class Scenes
 			Label(Button(p, "OK", dialog, "ConfirmOK").gameObject, "OKText", GUITextCoach.BroadcastType.SetText2);
 			Label(Button(p, "Cancel", dialog, "ConfirmCancel").gameObject, "CancelText", GUITextCoach.BroadcastType.SetText3);
 		};
+		// The cheat report's confirm dialog shows the flagged ride's shape too.
+		Resources.Prefabs["Modal_Dialog_CheatReport"] = p => { Resources.Prefabs["Modal_Dialog"](p); Drawn(p, "RideShape", typeof(TextureSetter)); };
 		Resources.Prefabs["DemoSotdNag_Popup"] = p =>
 		{
 			DemoSongNagPopup nag = p.AddComponent<DemoSongNagPopup>();
@@ -236,8 +238,8 @@ public static partial class Scenes
 		});
 	}
 
-	// The nav frame: top tabs (hub, options with the discord button made beside it, exit), the bottom bar with the launch
-	// button, mode and skin texts, the busy spinner and the scene fader.
+	// The nav frame: top tabs (hub, songs and scores browser, options with the discord button made beside it, exit), the
+	// bottom bar with the launch button, mode and skin texts, the busy spinner and the scene fader.
 	static void NavFramePrefab(GameObject root)
 	{
 		GameObject frame = Node(root, "NavFrame");
@@ -245,14 +247,14 @@ public static partial class Scenes
 		nav.isTop = true;
 		nav.leftPanel = Node(frame, "TopPanel");
 		var tabs = new List<GUITextCoach>();
-		foreach (var tab in new[] { ("1.Hub", "GoToScene_HUB"), ("5.Options", "Clicked_Options"), ("6.Exit", "GoToScene_Exit") })
+		foreach (var tab in new[] { ("1.Hub", "GoToScene_HUB"), ("2.Songs", "GoToScene_SongBrowser"), ("5.Options", "Clicked_Options"), ("6.Exit", "GoToScene_Exit") })
 		{
 			UIButton b = Button(nav.leftPanel, tab.Item1, nav, tab.Item2);
 			tabs.Add(b.gameObject.AddComponent<GUITextCoach>());
 		}
 		nav.topTabs = tabs.ToArray();
 		nav.subTexts = new GUITextCoach[0];
-		nav.settingsCompass = tabs[1].GetComponent<UIGamepadCompass>();
+		nav.settingsCompass = tabs[2].GetComponent<UIGamepadCompass>();
 		nav.topGameplayHideObjects = new[] { Node(frame, "TopDecoration"), Node(frame, "TopObjects") };
 		nav.bottomPanel = Node(frame, "BottomBar");
 		GameObject bottomBackground = Drawn(nav.bottomPanel, "BottomBarBackground");
@@ -388,6 +390,15 @@ public static partial class Scenes
 			b.textInput.SetActive(false);
 		}
 		social.dethroneListItem = Button<UIListItem>(go, "DethroneListItem", null, "");
+		// A dethrone row: its frame, the song and mode graphics, the rival's avatar, the video button, the song (SetText2)
+		// and rival (SetText3) texts, and the button that loads the row's song and mode.
+		GameObject row = social.dethroneListItem.gameObject;
+		row.AddComponent<UIFrameCoach>().insiderChild = Node(row, "Inside");
+		foreach (string n in new[] { "SongGraphic", "ModeGraphic", "Avatar" }) Drawn(row, n);
+		Button(row, "youtubeButton", null, "");
+		Label(row, "SongName", GUITextCoach.BroadcastType.SetText2);
+		Label(row, "Rival", GUITextCoach.BroadcastType.SetText3);
+		Button<UIListButton>(row, "LoadButton", null, "");
 		social.dethronesUIList = Node(go, "DethronesList", typeof(UIScrollList), typeof(UIGamepadCompass)).GetComponent<UIScrollList>();
 		social.challengesUIList = Node(go, "ChallengesList", typeof(UIScrollList), typeof(UIGamepadCompass)).GetComponent<UIScrollList>();
 	}
