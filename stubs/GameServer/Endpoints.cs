@@ -368,7 +368,7 @@ namespace GameServer
 				if (s.StreamUrl != "" && !s.StreamUrl.StartsWith("youtube:", StringComparison.OrdinalIgnoreCase))
 				{
 					root.Add(new XElement("Song", new XElement("Name", Clean(s.Title)), new XElement("artist", new XElement("Name", Clean(s.Artist))),
-						new XElement("Path", Clean(s.StreamUrl)), new XElement("specialPath", Clean(s.StreamUrl)), new XElement("DurationSeconds", s.DurationMs / 1000f),
+						new XElement("Path", "sc:" + Clean(s.StreamUrl)), new XElement("specialPath", Clean(s.StreamUrl)), new XElement("DurationSeconds", s.DurationMs / 1000f),
 						new XElement("durationMilliseconds", (uint)Math.Max(0, s.DurationMs)), new XElement("Link", Clean(s.LinkUrl)), new XElement("pictureUrl", Clean(s.ImageUrl))));
 				}
 				var board = new XElement("Leaderboard", new XElement("songName", Clean(s.Title)), new XElement("artistName", Clean(s.Artist)), new XElement("songDurationMS", s.DurationMs));
