@@ -76,7 +76,7 @@ public class GameplayLauncher : MonoBehaviour {
 		}
 		SteamAchievements.currentSongIsSOTD = false;
 		SteamAchievements.currentSongNameHash = null;
-		if(Radio.radioSongs != null && curSong.Link == Radio.radioSongs[0].Link){
+		if(Radio.radioSongs != null && Radio.radioSongs.Count > 0 && curSong.Link == Radio.radioSongs[0].Link){
 			SteamAchievements.currentSongIsSOTD = true;
 		}
 		SteamAchievements.currentSongNameHash = ASDatabase.GetImageHash(System.Text.Encoding.UTF8.GetBytes(curSong.Name));

@@ -350,7 +350,7 @@ public class HubCard : MonoBehaviour
                 heading.SetTheText("SONG OF THE DAY");
 
                 portraitSong_ = sotdHistory[0].song;
-                if (!string.IsNullOrEmpty(portraitSong_.Link) && portraitSong_.Path.ToLower().Contains("youtube:"))
+                if (portraitSong_ != null && !string.IsNullOrEmpty(portraitSong_.Link) && portraitSong_.Path.ToLower().Contains("youtube:"))
                 {
                     string youtubeID = portraitSong_.Path.Substring(youtubeIdentifier.Length);
                     if (!SocialContent.freshYoutubeMetadataSongs.ContainsKey(youtubeID))
@@ -378,6 +378,16 @@ public class HubCard : MonoBehaviour
 
                         LeaderboardData.instance.setSong(portraitSong_.Path, portraitSong_.artist.Name, portraitSong_.Name, (int)portraitSong_.durationMilliseconds, ModeSelect.GetCurrentMode().dir.Name, ModeSelect.liveCode, 11, null, portraitSong_.Link);
                     }
+                }
+                else if (portraitSong_ != null)
+                {
+                    // a song of the day that the library holds
+                    songContent.topText.SetTheText(portraitSong_.artist.Name);
+                    songContent.bottomText.SetTheText(portraitSong_.Name);
+                    yield return StartCoroutine(SongSelector_SongPane.SongSelected(portraitSong_, false));
+                    portraitSongTitleArtist = portraitSong_.Name + portraitSong_.artist.Name;
+                    portraitSong = portraitSong_;
+                    LeaderboardData.instance.setSong(portraitSong_.Path, portraitSong_.artist.Name, portraitSong_.Name, (int)portraitSong_.durationMilliseconds, ModeSelect.GetCurrentMode().dir.Name, ModeSelect.liveCode, 11, null, portraitSong_.Link);
                 }
 
             }
