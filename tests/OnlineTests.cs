@@ -214,4 +214,25 @@ public class OnlineTests : IDisposable
 			Assert.DoesNotContain("\nException:", output);
 		}
 	}
+
+	// A song of the day without a stream URL, which the library holds, shows in the hub at the start though another song was ridden
+	// since: the free version (the demo's last ride used on the other song) refuses the other song and rides the song of the day.
+	[Fact]
+	public void FreeVersionRidesTheLibrarysSongOfTheDayFromTheHubAndRefusesAnother()
+	{
+		using (var server = new StandInServer("--sotd", "Daily Tune||6000"))
+		{
+			string dir = PlayerRun.NewFolder(), daily = Path.Combine(dir, "Daily Tune.wav"), other = Path.Combine(dir, "Other Tune.wav");
+			Net.Wav(daily, 6f);
+			Net.Wav(other, 6f);
+			File.WriteAllText(Path.Combine(dir, "playerprefs.txt"), "specialpurpose\ti3\n");
+			PlayerRun.Run(dir, "+noperformancetest", "+baseurl", server.Url, "--song", daily, "--seconds", "4");
+			PlayerRun.Run(dir, "+noperformancetest", "+baseurl", server.Url, "--song", other, "--launch", "--seconds", "7");
+			string output = PlayerRun.Run(dir, "+noperformancetest", "+baseurl", server.Url, "--song", other, "--launch", "--screen", "10",
+				"--click", "11", "Launch", "--click", "16", "SoloButton", "--seconds", "26");
+			Assert.Contains("shall not pass", output);
+			Assert.Contains("Heading: SONG OF THE DAY", output);
+			Assert.Contains("sending score. title:Daily Tune", output);
+		}
+	}
 }
