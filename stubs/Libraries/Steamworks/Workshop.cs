@@ -357,7 +357,7 @@ namespace Steamworks
 			}
 			List<ulong> ids = q.list == EUserUGCList.k_EUserUGCList_Subscribed ? Workshop.Subscribed() : Workshop.Items();
 			List<SteamUGCDetails_t> all = ids.Select(Workshop.Details)
-				.Where(d => q.list == EUserUGCList.k_EUserUGCList_Subscribed || (uint)d.m_ulSteamIDOwner == q.account)
+				.Where(d => d.m_eResult == EResult.k_EResultOK && (q.list == EUserUGCList.k_EUserUGCList_Subscribed || (uint)d.m_ulSteamIDOwner == q.account))
 				.OrderByDescending(d => d.m_rtimeUpdated).ToList();
 			q.results = all.Skip((int)(q.page - 1) * PageSize).Take(PageSize).ToList();
 			return Dispatcher.Complete(new SteamUGCQueryCompleted_t { m_handle = handle, m_eResult = EResult.k_EResultOK, m_unNumResultsReturned = (uint)q.results.Count, m_unTotalMatchingResults = (uint)all.Count });
