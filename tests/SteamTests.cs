@@ -101,9 +101,9 @@ public class SteamTests : IDisposable
 		Assert.Equal(new[] { "/.as2ignore", "/mymod.lua", "/sub/a.txt", "/uigraphic.jpg" },
 			Directory.GetFiles(got, "*", SearchOption.AllDirectories).Select(f => f.Substring(got.Length)).OrderBy(f => f, StringComparer.Ordinal));
 
+		// Pressed until the workshop takes it: it ignores the press while it still checks for the default subscriptions, which the stand-in does not hold.
 		busy = true;
-		SteamWorkshop.instance.UnsubscribeContent(false, got, "mymod");
-		EngineLoop.Run(() => !busy, 600);
+		EngineLoop.Run(() => { if (busy) SteamWorkshop.instance.UnsubscribeContent(false, got, "mymod"); return !busy; }, 600);
 		Messenger<int>.RemoveListener("HideBusyAnimation", idle);
 		Assert.DoesNotContain(id, Workshop.Subscribed());
 	}
