@@ -215,6 +215,12 @@ public static partial class Scenes
 		MinimapTexture minimap = R<MinimapTexture>(null, "Minimap", typeof(MeshRenderer));
 		minimap.displayOnStart = false;
 		minimap.lineMaterial = new Material(Shader.Find("Unlit/Transparent"));
+		MinimapMarker marker = R<MinimapMarker>(minimap.gameObject, "MinimapMarker", typeof(GUITexture));
+		marker.minimap = minimap;
+		marker.surfer = surfer;
+		marker.surferTricks = tricks;
+		marker.jumpHeightScaler = 1f;
+		marker.lineMaterial = minimap.lineMaterial;
 
 		// the live scoreboard (the rider and the rivals, a row each) and the ride's sound effects
 		LiveScoreboard board = R<LiveScoreboard>(null, "LiveScoreboard");
@@ -244,6 +250,54 @@ public static partial class Scenes
 		PauseScreenManager pause = R<PauseScreenManager>(null, "PauseScreen");
 		pause.temporaryOnly = stats;
 		R<Pauser>(null, "Pauser").psm = pause;
+
+		// the training of a new player: popups with a text setter (the small one with yes/no buttons), the mission text
+		// and alert, pointers, button pictures and the multiplier display; the rails it hides with the traffic
+		TutorialPopups tutorial = R<TutorialPopups>(null, "TutorialPopups");
+		GameObject part(string name, params Type[] scripts) { return R(tutorial.gameObject, name, scripts); }
+		GameObject popup(string name)
+		{
+			GameObject p = part(name, typeof(TextSetter), typeof(OpenCloseEventManager));
+			p.GetComponent<TextSetter>().staticMessage = "";
+			Text(p, name + "Text");
+			return p;
+		}
+		GameObject button(GameObject parent, string name, string method)
+		{
+			UIButton b = R<UIButton>(parent, name, typeof(UIGamepadCompass), typeof(GUIText), typeof(GUITextCoach));
+			b.scriptWithMethodToInvoke = tutorial;
+			b.methodToInvoke = method;
+			return b.gameObject;
+		}
+		tutorial.popup = popup("Popup");
+		tutorial.popup_YesButton = button(tutorial.popup, "YesButton", "");
+		tutorial.popup_NoButton = button(tutorial.popup, "NoButton", "");
+		tutorial.popupBig = popup("PopupBig");
+		tutorial.closeButtonBig = button(tutorial.popupBig, "CloseButtonBig", "CloseBigPopup");
+		tutorial.missionText = R<SpriteText>(tutorial.gameObject, "MissionText");
+		tutorial.missionAlert = part("MissionAlert", typeof(GUIText), typeof(GUITextCoach), typeof(OpenCloseEventManager));
+		tutorial.minimapPointer = part("MinimapPointer");
+		tutorial.scorePointer = part("ScorePointer");
+		tutorial.wakeL_Pointer = part("WakeL_Pointer");
+		tutorial.wakeR_Pointer = part("WakeR_Pointer");
+		tutorial.AApic = part("AApic");
+		tutorial.howToJumpImage = Shape(tutorial.gameObject, "HowToJumpImage").gameObject;
+		tutorial.buttonBlueImage = Shape(tutorial.gameObject, "ButtonBlueImage").gameObject;
+		tutorial.buttonRedImage = Shape(tutorial.gameObject, "ButtonRedImage").gameObject;
+		tutorial.buttonGreenImage = Shape(tutorial.gameObject, "ButtonGreenImage").gameObject;
+		tutorial.buttonYellowImage = Shape(tutorial.gameObject, "ButtonYellowImage").gameObject;
+		tutorial.multiplierDisplay = part("MultiplierDisplay", typeof(MeshFilter), typeof(MeshRenderer), typeof(OpenCloseEventManager));
+		tutorial.multiplierDisplayTrack = part("MultiplierDisplayTrack");
+		tutorial.trickHUD = tutorial.trickHUDManager = hudManager;
+		tutorial.trafficManager = traffic;
+		Chainspans rails = R<Chainspans>(null, "Chainspans", typeof(MeshFilter), typeof(MeshRenderer));
+		rails.trafficManager = traffic;
+		rails.surfer1 = surfer;
+		rails.puzzle = puzzle;
+		rails.beatflashes = R<BeatFlashes>(null, "BeatFlashes");
+		tutorial.chainspans = rails;
+		tutorial.psm = pause;
+		pause.tutorialPopups = tutorial;
 		LobbyUI lobby = R<LobbyUI>(null, "Lobby");
 		lobby.HowToPlay = R(lobby.gameObject, "HowToPlay");
 		lobby.HowToPlay_SteamBrowser = R(lobby.gameObject, "HowToPlay_SteamBrowser");
@@ -276,8 +330,8 @@ public static partial class Scenes
 		CodeEditor editor = lua.GetComponent<CodeEditor>();
 		editor.controller = lua;
 		editor.outputMarker = R(lua.gameObject, "OutputMarker");
-		editor.outputText = R(lua.gameObject, "OutputText");
-		editor.outputTextMod = R(lua.gameObject, "OutputTextMod");
+		editor.outputText = R(lua.gameObject, "OutputText", typeof(GUIText), typeof(GUITextCoach));
+		editor.outputTextMod = R(lua.gameObject, "OutputTextMod", typeof(GUIText), typeof(GUITextCoach));
 		editor.lobbyWebWindow = R(lua.gameObject, "LobbyWebWindow");
 		editor.skinDevOutputText = R(lua.gameObject, "SkinDevOutputText", typeof(GUIText), typeof(GUITextCoach));
 		WakeRide();

@@ -1284,6 +1284,7 @@ public partial class LuaMods : MonoBehaviour
         {
             Logger.LogError("LuaMod error: " + e.ToString());
             Messenger<string>.Broadcast("LuaModError", e.ToString(), MessengerMode.DONT_REQUIRE_LISTENER);
+            GameplaySettings(lua.NewTable());
         }
         LuaFunction lf = lua.GetFunction("Update");
         if (lf != null)
