@@ -146,11 +146,14 @@ end");
 		Assert.DoesNotMatch("LuaMod .*error", output);
 	}
 
-	// A mode that does not compile: the error is reported, the ride starts on the built track and the game scores it.
+	// A mode that does not compile: the error is reported, the ride starts on the built track with the default rules (traffic
+	// on, whatever the mode before left) and the game scores it.
 	[Fact]
 	public void BrokenModeReportsLuaModErrorAndTheRideGoesOn()
 	{
+		CharacterManager.Instance.useTraffic = false;
 		Launch("broken", "function OnRequestFinalScoring(\n  return 1\n", "plain", "");
+		Assert.True(CharacterManager.Instance.useTraffic);
 		Assert.Contains(errors, e => e.StartsWith("LuaModError: ") && e.Contains("broken.lua"));
 		Assert.DoesNotContain(errors, e => e.StartsWith("LuaSkinError"));
 		Assert.Contains(Highway.Instance.rings, r => Math.Abs(r.rotVector.y) > 1f);

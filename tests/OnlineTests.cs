@@ -207,7 +207,7 @@ public class OnlineTests : IDisposable
 	{
 		using (var server = new StandInServer("--sotd", "Daily|Nobody|6000|file:///nowhere.wav"))
 		{
-			string dir = PlayerRun.NewFolder(), song = Path.Combine(dir, "Rival Tune.wav");
+			string dir = PlayerRun.TrainedFolder(), song = Path.Combine(dir, "Rival Tune.wav");
 			Net.Wav(song, 6f);
 			string output = PlayerRun.Run(dir, "+noperformancetest", "+baseurl", server.Url, "--song", song, "--launch", "2", "--seconds", "31", "--screen", "26");
 			Assert.Contains("Text_Name: Personal Best", output.Substring(output.IndexOf("Player: screen at")));

@@ -73,7 +73,7 @@ public class PuzzleTests : IDisposable
 	[Fact]
 	public void PlayerRidesAndCollectsTheMatchesOfTheGridIntoTheScore()
 	{
-		string dir = PlayerRun.NewFolder();
+		string dir = PlayerRun.TrainedFolder();
 		string song = SongTests.WriteWav(Path.Combine(dir, "puzzle.wav"), SongTests.Noise(19f, t => t < 3 ? 0.05 : t < 15.5 && (t - 3) % 5 < 2.5 && t % 0.25 < 0.03 ? 0.9 : 0.3));
 		string output = PlayerRun.Run(dir, "+noperformancetest", "+baseurl", "http://127.0.0.1:9", "--song", song, "--launch", "--seconds", "50");
 		var matches = Regex.Matches(output, @"Puzzle: (\d+) matched blocks collected, (\d+) points");

@@ -12,6 +12,7 @@ public class RideTests : IDisposable
 	readonly bool youtube = CoherentYoutubeHandler.currentSongIsYoutube, blockRPC = Game.Instance.settings.blockRPC;
 	readonly ModeSelect.Mode mode = ModeSelect.selectedModeScript;
 	readonly string skin = RingDesignManager.selectedSkinRelativePath;
+	readonly bool trainingDone = Game.Instance.settings.basicTrainingDone;
 
 	public void Dispose()
 	{
@@ -20,6 +21,7 @@ public class RideTests : IDisposable
 		RingDesignManager.selectedSkinRelativePath = skin;
 		CoherentYoutubeHandler.currentSongIsYoutube = youtube;
 		Game.Instance.settings.blockRPC = blockRPC;
+		Game.Instance.settings.basicTrainingDone = trainingDone;
 		LobbyUI.inLobby = true;
 		Game.Instance.gameplayStarted = Game.Instance.gameIsRunning = false;
 		Time.timeScale = 1f;
@@ -37,7 +39,7 @@ public class RideTests : IDisposable
 	[Fact]
 	public void PlayerRidesAShortSongToItsEndAndPrintsTheFinalScore()
 	{
-		string dir = PlayerRun.NewFolder();
+		string dir = PlayerRun.TrainedFolder();
 		string output = PlayerRun.Run(dir, "+noperformancetest", "+baseurl", "http://127.0.0.1:9", "--song", Song(dir, 7), "--launch", "--seconds", "25");
 		string[] steps = { "Loading scene GameplayTricky", "Ride built: ", "Player: pressing SoloButton", "PLAYPLAYPLAYPLAY", "sending SongEnded message", "Final score: ", "going to Hub from Game.cs", "Loading scene Hub" };
 		int at = 0;
@@ -77,6 +79,7 @@ public class RideTests : IDisposable
 		Music.Instance.SetCurrentSong(new Song(Song(dir, seconds)));
 		CoherentYoutubeHandler.currentSongIsYoutube = false;	// as SongLoader sets it for a song file
 		Game.Instance.settings.blockRPC = true;	// no mode picked for Discord's presence
+		Game.Instance.settings.basicTrainingDone = true;	// no training hides the traffic
 		SongSync.SkinPlayDelay = 0.2f;
 		Scenes.Register();
 		LuaMods.instance = ((GameObject)UnityEngine.Object.Instantiate(Resources.Load("LuaMods"))).GetComponent<LuaMods>();	// as UIGamepadManager makes it

@@ -15,6 +15,18 @@ public static class PlayerRun
 		return dir;
 	}
 
+	// A folder whose player has done the training (settings.bin says so), so no training hides the traffic of a ride.
+	public static string TrainedFolder()
+	{
+		string dir = NewFolder(), user = Path.Combine(dir, "persistent", "user");
+		var settings = new Game.Settings();
+		settings.reset();
+		settings.basicTrainingDone = true;
+		Directory.CreateDirectory(user);
+		File.WriteAllBytes(Path.Combine(user, "settings.bin"), settings.serialize());
+		return dir;
+	}
+
 	// Starts player.dll with the given arguments in the folder and returns what it printed.
 	public static string Run(string folder, params string[] args)
 	{

@@ -159,6 +159,15 @@ public class TutorialGhostTests : IDisposable
 		Messenger<int, float>.Broadcast("PlayerLandedFromDistanceTime", 40, 3f);
 	}
 
+	// From the player: a new player's first ride starts the training with its first popup.
+	[Fact]
+	public void NewPlayersFirstRideShowsTheTraining()
+	{
+		string dir = PlayerRun.NewFolder(), song = SongTests.WriteWav(Path.Combine(dir, "s.wav"), SongTests.Noise(8f, t => t % 0.5 < 0.05 ? 0.8 : 0.2));
+		string output = PlayerRun.Run(dir, "+noperformancetest", "+baseurl", "http://127.0.0.1:9", "--song", song, "--launch", "--seconds", "16", "--screen", "15");
+		Assert.Contains("  PopupText: Watch how the water is shaped by the music.\n", output.Substring(output.IndexOf("Player: screen at")));
+	}
+
 	// A new player's ride starts training at level 0. After its popups, 3 s jumps without a trick meet the jump challenges
 	// but not the flip challenge, so the level stays; one landed flip moves it on to level 1.
 	[Fact]
