@@ -67,7 +67,7 @@ public static partial class Scenes
 			Node(p, "FLAG Button", typeof(UIButton));
 			foreach (string n in new[] { "Avatar", "ModeGraphic", "SongGraphic", "ModeIcon", "TrackShape" }) Drawn(p, n);
 		};
-		Resources.Prefabs["InControlManager"] = p => p.AddComponent<InControl.InControlManager>();
+		Resources.Prefabs["InControlManager"] = p => p.AddComponent<InControl.InControlManager>().customProfiles.Add("CustomProfileExample.KeyboardAndMouseProfileAS2");
 		Resources.Prefabs["ModeSelect"] = p =>
 		{
 			ModeSelect m = Node(p, "ModeSelect", typeof(ModeSelect)).GetComponent<ModeSelect>();

@@ -120,6 +120,44 @@ public class RideTests : IDisposable
 		}
 	}
 
+	// Keys through the game's keyboard profile: RightArrow held until the surfer is in the right lane collects the first
+	// block, put there; then Space held while steering across the wake jumps, and Space in the air is trick 1.
+	[Fact]
+	public void KeysSteerIntoTheRightLaneAndJumpWithATrick()
+	{
+		var collected = new System.Collections.Generic.List<int>();
+		bool landed = false;
+		Callback<TrafficGenerator.Block[]> onBuilt = blocks => blocks[0].strafe = Game.Instance.GetStrafeFromLane(blocks[0].iLane = 1);
+		Callback<int, int, Vector3> onCollected = (type, lane, pos) => collected.Add(lane);
+		Callback onLanded = () => landed = true;
+		Messenger<TrafficGenerator.Block[]>.AddListener("TrafficBuilt", onBuilt);
+		Messenger<int, int, Vector3>.AddListener("TrafficCollected", onCollected);
+		Messenger.AddListener("PlayerLanded", onLanded);
+		try
+		{
+			Ride(9, () =>
+			{
+				if (!UnityEngine.Object.FindObjectOfType<InControl.InControlManager>()) UnityEngine.Object.Instantiate(Resources.Load("InControlManager"));	// as UIGamepadManager makes it
+				Surfer surfer = UnityEngine.Object.FindObjectOfType<Surfer>();
+				if (!surfer) return false;
+				Input.SetKey(KeyCode.Space, collected.Count > 0);
+				Input.SetKey(KeyCode.RightArrow, collected.Count == 0 ? surfer.strafe < 2.6f : !surfer.isJumping);
+				return landed;
+			});
+			Assert.Equal(1, collected[0]);
+			Assert.Equal(1, ScorecardFinal.numJumps);
+			Assert.Equal(1, ScorecardFinal.bestExecutedJump.trickCompletedCounts[0]);
+		}
+		finally
+		{
+			Input.SetKey(KeyCode.Space, false);
+			Input.SetKey(KeyCode.RightArrow, false);
+			Messenger<TrafficGenerator.Block[]>.RemoveListener("TrafficBuilt", onBuilt);
+			Messenger<int, int, Vector3>.RemoveListener("TrafficCollected", onCollected);
+			Messenger.RemoveListener("PlayerLanded", onLanded);
+		}
+	}
+
 	// A mode's "JumpNow" at the top of the climb, where the track drops away: 50 air points every 0.3 s after the first 1.1 s
 	// in the air, on the score until the landing.
 	[Fact]

@@ -1,6 +1,9 @@
-// Stand-in for the InControl input library: one null device with nothing pressed; attached devices are only listed.
+// Stand-in for the InControl input library: the manager makes a device of each custom profile named in customProfiles,
+// whose controls follow the keys and mouse buttons (UnityEngine.Input) that the profile maps; the device last used is
+// the active one (the null device, nothing pressed, while there is none).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace InControl
@@ -11,6 +14,14 @@ namespace InControl
 		public bool WasPressed;
 		public bool WasReleased;
 		public float Value;
+
+		internal void Set(bool pressed)
+		{
+			WasPressed = pressed && !IsPressed;
+			WasReleased = IsPressed && !pressed;
+			IsPressed = pressed;
+			Value = pressed ? 1f : 0f;
+		}
 
 		public static implicit operator bool(InputControl c)
 		{
@@ -45,16 +56,44 @@ namespace InControl
 		public InputControl AnyButton = new InputControl();
 	}
 
+	// A device of a custom profile; Update reads the profile's keys and mouse buttons, true when any of its controls changed.
+	public partial class UnityInputDevice : InputDevice
+	{
+		readonly CustomInputDeviceProfile profile;
+
+		public UnityInputDevice(CustomInputDeviceProfile profile)
+		{
+			this.profile = profile;
+			Name = profile.Name;
+		}
+
+		internal bool Update()
+		{
+			var held = new HashSet<InputControlType>(profile.ButtonMappings.Concat(profile.AnalogMappings).Where(m => m.Source.MouseButton >= 0
+				? Input.GetMouseButton(m.Source.MouseButton) : m.Source.Keys.Any(Input.GetKey)).Select(m => m.Target));
+			InputControl[] actions = { Action1, Action2, Action3, Action4 };
+			for (int i = 0; i < 4; i++) actions[i].Set(held.Contains(InputControlType.Action1 + i));
+			float x = Axis(held, InputControlType.LeftStickRight, InputControlType.LeftStickLeft), y = Axis(held, InputControlType.LeftStickUp, InputControlType.LeftStickDown);
+			bool changed = actions.Any(a => a.WasPressed || a.WasReleased) || x != Direction.X || y != Direction.Y;
+			LeftStickX.Value = Direction.X = x;
+			LeftStickY.Value = Direction.Y = y;
+			AnyButton.Set(actions.Any(a => a.IsPressed));
+			return changed;
+		}
+
+		static float Axis(HashSet<InputControlType> held, InputControlType plus, InputControlType minus)
+		{
+			return (held.Contains(plus) ? 1f : 0f) - (held.Contains(minus) ? 1f : 0f);
+		}
+	}
+
 	public static partial class InputManager
 	{
 		static readonly List<InputDevice> devices = new List<InputDevice>();
 
 		public static event Action OnSetup;
 
-		public static InputDevice ActiveDevice
-		{
-			get { return InputDevice.Null; }
-		}
+		public static InputDevice ActiveDevice { get; private set; } = InputDevice.Null;
 
 		public static IList<InputDevice> Devices
 		{
@@ -72,11 +111,44 @@ namespace InControl
 		public static void DetachDevice(InputDevice device)
 		{
 			devices.Remove(device);
+			if (ActiveDevice == device) ActiveDevice = InputDevice.Null;
+		}
+
+		internal static void Setup(IEnumerable<string> customProfiles)
+		{
+			foreach (string name in customProfiles)
+			{
+				Type type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null);
+				if (type == null) Debug.LogError("InControl: no custom profile " + name);
+				else AttachDevice(new UnityInputDevice((CustomInputDeviceProfile)Activator.CreateInstance(type)));
+			}
+			if (OnSetup != null) OnSetup();
+		}
+
+		internal static void Update()
+		{
+			foreach (InputDevice device in devices)
+				if (device is UnityInputDevice u && u.Update() || ActiveDevice == InputDevice.Null) ActiveDevice = device;
 		}
 	}
 
+	// The manager of the scene: sets up the devices of the custom profiles (class names) once and updates them every frame.
 	public partial class InControlManager : MonoBehaviour
 	{
+		public List<string> customProfiles = new List<string>();
+		static bool isSetup;
+
+		void OnEnable()
+		{
+			DontDestroyOnLoad(gameObject);
+			if (!isSetup) InputManager.Setup(customProfiles);
+			isSetup = true;
+		}
+
+		void Update()
+		{
+			InputManager.Update();
+		}
 	}
 
 	public enum InputControlType
