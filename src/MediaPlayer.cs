@@ -1,9 +1,9 @@
 /*
  * The game's media player (it stood over a native library): opens wav (PCM 8/16/24/32-bit, float),
- * mp3 (NLayer) and ogg (NVorbis) files and mixes them to mono. A prescan hands out one 1024-sample
- * hop per GetFFT512KISS call as a 512-bin magnitude spectrum in fft. There is no audio device:
- * playback only runs its position on the engine's clock, and GetFFT512KISS then gives the spectrum
- * at that position.
+ * mp3 (NLayer) and ogg (NVorbis) files and mixes them to mono. A prescan hands out one hop (1024 samples at
+ * 44.1 kHz, as long at other rates, stretched to 1024 samples) per GetFFT512KISS call as a 512-bin
+ * magnitude spectrum in fft. There is no audio device: playback only runs its position on the engine's
+ * clock, and GetFFT512KISS then gives the spectrum at that position.
  */
 using System;
 using System.IO;
@@ -34,6 +34,7 @@ public class MediaPlayer
 	sealed class Decoder : IDisposable
 	{
 		public int channels, rate;
+		public long hops;
 		public double duration;
 		public Func<float[], int, int, int> read;
 		public Action<double> seek;
@@ -144,10 +145,12 @@ public class MediaPlayer
 		throw new InvalidDataException("wav without fmt/data");
 	}
 
-	// Reads the next hop, mixes it to mono and puts its windowed spectrum in fft; false at the end.
+	// Reads the next hop, 1024/44100 s of the song at any rate (43.066 a second), mixes it to mono, stretches it to
+	// 1024 samples and puts its windowed spectrum in fft; false at the end.
 	bool NextHop(Decoder d)
 	{
-		int want = HopSize * d.channels, got = 0, n;
+		int frames = (int)(++d.hops * HopSize * d.rate / 44100 - (d.hops - 1) * HopSize * d.rate / 44100);
+		int want = frames * d.channels, got = 0, n;
 		if (interleaved.Length < want)
 			interleaved = new float[want];
 		while (got < want && (n = d.read(interleaved, got, want - got)) > 0)
@@ -156,9 +159,10 @@ public class MediaPlayer
 			return false;
 		for (int i = 0; i < HopSize; i++)
 		{
-			double s = 0;
+			double at = (double)i * frames / HopSize, s = 0;
+			int f = (int)at, g = Math.Min(f + 1, frames - 1);
 			for (int c = 0; c < d.channels; c++)
-				s += interleaved[i * d.channels + c];
+				s += interleaved[f * d.channels + c] + (at - f) * (interleaved[g * d.channels + c] - interleaved[f * d.channels + c]);
 			re[i] = s / d.channels * window[i];
 			im[i] = 0;
 		}

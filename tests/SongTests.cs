@@ -16,13 +16,13 @@ public class SongTests
 	}
 
 	// A wav with every channel the same: PCM of 1-4 bytes a sample or float, an odd-sized chunk (with its pad byte) before the data.
-	internal static string WriteWav(string path, float[] mono, int channels = 1, int bytes = 2, bool isFloat = false)
+	internal static string WriteWav(string path, float[] mono, int channels = 1, int bytes = 2, bool isFloat = false, int rate = 44100)
 	{
 		using (var w = new BinaryWriter(File.Create(path)))
 		{
 			int size = mono.Length * channels * bytes;
 			w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(4 + 24 + 12 + 8 + size); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-			w.Write(16); w.Write((short)(isFloat ? 3 : 1)); w.Write((short)channels); w.Write(44100); w.Write(44100 * channels * bytes); w.Write((short)(channels * bytes)); w.Write((short)(bytes * 8));
+			w.Write(16); w.Write((short)(isFloat ? 3 : 1)); w.Write((short)channels); w.Write(rate); w.Write(rate * channels * bytes); w.Write((short)(channels * bytes)); w.Write((short)(bytes * 8));
 			w.Write(Encoding.ASCII.GetBytes("JUNK")); w.Write(3); w.Write(new byte[4]);
 			w.Write(Encoding.ASCII.GetBytes("data")); w.Write(size);
 			foreach (float s in mono)
@@ -144,6 +144,25 @@ public class SongTests
 			Assert.Equal(reference.Length, sums.Length);
 			for (int i = 0; i < sums.Length; i++)
 				Assert.InRange(sums[i], reference[i] * 0.97f, reference[i] * 1.03f);
+		}
+	}
+
+	// A 440 Hz tone, soft for 1 s and loud for 1 s, at 22,050, 44,100 and 48,000 Hz: a hop is as long at each rate, so the
+	// sums are as many and alike.
+	[Fact]
+	public void SampleRateGivesTheSameSums()
+	{
+		string dir = PlayerRun.NewFolder();
+		SongLoader loader = NewLoader(dir);
+		float[][] sums = new[] { 44100, 22050, 48000 }.Select(rate => loader.Prescan(new Song(WriteWav(Path.Combine(dir, rate + ".wav"),
+			Enumerable.Range(0, 2 * rate).Select(i => (float)((i < rate ? 0.1 : 0.8) * Math.Sin(2 * Math.PI * 440 * i / rate))).ToArray(), 1, 4, true, rate)))).ToArray();
+		Assert.Equal(2 * 44100 / 1024, sums[0].Length);
+		Assert.True(sums[0][^1] > 2 * sums[0][0]);
+		foreach (float[] other in sums.Skip(1))
+		{
+			Assert.Equal(sums[0].Length, other.Length);
+			for (int i = 0; i < other.Length; i++)
+				Assert.InRange(other[i], sums[0][i] * 0.95f, sums[0][i] * 1.05f);
 		}
 	}
 }
