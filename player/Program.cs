@@ -71,7 +71,9 @@ public static class Program
 			EngineLoop.Schedule(1f, () =>
 			{
 				Debug.Log("Player: picking song " + path);
-				Music.Instance.SetCurrentSong(Music.Instance.GetSongWithMetaData(path));
+				Song picked = SongBrowser_FileSystem.GetSong(path);
+				if (picked == null) { Debug.Log("Player: no song file at " + path); return; }
+				Music.Instance.SetCurrentSong(picked);
 				if (launch) EngineLoop.Schedule(0.5f, () => NavFrame.instance.GoToScene_Gameplay());
 			});
 		};
