@@ -112,6 +112,25 @@ public abstract class LuaRide : IDisposable
 
 public class ModTests : LuaRide
 {
+	// The shipped casual puzzle mode: its settings give the ride's blocks several colours besides the grey ones.
+	[Fact]
+	public void CasualPuzzleModeGivesBlocksOfSeveralColours()
+	{
+		TrafficGenerator.Block[] blocks = null;
+		Callback<TrafficGenerator.Block[]> onTraffic = b => blocks = b;
+		Messenger<TrafficGenerator.Block[]>.AddListener("TrafficBuilt", onTraffic);
+		try
+		{
+			Launch("casual puzzle", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "content", "mods", "casual puzzle", "casual puzzle.lua")), "plain", "");
+		}
+		finally
+		{
+			Messenger<TrafficGenerator.Block[]>.RemoveListener("TrafficBuilt", onTraffic);
+		}
+		Assert.Empty(errors);
+		Assert.True(blocks.Select(b => b.iType).Where(t => t != CharacterManager.Instance.greyBlockType).Distinct().Count() >= 2, string.Join(" ", blocks.Select(b => b.iType)));
+	}
+
 	// From the player: the mode picked last time (playerprefs) is ridden on a 4 s song; at GameplayStart the mode reads the
 	// track back and prints what it finds, at the song's end the game logs the score the mode gave.
 	[Fact]

@@ -1,2 +1,5 @@
--- The default puzzle-league mode (casual puzzle): like mono it asks for the game's built-in gameplay settings and changes nothing else.
-GameplaySettings{}
+-- The default puzzle-league mode (casual puzzle): the game's built-in gameplay settings with four block colours on the puzzle grid.
+GameplaySettings{
+	colorcount = 4,
+	usepuzzlegrid = true
+}
