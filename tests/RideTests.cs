@@ -121,7 +121,7 @@ public class RideTests : IDisposable
 	}
 
 	// Keys through the game's keyboard profile: RightArrow held until the surfer is in the right lane collects the first
-	// block, put there; then Space held while steering across the wake jumps, and Space in the air is trick 1.
+	// block, put there; then Space held while steering across the wake jumps, and trick 1, held at the takeoff, is done.
 	[Fact]
 	public void KeysSteerIntoTheRightLaneAndJumpWithATrick()
 	{
@@ -140,8 +140,8 @@ public class RideTests : IDisposable
 				if (!UnityEngine.Object.FindObjectOfType<InControl.InControlManager>()) UnityEngine.Object.Instantiate(Resources.Load("InControlManager"));	// as UIGamepadManager makes it
 				Surfer surfer = UnityEngine.Object.FindObjectOfType<Surfer>();
 				if (!surfer) return false;
-				Input.SetKey(KeyCode.Space, collected.Count > 0);
-				Input.SetKey(KeyCode.RightArrow, collected.Count == 0 ? surfer.strafe < 2.6f : !surfer.isJumping);
+				Input.SetKey(KeyCode.Space, collected.Count > 0 && !surfer.isJumping);
+				Input.SetKey(KeyCode.RightArrow, collected.Count == 0 ? surfer.strafe < 1.8f : !surfer.isJumping);	// a frame more to the lane (3)
 				return landed;
 			});
 			Assert.Equal(1, collected[0]);
