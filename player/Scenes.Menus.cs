@@ -135,6 +135,14 @@ public static partial class Scenes
 			pane.resultsList = Node(pane.gameObject, "Results", typeof(UIScrollList), typeof(UIGamepadCompass)).GetComponent<UIScrollList>();
 			pane.resultItemPrefab = row;
 		};
+		// The song loader's video screen (the view with its audio filter and video handler) and its explanation text.
+		Resources.Prefabs["CoherentUI_YoutubePreviewer"] = p =>
+		{
+			p.AddComponent<MeshRenderer>();
+			p.AddComponent<AudioSource>();
+			foreach (Type t in new[] { typeof(CoherentUIView), typeof(CoherentAudioPlayerFilter), typeof(CoherentYoutubeHandler) }) p.AddComponent(t);
+		};
+		Resources.Prefabs["VideoPreloadExplanationText"] = p => p.AddComponent<TextMesh>();
 		Resources.Prefabs["ModeListRoot"] = Resources.Prefabs["SkinListRoot"] = p => Node(p, "List", typeof(UIScrollList), typeof(UIGamepadCompass));
 		Add("PreTitleScreen", () =>
 		{
