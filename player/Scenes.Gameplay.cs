@@ -63,6 +63,7 @@ public static partial class Scenes
 	{
 		R(null, "UIGamepadManager", typeof(UIManager), typeof(UIGamepadManager));
 		R(null, "GameplayLauncher", typeof(GameplayLauncher));
+		R<YoutubeScreenLoader>(null, "YoutubeScreenLoader").youtubeScreenPrefab = (GameObject)Resources.Load("CoherentUI_YoutubePreviewer");
 		ScoreManager scoreManager = R<ScoreManager>(null, "ScoreManager");
 
 		// the puzzle grid the collected blocks fly to: grid (its sprites), renderer, flying blocks and powerups on one

@@ -138,7 +138,7 @@ public static partial class Scenes
 		// The song loader's video screen (the view with its audio filter and video handler) and its explanation text.
 		Resources.Prefabs["CoherentUI_YoutubePreviewer"] = p =>
 		{
-			p.AddComponent<MeshRenderer>();
+			p.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Unlit/Texture"));
 			p.AddComponent<AudioSource>();
 			foreach (Type t in new[] { typeof(CoherentUIView), typeof(CoherentAudioPlayerFilter), typeof(CoherentYoutubeHandler) }) p.AddComponent(t);
 		};

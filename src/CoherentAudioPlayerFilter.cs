@@ -299,7 +299,8 @@ public class CoherentAudioPlayerFilter : MonoBehaviour {
 					if (bufferPos == 2048)
 					{
 						// we have enough samples to do an fft cycle:
-						cppKISS_2048in_to_512out (in_out_fftBufferHandle.AddrOfPinnedObject ());
+						try { cppKISS_2048in_to_512out (in_out_fftBufferHandle.AddrOfPinnedObject ()); }
+						catch (DllNotFoundException) { MediaPlayer.Spectrum2048 (in_out_fftBuffer); }
 
 						float calibrateForMaxFreq = 0f;
 						for (int tt = 0; tt < 512; tt++)

@@ -154,18 +154,36 @@ public class MediaPlayer
 			got += n;
 		if (got < want)
 			return false;
+		Spectrum(interleaved, d.channels);
+		return true;
+	}
+
+	// Mixes a hop of interleaved samples to mono and puts its windowed spectrum in fft.
+	void Spectrum(float[] samples, int channels)
+	{
 		for (int i = 0; i < HopSize; i++)
 		{
 			double s = 0;
-			for (int c = 0; c < d.channels; c++)
-				s += interleaved[i * d.channels + c];
-			re[i] = s / d.channels * window[i];
+			for (int c = 0; c < channels; c++)
+				s += samples[i * channels + c];
+			re[i] = s / channels * window[i];
 			im[i] = 0;
 		}
 		Transform();
 		for (int k = 0; k < 512; k++)
 			fft[k] = (float)(Math.Sqrt(re[k] * re[k] + im[k] * im[k]) * 2 / HopSize);
-		return true;
+	}
+
+	static readonly MediaPlayer spectrumOnly = new MediaPlayer();
+
+	// The native library's 2048-in, 512-out transform: a stereo hop's spectrum over the first 512 of its samples.
+	public static void Spectrum2048(float[] samples)
+	{
+		lock (spectrumOnly.locker)
+		{
+			spectrumOnly.Spectrum(samples, 2);
+			Array.Copy(spectrumOnly.fft, samples, 512);
+		}
 	}
 
 	// In-place iterative radix-2 FFT of re/im.

@@ -26,6 +26,7 @@ namespace GameServer
 				if (p.Length > 3) s.StreamUrl = p[3];
 				if (!store.SotdQueue.Contains(s.Id)) store.SotdQueue.Add(s.Id);
 			}
+			foreach (string y in options.Yash) store.Yash[y.Substring(0, y.IndexOf('='))] = File.ReadAllBytes(y.Substring(y.IndexOf('=') + 1));
 			store.Save();
 		}
 
@@ -50,6 +51,7 @@ namespace GameServer
 					case "/shield/upload_yashW.php":
 					case "/shield/upload_yash.php": return UploadYash(r);
 					case "/api/yashgen": return YashGen(r);
+					case "/oembed": return Oembed(r["url"] ?? "");
 				}
 				if (r.Path.StartsWith("/profiles/")) return Profile(ULong(r.Path.Split('/')[2]));
 				return Reply.Text("not found", "text/plain; charset=utf-8", 404);
@@ -154,6 +156,16 @@ namespace GameServer
 			Account a = store.AccountOf(steamid);
 			if (a == null) return Reply.Text("not found", "text/plain; charset=utf-8", 404);
 			return Xml(new XElement("profile", new XElement("steamID", Clean(a.Username)), new XElement("isLimitedAccount", 0)));
+		}
+
+		// The video site's oembed answer (title, author, thumbnail) for a video that a song held here streams ("youtube:ID").
+		Reply Oembed(string url)
+		{
+			string id = HttpUtility.ParseQueryString(url.Substring(Math.Max(0, url.IndexOf('?'))))["v"];
+			SongRec s = store.Songs.FirstOrDefault(x => id != null && x.StreamUrl == "youtube:" + id);
+			if (s == null) return Reply.Text("Not Found", "text/plain; charset=utf-8", 404);
+			return Reply.Text("{\"title\":\"" + HttpUtility.JavaScriptStringEncode(s.Title) + "\",\"author_name\":\"" + HttpUtility.JavaScriptStringEncode(s.Artist)
+				+ "\",\"thumbnail_url\":\"" + HttpUtility.JavaScriptStringEncode(s.ImageUrl) + "\"}", "application/json");
 		}
 
 		// Fetches a song's boards (title, artist, duration, mode by source or modeid), stores a comment, or with "score" submits a ride first.

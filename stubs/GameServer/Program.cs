@@ -46,10 +46,11 @@ namespace GameServer
 				else if (a == "--motd" && next != null) { options.Motd = next; i++; }
 				else if (a == "--admin" && next != null) { options.Admins.Add(ulong.Parse(next)); i++; }
 				else if (a == "--sotd" && next != null) { options.Sotd.Add(next); i++; }
+				else if (a == "--yash" && next != null && next.Contains('=')) { options.Yash.Add(next); i++; }
 				else if (port < 0 && int.TryParse(a, out int p) && p >= 0 && p < 65536) port = p;
 				else
 				{
-					Console.Error.WriteLine("usage: GameServer PORT [--data DIR] [--motd TEXT] [--admin STEAMID] [--sotd \"Title|Artist|DurationMs[|streamURL]\"]");
+					Console.Error.WriteLine("usage: GameServer PORT [--data DIR] [--motd TEXT] [--admin STEAMID] [--sotd \"Title|Artist|DurationMs[|streamURL]\"] [--yash VIDEOID=FILE]");
 					return 2;
 				}
 			}

@@ -13,6 +13,7 @@ namespace GameServer
 		public string Motd = "";
 		public List<ulong> Admins = new List<ulong>();
 		public List<string> Sotd = new List<string>();
+		public List<string> Yash = new List<string>();
 	}
 
 	public class Account { public ulong SteamId; public int UserId; public string Username = ""; public string Session = ""; public string ApiKey = ""; public int RegionId; public string Email = ""; }

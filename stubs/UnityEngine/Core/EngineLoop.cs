@@ -168,6 +168,7 @@ namespace UnityEngine
 			foreach (MonoBehaviour b in Live()) if (!b.started && b.isActiveAndEnabled) { b.started = true; CallMessage(b, "Start", null); }
 			foreach (MonoBehaviour b in Live()) if (b.started && b.isActiveAndEnabled) CallMessage(b, "FixedUpdate", null);
 			foreach (MonoBehaviour b in Live()) if (b.started && b.isActiveAndEnabled) CallMessage(b, "Update", null);
+			AudioSource.FilterPass(Live().Where(b => b.started));
 			foreach (Invocation i in invokes.ToArray())
 			{
 				if (i.cancelled || Time.time < i.at) continue;

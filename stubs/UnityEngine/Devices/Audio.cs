@@ -1,5 +1,8 @@
-// Stand-in for the Unity engine's audio: AudioClip keeps real samples, AudioSource keeps its settings and a clock but makes no sound.
+// Stand-in for the Unity engine's audio: AudioClip keeps real samples, AudioSource keeps its settings and a clock but makes no sound;
+// the scripts beside a playing source get their OnAudioFilterRead calls.
 using System;
+using System.Collections.Generic;
+using System.Reflection;
 
 namespace UnityEngine
 {
@@ -47,8 +50,10 @@ namespace UnityEngine
 	public partial class AudioSource : Behaviour
 	{
 		AudioClip clipValue;
-		bool playing;
+		bool playing, filtering;
 		float position, startedAt;
+		double filterDue;
+		static readonly Dictionary<Type, MethodInfo> filterReads = new Dictionary<Type, MethodInfo>();
 
 		public float volume { get; set; } = 1f;
 		public float pitch { get; set; } = 1f;
@@ -82,6 +87,7 @@ namespace UnityEngine
 
 		public void Play()
 		{
+			filtering = true;
 			if (clipValue == null) return;
 			if (playing) position = 0f;
 			playing = true;
@@ -91,10 +97,29 @@ namespace UnityEngine
 		public void Pause()
 		{
 			Advance();
-			playing = false;
+			playing = filtering = false;
 		}
 
-		public void Stop() { playing = false; position = 0f; }
+		public void Stop() { playing = filtering = false; position = 0f; }
+
+		// The mixer's part, once a frame: a script beside a playing source (with or without a clip) gets the time since the
+		// last frame in OnAudioFilterRead calls of the configured buffer size, two channels of silence to fill.
+		internal static void FilterPass(IEnumerable<MonoBehaviour> live)
+		{
+			AudioConfiguration config = AudioSettings.GetConfiguration();
+			foreach (MonoBehaviour b in live)
+			{
+				if (!filterReads.TryGetValue(b.GetType(), out MethodInfo read))
+					filterReads[b.GetType()] = read = b.GetType().GetMethod("OnAudioFilterRead", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(float[]), typeof(int) }, null);
+				AudioSource source = read == null ? null : b.GetComponent<AudioSource>();
+				if (source == null || !source.filtering) continue;
+				for (source.filterDue += Time.unscaledDeltaTime * config.sampleRate; source.filterDue >= config.dspBufferSize && source.filtering; source.filterDue -= config.dspBufferSize)
+				{
+					try { read.Invoke(b, new object[] { new float[config.dspBufferSize * 2], 2 }); }
+					catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
+				}
+			}
+		}
 		public void PlayOneShot(AudioClip clip) { }
 		public void PlayOneShot(AudioClip clip, float volumeScale) { }
 		public void GetSpectrumData(float[] samples, int channel, FFTWindow window) { Array.Clear(samples, 0, samples.Length); }
