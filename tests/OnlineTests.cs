@@ -310,4 +310,25 @@ public class OnlineTests : IDisposable
 			Assert.Contains("sending score. title:Daily Tune", output);
 		}
 	}
+
+	// A video song of the day whose beat data the server holds is picked in the hub, launched and ridden on the video's clock
+	// (autoplay on, as the options set it) to its end, and scored.
+	[Fact]
+	public void VideoSongRidesOnTheVideosClockToItsEndAndIsScored()
+	{
+		string dir = PlayerRun.NewFolder(), yash = Path.Combine(dir, "video.yash");
+		using (var w = new BinaryWriter(File.Create(yash)))
+		{
+			w.Write(1); w.Write(6f); w.Write(258);
+			for (int i = 0; i < 258; i++) w.Write(i % 20 == 0 ? 4f : 1f);
+		}
+		File.WriteAllText(Path.Combine(dir, "playerprefs.txt"), "AutoPlay Youtube\ti1\n");
+		using (var server = new StandInServer("--sotd", "Video Tune|Someone|6000|youtube:abcdefghijk", "--sotd", "Daily|Nobody|6000|file:///nowhere.wav", "--yash", "abcdefghijk=" + yash))
+		{
+			string output = PlayerRun.Run(dir, "+noperformancetest", "+baseurl", server.Url, "--host", "www.youtube.com=" + server.Url, "--videolength", "6",
+				"--seconds", "32", "--click", "12", "Launch", "--click", "16", "SoloButton");
+			Assert.Contains("sending SongEnded message", output);
+			Assert.Contains("sending score. title:Video Tune duration:6000", output);
+		}
+	}
 }
