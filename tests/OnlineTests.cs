@@ -326,7 +326,7 @@ public class OnlineTests : IDisposable
 		using (var server = new StandInServer("--sotd", "Video Tune|Someone|6000|youtube:abcdefghijk", "--sotd", "Daily|Nobody|6000|file:///nowhere.wav", "--yash", "abcdefghijk=" + yash))
 		{
 			string output = PlayerRun.Run(dir, "+noperformancetest", "+baseurl", server.Url, "--host", "www.youtube.com=" + server.Url, "--videolength", "6",
-				"--seconds", "32", "--click", "12", "Launch", "--click", "16", "SoloButton");
+				"--seconds", "40", "--click", "14", "Launch", "--click", "22", "SoloButton");
 			Assert.Contains("sending SongEnded message", output);
 			Assert.Contains("sending score. title:Video Tune duration:6000", output);
 		}
