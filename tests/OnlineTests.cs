@@ -312,23 +312,24 @@ public class OnlineTests : IDisposable
 	}
 
 	// A video song of the day whose beat data the server holds is picked in the hub, launched and ridden on the video's clock
-	// (autoplay on, as the options set it) to its end, and scored.
+	// (autoplay on, as the options set it) through its traffic to its end, and scored.
 	[Fact]
 	public void VideoSongRidesOnTheVideosClockToItsEndAndIsScored()
 	{
-		string dir = PlayerRun.NewFolder(), yash = Path.Combine(dir, "video.yash");
+		string dir = PlayerRun.TrainedFolder(), yash = Path.Combine(dir, "video.yash");
 		using (var w = new BinaryWriter(File.Create(yash)))
 		{
 			w.Write(1); w.Write(6f); w.Write(258);
 			for (int i = 0; i < 258; i++) w.Write(i % 20 == 0 ? 4f : 1f);
 		}
 		File.WriteAllText(Path.Combine(dir, "playerprefs.txt"), "AutoPlay Youtube\ti1\n");
-		using (var server = new StandInServer("--sotd", "Video Tune|Someone|6000|youtube:abcdefghijk", "--sotd", "Daily|Nobody|6000|file:///nowhere.wav", "--yash", "abcdefghijk=" + yash))
+		using (var server = new StandInServer("--sotd", "Video Tune|Someone|6000|youtube:abcdefghijk", "--yash", "abcdefghijk=" + yash))
 		{
 			string output = PlayerRun.Run(dir, "+noperformancetest", "+baseurl", server.Url, "--host", "www.youtube.com=" + server.Url, "--videolength", "6",
 				"--seconds", "40", "--click", "14", "Launch", "--click", "22", "SoloButton");
 			Assert.Contains("sending SongEnded message", output);
 			Assert.Contains("sending score. title:Video Tune duration:6000", output);
+			Assert.DoesNotContain("0 colour blocks and 0 greys hit", output);
 		}
 	}
 }
