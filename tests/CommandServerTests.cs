@@ -33,6 +33,23 @@ public class CommandServerTests
 		return false;
 	}
 
+	// Waits until the game's listener has its port in the LISTEN state (read from /proc/net/tcp, no connection made), then a
+	// moment more: a connection made while HttpListener.Start runs makes Start throw, and one tried before the listen can
+	// connect to itself and take the port.
+	static void WaitListening(int port)
+	{
+		string local = ":" + port.ToString("X4");
+		for (int i = 0; i < 500; i++)
+		{
+			foreach (string line in File.ReadAllLines("/proc/net/tcp"))
+			{
+				string[] f = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+				if (f.Length > 3 && f[1].EndsWith(local) && f[3] == "0A") { Thread.Sleep(50); return; }
+			}
+			Thread.Sleep(20);
+		}
+	}
+
 	[Fact]
 	public void AllowCommandsAnswers503UntilASongIsPickedThenTheSong()
 	{
@@ -42,6 +59,7 @@ public class CommandServerTests
 		Task<string> player = Task.Run(() => PlayerRun.Run(dir, "+noperformancetest", "+baseurl", "http://127.0.0.1:9", "+allowcommands", "+commandsport", port.ToString(), "--song", song, "--seconds", "12"));
 		var codes = new List<int>();
 		string current = null;
+		WaitListening(port);
 		while (!player.IsCompleted && current == null)
 		{
 			try
@@ -73,6 +91,7 @@ public class CommandServerTests
 		try
 		{
 			EngineLoop.Frame();
+			WaitListening(port);
 			Assert.True(Poll(() => Get(url + "/songs/recent?limit=2").Item1 == 503, false));
 			var mode = new ModeSelect.Mode { dir = new DirectoryInfo(Path.Combine(dir, "mods", "Mono")) };
 			foreach (string name in new[] { "First", "Second", "Third" })
