@@ -62,7 +62,7 @@ public static class Program
 			{
 				Directory.CreateDirectory(args[++i]);
 				Directory.SetCurrentDirectory(args[i]);
-				Application.SetBaseFolder(args[i]);
+				Application.SetBaseFolder(Directory.GetCurrentDirectory());
 			}
 		}
 		InstallContent(Path.Combine(AppContext.BaseDirectory, "content"), Directory.GetCurrentDirectory());

@@ -1,7 +1,8 @@
 /*
  * Base of the old item menus (settings, pause, help): builds one row per Item, spaced down from the
- * top, keeps the rows in contents (same order as the items), shows and hides them, and opens another
- * menu from Resources in front of itself; onBack closes a menu and re-activates the one that opened it.
+ * top, keeps the rows in contents (same order as the items) with their gamepad compasses joined up and
+ * down, shows and hides them, and opens another menu from Resources in front of itself; onBack closes
+ * a menu and re-activates the one that opened it.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -29,8 +30,22 @@ public class Menu : MonoBehaviour
 			}
 		}
 		contents = new List<GameObject>();
+		UIGamepadCompass above = null;
 		for (int i = 0; i < items.Length; i++)
-			contents.Add(items[i].make(this, new Vector3(0f, top - i * spacing, 0f)));
+		{
+			GameObject row = items[i].make(this, new Vector3(0f, top - i * spacing, 0f));
+			contents.Add(row);
+			// Each row's compass is joined to the row above and below, so Up and Down move through the rows.
+			UIGamepadCompass compass = row != null ? row.GetComponentInChildren<UIGamepadCompass>() : null;
+			if (compass == null)
+				continue;
+			if (above != null)
+			{
+				above.nextDown = compass;
+				compass.nextUp = above;
+			}
+			above = compass;
+		}
 	}
 
 	// Shows the rows and drops the gamepad glow left on whatever had focus before.

@@ -142,13 +142,14 @@ public class HubTests
 	static UIListItem Row(string text) { return UnityEngine.Object.FindObjectsOfType<UIListItem>().Single(r => r.GetComponentInChildren<GUIText>().text == text); }
 
 	[Fact]
-	public void SettingsSavedAreReadBackAfterRestart() { InFreshGames(nameof(ChangeSettings), nameof(SettingsReadBack)); }
+	public void SettingsAndGraphicsLevelSavedAreReadBackAfterRestart() { InFreshGames(nameof(ChangeSettings), nameof(SettingsReadBack)); }
 	static void ChangeSettings(string dir)
 	{
 		BootToHub(dir);
 		Click(Find<UIButton>("5.Options"));
 		Settings settings = UnityEngine.Object.FindObjectOfType<Settings>();
 		settings.contents[0].GetComponent<UISlider>().Value = 0.25f;
+		settings.contents[8].GetComponent<UISlider>().Value = 1f / 3f;
 		settings.contents[9].GetComponent<UISlider>().Value = 1f;
 		Click(settings.contents[4].GetComponent<UIButton>());
 		Assert.True(Game.Instance.settings.blockGameplayLiveScoreboards);
@@ -164,7 +165,31 @@ public class HubTests
 		Click(Find<UIButton>("5.Options"));
 		Settings settings = UnityEngine.Object.FindObjectOfType<Settings>();
 		Assert.Equal(0.25f, settings.contents[0].GetComponent<UISlider>().Value);
+		Assert.Equal("Fast", settings.contents[8].GetComponentsInChildren<GUIText>().Last().text);
 		Assert.Equal("8x", settings.contents[9].GetComponentsInChildren<GUIText>().Last().text);
+	}
+
+	// Down moves the focus from the first row of the options to the next; Right then raises that row's slider.
+	[Fact]
+	public void DownAndRightKeysRaiseTheSecondOptionsRow()
+	{
+		string output = PlayerRun.Run(PlayerRun.NewFolder(), "+noperformancetest", "--seconds", "11", "--click", "7", "5.Options",
+			"--at", "9", "DownArrow", "--at", "9.5", "RightArrow", "--screen", "10");
+		Assert.Contains("Name: Music Volume\n  Value: 100%\n  Name: Sound Effects Volume\n  Value: 60%", output);
+	}
+
+	// An exception thrown by the script that a click runs is logged and the game goes on: OK in the options throws when
+	// extras.xml lacks the auto-centering node.
+	[Fact]
+	public void ExceptionFromAClickIsLoggedAndThePlayerGoesOn()
+	{
+		string dir = PlayerRun.NewFolder();
+		File.WriteAllText(Path.Combine(dir, "extras.xml"), "<extras><controls></controls></extras>");
+		string output = PlayerRun.Run(dir, "+noperformancetest", "--seconds", "11", "--click", "7", "5.Options", "--click", "8", "NextPage",
+			"--click", "8.5", "Auto Vehicle Centering", "--click", "9", "OK");
+		Assert.Contains("Exception: System.NullReferenceException", output);
+		Assert.DoesNotContain("Unhandled exception", output);
+		Assert.Contains("Player stopped after", output);
 	}
 
 	[Fact]

@@ -167,7 +167,9 @@ public partial class UIButton : AutoSpriteControlBase
 					MethodInfo m = t.GetMethod(methodToInvoke, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
 					if (m != null)
 					{
-						m.Invoke(scriptWithMethodToInvoke, null);
+						// The engine logs an exception from the invoked script and goes on.
+						try { m.Invoke(scriptWithMethodToInvoke, null); }
+						catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException); }
 						break;
 					}
 				}

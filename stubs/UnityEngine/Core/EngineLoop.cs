@@ -164,7 +164,13 @@ namespace UnityEngine
 		public static bool Frame()
 		{
 			Time.BeginFrame();
-			foreach (Timer t in timers.Where(t => Time.unscaledTime >= t.at).ToArray()) { timers.Remove(t); t.action(); }
+			// A timer is the player's click or key; an exception from it is logged and the frame goes on, as the engine does.
+			foreach (Timer t in timers.Where(t => Time.unscaledTime >= t.at).ToArray())
+			{
+				timers.Remove(t);
+				try { t.action(); }
+				catch (Exception ex) { Debug.LogException(ex); }
+			}
 			foreach (MonoBehaviour b in Live()) if (!b.started && b.isActiveAndEnabled) { b.started = true; CallMessage(b, "Start", null); }
 			foreach (MonoBehaviour b in Live()) if (b.started && b.isActiveAndEnabled) CallMessage(b, "FixedUpdate", null);
 			foreach (MonoBehaviour b in Live()) if (b.started && b.isActiveAndEnabled) CallMessage(b, "Update", null);

@@ -167,11 +167,12 @@ namespace UnityEngine
 
 	public static partial class QualitySettings
 	{
-		static int level = 3;
+		// The level starts from the one saved under "UnityGraphicsQuality", as the engine's start reads it back.
+		static int? level;
 		public static string[] names { get { return new[] { "Fastest", "Fast", "Good", "Fantastic" }; } }
 		public static int antiAliasing { get; set; }
 		public static int vSyncCount { get; set; } = 1;
-		public static int GetQualityLevel() { return level; }
+		public static int GetQualityLevel() { return level ??= Math.Clamp(PlayerPrefs.GetInt("UnityGraphicsQuality", 3), 0, names.Length - 1); }
 		public static void SetQualityLevel(int index) { SetQualityLevel(index, true); }
 		public static void SetQualityLevel(int index, bool applyExpensiveChanges) { level = Math.Clamp(index, 0, names.Length - 1); }
 	}
