@@ -62,6 +62,9 @@ namespace AS2
                     if (line.StartsWith("file:///"))
                     {
                         songPath = songPath.Replace("file:///", "");
+                        // keep the root slash on systems whose absolute paths start with it
+                        if (Path.DirectorySeparatorChar == '/')
+                            songPath = "/" + songPath;
                         // unescape URI
                         songPath = Uri.UnescapeDataString(songPath);
                     }
