@@ -3,7 +3,9 @@
  * startup.
  */
 using UnityEngine;
+#if UNITY_EDITOR
 using UnityEditor;
+#endif
 
 public class AnimationTester : MonoBehaviour 
 {
