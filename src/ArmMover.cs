@@ -120,8 +120,9 @@ public class ArmMover : MonoBehaviour
 
 				LerpValue *= 0.4f;
 
-                v3PosLeft = Vector3.Lerp(this.CenterLane_LeftArm_pos, this.RightLane_LeftArm_Mouse.localPosition, LerpValue);
-                qRotLeft = Quaternion.Lerp(this.CenterLane_LeftArm_rot, this.RightLane_LeftArm_Mouse.localRotation, LerpValue);
+                Transform leftTarget = isMouseControl ? this.RightLane_LeftArm_Mouse : this.RightLane_LeftArm;
+                v3PosLeft = Vector3.Lerp(this.CenterLane_LeftArm_pos, leftTarget.localPosition, LerpValue);
+                qRotLeft = Quaternion.Lerp(this.CenterLane_LeftArm_rot, leftTarget.localRotation, LerpValue);
 
                 v3PosRight = Vector3.Lerp(this.CenterLane_RightArm_pos, this.RightLane_RightArm.localPosition, LerpValue);
                 qRotRight = Quaternion.Lerp(this.CenterLane_RightArm_rot, this.RightLane_RightArm.localRotation, LerpValue);
@@ -135,8 +136,9 @@ public class ArmMover : MonoBehaviour
                 v3PosLeft = Vector3.Lerp(this.CenterLane_LeftArm_pos, this.LeftLane_LeftArm.localPosition, LerpValue);
                 qRotLeft = Quaternion.Lerp(this.CenterLane_LeftArm_rot, this.LeftLane_LeftArm.localRotation, LerpValue);
 
-                v3PosRight = Vector3.Lerp(this.CenterLane_RightArm_pos, this.LeftLane_RightArm_Mouse.localPosition, LerpValue);
-                qRotRight = Quaternion.Lerp(this.CenterLane_RightArm_rot, this.LeftLane_RightArm_Mouse.localRotation, LerpValue);
+                Transform rightTarget = isMouseControl ? this.LeftLane_RightArm_Mouse : this.LeftLane_RightArm;
+                v3PosRight = Vector3.Lerp(this.CenterLane_RightArm_pos, rightTarget.localPosition, LerpValue);
+                qRotRight = Quaternion.Lerp(this.CenterLane_RightArm_rot, rightTarget.localRotation, LerpValue);
 			}
 
             this.LeftArm.localPosition = v3PosLeft;
