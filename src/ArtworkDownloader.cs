@@ -75,7 +75,7 @@ public class ArtworkDownloader : MonoBehaviour {
             Texture2D tex = ASDatabase.instance.GetCachedArt(imageHash, true);
             if (tex != null)
             {
-                mat.mainTexture = tex;
+                if (mat != null) mat.mainTexture = tex;
                 succeeded = true;
             }
             else
@@ -87,7 +87,7 @@ public class ArtworkDownloader : MonoBehaviour {
                 tex = ASDatabase.instance.GetCachedArt(imageHash, true);
                 if (tex != null)
                 {
-                    mat.mainTexture = tex;
+                    if (mat != null) mat.mainTexture = tex;
                     succeeded = true;
                 }
                 else
