@@ -23,7 +23,7 @@ public class AutoSpriteControlBaseMirror : SpriteRootMirror {
 
 		if (this.textOffsetZ != asc.textOffsetZ) {
 			if (asc.spriteText != null) {
-				asc.spriteText.offsetZ = this.textOffsetZ;
+				asc.spriteText.offsetZ = asc.textOffsetZ;
 			}
 			return true;
 		}
