@@ -467,7 +467,10 @@ public class BatchRenderEveryFrame : MonoBehaviour
             {
                 mpbs[j] = new MaterialPropertyBlock();
 
-                mpbs[j].SetColor(_Color_NameID, colors[j]);
+                if (colors != null)
+                {
+                    mpbs[j].SetColor(_Color_NameID, colors[j]);
+                }
                 if (emissiveColors != null)
                 {
                     mpbs[j].SetColor(_Emissive_NameID, emissiveColors[j] * 0.9f);
@@ -871,6 +874,7 @@ public class BatchRenderEveryFrame : MonoBehaviour
                         if (useCachedMatrices)
                         {
                             m2 = cachedMatrices[j];
+                            vector = cachedPositions[j];
 						}
 						else
 						{
@@ -1042,7 +1046,7 @@ public class BatchRenderEveryFrame : MonoBehaviour
                                 }
                                 else
                                 {
-                                    if (renNode <= rawNode + 300)
+                                    if (renNode <= rawNode + 300 && impactColors != null)
                                     {
                                         Vector3 vector333 = vector - prevPositions[j];
                                         Color c = impactColors[j];
