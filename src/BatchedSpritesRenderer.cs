@@ -40,7 +40,7 @@ public class BatchedSpritesRenderer : MonoBehaviour
 
 
 
-		spriteCache.Init (nodes.Length * (repeaterSpacings == null ? 1 : repeaterSpacings.Length));
+		spriteCache.Init (nodes.Length * (repeaterSpacings == null ? 1 : repeaterSpacings.Length + 1));
 
 		for (int i = 0; i < nodes.Length; ++i)
 		{
