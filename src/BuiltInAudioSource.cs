@@ -47,9 +47,12 @@ public class BuiltInAudioSource : MonoBehaviour
             Debug.LogError("bad count detected on built-in songs");
         }
 
-        if (s_Instance != null)
+        if (s_Instance != null && s_Instance != this)
         {
             Debug.LogError("oops, second BuiltInAudioSource created");
+        }
+        else
+        {
             s_Instance = this;
         }
     }
