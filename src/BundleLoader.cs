@@ -167,11 +167,16 @@ public sealed class BundleLoader : IDisposable
 						byte[] temp = new byte[asset_size];
 						using (var asset_stream = asset.OpenReader())
 						{
-							// A single Read must return every byte, and a short read throws
-							// instead of looping. The CRC is checked afterwards, once the whole
+							// Reads repeat until every byte has arrived, and a stream that ends
+							// early throws. The CRC is checked afterwards, once the whole
 							// entry has passed through the stream.
-							if (asset_stream.Read(temp, 0, (int)asset_size) != asset_size)
-								throw new IOException("Read from zip failed");
+							int offset = 0;
+							while (offset < asset_size)
+							{
+								int read = asset_stream.Read(temp, offset, (int)asset_size - offset);
+								if (read == 0) throw new IOException("Read from zip failed");
+								offset += read;
+							}
 							_CheckCrc(asset_stream, asset);
 						}
 
