@@ -51,8 +51,8 @@ public class CameraOverlay : MonoBehaviour
                 float distance = Vector3.Distance (backquad.position, GetComponent<Camera> ().transform.position);
                 backquad.LookAt (GetComponent<Camera> ().transform);
                 if (distance < GetComponent<Camera> ().nearClipPlane) {
-                    Vector3 translate = 1.1f * GetComponent<Camera> ().nearClipPlane * backquad.forward;
-                    backquad.Translate (translate);
+                    Vector3 translate = -1.1f * GetComponent<Camera> ().nearClipPlane * backquad.forward;
+                    backquad.Translate (translate, Space.World);
                     distance = Vector3.Distance (backquad.position, GetComponent<Camera> ().transform.position);
                 }
                 // For example, a 60 degree field of view at distance 10 gives a height of
