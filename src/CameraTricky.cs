@@ -326,6 +326,8 @@ public class CameraTricky : MonoBehaviour
 
 	private void DisableThisTree()
 	{
+		// Still disabled here, so OnDisable won't run on destroy; remove the listeners now.
+		OnDisable();
 		Destroy(root);
 	}
 
@@ -969,7 +971,7 @@ public class CameraTricky : MonoBehaviour
 					// Example: with a zone of 2, a held height of 0 and a parent at 5, the held
 					// height becomes 3 and the local y is -2.
 					float camStaticZone = CharacterManager.Instance.camStaticZone;
-					if ( camStaticZone > 0f )					
+					if ( camStaticZone > 0f && highwayParent != null )					
 					{
 						float currentY = highwayParent.transform.position.y;
 						if ( currentY > viewerY )
