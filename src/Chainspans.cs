@@ -134,6 +134,8 @@ public class Chainspans : MonoBehaviour
 
 	void Build()
 	{
+		if (mesh != null)
+			Destroy(mesh);
 		mesh = new Mesh();
 
 		//each Y ring has ringres points, so the count will be ringres * numrings
