@@ -155,10 +155,15 @@ public class CodeEditor : MonoBehaviour
 		}
 
 		if (!File.Exists(filePath))
+		{
 			Debug.LogError("skin script not found:" + filePath);
-
-		luaWriteTime = File.GetLastWriteTime(filePath);
-		liveCode = File.ReadAllText(filePath);
+			liveCode = string.Empty;
+		}
+		else
+		{
+			luaWriteTime = File.GetLastWriteTime(filePath);
+			liveCode = File.ReadAllText(filePath);
+		}
 		
 		if(Game.Instance.loopGameplay){
 			editorOpen = true;
