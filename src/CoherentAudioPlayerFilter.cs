@@ -39,6 +39,7 @@ public class CoherentAudioPlayerFilter : MonoBehaviour {
 	int samplesPerSecond;
 	float firstSamepleTime = -1f;
 	private static List<float> sums = null;
+	private static readonly object sumsLocker = new object();
 
 	public int num0Underfills = 0;
 	public int numAritraryOverfills = 0;
@@ -77,7 +78,10 @@ public class CoherentAudioPlayerFilter : MonoBehaviour {
 
 		youtubeSongPosInternal = 0f;
 		youtubeSongPosPublic = 0f;
-		sums = null;
+		lock (sumsLocker)
+		{
+			sums = null;
+		}
 		totalRelevantSamplesStreamed = 0;
 	}
 	
@@ -236,8 +240,10 @@ public class CoherentAudioPlayerFilter : MonoBehaviour {
 			return;
 
 		int datalenbytes = data.Length*2;
-		if (audioBuffer == null)
+		if (audioBuffer == null || audioBuffer.Length != datalenbytes)
 		{
+			if (audioBufferHandle.IsAllocated)
+				audioBufferHandle.Free ();
 			audioBuffer = new byte[datalenbytes];
 			audioBufferHandle = GCHandle.Alloc (audioBuffer, GCHandleType.Pinned);
 		}
@@ -279,6 +285,8 @@ public class CoherentAudioPlayerFilter : MonoBehaviour {
 			if (len <= 0)
 				return;
 
+			if (len < datalenbytes)
+				Array.Clear (audioBuffer, len, datalenbytes - len);
 			samples = PCMBytesToFloats (audioBuffer);
 
 			if (in_out_fftBuffer == null)
@@ -308,9 +316,12 @@ public class CoherentAudioPlayerFilter : MonoBehaviour {
 							calibrateForMaxFreq += Mathf.Sqrt(Mathf.Max (0f, in_out_fftBuffer [tt]));
 						}
 
-						if (sums == null)
-							sums = new List<float> ();
-						sums.Add (calibrateForMaxFreq);
+						lock (sumsLocker)
+						{
+							if (sums == null)
+								sums = new List<float> ();
+							sums.Add (calibrateForMaxFreq);
+						}
 
 						bufferPos = 0;
 
@@ -336,10 +347,13 @@ public class CoherentAudioPlayerFilter : MonoBehaviour {
 
 	public float[] GetSongSums()
 	{
-		if (sums != null)
-			return sums.ToArray();
-		else
-			return null;
+		lock (sumsLocker)
+		{
+			if (sums != null)
+				return sums.ToArray();
+			else
+				return null;
+		}
 	}
 	
 	public float GetSongDuration()
