@@ -364,7 +364,7 @@ public class CoherentYoutubeHandler : MonoBehaviour
     {
         string fileDir = Application.dataPath + "/cache/yash/youtube_" + vid + ".yash";
 
-        System.IO.FileStream inFile;
+        System.IO.FileStream inFile = null;
         try
         {
             inFile = System.IO.File.Open(fileDir, System.IO.FileMode.Open, System.IO.FileAccess.Read);
@@ -389,6 +389,8 @@ public class CoherentYoutubeHandler : MonoBehaviour
         }
         catch (Exception)
         {
+            if (inFile != null)
+                inFile.Dispose();
             Debug.Log("Failed finding local yash for:" + vid + " (this is OK)");
         }
 
