@@ -66,12 +66,12 @@ public static class ColorThief
 
 
     /// <summary>
-    /// Joins the three numbers as decimal strings with no separator; ID -1234 with min 3 and max 6
-    /// gives "-123436".
+    /// Joins the three numbers as decimal strings separated by '_'; ID -1234 with min 3 and max 6
+    /// gives "-1234_3_6".
     /// </summary>
     private static string GetKeyFromTexIDMinMaxSize(int texture2DInstanceID, int minPaletteSize, int maxPaletteSize)
     {
-        return texture2DInstanceID.ToString() + minPaletteSize.ToString() + maxPaletteSize.ToString();
+        return texture2DInstanceID.ToString() + "_" + minPaletteSize.ToString() + "_" + maxPaletteSize.ToString();
     }
 
     /// <summary>
@@ -85,11 +85,16 @@ public static class ColorThief
             Palette p = (Palette)e.Argument;
 
             string key = GetKeyFromTexIDMinMaxSize(p.texture2DInstanceID, p.minPaletteSize, p.maxPaletteSize);
-            GetPalette(p.sourceColors, p.texWidth, p.texHeight, p.minPaletteSize, p.maxPaletteSize, p.texture2DInstanceID, p.processorCount, key);
-
-            lock (numActiveWorkers_LockObject)
+            try
             {
-                numActiveWorkers--;
+                GetPalette(p.sourceColors, p.texWidth, p.texHeight, p.minPaletteSize, p.maxPaletteSize, p.texture2DInstanceID, p.processorCount, key);
+            }
+            finally
+            {
+                lock (numActiveWorkers_LockObject)
+                {
+                    numActiveWorkers--;
+                }
             }
         }
     }
@@ -383,7 +388,7 @@ public static class ColorThief
         //  below our maximum number of colors (trying to make simple as possible)
         //                 and
         // both below our maximum color similarity (trying to make different as possible)
-        while (thisImagesPallete.Count > minPaletteSize)
+        while (thisImagesPallete.Count > minPaletteSize && thisImagesPallete.Count > 1)
         {
             int leastDifferentI = -1;
             int leastDifferentJ = -1;
