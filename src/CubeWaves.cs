@@ -61,7 +61,7 @@ public class CubeWaves : MonoBehaviour {
 		Messenger.AddListener("GameplayStart", OnGameplayStart);
 	}
 
-	void OnDisable() {
+	void OnDestroy() {
 		Messenger<TrackServer.Node[]>.RemoveListener("HighwayBuilt", OnHighwayBuilt);
 		Messenger.RemoveListener("GameplayStart", OnGameplayStart);
 	}
