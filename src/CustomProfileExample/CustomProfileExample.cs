@@ -457,8 +457,8 @@ namespace CustomProfileExample
                 new InputControlMapping
                 {
                     // Each direction lists a keypad key and a main-block key in one source: right
-                    // is Keypad6 or right bracket, left is left bracket or Keypad4, up is Keypad5
-                    // or slash, and down is quote or Keypad8. Either key of a pair activates the
+                    // is Keypad6 or right bracket, left is left bracket or Keypad4, up is Keypad8
+                    // or slash, and down is quote or Keypad5. Either key of a pair activates the
                     // direction regardless of the order the codes are listed in.
                     Handle       = "Move X Right",
                     Target       = InputControlType.LeftStickRight,
@@ -475,14 +475,14 @@ namespace CustomProfileExample
                 {
                     Handle       = "Move Y Up",
                     Target       = InputControlType.LeftStickUp,
-                    Source       = KeyCodeButton( KeyCode.Keypad5,KeyCode.Slash ),
+                    Source       = KeyCodeButton( KeyCode.Keypad8,KeyCode.Slash ),
                 },
 
                 new InputControlMapping
                 {
                     Handle       = "Move Y Down",
                     Target       = InputControlType.LeftStickDown,
-                    Source       = KeyCodeButton( KeyCode.Quote,KeyCode.Keypad8 ),
+                    Source       = KeyCodeButton( KeyCode.Quote,KeyCode.Keypad5 ),
                 },
             };
 
