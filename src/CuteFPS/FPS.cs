@@ -22,7 +22,7 @@ namespace CuteFPS
 			{
                 if( Time.timeScale == 1 ) // HACK: disable FPS during pause menu
                 {
-				yield return new WaitForSeconds(0.1f);
+				yield return new WaitForSecondsRealtime(0.1f);
 				// The rate comes from a single frame's delta time, e.g. 0.02 seconds gives 50.
 				count = (1 / Time.deltaTime);
                 this.label = "FPS :" + Mathf.Round(count);
@@ -31,7 +31,7 @@ namespace CuteFPS
                 {
                     this.label = "Pause";
                 }
-                yield return new WaitForSeconds(0.5f);
+                yield return new WaitForSecondsRealtime(0.5f);
 			}
 		}
 
