@@ -151,14 +151,15 @@ public class FFTEmitter_Dancer : MonoBehaviour
 			}
 		}
 
-		for( int i=0; i<rightEmitters.Length; i++ )
+		for( int i=0; i<spectrumArraySmoothed.Length; i++ )
 		{
 			float fftValue = spectrumArraySmoothed[ i ];
 			if( ! float.IsNaN(fftValue) && fftValue >= 0 && fftValue < 100 )
 			{
 				fftValue = Mathf.Clamp01( fftValue );
-				rightEmitters[ i ].localScale = Vector3.Lerp( minScale, maxScale, fftValue );
-				leftEmitters[ i ].localScale = rightEmitters[ i ].localScale;
+				Vector3 scale = Vector3.Lerp( minScale, maxScale, fftValue );
+				if( i < rightEmitters.Length ) rightEmitters[ i ].localScale = scale;
+				if( i < leftEmitters.Length ) leftEmitters[ i ].localScale = scale;
 			}
 		}
 	}
