@@ -61,6 +61,8 @@ public class ForceHoverByCurrentScene : MonoBehaviour
 		// Set before DoIt so the next two Update calls keep the incoming scene's state instead of
 		// re-evaluating with Application.loadedLevel, which may still report the outgoing level.
 		this.ignoreCounter = 2;
+		this.button = this.gameObject.GetComponent<UIButton>();
+		this.gtext = this.gameObject.GetComponentInChildren<GUIText>();
 		DoIt( newScene );
 	}
 
@@ -73,8 +75,8 @@ public class ForceHoverByCurrentScene : MonoBehaviour
 			return;
 		}
 
-		// Re-fetched every frame before the skip check; the alert path calls DoIt with whatever
-		// the last Update cached.
+		// Re-fetched every frame before the skip check; the alert path fetches them itself before
+		// calling DoIt.
 		this.button = this.gameObject.GetComponent<UIButton>();
 		this.gtext = this.gameObject.GetComponentInChildren<GUIText>();
 
