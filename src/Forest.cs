@@ -196,14 +196,14 @@ public class Forest : MonoBehaviour {
 					}
 					
 					// Collision test with every other tree: 
-					if ( CollidesWithAnotherTree(i) )
+					if ( collisiontest && CollidesWithAnotherTree(i) )
 					{
 						trees[i].go.GetComponent<Renderer>().enabled = false; // We will try again later.
 						trees[i].ring = -99999;
 						continue;
 					}
 					
-					if ( CollidesWithTrack(trees[i].go,t) )
+					if ( collisiontest && CollidesWithTrack(trees[i].go,t) )
 					{
 						trees[i].go.GetComponent<Renderer>().enabled = false; // We will try again later.
 						trees[i].ring = -99999;
@@ -211,7 +211,7 @@ public class Forest : MonoBehaviour {
 					}
 					
 					// Rejects a spot that is already on screen, so objects never pop into view.
-					if ( trees[i].go.GetComponent<Renderer>().isVisible ) // We're too close to the player we don't want this to positon on our screen.
+					if ( Camera.main != null && GeometryUtility.TestPlanesAABB( GeometryUtility.CalculateFrustumPlanes(Camera.main), trees[i].go.GetComponent<Renderer>().bounds ) ) // We're too close to the player we don't want this to positon on our screen.
 					{
 						trees[i].go.GetComponent<Renderer>().enabled = false; // We will try again later.
 						trees[i].ring = -99999;

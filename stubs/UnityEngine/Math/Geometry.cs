@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine's math types: Rect, Bounds, Ray, Plane.
+// Stand-in for the Unity engine's math types: Rect, Bounds, Ray, Plane, GeometryUtility.
+using System;
 using System.Globalization;
 
 namespace UnityEngine
@@ -32,8 +33,8 @@ namespace UnityEngine
 
 	public partial struct Plane
 	{
-		Vector3 n;
-		float dist;
+		internal Vector3 n;
+		internal float dist;
 		public Plane(Vector3 inNormal, Vector3 inPoint) { n = inNormal.normalized; dist = -Vector3.Dot(n, inPoint); }
 		public bool Raycast(Ray ray, out float enter)
 		{
@@ -41,6 +42,37 @@ namespace UnityEngine
 			if (Mathf.Approximately(vd, 0f)) { enter = 0f; return false; }
 			enter = nd / vd;
 			return enter > 0f;
+		}
+	}
+
+	public static class GeometryUtility
+	{
+		// The camera's frustum planes (left, right, bottom, top, near, far), normals pointing inwards.
+		public static Plane[] CalculateFrustumPlanes(Camera camera)
+		{
+			Matrix4x4 m = camera.projectionMatrix * camera.worldToCameraMatrix;
+			var planes = new Plane[6];
+			for (int i = 0; i < 6; i++)
+			{
+				int r = i / 2;
+				float s = i % 2 == 0 ? 1f : -1f;
+				var n = new Vector3(m[3] + s * m[r], m[7] + s * m[r + 4], m[11] + s * m[r + 8]);
+				float length = n.magnitude;
+				planes[i] = new Plane { n = n / length, dist = (m[15] + s * m[r + 12]) / length };
+			}
+			return planes;
+		}
+
+		// False when the box lies wholly on the outer side of one of the planes.
+		public static bool TestPlanesAABB(Plane[] planes, Bounds bounds)
+		{
+			Vector3 e = bounds.extents;
+			foreach (Plane p in planes)
+			{
+				float reach = Math.Abs(p.n.x) * e.x + Math.Abs(p.n.y) * e.y + Math.Abs(p.n.z) * e.z;
+				if (Vector3.Dot(p.n, bounds.center) + p.dist + reach < 0f) return false;
+			}
+			return true;
 		}
 	}
 }

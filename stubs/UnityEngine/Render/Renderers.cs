@@ -9,6 +9,22 @@ namespace UnityEngine
 		bool[] instanced = new bool[0];
 		public bool enabled { get; set; } = true;
 		public bool isVisible { get { return false; } }
+		// The world box of the mesh's bounds; a point at the object's position without a mesh.
+		public Bounds bounds
+		{
+			get
+			{
+				MeshFilter f = GetComponent<MeshFilter>();
+				if (f == null || f.sharedMesh == null) return new Bounds(transform.position, Vector3.zero);
+				Bounds b = f.sharedMesh.bounds;
+				Matrix4x4 m = transform.localToWorldMatrix;
+				Vector3 e = b.extents;
+				var size = new Vector3(Math.Abs(m.m00) * e.x + Math.Abs(m.m01) * e.y + Math.Abs(m.m02) * e.z,
+					Math.Abs(m.m10) * e.x + Math.Abs(m.m11) * e.y + Math.Abs(m.m12) * e.z,
+					Math.Abs(m.m20) * e.x + Math.Abs(m.m21) * e.y + Math.Abs(m.m22) * e.z) * 2f;
+				return new Bounds(m.MultiplyPoint3x4(b.center), size);
+			}
+		}
 		public bool castShadows { get; set; } = true;
 		public bool receiveShadows { get; set; } = true;
 
