@@ -85,7 +85,7 @@ public class GUITextCoach : MonoBehaviour
 			{
 				guitext = this.gameObject.GetComponentInChildren<GUIText>();
 			}
-			if (guitext.gameObject.layer == 21)
+			if (guitext != null && guitext.gameObject.layer == 21)
 			{
 				isInClipCam = true;
 			}
@@ -95,6 +95,7 @@ public class GUITextCoach : MonoBehaviour
 			if (guitext == null)
 			{
 				Logger.LogError("GUITextCoach failed to find GUIText:" + this.gameObject.name);
+				return;
 			}
 
 			AcquireRenderCameraIfNeeded();
@@ -136,7 +137,7 @@ public class GUITextCoach : MonoBehaviour
 
 
 
-	Vector3 prevPos;
+	Vector3 prevPos = new Vector3(float.NaN, float.NaN, float.NaN);
 	private int prevMaxBaselineWidth;
 
 
@@ -252,6 +253,10 @@ public class GUITextCoach : MonoBehaviour
 					blinkStamp = Time.realtimeSinceStartup;
 
 					guitext.text = blinkOn ? unShortenedText : string.Empty;
+					if (blinkOn)
+					{
+						FormatGUIText();
+					}
 					
 				}
 			}
@@ -447,6 +452,8 @@ public class GUITextCoach : MonoBehaviour
 		switch(widthFix)
 		{
 		case FormatType.shorten:
+			if (!string.IsNullOrEmpty(unShortenedText))
+				guitext.text = unShortenedText;
 			ShortenGUIText(ref guitext, scaledMaxWidth);
 			break;
 
