@@ -22,7 +22,7 @@ public class GUITextPositioner : MonoBehaviour
 			}
 		}
 	}
-	Vector3 prevPos;
+	Vector3 prevPos = new Vector3(float.NaN, float.NaN, float.NaN);
 	// Update is called once per frame
 	void Update()
 	{
