@@ -339,8 +339,8 @@ public class Game
             SetIsMouseControl(true);
         else
         {
-            currentControlMethod = Game.ControlMethod.keyboard;
-            isMouseControl = false;    //The mouse is obviously no longer being used
+            currentControlMethod = Game.ControlMethod.gamepad;
+            SetIsMouseControl(false);    //The mouse is obviously no longer being used
         }
 
         gameIsRunning = false;
