@@ -160,8 +160,12 @@ public static class GlobalColors
 				if (colorID >= GlobalColors.eliteColors.Length)
 				{
 					Logger.LogError("elite color index out of range: " + colorID);
+					result = GlobalColors.grey;
 				}
-				result = GlobalColors.eliteColors[colorID];
+				else
+				{
+					result = GlobalColors.eliteColors[colorID];
+				}
 			}
 			return result;
 		}
