@@ -40,6 +40,7 @@ public class GrassChopCollider : MonoBehaviour
 		{
 			if (Time.fixedTime - this.To_erase_timing[o] > Remove_after)
 			{
+				UnityEngine.Object.Destroy(To_erase[o]);
 				To_erase.RemoveAt(o);
 				To_erase_timing.RemoveAt(o);
 			}
