@@ -119,7 +119,7 @@ public class GreenScreenCamSync : MonoBehaviour
         }
 
 
-        float distToOtherPlane = 0;
+        float distToOtherPlane = Mathf.Infinity;
 
         if (useRightShieldForDistance_wOffset)
         {
@@ -145,7 +145,8 @@ public class GreenScreenCamSync : MonoBehaviour
 
             Plane leftPlane = new Plane(-spectatorCam.transform.forward, leftShield.position);
 
-            // If this ray misses, distToOtherPlane stays 0, and the Min below then gives 0.
+            // If this ray misses, distToOtherPlane stays infinite, and the Min below keeps the
+            // right shield's depth.
             if (leftPlane.Raycast(new Ray(spectatorCam.transform.position, spectatorCam.transform.forward), out distanceToRightShieldPoint))
             {
                 distToOtherPlane = distanceToRightShieldPoint;
