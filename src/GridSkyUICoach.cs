@@ -109,7 +109,7 @@ public class GridSkyUICoach : MonoBehaviour
 	public Color32[] defaultColors;
 	void OnEnable()
 	{
-		if(defaultColors != null && defaultColors.Length > 0)
+		if(defaultColors != null && defaultColors.Length > 1)
 		{
 			SetColors(defaultColors);
 		}
