@@ -32,7 +32,6 @@ public class HMDPositionReporter : MonoBehaviour
     {
         hasBroadcastedHeightForThisLevel = false;
         maxHeightSingeSceneChange = 0.5f;
-        gameObject.SetActive(false);
     }
 
     void OnLevelFinishedLoading(Scene scene, LoadSceneMode mode)
