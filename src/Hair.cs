@@ -25,7 +25,7 @@ public class Hair : MonoBehaviour {
 		Messenger<float>.AddListener("PlayerJumped", OnPlayerJumped);
 	}
 
-	void OnDisable() {
+	void OnDestroy() {
 		Messenger.RemoveListener("GameplayStart", OnGameplayStart);
 		Messenger.RemoveListener("GameplayEnd", OnGameplayEnd);				
 		Messenger<float>.RemoveListener("PlayerJumped", OnPlayerJumped);
