@@ -287,6 +287,7 @@ public class Highway
         {
             this.wavingWaterUpdateFrame = Time.frameCount;
             this.CalcWavingWaterHeights(Mathf.Max(0, SongSync.Playhead.iCurrentRing - 5));
+            this.mPlayHead.Init(objectRingPos);
         }
         this.extraReturn_WavingWaterIntensity = this.rings[this.mPlayHead.iCurrentRing].intensity + this.mPlayHead.fRingLerp * (this.rings[this.mPlayHead.iNextRing].intensity - this.rings[this.mPlayHead.iCurrentRing].intensity);
         if (this.mPlayHead.iCurrentRing < this.wavingWater_StartRing + this.numWavingWaterHeights - 1 && this.mPlayHead.iCurrentRing >= this.wavingWater_StartRing)
@@ -857,16 +858,16 @@ public class Highway
     public void ApplyLuaTrackshape(List<TrackServer.Node> luarings)
     {
         Debug.Log("ApplyLuaTrackshape");
-        Quaternion q = Quaternion.Euler(luarings[0].rotVector.y, luarings[0].rotVector.x, luarings[0].rotVector.z);
-        Vector3 fwdOffset = new Vector3(0, 0, 3);
-        Vector3 rotatedback = q * (-1 * fwdOffset);
-        Vector3 startPosition = luarings[0].pos + rotatedback;
         if (luarings.Count != rings.Length)
         {
             Logger.LogError("lua track shape has wrong node count");
             Messenger<string>.Broadcast("LuaModError", "lua track shape has wrong node count: " + luarings.Count + ". should be:" + rings.Length);
             return;
         }
+        Quaternion q = Quaternion.Euler(luarings[0].rotVector.y, luarings[0].rotVector.x, luarings[0].rotVector.z);
+        Vector3 fwdOffset = new Vector3(0, 0, 3);
+        Vector3 rotatedback = q * (-1 * fwdOffset);
+        Vector3 startPosition = luarings[0].pos + rotatedback;
 
         for (int i = 0; i < luarings.Count; i++)
         {
