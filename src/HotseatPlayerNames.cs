@@ -92,6 +92,13 @@ public class HotseatPlayerNames : MonoBehaviour
         dropdowncg.interactable = true;
         dropdowncg.blocksRaycasts = true;
 
+        if (string.IsNullOrEmpty(str))
+        {
+            int previous = dropdown.options.FindIndex(o => o.text == currentLocalScoreUsername);
+            dropdown.value = Mathf.Max(previous, 1);
+            return;
+        }
+
         // Index 1 places the new name just below the add-new entry, ahead of the older names.
         dropdown.options.Insert(1, new Dropdown.OptionData(str, null));
         dropdown.value = 1;
