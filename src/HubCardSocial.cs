@@ -19,8 +19,12 @@ public class HubCardSocial : MonoBehaviour {
 
     List<SocialContent.SocialboardEntry> dethronesAndChallengesShown;
 
+    private Coroutine buildListCO;
+
 
     void ClearDethronesTab() {
+        if (buildListCO != null)
+            StopCoroutine(buildListCO);
         hasBuiltList = false;
         dethronesUIList.gameObject.SetActive(false);
         challengesUIList.gameObject.SetActive(false);
@@ -63,7 +67,7 @@ public class HubCardSocial : MonoBehaviour {
             dethronesUIList.gameObject.SetActive(true);
             challengesUIList.gameObject.SetActive(false);
             SocialContent.instance.ReFetchIfNeeded();
-            StartCoroutine(BuildList());
+            buildListCO = StartCoroutine(BuildList());
         }
     }
     public void ClickedChallengesTab() {
@@ -78,9 +82,12 @@ public class HubCardSocial : MonoBehaviour {
         Messenger<ulong, SteamUserFriends.SteamUserdata>.AddListener("HandOverSteamUserData", OnHandOverSteamUserData);
 
         if (Leaderboard.currentTab == Leaderboard.tab.none) {
+            if (buildListCO != null)
+                StopCoroutine(buildListCO);
             hasBuiltList = false;
+            dethronesUIList.ClearList(false);
             dethronesUIList.gameObject.SetActive(true);
-            StartCoroutine(BuildList());
+            buildListCO = StartCoroutine(BuildList());
         }
     }
 
