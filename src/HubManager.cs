@@ -159,7 +159,7 @@ public class HubManager : MonoBehaviour
 
         if (AS2InfoMOTDText == null)
         {
-            AS2InfoMOTDText = GameObject.Instantiate(new GameObject("ServerMessage", new Type[] { typeof(TextMesh) })).GetComponent<TextMesh>();
+            AS2InfoMOTDText = new GameObject("ServerMessage", new Type[] { typeof(TextMesh) }).GetComponent<TextMesh>();
             AS2InfoMOTDText.richText = true;
             AS2InfoMOTDText.name = "ServerMessage";
             AS2InfoMOTDText.anchor = TextAnchor.MiddleCenter;
