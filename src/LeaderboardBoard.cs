@@ -224,7 +224,7 @@ public class LeaderboardBoard : MonoBehaviour {
 				}
 				else {
 					soundcloudButton.songURL = LeaderboardData.instance.currentSongLink;
-					soundcloudButton.AddValueChangedDelegate (SongLinkSelectedDelegate);
+					soundcloudButton.SetValueChangedDelegate (SongLinkSelectedDelegate);
 					soundcloudButton.enabled = true;
 
 					Transform underlineTogglerT = textSongNameParent.transform.Find ("UnderlineToggler");
@@ -324,12 +324,12 @@ public class LeaderboardBoard : MonoBehaviour {
 				float[] stats = le.scoreHistory;
 
 				if (stats [stats.Length - 1] != stats [stats.Length - 3]) {
-					listItem.BroadcastMessage("SetText2", "\n✓ " + le.score.ToString("#,#") + "\n" + stats [stats.Length - 3].ToString ("#,#"), SendMessageOptions.DontRequireReceiver);
+					listItem.BroadcastMessage("SetText2", "\n✓ " + le.score.ToString("#,0") + "\n" + stats [stats.Length - 3].ToString ("#,#"), SendMessageOptions.DontRequireReceiver);
 				} else {
-					listItem.BroadcastMessage("SetText2", "✘ " + le.score.ToString("#,#"), SendMessageOptions.DontRequireReceiver);
+					listItem.BroadcastMessage("SetText2", "✘ " + le.score.ToString("#,0"), SendMessageOptions.DontRequireReceiver);
 				}
 			} else {
-				listItem.BroadcastMessage("SetText2", le.score.ToString("#,#"), SendMessageOptions.DontRequireReceiver);
+				listItem.BroadcastMessage("SetText2", le.score.ToString("#,0"), SendMessageOptions.DontRequireReceiver);
 			}
 
 			UIButton removeCommentSend = listItem.FindInChildren ("Text_Comment").gameObject.GetComponent<UIButton> ();
