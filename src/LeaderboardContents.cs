@@ -89,8 +89,8 @@ public class LeaderboardContents : MonoBehaviour {
                 prevComments[commentType] = comment;
             }
         }
-        if (woahdude || namekey != lastFetchedScoreboardKey || (modeID.HasValue && (modeID.Value != lastFetchedModeID.GetValueOrDefault() || (
-            modeID.HasValue ^ lastFetchedModeID.HasValue)))||mSourceListChanged)
+        if (woahdude || namekey != lastFetchedScoreboardKey || (modeID.HasValue && modeID.Value != lastFetchedModeID.GetValueOrDefault()) || (
+            modeID.HasValue ^ lastFetchedModeID.HasValue)||mSourceListChanged)
         {
 			//preps a fetch										  
 			lastFetchedScoreboardKey = namekey;
@@ -451,7 +451,14 @@ public class LeaderboardContents : MonoBehaviour {
             if (string.IsNullOrEmpty(clrFetchWWW.error) && !string.IsNullOrEmpty(clrFetchWWW.text))
             {
                 //fetches board colors, only the first time.
-                Globals.AddOrUpdateResource("boardColor", JObject.Parse(clrFetchWWW.text));
+                try
+                {
+                    Globals.AddOrUpdateResource("boardColor", JObject.Parse(clrFetchWWW.text));
+                }
+                catch (Exception ex)
+                {
+                    Debug.LogError("Error parsing colors: " + ex);
+                }
             }
             else
             {
@@ -482,8 +489,8 @@ public class LeaderboardContents : MonoBehaviour {
 
             try
             {
-                form.AddField("title", currentSongTitle, System.Text.Encoding.UTF8);
-                form.AddField("artist", currentSongArtist, System.Text.Encoding.UTF8);
+                form.AddField("title", currentSongTitle != null ? currentSongTitle : string.Empty, System.Text.Encoding.UTF8);
+                form.AddField("artist", currentSongArtist != null ? currentSongArtist : string.Empty, System.Text.Encoding.UTF8);
                 Debug.Log("Fetching scores for title:" + currentSongTitle);
                 if (currentSongTitle != null && currentSongTitle.ToLower().StartsWith("youtube:"))
                 {
@@ -560,7 +567,8 @@ public class LeaderboardContents : MonoBehaviour {
         {
             Debug.Log("Not fetching from server." + namekey + ","+lastFetchedScoreboardKey);
         }
-        busyGettingScore = false;
+        if (namekey == lastFetchedScoreboardKey)
+            busyGettingScore = false;
         Globals.LeaderboardIsBusy = false;
     }
 }
