@@ -168,7 +168,7 @@ public class LeaderboardData
     }
     
     currentSongLink = songLink;
-    currentSongKey = mangleName(duration, artist + title) ;
+    currentSongKey = mangleName(duration, currentSongArtist + currentSongTitle) ;
     currentSongDuration = duration;
     Messenger.Broadcast("ScoreboardRollingIn", MessengerMode.DONT_REQUIRE_LISTENER);
   }
