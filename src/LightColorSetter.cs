@@ -17,7 +17,7 @@ public class LightColorSetter : MonoBehaviour
     Messenger.AddListener("GameplayEnd", OnGameplayEnd);
   }
 
-	void OnDisable()
+	void OnDestroy()
 	{
    Messenger.RemoveListener("GameplayStart", OnGameplayStart);
     Messenger.RemoveListener("GameplayEnd", OnGameplayEnd);
