@@ -454,7 +454,7 @@ public class LiveScoreboardRivals : MonoBehaviour {
                             name = "Personal Best";
                             personalBest = true;
                         }
-                        lsb.SetScoreRivals(rivals[i].steamid.ToString(), newScore, newScore.ToString("#,#"), name, personalBest, avatar);
+                        lsb.SetScoreRivals(rivals[i].steamid.ToString(), newScore, newScore > 0 ? newScore.ToString("#,#") : "0", name, personalBest, avatar);
                     }
                 }
             }
