@@ -491,6 +491,11 @@ public class Loader : MonoBehaviour
                                 bool storeMesh = false;
                                 // note this is not using co routine
                                 MeshPointer mp2 = SyncLoadMesh(mp.filepath, mp.useSuppliedNormals, mp.useSubmeshesWhenCombining, mp.computeTangents, storeMesh);
+                                if (mp2 == null)
+                                {
+                                    mp.lastFileWrite = lastWrite;
+                                    continue;
+                                }
                                 mp.mesh = mp2.mesh;
                                 mp.lastFileWrite = lastWrite;
 
@@ -630,6 +635,12 @@ public class Loader : MonoBehaviour
         }
 
         string path = PreparePath(texpath);
+        if (path == null)
+        {
+            Debug.LogWarning("path error for:" + texpath);
+            getTextCoResults[texpath] = null;
+            yield break;
+        }
         WWW www = new WWW(path);
 
         while (!www.isDone)
@@ -752,6 +763,11 @@ public class Loader : MonoBehaviour
         }
         if (texpath.Contains("GREY")||texpath.Contains("GRAY"))
         {
+            if (tex == defaultAlbumArt)
+            {
+                tex = Instantiate(defaultAlbumArt);
+                loadedObjects2.Add(tex);
+            }
             tex = Greyscale(tex);
         }
         return tex;
@@ -850,7 +866,11 @@ public class Loader : MonoBehaviour
 
                 string path = PreparePath(texpath);
 
-                if (allowLocalFileLoading && path.ToLower().StartsWith("file://"))
+                if (path == null)
+                {
+                    Debug.Log("path error for:" + texpath);
+                }
+                else if (allowLocalFileLoading && path.ToLower().StartsWith("file://"))
                 {
                     tex = CreateTextureFromLocalFile(path, useUnreadableTexture, null, useMipMaps);
                 }
@@ -1055,6 +1075,7 @@ public class Loader : MonoBehaviour
 
         if (tex != null)
         {
+            tex.wrapMode = wrapMode;
             Messenger<Texture>.Broadcast(broadcastName, tex, MessengerMode.DONT_REQUIRE_LISTENER);
         }
     }
@@ -1172,7 +1193,15 @@ public class Loader : MonoBehaviour
 
         bool isMod = SceneManager.isLoadingFromModFolder;
 
-        WWW www = new WWW(PreparePath(meshpath));
+        string preparedPath = PreparePath(meshpath);
+        if (preparedPath == null)
+        {
+            string patherr = "Mesh Loading error for:" + meshpath;
+            Debug.Log(patherr);
+            BroadcastError(isMod, patherr);
+            return null;
+        }
+        WWW www = new WWW(preparedPath);
         while (!www.isDone) ;
 
         if (string.IsNullOrEmpty(www.error) && www.text != null)
@@ -1203,6 +1232,7 @@ public class Loader : MonoBehaviour
                 else {
                     loadedObjects2.Add (mesh);
                 }
+                www.Dispose();
                 return mp;
 
             }
@@ -1407,7 +1437,8 @@ public class Loader : MonoBehaviour
     {
         bool isMod = SceneManager.isLoadingFromModFolder;
 
-        if (!meshpath.Contains("http") && !File.Exists(meshpath))
+        string preparedPath = PreparePath(meshpath);
+        if (preparedPath == null)
         {
             Debug.LogError("Failed loading sound " + meshpath);
 
@@ -1421,10 +1452,11 @@ public class Loader : MonoBehaviour
             {
                 Messenger<string>.Broadcast("LuaSkinError", errstr, MessengerMode.DONT_REQUIRE_LISTENER);
             }
+            yield break;
         }
 
         numPendingSoundLoads+=1;
-        WWW www = new WWW(PreparePath(meshpath));
+        WWW www = new WWW(preparedPath);
         yield return www;
 
         if (string.IsNullOrEmpty(www.error))
@@ -1460,6 +1492,13 @@ public class Loader : MonoBehaviour
     {
         meshpath = meshpath.Replace("//", "/");
         AssetBundle clip = AssetBundle.LoadFromFile(meshpath);
+        if (clip == null)
+        {
+            string bundleerr = "AssetBundle Loading error for:" + meshpath;
+            Debug.Log(bundleerr);
+            Messenger<string>.Broadcast("LuaSkinError", bundleerr, MessengerMode.DONT_REQUIRE_LISTENER);
+            return null;
+        }
         if (loadedAssetBundles == null)
         {
             loadedAssetBundles = new List<AssetBundle>();
