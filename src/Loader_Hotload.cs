@@ -1,6 +1,6 @@
 /*
  * Watches one art file on disk and reloads it into a material texture or a mesh filter when it
- * changes. The coroutine stops at once for paths containing "http:" or when hotloading is off.
+ * changes. The coroutine stops at once for paths containing "http:" or "https:" or when hotloading is off.
  * Otherwise it checks the file's last write time at most once per interval, and only while the
  * code editor is open. When the time changes it hands the file to the shared loader, which chooses
  * texture or mesh by extension.
@@ -20,7 +20,7 @@ public class Loader_Hotload : MonoBehaviour
 	private IEnumerator WatchForFileChanges(string filePath, string textureName, float interval, GameObject destGo, Material destMat, string completionMessage)
 	{
 		// don't run for URLs. Wasteful and they aren't changing on disk.
-		if (filePath.Contains("http:") || !Game.Instance.HotloadAssets())
+		if (filePath.Contains("http:") || filePath.Contains("https:") || !Game.Instance.HotloadAssets())
 		{
 			yield break;
 		}
