@@ -171,7 +171,7 @@ public class LoadingPopup : MonoBehaviour
 
         // Only continues past here when the server version is strictly newer than the installed
         // one.
-        if (isUpdaterDone) yield break;
+        if (isUpdaterDone) { web.Dispose(); yield break; }
 
         // Get hash from server
 
@@ -189,6 +189,7 @@ public class LoadingPopup : MonoBehaviour
         {
             updaterText.text = "Unable to check for updates (hash), continuing...";
             isUpdaterDone = true;
+            web.Dispose();
             yield break;
         }
 
@@ -209,6 +210,7 @@ public class LoadingPopup : MonoBehaviour
         {
             updaterText.text = "Unable to check for updates (file), continuing...";
             isUpdaterDone = true;
+            web.Dispose();
             yield break;
         }
 
@@ -223,6 +225,7 @@ public class LoadingPopup : MonoBehaviour
         {
             updaterText.text = "Unable to check for updates (hash invalid), continuing...";
             isUpdaterDone = true;
+            web.Dispose();
             yield break;
         }
 
