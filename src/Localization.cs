@@ -112,6 +112,10 @@ class Localization
                 msgid = null;
             }
         }
+        if (msgid != null && msgstr != null)
+        {
+            localMap.Add(msgid, msgstr);
+        }
         sr.Close();
 
         return true;
