@@ -146,6 +146,9 @@ public class LuaController : MonoBehaviour
         }
         catch(Exception ex)
         {
+            doCodeSuccessful = false;
+            codeStatus = "syntax: error";
+            syntaxError = ex.ToString();
             Logger.LogError("LuaSkinError: " + ex);
             Messenger<string>.Broadcast("LuaSkinError", ex.ToString());
         }
