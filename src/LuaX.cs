@@ -22,7 +22,10 @@ public static class LuaX {
 
         Vector3[] offsets = null;
         var offs = table["offsets"];
-        if(offs is LuaInterface.LuaTable) offsets = TableToVector3s(offs);
+        if(offs is LuaInterface.LuaTable) {
+            offsets = TableToVector3s(offs);
+            if(offsets.Length < iLocations.Length) offsets = new Vector3[] { OToVector3(offs) };
+        }
 
         bool rotWithTrack = table.GetValue("rotateWithTrack").OrDefault(true);
 
@@ -42,7 +45,7 @@ public static class LuaX {
             if(rings == null) return;
 
             for(int i = 0; i < iLocations.Length; i++) {
-                int spot = iLocations[i];
+                int spot = Mathf.Max(0, iLocations[i] - 1);
 
                 if(spot > max) break;
                 if(spot < min) continue;
@@ -52,7 +55,7 @@ public static class LuaX {
                 var currRot = rings[spot].rot;
                 var currPos = rings[spot].pos;
 
-                if(offsets != null) currPos += currRot * offsets[i];
+                if(offsets != null) currPos += currRot * offsets[offsets.Length > 1 ? i : 0];
 
                 Graphics.DrawMesh(go.mf.mesh, currPos, currRot, mat, 11);
                 renderedCount++;
