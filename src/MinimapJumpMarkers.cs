@@ -9,11 +9,13 @@
  */
 using UnityEngine;
 using System.Collections;
+using System.Globalization;
 
 public class MinimapJumpMarkers : MonoBehaviour {
 
 	/// <summary>
-	/// Fraction of the song added per point, so a full pass takes 1000 steps. It also converts
+	/// Fraction of the song added per point, so a full pass takes 1000 steps, or one step per line
+	/// slot when the line has fewer slots. It also converts
 	/// steps to seconds: in a 200 s song, 5 airborne steps give 200 × 0.001 × 5 = 1.0 s.
 	/// </summary>
 	float tickSpeed = 0.001f;
@@ -65,8 +67,8 @@ public class MinimapJumpMarkers : MonoBehaviour {
 
 	int currentAirTextClone;
 	/// <summary>
-	/// Number of consecutive steps whose ride height is above 0.1. It resets when a label is placed
-	/// or a pass wraps.
+	/// Number of consecutive steps whose ride height is above 0.1. It resets when an airborne run
+	/// ends or a pass wraps.
 	/// </summary>
 	int nmConsecutiveAirborneLines;
 
@@ -102,12 +104,14 @@ public class MinimapJumpMarkers : MonoBehaviour {
 				headingText.SendMessage("SetText", "Try to jump at these places");
 		}
 	}
-	void OnDisable(){
+	void OnDestroy(){
 		// Listeners are removed under the same condition Awake used to add them.
 		if (!displayOnStart){
 			Messenger.RemoveListener("GameplayEnd", OnGameplayEnd);
 			Messenger<TrackServer.Node[]>.RemoveListener("HighwayBuilt_LateOne", OnHighwayBuilt_LateOne);
 		}
+	}
+	void OnDisable(){
 		// Cancels a pending Build and then tears down the line and labels.
 		CancelInvoke();
 		HideAll();
@@ -152,6 +156,7 @@ public class MinimapJumpMarkers : MonoBehaviour {
 		line = new Vector2[2* (int)minimap.mapSize.x];
 		lineColors = new Color[2* (int)minimap.mapSize.x  - 1];        
 
+		tickSpeed = Mathf.Max(tickSpeed, 1f / line.Length);
 		vectorLine = new VectorLine("BestJumpsLine", line, lineColors, lineMaterial, lineWidth, lineCenterZ, 2, LineType.Continuous, Joins.Fill);
 		Vector.DrawLine(vectorLine);      	
 
@@ -247,7 +252,7 @@ public class MinimapJumpMarkers : MonoBehaviour {
 			
 			// convert to string float with n decimals
 			// automatically add a ".0" to milliseconds if needed
-			string roundedRideTime = (Music.Instance.GetCurrentSong().DurationSeconds * tickSpeed * nmConsecutiveAirborneLines).ToString("0.0");
+			string roundedRideTime = (Music.Instance.GetCurrentSong().DurationSeconds * tickSpeed * nmConsecutiveAirborneLines).ToString("0.0", CultureInfo.InvariantCulture);
 			
 			roundedRideTime = OneDecimalPlace(roundedRideTime);
 			spritetext.Text = " " + roundedRideTime + "s Air";
@@ -271,6 +276,7 @@ public class MinimapJumpMarkers : MonoBehaviour {
 			nmConsecutiveAirborneLines = 0;
 			currentAirTextClone++;
 		}
+		nmConsecutiveAirborneLines = 0;
 	}
 	
 	void UpdateTimed(){
