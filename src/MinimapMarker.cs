@@ -84,6 +84,8 @@ public class MinimapMarker : MonoBehaviour {
 		line = new Vector2[(int)minimap.mapSize.x];
 		lineColors = new Color[(int)minimap.mapSize.x - 1];
 		
+		if (vectorLine != null)
+			Vector.DestroyLine(vectorLine);
 		vectorLine = new VectorLine("ProgressLine", line, lineColors, lineMaterial, lineWidth, lineCenterZ, 2, LineType.Continuous, Joins.Fill);
 		Vector.DrawLine(vectorLine);
 		
