@@ -11,7 +11,8 @@ using UnityEngine;
 public class MinimapRideSummary : MonoBehaviour {
 
 	/// <summary>
-	/// Fraction of the song added per point, so a full pass takes 1000 steps.
+	/// Fraction of the song added per point, so a full pass takes 1000 steps, or one step per line
+	/// slot when the line has fewer slots.
 	/// </summary>
 	float tickSpeed = 0.001f;
 	
@@ -83,6 +84,7 @@ public class MinimapRideSummary : MonoBehaviour {
 		line = new Vector2[2* (int)minimap.mapSize.x];
 		lineColors = new Color[2* (int)minimap.mapSize.x  - 1];	
 		
+		tickSpeed = Mathf.Max(tickSpeed, 1f / line.Length);
 		vectorLine = new VectorLine("MyJumpsLine", line, lineColors, lineMaterial, lineWidth, lineCenterZ, 2, LineType.Continuous, Joins.Fill);
 		Vector.DrawLine(vectorLine);
 
