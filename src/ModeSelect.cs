@@ -296,6 +296,11 @@ public class ModeSelect : MonoBehaviour
         }
     }
 
+    void OnDestroy()
+    {
+        Messenger<bool>.RemoveListener("ModalConfirmed", OnModalConfirm);
+    }
+
     void OnUnsubscribeUGCComplete(bool isSkin)
     {
         if (!isSkin)
@@ -773,6 +778,7 @@ public class ModeSelect : MonoBehaviour
         catch (Exception e)
         {
             Debug.LogError("ReadModCode:"+ e.ToString());
+            liveCode = null;
         }
         return liveCode;
     }
@@ -782,7 +788,8 @@ public class ModeSelect : MonoBehaviour
     public static void SetModeScript(Mode newMode, bool forceSkinChangeIfNeeded = true)
     {
         string fullPath = GetModFullFilePath(newMode);
-        if (!string.IsNullOrEmpty(fullPath) && File.Exists(fullPath))
+        string fallbackPath = new DirectoryInfo(Application.dataPath).Parent.FullName + "/mods/" + "mono" + "/" + "mono" + ".lua";
+        if (!string.IsNullOrEmpty(fullPath) && File.Exists(fullPath) && (fullPath != fallbackPath || newMode.relativePath.ToLower() == "mono"))
         {
             PlayerPrefs.SetString("Audiosurf2PreviousMode", newMode.relativePath);
             selectedModeScript = newMode;
