@@ -89,7 +89,7 @@ public class MorpherMulti : MonoBehaviour
 
 	public void ReInit_HotLoadedAsset()
 	{
-		Init(startingMorphTargets, startingMeshColors);
+		Init(startingMorphTargets, startingMeshColors, isSequential, sequentialMorphSpeed, sequentialMorphType);
 	}
 
 	public void Init(List<MorphTarget> ts, Color[] meshColors = null, bool isSequentialMorph = false, float sequentialSpeed = 0f, SequentialMorphTypes smt = SequentialMorphTypes.none)
@@ -110,6 +110,10 @@ public class MorpherMulti : MonoBehaviour
 		mesh2.tangents = (Vector4[])mesh.tangents.Clone();
 		mesh2.triangles = (int[])mesh.triangles.Clone();
 		mesh2.uv = (Vector2[])mesh.uv.Clone();
+		if (inited && m_Mesh != null)
+		{
+			Destroy(m_Mesh);
+		}
 		m_Mesh = mesh2;
 		m_Mesh.MarkDynamic();
 		if (meshColors != null && meshColors.Length != ts.Count)
@@ -283,6 +287,7 @@ public class MorpherMulti : MonoBehaviour
 			for (int i = 0; i < optimizedMorphTarget.mobileVertexPositions.Length; i++)
 			{
 				morphedVerts[i] = Vector3.Lerp(optimizedMorphTarget.mobileVertexPositions[i], optimizedMorphTarget2.mobileVertexPositions[i], num8);
+				morphedColors[i] = Color.Lerp(optimizedMorphTarget.color, optimizedMorphTarget2.color, num8);
 			}
 		}
 		else
