@@ -13,7 +13,7 @@ public class MotionBlurAmountSetter : MonoBehaviour
 		Messenger.AddListener("GameplayEnd", OnGameplayEnd);
 	}
 
-	private void OnDisable()
+	private void OnDestroy()
 	{
 		Messenger.RemoveListener("GameplayStart", OnGameplayStart);
 		Messenger.RemoveListener("GameplayEnd", OnGameplayEnd);
