@@ -76,11 +76,22 @@ public class MountainManager : MonoBehaviour
 			base.enabled = false;
 			return;
 		}
+		if (buildingGOs != null)
+		{
+			for (int j = 0; j < buildingGOs.Length; j++)
+			{
+				if (buildingGOs[j] != null)
+				{
+					Object.Destroy(buildingGOs[j]);
+				}
+			}
+		}
 		transforms = new Transform[num];
 		objectRings = new int[num];
 		buildingGOs = new GameObject[num];
 		buildingRenderers = new Renderer[num];
 		currRing = 0;
+		pastEnd = false;
 		for (int i = 0; i < num; i++)
 		{
 			int num2 = Random.Range(0, array.Length);
