@@ -540,6 +540,7 @@ public class Music
             if (source != null) {
                 source.audioSource.Stop();
             }
+            currentState = MusicStates.stopped;
 		}
 		else
 		{
