@@ -231,7 +231,7 @@ public class NavFrame : MonoBehaviour
 		discordButton.gameObject.SetActive(true);
 		discordButton.scriptWithMethodToInvoke = this;
 		discordButton.methodToInvoke = "Clicked_AS2InfoDiscord";
-		Texture2D tex = Texture2D.blackTexture;
+		Texture2D tex = new Texture2D(2, 2);
 		tex.LoadImage(OurAssets.DiscordIconBytes);
 		discordButton.SetTexture(tex);
 	}
@@ -387,7 +387,7 @@ public class NavFrame : MonoBehaviour
 	private bool SongFileNotEmpty()
 	{
 		Song currentSong = Music.Instance.GetCurrentSong();
-		if (currentSong.Path.ToLower().StartsWith("youtube:"))
+		if (currentSong.Path != null && currentSong.Path.ToLower().StartsWith("youtube:"))
 		{
 			return true;
 		}
@@ -451,6 +451,7 @@ public class NavFrame : MonoBehaviour
 
 	private IEnumerator GoToScene_GameplayCO()
 	{
+		bool launchWasShown = bottomLaunchButton.activeSelf;
 		bottomLaunchButton.SetActive(false);
 		VR_ControllerUI._currentState = VR_ControllerUI.ShieldHubState.finishingsongload;
 		while (SongLoader.busy)
@@ -487,6 +488,7 @@ public class NavFrame : MonoBehaviour
 		if (!(Time.realtimeSinceStartup - timeGoToScene_Gameplay_Clicked > 2f))
 		{
 			Debug.Log("cant proceed, button clicked too recently");
+			bottomLaunchButton.SetActive(launchWasShown);
 			yield break;
 		}
 		timeGoToScene_Gameplay_Clicked = Time.realtimeSinceStartup;
@@ -509,6 +511,10 @@ public class NavFrame : MonoBehaviour
 		{
 			Messenger.Broadcast("AboutToLoadGameplayScene");
 			ChangeScene(Game.GetGameplaySceneName());
+		}
+		else if (!SongLoader.busy)
+		{
+			bottomLaunchButton.SetActive(true);
 		}
 	}
 
