@@ -205,7 +205,7 @@ namespace Nordarex.INfiniDy
                     -INfiniDyForestC.Intial_Up_Vector);
 
                 if (!INfiniDyForestC.GridOnNormal)
-                    ray = new Ray(ray_dir + new Vector3(pointingDist, 0, pointingDist), sign * (-1) * (Vector3.up));
+                    ray = new Ray(INfiniDyForestC.root_tree.transform.position + ray_dir + new Vector3(0, sign * INfiniDyForestC.max_ray_dist, 0), sign * (-1) * (Vector3.up));
 
                 if (Physics.Raycast(ray, out hitInfo_tree, INfiniDyForestC.max_ray_dist * 2.0f))
                 {
@@ -219,7 +219,7 @@ namespace Nordarex.INfiniDy
                     + INfiniDyForestC.max_ray_dist * INfiniDyForestC.Intial_Up_Vector,
                     -INfiniDyForestC.Intial_Up_Vector);
                 if (!INfiniDyForestC.GridOnNormal)
-                    ray = new Ray(ray_dir + new Vector3(-pointingDist, 0, -pointingDist), sign * (-1) * (Vector3.up));
+                    ray = new Ray(INfiniDyForestC.root_tree.transform.position + ray_dir + new Vector3(0, sign * INfiniDyForestC.max_ray_dist, 0), sign * (-1) * (Vector3.up));
 
                 if (Physics.Raycast(ray, out hitInfo_tree, INfiniDyForestC.max_ray_dist * 2.0f))
                 {
@@ -233,7 +233,7 @@ namespace Nordarex.INfiniDy
                     + INfiniDyForestC.max_ray_dist * INfiniDyForestC.Intial_Up_Vector,
                     -INfiniDyForestC.Intial_Up_Vector);
                 if (!INfiniDyForestC.GridOnNormal)
-                    ray = new Ray(ray_dir + new Vector3(pointingDist, 0, -pointingDist), sign * (-1) * (Vector3.up));
+                    ray = new Ray(INfiniDyForestC.root_tree.transform.position + ray_dir + new Vector3(0, sign * INfiniDyForestC.max_ray_dist, 0), sign * (-1) * (Vector3.up));
                 if (Physics.Raycast(ray, out hitInfo_tree, INfiniDyForestC.max_ray_dist * 2.0f))
                 {
                     if (INfiniDyForestC.PaintedOnOBJ != null && hitInfo_tree.collider.gameObject != INfiniDyForestC.PaintedOnOBJ.gameObject)
@@ -246,7 +246,7 @@ namespace Nordarex.INfiniDy
                     + INfiniDyForestC.max_ray_dist * INfiniDyForestC.Intial_Up_Vector,
                     -INfiniDyForestC.Intial_Up_Vector);
                 if (!INfiniDyForestC.GridOnNormal)
-                    ray = new Ray(ray_dir + new Vector3(-pointingDist, 0, pointingDist), sign * (-1) * (Vector3.up));
+                    ray = new Ray(INfiniDyForestC.root_tree.transform.position + ray_dir + new Vector3(0, sign * INfiniDyForestC.max_ray_dist, 0), sign * (-1) * (Vector3.up));
                 if (Physics.Raycast(ray, out hitInfo_tree, INfiniDyForestC.max_ray_dist * 2.0f))
                 {
                     if (INfiniDyForestC.PaintedOnOBJ != null && hitInfo_tree.collider.gameObject != INfiniDyForestC.PaintedOnOBJ.gameObject)
@@ -262,7 +262,7 @@ namespace Nordarex.INfiniDy
                     + INfiniDyForestC.max_ray_dist * INfiniDyForestC.Intial_Up_Vector,
                     -INfiniDyForestC.Intial_Up_Vector);
                 if (!INfiniDyForestC.GridOnNormal)
-                    ray = new Ray(ray_dir + new Vector3(pointingScaleDist, 0, pointingScaleDist), sign * (-1) * (Vector3.up));
+                    ray = new Ray(INfiniDyForestC.root_tree.transform.position + ray_dir + new Vector3(0, sign * INfiniDyForestC.max_ray_dist, 0), sign * (-1) * (Vector3.up));
                 if (Physics.Raycast(ray, out hitInfo_tree, INfiniDyForestC.max_ray_dist * 2.0f))
                 {
                     if (INfiniDyForestC.PaintedOnOBJ != null && hitInfo_tree.collider.gameObject != INfiniDyForestC.PaintedOnOBJ.gameObject)
@@ -275,7 +275,7 @@ namespace Nordarex.INfiniDy
                     + INfiniDyForestC.max_ray_dist * INfiniDyForestC.Intial_Up_Vector,
                     -INfiniDyForestC.Intial_Up_Vector);
                 if (!INfiniDyForestC.GridOnNormal)
-                    ray = new Ray(ray_dir + new Vector3(-pointingScaleDist, 0, -pointingScaleDist), sign * (-1) * (Vector3.up));
+                    ray = new Ray(INfiniDyForestC.root_tree.transform.position + ray_dir + new Vector3(0, sign * INfiniDyForestC.max_ray_dist, 0), sign * (-1) * (Vector3.up));
                 if (Physics.Raycast(ray, out hitInfo_tree, INfiniDyForestC.max_ray_dist * 2.0f))
                 {
                     if (INfiniDyForestC.PaintedOnOBJ != null && hitInfo_tree.collider.gameObject != INfiniDyForestC.PaintedOnOBJ.gameObject)
@@ -288,7 +288,7 @@ namespace Nordarex.INfiniDy
                     + INfiniDyForestC.max_ray_dist * INfiniDyForestC.Intial_Up_Vector,
                     -INfiniDyForestC.Intial_Up_Vector);
                 if (!INfiniDyForestC.GridOnNormal)
-                    ray = new Ray(ray_dir + new Vector3(pointingScaleDist, 0, -pointingScaleDist), sign * (-1) * (Vector3.up));
+                    ray = new Ray(INfiniDyForestC.root_tree.transform.position + ray_dir + new Vector3(0, sign * INfiniDyForestC.max_ray_dist, 0), sign * (-1) * (Vector3.up));
                 if (Physics.Raycast(ray, out hitInfo_tree, INfiniDyForestC.max_ray_dist * 2.0f))
                 {
                     if (INfiniDyForestC.PaintedOnOBJ != null && hitInfo_tree.collider.gameObject != INfiniDyForestC.PaintedOnOBJ.gameObject)
@@ -301,7 +301,7 @@ namespace Nordarex.INfiniDy
                     + INfiniDyForestC.max_ray_dist * INfiniDyForestC.Intial_Up_Vector,
                     -INfiniDyForestC.Intial_Up_Vector);
                 if (!INfiniDyForestC.GridOnNormal)
-                    ray = new Ray(ray_dir + new Vector3(-pointingScaleDist, 0, pointingScaleDist), sign * (-1) * (Vector3.up));
+                    ray = new Ray(INfiniDyForestC.root_tree.transform.position + ray_dir + new Vector3(0, sign * INfiniDyForestC.max_ray_dist, 0), sign * (-1) * (Vector3.up));
                 if (Physics.Raycast(ray, out hitInfo_tree, INfiniDyForestC.max_ray_dist * 2.0f))
                 {
                     if (INfiniDyForestC.PaintedOnOBJ != null && hitInfo_tree.collider.gameObject != INfiniDyForestC.PaintedOnOBJ.gameObject)
