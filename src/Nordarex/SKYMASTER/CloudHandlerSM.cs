@@ -238,6 +238,11 @@ namespace Nordarex.SKYMASTER {
                         UpdateCloudParams(true, cloudSidesBMat);
                     }
 
+                    if (cloudSidesCMat != null)
+                    {
+                        UpdateCloudParams(true, cloudSidesCMat);
+                    }
+
                     if (cloudRotMat != null)
                     {
                         UpdateCloudParams(true, cloudRotMat);
@@ -370,7 +375,7 @@ namespace Nordarex.SKYMASTER {
 
             if (UpdateScatterShader)
             {
-                reileigh = SkyManager.m_fRayleighScaleDepth;
+                fog_depth = SkyManager.m_fRayleighScaleDepth;
                 reileigh = SkyManager.m_Kr;
                 mieCoefficient = SkyManager.m_Km;
             }
@@ -842,7 +847,7 @@ namespace Nordarex.SKYMASTER {
                                 if (rainboxTime > rainbowTime)
                                 {
                                     rainboxModIntensity = rainboxMaxIntensity / (rainboxTime);
-                                    if (rainboxTime < 0.05f ||rainboxTime <= 0)
+                                    if (rainboxModIntensity < 0.05f ||rainboxTime <= 0)
                                         was_rain = false;
                                 }
                                 else
