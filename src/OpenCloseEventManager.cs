@@ -173,6 +173,7 @@ public class OpenCloseEventManager : MonoBehaviour {
 		DoEventChanges(true);
 		
 		
+		CancelInvoke("Close");
 		if(onOpen_closeAfterTime > 0)
 			Invoke("Close",onOpen_closeAfterTime);
 	}
@@ -180,6 +181,7 @@ public class OpenCloseEventManager : MonoBehaviour {
 	// Trigger event
 	void Close()
 	{
+		CancelInvoke("Close");
 		StopAllCoroutines();
 	
 		if(stopTweensOnEvent)
