@@ -69,7 +69,7 @@ public class Pinatas : MonoBehaviour {
 					Pina pina;
 					pina.go = p;
 					pina.height = height;
-					pina.ring = i;
+					pina.ring = idx;
 
 					pinas[count] = pina;
 					count++;
