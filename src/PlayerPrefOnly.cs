@@ -40,7 +40,7 @@ public class PlayerPrefOnly : MonoBehaviour {
 		}
 		else if(mode == ppokind.actv_ifset)
 		{
-			if( prefval > 0)
+			if( prefval <= 0)
 			{
 				target.SetActive(false);
 			}
