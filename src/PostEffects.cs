@@ -147,7 +147,7 @@ public class PostEffects : MonoBehaviour
 			return;
 		
 		// With no effects, the frame passes through unchanged.
-		if( effects == null )
+		if( effects == null || effects.Count == 0 )
 		{
 			Graphics.Blit( source, destination );
 			return;
