@@ -128,12 +128,12 @@ public class PrototypeCommands : MonoBehaviour
                 if (blocktype == CharacterManager.Instance.greyBlockType)
                 {
                     myMeshFilter.mesh = trafficManager.meshSpike.mesh;
-                    GetComponent<Renderer>().material = trafficManager.materialSpike;
+                    myRenderer.material = trafficManager.materialSpike;
                 }
                 else
                 {
                     myMeshFilter.mesh = trafficManager.mesh.mesh;
-                    GetComponent<Renderer>().material = trafficManager.material;
+                    myRenderer.material = trafficManager.material;
                 }
 
                 if (mySMC == null)
@@ -143,7 +143,7 @@ public class PrototypeCommands : MonoBehaviour
 
                 mySMC.colorMode = SetMaterialColor.ColorMode.blockColor;
                 mySMC.blockType = blocktype;
-                mySMC.materialTarget = GetComponent<Renderer>().material;
+                mySMC.materialTarget = myRenderer.material;
         }
         else
         {
@@ -156,7 +156,7 @@ public class PrototypeCommands : MonoBehaviour
 
                 //powerup prototype
                 myMeshFilter.mesh = powerup.mp.mesh;
-                GetComponent<Renderer>().material = powerup.material;
+                myRenderer.material = powerup.material;
 
                 if (powerup.useColorid)
                 {
@@ -167,7 +167,7 @@ public class PrototypeCommands : MonoBehaviour
 
                     mySMC.colorMode = SetMaterialColor.ColorMode.blockColor;
                     mySMC.blockType = powerup.colorid;
-                    mySMC.materialTarget = GetComponent<Renderer>().material;
+                    mySMC.materialTarget = myRenderer.material;
                 }
         }
     }
