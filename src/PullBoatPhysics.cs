@@ -20,6 +20,11 @@ public class PullBoatPhysics : MonoBehaviour
 		}
 		
 		Vector3 rot = prevWorldRot.eulerAngles;
+
+		if (rot.x > 180f)
+		{
+			rot.x -= 360f;
+		}
 		Vector3 targetRot = onWaterTransform.rotation.eulerAngles;
 		
 		if (targetRot.x > 180f)
@@ -51,11 +56,12 @@ public class PullBoatPhysics : MonoBehaviour
 
 		float prevy = prevWorldPos.y;
 		float yDelta = vel * Time.deltaTime;
-		float currY = prevy - yDelta;
+		float currY = prevy + yDelta;
 
 		if (currY < minY)
 		{
 			pos.y = minY;
+			vel = 0f;
 		}
 		else
 		{
