@@ -21,6 +21,7 @@ public class PuzzleCloneOffsetter : MonoBehaviour {
 
     void OnDisable()
     {
+        transform.localPosition = normalOffset;
         Messenger<int, float>.RemoveListener("PlayerLandedFromDistanceTime", new Callback<int, float>(OnPlayerLandedFromDistance));
         Messenger.RemoveListener("PlayerCrashLanded", new Callback(OnPlayerCrashLanded));
     }
@@ -63,7 +64,7 @@ public class PuzzleCloneOffsetter : MonoBehaviour {
         {
             age += Time.deltaTime;
             float amt = Ease.punch(punchAmount, age/duration);
-            transform.localPosition = new Vector3(amt, amt, -amt);
+            transform.localPosition = normalOffset + new Vector3(amt, amt, -amt);
             yield return null;
         }
 
