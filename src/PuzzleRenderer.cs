@@ -401,7 +401,7 @@ public class PuzzleRenderer : MonoBehaviour
     /// </summary>
     private void LateUpdate()
     {
-        if (!usedInGame || !gameplayStarted) return;
+        if (!usedInGame || !gameplayStarted || !hasInited) return;
         bool isElite = (Game.Instance.GetLeague() == Game.Leagues.Elite);
 
         {
