@@ -138,6 +138,9 @@ public class PuzzleTransitionBlocks : MonoBehaviour
         blocks[currentBlock].isAirborneElite = isAirborneElite;
         blocks[currentBlock].addAtTop = addAtTop;
         blocks[currentBlock].powerupName = powerupName;
+        blocks[currentBlock].mesh = null;
+        blocks[currentBlock].material = null;
+        blocks[currentBlock].prefab = null;
         blocks[currentBlock].shrinkDown = shrinkDown;
 
         // Find a spot in the puzzle for this guy to land once he completes.
