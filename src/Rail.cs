@@ -185,6 +185,10 @@ public class Rail : MonoBehaviour
         {
             ringSpan = rings.Length / ringSpacing;
         }
+        if (mesh != null)
+        {
+            Destroy(mesh);
+        }
         mesh = new Mesh();
         int num2 = extrusionPoints.Length * ringSpan;
         if (!renderFullTrack || num2 > 63500)
