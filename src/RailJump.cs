@@ -121,6 +121,10 @@ public class RailJump : MonoBehaviour
 
     void Build()
     {
+        if (mesh != null)
+        {
+            Destroy(mesh);
+        }
         mesh = new Mesh();
 
         int numVertices = extrusionPoints.Length * ringSpan;
@@ -307,6 +311,7 @@ public class RailJump : MonoBehaviour
         //set mesh attributes (needs attributes to be non-null)
         mesh.vertices = vertices;
         mesh.colors = colors;
+        mesh.triangles = triangles;
         if (uvmode != UVMODE.NONE)
             mesh.uv = uvs;
 
