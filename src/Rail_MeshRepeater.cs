@@ -151,6 +151,13 @@ public class Rail_MeshRepeater : MonoBehaviour
 
 
         //build the materials list
+        if (meshBatches != null)
+        {
+            foreach (MeshBatch oldBatch in meshBatches)
+            {
+                if (oldBatch.mesh != null) Destroy(oldBatch.mesh);
+            }
+        }
         meshBatches = new List<MeshBatch>();
 
         protoRenderer = proto.GetComponent<Renderer>();
@@ -204,7 +211,7 @@ public class Rail_MeshRepeater : MonoBehaviour
         //if we are doing live mesh updates (meaning lots of generated geometry),
         //then we only want to calculatethe max number that are going to be simultaneously alive
         //so, count them as we iterate
-        if (liveUpdateMode) maxNumSimultaneouslyLiveRendered = Mathf.CeilToInt(minTotalTrackPos / deltaTrackPosPerBatch);
+        if (liveUpdateMode) maxNumSimultaneouslyLiveRendered = Mathf.CeilToInt(minTotalTrackPos / deltaTrackPosPerBatch) + 1;
         else maxNumSimultaneouslyLiveRendered = 999999;
 
         while (cumulativeRingPos < nodes.Length - 3) //dunno if i want this -3 or not. its just kind of janky overlapping on menus
@@ -510,6 +517,17 @@ public class Rail_MeshRepeater : MonoBehaviour
                             MeshBatch mb = meshBatches[i];
                         mb.mesh = meshBatches[i % maxNumSimultaneouslyLiveRendered].mesh;
                         meshBatches[i] = mb;
+                        }
+
+                        //other batches sharing this mesh will need rebuilding
+                        for (int j = i % maxNumSimultaneouslyLiveRendered; j < meshBatches.Count; j += maxNumSimultaneouslyLiveRendered)
+                        {
+                            if (j != i)
+                            {
+                                MeshBatch shared = meshBatches[j];
+                                shared.built = false;
+                                meshBatches[j] = shared;
+                            }
                         }
 
                         meshBatches[i] = BuildExtrude(meshBatches[i]);
