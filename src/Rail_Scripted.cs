@@ -369,7 +369,7 @@ public class Rail_Scripted : MonoBehaviour
 						else
 						{
 							//standard ring
-							v += dvdm*((float)mirrorDownTrackCount / (float)mirrorModeTexTrackLength);
+							v += dvdm*(1.0f / (float)mirrorModeTexTrackLength);
 						}
 					}
 				}
@@ -1010,7 +1010,7 @@ public class Rail_Scripted : MonoBehaviour
 				Quaternion rollRemoval = Quaternion.AngleAxis(rNode.rotVector.x, Vector3.up);
 				for (i=0; i<extrusionPoints.Length; i++)
 				{
-					Vector3 thisPoint=extrusionPoints[i] + ri0_pos;
+					Vector3 thisPoint=extrusionPoints[i];
 					if (ringScales!=null)
 					{
 						thisPoint=Vector3.Scale(thisPoint, ringScales[ringIndex]);
@@ -1018,7 +1018,7 @@ public class Rail_Scripted : MonoBehaviour
 					}
 					
 
-					vertices[vertIndex] = rollRemoval * thisPoint;
+					vertices[vertIndex] = rollRemoval * thisPoint + ri0_pos;
 					colors[vertIndex] = thisColor * extrusionColorScalers[i];
 					vertIndex++;
 				}
