@@ -78,7 +78,7 @@ public class RepeatedObjectManager : MonoBehaviour
 
 		for(int i = 0; i < numRendered; i++)
 		{
-			if(currentRing - assignedNodes[i] > nodesBehindToRecycle && nextID < nodes.Length)
+			if((assignedNodes[i] < 0 || currentRing - assignedNodes[i] > nodesBehindToRecycle) && nextID < nodes.Length)
 			{
 				GameObject go = instances[i];
 
