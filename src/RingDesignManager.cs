@@ -212,7 +212,7 @@ public class RingDesignManager : MonoBehaviour
                 if (IsValidSkin(di))
                 {
                     results.Add(di.Name);
-                    skinFolders_IsFromWorkshop.Add(dedicatedSkins);
+                    skinFolders_IsFromWorkshop.Add(false);
                     skinFolders_IsDedicated.Add(dedicatedSkins);
                 }
             }
@@ -464,6 +464,7 @@ public class RingDesignManager : MonoBehaviour
         if (!dedicatedSkins && static_scrollListGO_nonDedicatedSkins != null)
         {
             scrollListRootGO = static_scrollListGO_nonDedicatedSkins;
+            designs = nonDedicatedDesigns;
             scrollListRootGO.SetActive(true);
             scrollList = scrollListRootGO.GetComponentInChildren<UIScrollList>();
             scrollListRootGO.transform.position = listPosition;
@@ -496,6 +497,8 @@ public class RingDesignManager : MonoBehaviour
 
             //create template RingDesign items based strictly on the list of skin names found on disk
             designs = new RingDesign[skinFolders.Length];
+            if (!dedicatedSkins)
+                nonDedicatedDesigns = designs;
             int designsIndex = 0;
             for (int i = 0; i < designs.Length; i++)
             {
@@ -829,6 +832,17 @@ public class RingDesignManager : MonoBehaviour
             randoms.Add(random);
         }
 
+        for (int i = 0; i < randoms.Count; i++)
+        {
+            int j = UnityEngine.Random.Range(i, randoms.Count);
+            RingDesign tmp = randoms[i];
+            randoms[i] = randoms[j];
+            randoms[j] = tmp;
+        }
+
+        if (num >= 0 && num < randoms.Count)
+            randoms.RemoveRange(num, randoms.Count - num);
+
         return randoms;
     }
 
@@ -992,6 +1006,7 @@ public class RingDesignManager : MonoBehaviour
     }
 
     static RingDesign[] designs;
+    private static RingDesign[] nonDedicatedDesigns;
     int dedicatedSkinsAdded = 0;
 
     public void OnListItemSelected(int index, GameObject tile)
