@@ -413,7 +413,10 @@ using UnityEngine.Rendering;
 			for (int i = 0; i < indices.Length; i++)
 			{
 				newVerts[i] = verts[indices[i]];
-				newUvs[i] = uvs[indices[i]];
+				if (uvs.Length > 0)
+				{
+					newUvs[i] = uvs[indices[i]];
+				}
 				indices[i] = i;
 				
 				if (barycentricTangents)
@@ -1335,7 +1338,10 @@ using UnityEngine.Rendering;
 				
 				if (color.HasValue)
 				{
-					mat.SetColor("_Tint", color.Value); 
+					if (mat != null)
+					{
+						mat.SetColor("_Tint", color.Value); 
+					}
 				}
 				else if(gradientColor != null)
 				{
@@ -1939,7 +1945,7 @@ using UnityEngine.Rendering;
 			
 			lt.Dispose();
 			
-			if (apply)
+			if (apply && cm != null)
 			{
 				cm.Apply(mipmap, unreadable);
 			}
@@ -2120,7 +2126,7 @@ using UnityEngine.Rendering;
 				
 				if(lt != null)
 				{
-					((LuaTable)value).Dispose();
+					lt.Dispose();
 				}
 			}
 			else if(lt == null)
@@ -2131,6 +2137,7 @@ using UnityEngine.Rendering;
 			{
 				// We need to use LuaTable instead of IDictionary because we want
 				// to read using LuaInterface.LuaTable.GetValue(string) instead of LuaX.OToColor.
+				lt.Dispose();
 				lt = (LuaTable)value;
 				
 				SetMaterialColor setmat = setMaterialColorHolder.AddComponent<SetMaterialColor>();
@@ -2388,6 +2395,7 @@ using UnityEngine.Rendering;
 			if(meshmorphObject != null)	// mesh pointer or path to mesh pointer
 			{
 				var s2 = s;
+				s2.completionMessage = null;
 				
 				if(!gotRecalculateNormals)
 					s2.useSuppliedNormals = true;
@@ -2411,7 +2419,9 @@ using UnityEngine.Rendering;
 			{
 				if (meshpath != null)
 				{
-					mp = this.GetMesh(meshpath,s);
+					var s3 = s;
+					s3.completionMessage = null;
+					mp = this.GetMesh(meshpath,s3);
 					
 					if(mp != null)
 					{
@@ -2830,6 +2840,11 @@ using UnityEngine.Rendering;
 			
 			Vector3 min = LuaX.GetVector3(lt, "min", Vector3.one);
 			Vector3 max = LuaX.GetVector3(lt, "max", Vector3.one);
+			
+			if (lt != null)
+			{
+				lt.Dispose();
+			}
 			
 			if (min == max)
 			{
@@ -3545,6 +3560,13 @@ using UnityEngine.Rendering;
 				light.cullingMask = this.defaultLight.cullingMask;
 				
 				return this.StoreLight(light);
+			}
+			
+			Killswitch existing = LuaController.lua[globalName] as Killswitch;
+			
+			if (existing != null && existing.go != null && this.builtLights != null)
+			{
+				return this.builtLights.IndexOf(existing.go.GetComponentInChildren<Light>());
 			}
 			
 			return 0;
