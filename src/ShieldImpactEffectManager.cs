@@ -58,7 +58,8 @@ public class ShieldImpactEffectManager : MonoBehaviour {
 	{
 		if (!allowShieldImpactEffect)
 		{
-			gameObject.GetComponent<Renderer>().materials[1] = null;
+			Material[] mats = gameObject.GetComponent<Renderer>().materials;
+			gameObject.GetComponent<Renderer>().materials = new Material[] { mats[0] };
 			return;
 		}
 
