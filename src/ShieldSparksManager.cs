@@ -18,6 +18,7 @@ public class ShieldSparksManager : MonoBehaviour {
 	public int numSparkers = 30;
 
     ParticleSystem[] sparkers;
+    GameObject[] sparkObjects;
 
     int currentSparksID;
 
@@ -43,14 +44,27 @@ public class ShieldSparksManager : MonoBehaviour {
 
     IEnumerator Init()
     {
+        if (sparkObjects != null)
+        {
+            foreach (GameObject oldGO in sparkObjects)
+            {
+                if (oldGO != null)
+                {
+                    Destroy(oldGO);
+                }
+            }
+        }
+        int count = numSparkers;
         if (QualitySettings.GetQualityLevel() < 3)
         {
-            numSparkers /= 2;
+            count /= 2;
         }
-        sparkers = new ParticleSystem[numSparkers];
+        sparkers = new ParticleSystem[count];
+        sparkObjects = new GameObject[count];
         for (int i = 0; i < sparkers.Length; i++)
         {
             GameObject sparkGO = Instantiate<GameObject>(sparksPrefab);
+            sparkObjects[i] = sparkGO;
             // Parenting keeps the pool under this object, so it is destroyed along with it.
             sparkGO.transform.parent = transform;
             // The prefab must contain a ParticleSystem, since the fitness branch reads its main
