@@ -26,6 +26,7 @@ public class SocialContent : MonoBehaviour
 
 	public void Awake()
 	{
+		instance = this;
 		DontDestroyOnLoad(this);
 		socialBoards = new Dictionary<string, List<SocialboardEntry>>();
 		socialBoards.Add("popular", new List<SocialboardEntry>());
@@ -98,7 +99,7 @@ public class SocialContent : MonoBehaviour
 
 	private IEnumerator ParseXMLSocialCO(string xmlString, int numRowsMax = 99)
 	{
-		if (Application.isEditor)
+		if (Application.isEditor && Directory.Exists("c:/crap"))
 		{
 			File.WriteAllText("c:/crap/socialcontent.xml", xmlString);
 			Debug.Log("Parsing Social XML: " + xmlString);
@@ -415,7 +416,7 @@ public class SocialContent : MonoBehaviour
 				yield return wwwQuery;
 				if (String.IsNullOrEmpty(wwwQuery.error) && ! string.IsNullOrEmpty(wwwQuery.text))
 				{
-					if (Application.isEditor)
+					if (Application.isEditor && Directory.Exists("c:/crap"))
 					{
 						File.WriteAllText("c:/crap/ytoembed.json", wwwQuery.text);
 					}
@@ -450,6 +451,7 @@ public class SocialContent : MonoBehaviour
 						Debug.LogError ("Error with json data fetched for yt video" + jsonProblem);
 					}
 				}
+				wwwQuery.Dispose();
 			}
 			AS2.Globals.PlaylistClicked = false;
 		}
@@ -579,6 +581,7 @@ public class SocialContent : MonoBehaviour
 
 		try
 		{
+			socialBoards["samplesongs"].Clear();
 			foreach(string path in Directory.GetFiles(Application.streamingAssetsPath + "/SampleSongs", "*.*", SearchOption.AllDirectories))
 			{
 				if (path.EndsWith(".mp3", StringComparison.CurrentCultureIgnoreCase) ||
