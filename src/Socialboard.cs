@@ -245,7 +245,7 @@ public class Socialboard : MonoBehaviour
                 {
                     if (!Start_GetActiveController.lowVideoMem && !Start_GetActiveController.lowSystemMem)
                     {
-                        pictureUrl = pictureUrl.Replace("-large", "-t300x300");
+                        pictureUrl = pictureUrl.Replace("-large", "-t500x500");
                     }
 
                     // Check if this URL is already being downloaded - if so, just wait for it to finish and use cached version
@@ -265,12 +265,14 @@ public class Socialboard : MonoBehaviour
                         float totalWaitTime = 0f;
                         float checkInterval = 0.2f;
 
-                        while (tex == null && totalWaitTime < 60f)
+                        while (tex == null && totalWaitTime < 60f && imageURLsAlreadyDownloading.Contains(pictureUrl))
                         {
                             tex = ASDatabase.instance.GetCachedArt(imageHash, true);
                             yield return new WaitForSeconds(checkInterval);
                             totalWaitTime += checkInterval;
                         }
+                        if (tex == null)
+                            tex = ASDatabase.instance.GetCachedArt(imageHash, true);
                     }
                     else
                     {
@@ -341,6 +343,7 @@ public class Socialboard : MonoBehaviour
                                 }
                             }
                         }
+                        imageURLsAlreadyDownloading.Remove(pictureUrl);
                     }
                 }
             }
@@ -392,6 +395,7 @@ public class Socialboard : MonoBehaviour
         if (tex != null)
         {
             Messenger<Texture2D>.Broadcast("SetBackgroundScreenshot", tex, MessengerMode.DONT_REQUIRE_LISTENER);
+            www.Dispose();
             yield break;
         }
         if (String.IsNullOrEmpty(www.error) && tex == null)
