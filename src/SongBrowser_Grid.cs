@@ -29,14 +29,14 @@ public class SongBrowser_Grid : MonoBehaviour
 		{
 			cellPos = i * cellSize;
 			lineArray[ idx++ ].Set( cellPos, 0.0f, 0.0f );
-			lineArray[ idx++ ].Set( cellPos, 0.0f, widthCellCount * cellSize );
+			lineArray[ idx++ ].Set( cellPos, 0.0f, heightCellCount * cellSize );
 		}
 		cellPos = 0.0f;
 		for( int i = 0; i < heightCellCount; ++i )
 		{
 			cellPos = cellSize * i;
 			lineArray[ idx++ ].Set( 0.0f, 0.0f, cellPos );
-			lineArray[ idx++ ].Set( heightCellCount * cellSize, 0.0f, cellPos );
+			lineArray[ idx++ ].Set( widthCellCount * cellSize, 0.0f, cellPos );
 		}
 		
 		Vector.DrawLine3D( gridLine, transform );
