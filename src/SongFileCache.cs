@@ -42,6 +42,10 @@ public static class SongFileCache
 		int maxSongRemovalsPerFrame = 2;
 		for (int loop = 0; loop < maxSongRemovalsPerFrame; loop++)
 		{
+			if (loop > 0 && GetTotalCachedBytes() <= maxCachedBytes)
+			{
+				break;
+			}
 			string removingPath = string.Empty;
 			long earliestTimestamp = SteamWorkshop.GetCurrentUnixTimestampSeconds() + 20;
 			
