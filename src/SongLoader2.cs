@@ -266,10 +266,12 @@ public class SongLoader2 : MonoBehaviour {
                 for (int i = boon; i < boffer; i++) {
                     if (Game.Instance.frequencyBinsLogSpaced) {
                         sums += Mathf.Max(0, fft[i]);
-                        sums /= (boffer - boon); // average the boins
                     } else {
                         sums += Mathf.Sqrt(Mathf.Max(0, fft[i]));
                     }
+                }
+                if (Game.Instance.frequencyBinsLogSpaced && boffer > boon) {
+                    sums /= (boffer - boon); // average the boins
                 }
 
                 result[j].Add(sums);
