@@ -187,6 +187,10 @@ public class SongLoader : MonoBehaviour {
 			MonoBehaviour.print("cancelDownloading");
 			
 			client.CancelAsync();
+			// the web song fetch runs in the SongSelected coroutine on this thread, so stop it here
+			StopCoroutine("SongSelected");
+			downloading = false;
+			busy = false;
 			while(downloading) {
 				Thread.Sleep(10);
 			}
@@ -557,12 +561,15 @@ public class SongLoader : MonoBehaviour {
                     if (Game.Instance.frequencyBinsLogSpaced)
                     {
                         binSum += Mathf.Max(0, fft[i]);
-                        binSum /= (fend - fstart);
                     }
                     else
                     {
                         binSum += Mathf.Sqrt(Mathf.Max(0, fft[i]));
                     }
+                }
+                if (Game.Instance.frequencyBinsLogSpaced && fend > fstart)
+                {
+                    binSum /= (fend - fstart);
                 }
 
                 bins[binNum].Add(binSum);
@@ -878,6 +885,7 @@ public class SongLoader : MonoBehaviour {
         goCancel.transform.localPosition = new Vector3(-1.01f, 2.15f, 1.95f);
         goCancel.transform.localScale = new Vector3(0.4f, 0.4f, 0.4f);
         goCancel.layer = 10;
+        toDestroy.Add(goCancel);
 
         // "sending request" sign
         GameObject goInfo = (GameObject)GameObject.Instantiate(Resources.Load("VideoPreloadExplanationText"));
