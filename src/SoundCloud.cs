@@ -57,7 +57,7 @@ public class SoundCloud
 
     public static string undoUnicodeEscapes(string value)
     {
-        return Regex.Replace(value, @"\\u(?<Value>[a-zA-Z0-9]{4})", m =>
+        return Regex.Replace(value, @"\\u(?<Value>[a-fA-F0-9]{4})", m =>
         {
             return ((char)int.Parse(m.Groups["Value"].Value,
             System.Globalization.NumberStyles.HexNumber)).ToString();
@@ -200,7 +200,7 @@ private static bool CertificateValidationCallBack(
                 }
             }
             wc.AddComponent<SoundCloudLoginCatcher>();
-            c = wc.GetComponent<CoherentUIView>();
+            c = cuiv;
             c.Page = "https://soundcloud.com/connect?client_id="+clientIDToken+"&redirect_uri=qq%3A%2F%2Fq&scope=non-expiring&response_type=code_and_token&display=popup";
             SoundCloudLoginCatcher scc = wc.GetComponent<SoundCloudLoginCatcher>();
             scc.loggedInCallback = (string token) => { this.token = token; loggedInCallback(); };
@@ -606,7 +606,7 @@ private static bool CertificateValidationCallBack(
             UnityEngine.Debug.Log("search result:" + text);
         }
 
-        if (Application.isEditor)
+        if (Application.isEditor && Directory.Exists("c:/crap"))
         {
             File.WriteAllText("c:/crap/scsearchresults.json", text);
         }
@@ -662,7 +662,7 @@ private static bool CertificateValidationCallBack(
 
         unityWWWHasDownloadedFromSoundcloud = true;
 
-        if (Application.isEditor)
+        if (Application.isEditor && Directory.Exists("c:/crap"))
         {
             File.WriteAllText("c:/crap/sctext.json", downloadedString);
         }
@@ -687,12 +687,13 @@ private static bool CertificateValidationCallBack(
             List<Item> followings = new List<Item>();
             int maxPages = 10;
             int pagesFetched = 0;
-            while (followings.Count < followingsCount && pagesFetched < maxPages)
+            int fetchedCount = 0;
+            while (fetchedCount < followingsCount && pagesFetched < maxPages)
             {
                 url = "https://api.soundcloud.com/me/followings.json?oauth_token=" + token;
-                if (followings.Count > 0)
+                if (fetchedCount > 0)
                 {
-                    url = url + "&offset=" + followings.Count;
+                    url = url + "&offset=" + fetchedCount;
                 }
 
                 yield return anyMB.StartCoroutine(downloadString(anyMB, url));
@@ -703,7 +704,7 @@ private static bool CertificateValidationCallBack(
                 }
 
      
-                if (Application.isEditor)
+                if (Application.isEditor && Directory.Exists("c:/crap"))
                 {
                     File.WriteAllText("c:/crap/sctextfollowings.json", downloadedString);
                 }
@@ -733,6 +734,7 @@ private static bool CertificateValidationCallBack(
                         followings.Add(f);
                     }
                 }
+                fetchedCount += j.list.Count;
                 pagesFetched++;
             }
             
@@ -759,7 +761,7 @@ private static bool CertificateValidationCallBack(
             }
 
       
-            if (Application.isEditor)
+            if (Application.isEditor && Directory.Exists("c:/crap"))
             {
                 File.WriteAllText("c:/crap/sctextplaylists.json", downloadedString);
             }
@@ -815,7 +817,7 @@ private static bool CertificateValidationCallBack(
 
 
         
-        if (Application.isEditor)
+        if (Application.isEditor && Directory.Exists("c:/crap"))
         {
             File.WriteAllText("c:/crap/sctextgroups.json", downloadedString);
         }
@@ -859,7 +861,7 @@ private static bool CertificateValidationCallBack(
         }
 
         
-        if (Application.isEditor)
+        if (Application.isEditor && Directory.Exists("c:/crap"))
         {
             File.WriteAllText("c:/crap/sctextactivities.json", downloadedString);
         }
