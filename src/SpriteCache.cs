@@ -61,27 +61,28 @@ public class SpriteCache : MonoBehaviour
     
     public void Init(int maxCount)
     {
+        // Each quadrant is a half-by-half UV box; for example BR spans (0.5, 0) to (1, 0.5).
+        atlasTLs = new Vector2[4];
+        atlasBRs = new Vector2[4];
+
+        atlasTLs[0] = new Vector2(0.0f, 1.0f);
+        atlasBRs[0] = new Vector2(0.5f, 0.5f);
+
+        atlasTLs[1] = new Vector2(0.5f, 1.0f);
+        atlasBRs[1] = new Vector2(1.0f, 0.5f);
+
+        atlasTLs[2] = new Vector2(0.0f, 0.5f);
+        atlasBRs[2] = new Vector2(0.5f, 0.0f);
+
+        atlasTLs[3] = new Vector2(0.5f, 0.5f);
+        atlasBRs[3] = new Vector2(1.0f, 0.0f);
+
         if (particleCache != null)
         {
             particleCache.Init(maxCount);
         }
         else
         {
-            // Each quadrant is a half-by-half UV box; for example BR spans (0.5, 0) to (1, 0.5).
-            atlasTLs = new Vector2[4];
-            atlasBRs = new Vector2[4];
-
-            atlasTLs[0] = new Vector2(0.0f, 0.5f);
-            atlasBRs[0] = new Vector2(0.5f, 1.0f);
-
-            atlasTLs[1] = new Vector2(0.5f, 0.5f);
-            atlasBRs[1] = new Vector2(1.0f, 1.0f);
-
-            atlasTLs[2] = new Vector2(0.0f, 0.0f);
-            atlasBRs[2] = new Vector2(0.5f, 0.5f);
-
-            atlasTLs[3] = new Vector2(0.5f, 0.0f);
-            atlasBRs[3] = new Vector2(1.0f, 0.5f);
             
             numSprites = maxCount;
             mesh = new Mesh();
