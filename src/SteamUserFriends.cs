@@ -161,7 +161,7 @@ public class SteamUserFriends : MonoBehaviour
             {
                 if (kvp.Value.countryCode == "US")
                 {
-                    if (locString.Contains(kvp.Value.stateCode.ToLower()))
+                    if (Array.IndexOf(locString.Split(',', ' '), kvp.Value.stateCode.ToLower()) >= 0)
                     {
                         return kvp.Value.index;
                     }
@@ -540,9 +540,13 @@ public class SteamUserFriends : MonoBehaviour
 
         if (downloadingURLs.Contains(url))
         {
-            while (!userDatas.ContainsKey(sid))
+            while (!userDatas.ContainsKey(sid) && downloadingURLs.Contains(url))
             {
                 yield return new WaitForSeconds(1f);
+            }
+            if (!userDatas.ContainsKey(sid))
+            {
+                yield break;
             }
             Messenger<ulong, SteamUserdata>.Broadcast("HandOverSteamUserData", sid, userDatas[sid], MessengerMode.DONT_REQUIRE_LISTENER);
             yield break;
@@ -677,6 +681,7 @@ public class SteamUserFriends : MonoBehaviour
 
         www.Dispose();
         queuedUserWebFetches--;
+        downloadingURLs.Remove(url);
     }
 
     #endregion
@@ -996,9 +1001,14 @@ public class SteamUserFriends : MonoBehaviour
         yield return www;
         Debug.Log("Returned From updating email address emailaddress");
         Debug.Log(www.text);
+        bool updateSucceeded = string.IsNullOrEmpty(www.error);
         www.Dispose();
 
         Messenger<int>.Broadcast("HideBusyAnimation", 6);
+        if (!updateSucceeded)
+        {
+            yield break;
+        }
         goToActivateOnSuccess.SetActive(true);
         yield return new WaitForSeconds(2f);
         goToActivateOnSuccess.SetActive(false);
