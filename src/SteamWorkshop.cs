@@ -165,14 +165,14 @@ public class SteamWorkshop : MonoBehaviour
 	{
 		updatePublishedFileResultContainer.publishedFileId = value.m_nPublishedFileId.m_PublishedFileId;
 		updatePublishedFileResultContainer.ready = true;
-		updatePublishedFileResultContainer.ioFailure = (value.m_eResult == EResult.k_EResultIOFailure);
+		updatePublishedFileResultContainer.ioFailure = (bIOFailure || value.m_eResult != EResult.k_EResultOK);
 	}
 
 	private void OnPublishFileResult(RemoteStoragePublishFileResult_t value, bool bIOFailure)
 	{
 		publishFileResultContainer.ready = true;
 		publishFileResultContainer.publishedFileId = value.m_nPublishedFileId.m_PublishedFileId;
-		publishFileResultContainer.ioFailure = (value.m_eResult == EResult.k_EResultIOFailure);
+		publishFileResultContainer.ioFailure = (bIOFailure || value.m_eResult != EResult.k_EResultOK);
 	}
 
 	private void OnFileShareResult(RemoteStorageFileShareResult_t value, bool bIOFailure)
@@ -411,7 +411,7 @@ public class SteamWorkshop : MonoBehaviour
 			{
 				yield return new WaitForEndOfFrame();
 			}
-			flag2 = true;
+			flag2 = !publishFileResultContainer.ioFailure;
 			ugcId = publishFileResultContainer.publishedFileId;
 		}
 		else
@@ -432,7 +432,7 @@ public class SteamWorkshop : MonoBehaviour
 			{
 				yield return new WaitForEndOfFrame();
 			}
-			flag2 = true;
+			flag2 = !updatePublishedFileResultContainer.ioFailure;
 		}
 		if (flag2)
 		{
