@@ -110,7 +110,8 @@ public class SurferAnimator : MonoBehaviour
         PopulateTransformDictionary(tall.transform, ref dictTall);
 
         var dictTrick = new Dictionary<string, Transform>();
-        PopulateTransformDictionary(trick.transform, ref dictTrick);
+        if (trick != null)
+            PopulateTransformDictionary(trick.transform, ref dictTrick);
 
         animTargets = new List<animTransforms>();
         AddAnimTargets(transform, animTargets, dictNormal, dictSquat, dictTall, dictTrick);
@@ -135,7 +136,8 @@ public class SurferAnimator : MonoBehaviour
             at.normalTransform = normalTransforms[trans.name];
         at.squatTransform = squatTransforms[trans.name];
         at.tallTransform = tallTransforms[trans.name];
-        at.trickTransform = trickTransforms[trans.name];
+        if (trick != null)
+            at.trickTransform = trickTransforms[trans.name];
         ats.Add(at);
 
         for(int i=0; i<trans.childCount; i++)
@@ -184,7 +186,7 @@ public class SurferAnimator : MonoBehaviour
             return;
 
         bool isJumping = surfer.isJumping;
-        bool isTrickCharging = surferTricks.trickID>0;
+        bool isTrickCharging = trick != null && surferTricks.trickID>0;
 
         if (isJumping && !prevIsJumping) {
             standHeight = 1;
