@@ -28,13 +28,13 @@ public class SurferHalo_Grid : MonoBehaviour {
         for (int i = 0; i < widthCellCount; i++) {
             x = i  * cellSize;
             verts[count++] = new Vector3(x, 0, 0);
-            verts[count++] = new Vector3(x, 0, widthCellCount  * cellSize);
+            verts[count++] = new Vector3(x, 0, heightCellCount  * cellSize);
         }
         float y = 0;
         for (int i = 0; i < heightCellCount; i++) {
             y = cellSize * i;
             verts[count++] = new Vector3(0, 0, y);
-            verts[count++] = new Vector3(heightCellCount * cellSize, 0, y);
+            verts[count++] = new Vector3(widthCellCount * cellSize, 0, y);
         }
 
         Vector.DrawLine3D(gridLine, this.transform);   
