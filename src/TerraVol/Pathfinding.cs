@@ -26,7 +26,7 @@ namespace TerraVol
                 this.listHead = item;
                 return;
             }
-            else if (listHead.next == null && item.cost <= listHead.cost)
+            else if (item.cost <= listHead.cost)
             {
                 item.nextListElem = listHead;
                 listHead = item;
