@@ -105,6 +105,10 @@ public class TestDynamicMesh : MonoBehaviour {
 		if (useCollider && meshCollider == null) {
 			meshCollider = gameObject.AddComponent<MeshCollider>();
 		}
+		if (useCollider) {
+			meshCollider.sharedMesh = null;
+			meshCollider.sharedMesh = mesh;
+		}
 		// Infinite bounds keep the renderer from culling the mesh, since its vertices move
 		// anywhere without the bounds being recomputed.
 		mesh.bounds = new Bounds(Vector3.zero, new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity));
