@@ -127,13 +127,15 @@ public class TextInput : MonoBehaviour
     {
         if (base.enabled && base.gameObject.activeInHierarchy)
         {
-            // The first branch is taken whenever songPane is unset, or when it is set and the hub
-            // is in the songs state, and then the search string is written. The comment and e-mail
-            // branches are reached only when a song pane is set but the hub is in another state.
+            // With a song pane set, the search string is written only while the hub is in the
+            // songs state. Without one, the comment or e-mail address is written.
             bool flag = songPane != null && HubManager.currentState == HubManager.HubState.songs;
-            if (songPane == null || flag)
+            if (songPane != null)
             {
-                SongSelector_SongPane.searchString = str;
+                if (flag)
+                {
+                    SongSelector_SongPane.searchString = str;
+                }
             }
             else if (leaderboardBoard != null)
             {
