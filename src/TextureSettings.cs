@@ -88,7 +88,7 @@ public sealed class TextureSettings : IEquatable<TextureSettings> {
 			filterMode = texture.filterMode;
 			useMipmaps = GetTextureMipmaps(texture);
 			if (!efficient_only)
-				unreadable = GetTextureReadable(texture);
+				unreadable = !GetTextureReadable(texture);
 			anisoLevel = texture.anisoLevel;
 			mipMapBias = texture.mipMapBias;
 		}
@@ -307,7 +307,6 @@ public sealed class TextureSettings : IEquatable<TextureSettings> {
 			case TextureFormat.RGBAFloat:
 			case TextureFormat.RGB9e5Float:
 			case TextureFormat.BC6H:
-			case TextureFormat.R8:
 				return true;
 			default:
 				return false;
