@@ -61,6 +61,7 @@ public class Track_3DModelMaker : MonoBehaviour
         if (numVertices > 63500)
         {
             Logger.LogError("Couldn't save track, too many vertices");
+            return;
         }
 
         bool capped = true;
@@ -226,6 +227,7 @@ public class Track_3DModelMaker : MonoBehaviour
         if (numVertices > 63500)
         {
             Logger.LogError("Couldn't save track, too many vertices");
+            return;
         }
 
         bool capped = true;
