@@ -14,7 +14,7 @@ public static class TrafficGenerator
                 return Mathf.Max(0, i - 1);
             }
         }
-        return 0;
+        return Mathf.Max(0, rings.Length - 1);
     }
 
     public static int GetRandomNonStoneColor(bool bTricky)
@@ -233,7 +233,7 @@ public static class TrafficGenerator
                 for (int attempts = 0; greyed < greyCount && attempts < greyCount * 10; attempts++)
                 {
                     int index = UnityEngine.Random.Range(0, list.Count);
-                    if (bAllowRailedBlocksToGrey || list[index].chainEnd - list[index].chainStart <= 0)
+                    if ((bAllowRailedBlocksToGrey || list[index].chainEnd - list[index].chainStart <= 0) && list[index].iType != CharacterManager.Instance.greyBlockType)
                     {
                         Block randomGreyBlock = list[index];
                         randomGreyBlock.iType = CharacterManager.Instance.greyBlockType;
@@ -305,11 +305,11 @@ public static class TrafficGenerator
             bl2.iLane = UnityEngine.Random.Range(-1, 2);
             bl2.iType = 5;
 
-            for (int j = 1; j < trafficList.Count; j++)
+            for (int j = 0; j <= trafficList.Count; j++)
             {
-                if (trafficList[j].impactNode > bl2.impactNode)
+                if (j == trafficList.Count || trafficList[j].impactNode > bl2.impactNode)
                 {
-                    trafficList.Insert(j - 1, bl2);
+                    trafficList.Insert(j, bl2);
                     break;
                 }
             }
@@ -416,7 +416,7 @@ public static class TrafficGenerator
         float sameLaneTimeDiff = 0.125f;
         float requiredLaneChangeTimeDiff = 0.125f;
 
-        for (int i = 0; i < traffic.Length - 2; i++)
+        for (int i = 0; i < traffic.Length - 1; i++)
         {
             float baseSec = rings[traffic[i].impactNode].seconds;
             for (int j = i + 1; j < Mathf.Min(i + 11, traffic.Length); j++)
@@ -458,6 +458,7 @@ public static class TrafficGenerator
                             if (traffic[k].iType == 6)
                             {
                                 idxx = traffic[k].iLane;
+                                break;
                             }
                         }
                     }
@@ -488,7 +489,7 @@ public static class TrafficGenerator
         UnityEngine.Random.seed = (int)Music.Instance.GetDuration(theSong);
         float maxGap = 0.15f;
 
-        for (int i = 0; i < traffic.Length - 2; i++)
+        for (int i = 0; i < traffic.Length - 1; i++)
         {
             float secs2 = rings[traffic[i].impactNode].seconds;
             int next = i + 1;
