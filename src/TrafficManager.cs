@@ -93,7 +93,10 @@ public class TrafficManager : MonoBehaviour
 	void Awake() 	{
 		TrafficManager.useTrackColorOverride = false;
 		shouldUpdate = false;
+	}
 
+	void OnEnable()
+	{
 		Messenger.AddListener("GameplayStart", new Callback(OnGameplayStart));
 		Messenger.AddListener("GameplayEnd", new Callback(OnGameplayEnd));
 		Messenger<TrafficGenerator.SpecialBlockType>.AddListener("LaunchPowerup", OnLaunchPowerup);
@@ -384,7 +387,14 @@ public class TrafficManager : MonoBehaviour
 						}							
 
 					}
-					removed.RemoveRange(indexStart, indexEnd - indexStart);
+					if (indexEnd < 0)
+					{
+						indexEnd = removed.Count;
+					}
+					if (indexStart >= 0)
+					{
+						removed.RemoveRange(indexStart, indexEnd - indexStart);
+					}
 
 				}
 			}
@@ -431,7 +441,7 @@ public class TrafficManager : MonoBehaviour
 						if (list[i].impactNode > tstart)
 						{
 							int removeEnd = i;
-							while (list[removeEnd].impactNode <= tend + 2)
+							while (removeEnd < list.Count && list[removeEnd].impactNode <= tend + 2)
 							{
 								removeEnd++;
 							}
@@ -952,18 +962,19 @@ public class TrafficManager : MonoBehaviour
 						}
 					}
 					else {
+						MaterialPropertyBlock mpb = (obDest.type < materialProperties.Length) ? materialProperties[obDest.type] : null;
 						if (obDest.type != CharacterManager.Instance.greyBlockType)
 						{
 							if (colorBlockPrefab != null)
 							{
-								RenderPrefab(colorBlockPrefab, obDest.pos, obDest.rot, obDest.scale, materialProperties[obDest.type], reflectBlocks);
+								RenderPrefab(colorBlockPrefab, obDest.pos, obDest.rot, obDest.scale, mpb, reflectBlocks);
 							}
 							else {
-								Graphics.DrawMesh(mesh.mesh, Matrix4x4.TRS(obDest.pos, node.rot, obDest.scale), material, finalLayer, null, 0, materialProperties[obDest.type], true, false);
+								Graphics.DrawMesh(mesh.mesh, Matrix4x4.TRS(obDest.pos, node.rot, obDest.scale), material, finalLayer, null, 0, mpb, true, false);
 								if (reflectBlocks)
 								{
 									Quaternion reflectionRot = node.rot * Quaternion.AngleAxis(180f, Vector3.forward);
-									Graphics.DrawMesh(mesh.mesh, Matrix4x4.TRS(obDest.pos, reflectionRot, obDest.scale), material, finalLayer, null, 0, materialProperties[obDest.type], true, false);
+									Graphics.DrawMesh(mesh.mesh, Matrix4x4.TRS(obDest.pos, reflectionRot, obDest.scale), material, finalLayer, null, 0, mpb, true, false);
 								}
 							}
 							if (obDest.special == TrafficGenerator.SpecialBlockType.GridFiller)
@@ -973,7 +984,7 @@ public class TrafficManager : MonoBehaviour
 									Quaternion extrarot = Quaternion.AngleAxis(UnityEngine.Random.Range(0f, 360), Vector3.up)
 															* Quaternion.AngleAxis(UnityEngine.Random.Range(0f, 360), Vector3.right)
 															* Quaternion.AngleAxis(UnityEngine.Random.Range(0f, 360), Vector3.forward);
-									Graphics.DrawMesh(mesh.mesh, Matrix4x4.TRS(obDest.pos, node.rot * extrarot, obDest.scale), material, finalLayer, null, 0, materialProperties[obDest.type]);
+									Graphics.DrawMesh(mesh.mesh, Matrix4x4.TRS(obDest.pos, node.rot * extrarot, obDest.scale), material, finalLayer, null, 0, mpb);
 								}
 							}
 						}
@@ -995,7 +1006,7 @@ public class TrafficManager : MonoBehaviour
 					}
 				}
 				else {
-					Graphics.DrawMesh(mesh.mesh, Matrix4x4.TRS(obDest.pos, node.rot, obDest.scale), material, finalLayer, null, 0, materialProperties[obDest.type]);
+					Graphics.DrawMesh(mesh.mesh, Matrix4x4.TRS(obDest.pos, node.rot, obDest.scale), material, finalLayer, null, 0, (obDest.type < materialProperties.Length) ? materialProperties[obDest.type] : null);
 				}
 			}
 			activeTraffic[i] = obDest;
