@@ -88,7 +88,7 @@ public class TrafficXInARow : MonoBehaviour
 				|| consecutiveHits > 111
 			  )
 			{
-				ShowText(displayThresholds[i]);
+				ShowText(consecutiveHits > 111 ? consecutiveHits : displayThresholds[i]);
 				break;
 			}
 		}
