@@ -221,7 +221,12 @@ public class TronTrail : MonoBehaviour
 			{
 				sections[i].point = origin.position;
 				sections[i].hasBeenHead = false;
+				vertices[2*i] = sections[i].point;
+				vertices[2*i + 1] = sections[i].point;
 			}
+			
+			mesh.vertices = vertices;
+			mesh.RecalculateBounds();
 		}
 		else
 		{
