@@ -159,7 +159,7 @@ public class TunnelSprites : MonoBehaviour
         if (lparams.percentRinged > 0 && lparams.percentRinged != percentRingsHaveTunnel) {
             percentRingsHaveTunnel = lparams.percentRinged;
             rings = Highway.Instance.rings;
-			int ringIndex = Highway.Instance.ringIndicesByIntensity[(int)(Highway.Instance.ringIndicesByIntensity.Length * percentRingsHaveTunnel)];
+			int ringIndex = Highway.Instance.ringIndicesByIntensity[Mathf.Min((int)(Highway.Instance.ringIndicesByIntensity.Length * percentRingsHaveTunnel), Highway.Instance.ringIndicesByIntensity.Length - 1)];
             intensityThreshold = rings[ringIndex].intensity;
             
             ReBuild(Playhead.iCurrentRing);
@@ -192,7 +192,7 @@ public class TunnelSprites : MonoBehaviour
 	
     void OnHighwayBuilt_LateOne(TrackServer.Node[] rings) {
         this.rings = rings;
-		int ringIndex = Highway.Instance.ringIndicesByIntensity[(int)(Highway.Instance.ringIndicesByIntensity.Length * percentRingsHaveTunnel)];
+		int ringIndex = Highway.Instance.ringIndicesByIntensity[Mathf.Min((int)(Highway.Instance.ringIndicesByIntensity.Length * percentRingsHaveTunnel), Highway.Instance.ringIndicesByIntensity.Length - 1)];
         intensityThreshold = rings[ringIndex].intensity;
     }
 
