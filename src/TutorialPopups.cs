@@ -439,6 +439,7 @@ public class TutorialPopups : MonoBehaviour
 		ShowYesNo_OnPopup(false);
 		WaitForLandingAfterTrick(1, 1);
 		while(waitingForTrickLanding){ yield return null; }
+		CancelInvoke("RepeatPopup");
 		LaunchPopup("Great!", 6);
 		yield return new WaitForSeconds(1.5f);
 
@@ -462,6 +463,7 @@ public class TutorialPopups : MonoBehaviour
 		ShowYesNo_OnPopup(false);
 		WaitForLandingAfterTrick(1, 2);
 		while(waitingForTrickLanding){ yield return null; }
+		CancelInvoke("RepeatPopup");
 		LaunchPopup("You did it! Each flip scores 300 points!", 6);
 		yield return new WaitForSeconds(4f);
 
@@ -559,6 +561,7 @@ public class TutorialPopups : MonoBehaviour
 		InvokeRepeating("RepeatPopup", 45, 45);
 		WaitForLandingAfterTrick(1, 3);
 		while(waitingForTrickLanding){ yield return null; }
+		CancelInvoke("RepeatPopup");
 		LaunchPopup("Awesome!", 6);
 		yield return new WaitForSeconds(2f);
 		// next - optional, highway is clear and trafficmanager is off from the previous stuff
@@ -916,6 +919,7 @@ public class TutorialPopups : MonoBehaviour
 	
 	void Report_FirstTrickChallengeComplete_SingleFlip()
 	{
+		CancelInvoke("RepeatPopup");
 		LaunchPopup("With big air, your can flip more than once", 6);
 		Invoke("TrickChallenge2", 6);
 	}
@@ -930,6 +934,7 @@ public class TutorialPopups : MonoBehaviour
 	
 	void Report_SecondTrickChallengeComplete_TwoFlips()
 	{
+		CancelInvoke("RepeatPopup");
 		LaunchPopup("You've finished your first phase of training!", 6);
 		Invoke("StartingRewind", 5f);
 	}
@@ -1135,6 +1140,7 @@ public class TutorialPopups : MonoBehaviour
 	
 	void Report_NoLinesTrickChallengeComplete_TwoFlips()
 	{
+		CancelInvoke("RepeatPopup");
 		Invoke("ExplainingTricks1_StartsPause", 1.5f);
 	}
 	
