@@ -290,6 +290,7 @@ public class UIGamepadManager : MonoBehaviour {
 
 			prevActiveControl = activeControl;
 			activeControl = as2;
+			activeCompass = focusObject.GetComponent<UIGamepadCompass>();
 
 			if (activeCompass != null) {
 				activeCompass.OnHoverChange(true);
