@@ -22,16 +22,21 @@ namespace VirtualDeviceExample
 			virtualDevice = new VirtualDevice();
 			
 			// Now attach our device to the InputManager during its Setup lifecycle event.
-			InputManager.OnSetup += () => {
-				// Attaching inside the OnSetup handler adds the device once InputManager runs its
-				// setup, not at once.
-				InputManager.AttachDevice( virtualDevice );
-			};
+			InputManager.OnSetup += AttachVirtualDevice;
+		}
+		
+		
+		void AttachVirtualDevice()
+		{
+			// Attaching inside the OnSetup handler adds the device once InputManager runs its
+			// setup, not at once.
+			InputManager.AttachDevice( virtualDevice );
 		}
 		
 		
 		void OnDisable()
 		{
+			InputManager.OnSetup -= AttachVirtualDevice;
 			InputManager.DetachDevice( virtualDevice );
 		}
 		
