@@ -33,8 +33,13 @@ public class WakeWaves : MonoBehaviour
             if (this.topColor != lparams.topColor) return true;
             if (this.renderSpray != lparams.renderSpray) return true;
             if (this.renderLayer != lparams.renderLayer) return true;
+            if (this.invertTopColor != lparams.invertTopColor) return true;
+            if (this.invertBottomColor != lparams.invertBottomColor) return true;
+            if (this.material != lparams.material) return true;
+            if (this.shaderName != lparams.shaderName) return true;
             if (lparams.offsets != null)
             {
+                if (this.offsets == null) return true;
                 if (lparams.offsets.Length != this.offsets.Length) return true;
                 for (int i = 0; i < this.offsets.Length; i++)
                 {
@@ -262,6 +267,8 @@ public class WakeWaves : MonoBehaviour
         {
             this.bRunning = false;
         } else {
+
+            this.bRunning = this.rings != null;
 
             if (lparams.height > 0.0f)
             {
