@@ -72,6 +72,13 @@ public class WaterSurfaceCubes : MonoBehaviour
 	public static int waterType = 0;
 	public static bool waterTint_Highway = false;
 
+	private float narrowWaterWidth;
+
+	private void Awake()
+	{
+		narrowWaterWidth = waterWidth;
+	}
+
 	private void Start()
 	{
 		fixedPositions = false;
@@ -91,6 +98,12 @@ public class WaterSurfaceCubes : MonoBehaviour
 
 	private void OnEnable()
 	{
+		if ( waveChunks != null && posPix == null )
+		{
+			posPix = new Color[ 32 * 256 ];
+			playhead = new SongSync.HighwayPosition();
+			if ( hasChunkInitializedTexture != null ) { FillFullTrackWithChunks(); }
+		}
 		Messenger.AddListener( "SkinFileComplete" , OnSkinFileComplete );
 		Messenger< Color >.AddListener( "WaterTintChanged", OnWaterTintChanged );
 		Messenger< Texture >.AddListener( "WaterTextureChanged", OnWaterTextureChanged );
@@ -113,6 +126,7 @@ public class WaterSurfaceCubes : MonoBehaviour
 			if ( waveChunks[ i ].mat != null ) { Destroy( waveChunks[ i ].mat ); }
 		}
 		waveChunks.Clear();
+		builtChunks = false;
 
 		posPix = null;
 		playhead = null;
@@ -124,6 +138,10 @@ public class WaterSurfaceCubes : MonoBehaviour
 		if ( bn )
 		{
 			waterWidth = 32.5f / 2.0f;
+		}
+		else
+		{
+			waterWidth = narrowWaterWidth;
 		}
 	}
 
@@ -228,8 +246,8 @@ public class WaterSurfaceCubes : MonoBehaviour
 	
 	private void OnWaterTextureChanged( Texture newTex )
 	{
-		Texture2D newTex2D = ( Texture2D )newTex;
-		if ( CharacterManager.Instance.GetIsUsingJumpMarkers() )
+		Texture2D newTex2D = newTex as Texture2D;
+		if ( newTex2D != null && CharacterManager.Instance.GetIsUsingJumpMarkers() )
 		{
 			int rowPixelY = ( int )( newTex2D.height * 0.37f );
 			for ( int x = 0; x < newTex2D.width; ++x )
@@ -870,7 +888,9 @@ public class WaterSurfaceCubes : MonoBehaviour
 				//Wave chunks aren't all in memory, so nothing to clean.
 				if ( preBuildMeshes )
 				{
-					waveChunks[ neededChunk ].Cleanup();
+					WaveChunk cleaned = waveChunks[ neededChunk ];
+					cleaned.Cleanup();
+					waveChunks[ neededChunk ] = cleaned;
 				}
 			}
 			else
