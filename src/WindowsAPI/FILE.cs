@@ -82,13 +82,12 @@ namespace WindowsAPI
 			DELETE_ON_CLOSE			= 0x04000000,
 			NO_BUFFERING			= 0x20000000,
 			/// <summary>
-			/// OPEN_NO_RECALL and POSIX_SEMANTICS share 0x00100000, so once set they can't be told
-			/// apart.
+			/// OPEN_NO_RECALL is 0x00100000, the lowest flag bit.
 			/// </summary>
 			OPEN_NO_RECALL			= 0x00100000,
 			OPEN_REPARSE_POINT		= 0x00200000,
 			OVERLAPPED				= 0x40000000,
-			POSIX_SEMANTICS			= 0x00100000,
+			POSIX_SEMANTICS			= 0x01000000,
 			RANDOM_ACCESS			= 0x10000000,
 			SESSION_AWARE			= 0x00800000,
 			SEQUENTIAL_SCAN			= 0x08000000,
