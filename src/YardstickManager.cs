@@ -29,7 +29,7 @@ public class YardstickManager : MonoBehaviour {
 	void Awake() {
 		transform=gameObject.transform;
 		
-		if(offsets==null) {
+		if(offsets==null || offsets.Length==0) {
 			offsets=new Vector3[1];
 			offsets[0]=new Vector3(0,0,0);
 		}
@@ -111,6 +111,7 @@ public class YardstickManager : MonoBehaviour {
 				meshFilters[a]=mother;
 				objectRings[a]=-100;
 			}
+			Destroy(motherGO);
 		}
 		else {
 			for(int a=0; a<num; a++) {
