@@ -32,6 +32,9 @@ public class YashTEST : MonoBehaviour {
 		
 		string correctYashPath=Application.dataPath+"/cache/yash/youtube_"+CoherentYoutubeHandler.youtubeVideoID+".yash";
 		FileStream yashFStream;
+		if(!File.Exists(correctYashPath)) {
+			yield break;
+		}
 		yashFStream=File.Open(correctYashPath, FileMode.Open, FileAccess.Read);
 		if(yashFStream == null) {
 			yield break;
