@@ -19,7 +19,8 @@ public class YoutubeUnavailableTextManager : MonoBehaviour {
 
 	void OnYoutubeSearchWasUnavailable() {
 		target.SetActive(true);
-		// Every message queues its own Invoke, so the earliest pending one hides the target.
+		// Each message replaces any pending hide, so the target stays shown for five seconds after the latest one.
+		CancelInvoke("DeactivateTarget");
 		Invoke("DeactivateTarget", 5);
 	}
 
