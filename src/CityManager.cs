@@ -260,7 +260,7 @@ public class CityManager : MonoBehaviour
 					
 					objectRings[i] = 0;
 				}
-				else if(IsInView(i))
+				else if(Camera.main != null && (GeometryUtility.TestPlanesAABB(GeometryUtility.CalculateFrustumPlanes(Camera.main), buildingRenderers[i].bounds) || GeometryUtility.TestPlanesAABB(GeometryUtility.CalculateFrustumPlanes(Camera.main), pedestalRenderers[i].bounds)))
 				{
 					buildingRenderers[i].enabled = false;
 					pedestalRenderers[i].enabled = false;
