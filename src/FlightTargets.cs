@@ -15,7 +15,7 @@ public class FlightTargets : MonoBehaviour {
 
 	}
 
-	void OnDisable() {
+	void OnDestroy() {
 		Messenger.RemoveListener("GameplayStart", OnGameplayStart);
 		Messenger.RemoveListener("GameplayEnd", OnGameplayEnd);
 	}
