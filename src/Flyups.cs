@@ -69,7 +69,7 @@ public class Flyups : MonoBehaviour {
 		flyupsToLaunch = new LaunchParams[300];	//overkill
 	}
 
-	void OnDisable() {
+	void OnDestroy() {
 		Messenger.RemoveListener("GameplayStart", OnGameplayStart);
 		Messenger.RemoveListener("GameplayEnd", OnGameplayEnd);
 		Messenger<float>.RemoveListener("ScoreMultiplierAttained", OnScoreMultiplierAttained);
