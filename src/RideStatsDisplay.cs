@@ -43,7 +43,7 @@ public class RideStatsDisplay : MonoBehaviour
 			{
 				trickPoints[i].Text =
 					ScorecardFinal.bestExecutedJump.trickCompletedCounts[i].ToString() + "x" +
-					" " + GetTrickPoints(i).ToString("#,#");
+					" " + GetTrickPoints(i).ToString("#,0");
 			}
 			
 			blocksBonus.Text = "Block Multiplier: x" + 
@@ -51,11 +51,11 @@ public class RideStatsDisplay : MonoBehaviour
 
 			blocksCarried.Text = "(" + ScorecardFinal.bestExecutedJump.blocksCarried.ToString() + " blocks carried up)";
 			
-			bestJumpPoints.Text = "Jump Points: " + ScorecardFinal.bestExecutedJump.points.ToString("#,#");
+			bestJumpPoints.Text = "Jump Points: " + ScorecardFinal.bestExecutedJump.points.ToString("#,0");
 			
 			numJumps.Text = "Total Jumps: " + ScorecardFinal.numJumps.ToString();
 			
-			finalScore.Text = "Total Song Score: " + ScorecardFinal.finalScore.ToString("#,#");
+			finalScore.Text = "Total Song Score: " + ScorecardFinal.finalScore.ToString("#,0");
 			
 			// so we don't let scorecards re-use the results of the last song
 			ScorecardFinal.finalizedAndNew = false;
