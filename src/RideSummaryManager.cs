@@ -48,7 +48,7 @@ public class RideSummaryManager : MonoBehaviour
 
 		AS2.Globals.LeaderboardIsBusy = true;
 
-		string info = "Raw Points: " + ScorecardFinal.mod_RawScore.ToString("#,#");
+		string info = "Raw Points: " + ScorecardFinal.mod_RawScore.ToString("#,0");
 
 		// display modification breakdowns
 		if(ScorecardFinal.mod_BonusLines != null)
@@ -59,7 +59,7 @@ public class RideSummaryManager : MonoBehaviour
 			}
 		}
 
-		info += "\nFinal Score: " + ScorecardFinal.finalScore.ToString("#,#");
+		info += "\nFinal Score: " + ScorecardFinal.finalScore.ToString("#,0");
 
 		summaryText.SetText(info);
 
