@@ -171,6 +171,10 @@ public class SongLoaderLatest : MonoBehaviour
 		{
 			print("cancelDownloading");
 			client.CancelAsync();
+			// the web song fetch runs in the SongSelected coroutine on this thread, so stop it here
+			StopCoroutine("SongSelected");
+			downloading = false;
+			SongLoader.busy = false;
 			while (downloading == true)
 			{
 				System.Threading.Thread.Sleep(10);
@@ -530,11 +534,14 @@ public class SongLoaderLatest : MonoBehaviour
 					if(Game.Instance.frequencyBinsLogSpaced)
 					{						
 						bass += Mathf.Max(0.0f, fft[j]);
-						bass /= i1-i0;
 
 					}else{
 						bass += Mathf.Sqrt(Mathf.Max(0.0f, fft[j])); 
 					}
+				}
+				if(Game.Instance.frequencyBinsLogSpaced && i1 > i0)
+				{
+					bass /= i1-i0;
 				}
 
 				frequencyBins[index].Add(bass);
