@@ -75,7 +75,7 @@ public class HubTests
 	}
 
 	[Fact]
-	public void HubPanelsQuickButtonsAndLastModeRestored() { InFreshGames(nameof(PickModeByQuickButton), nameof(ModeRestored)); }
+	public void HubPanelsQuickButtonsAndLastModeRestored() { InFreshGames(nameof(PickModeByQuickButton), nameof(ModeRestored), nameof(DeletedModeFallsBackToMono)); }
 	static void PickModeByQuickButton(string dir)
 	{
 		Directory.CreateDirectory(Path.Combine(dir, "mods", "other"));
@@ -96,6 +96,12 @@ public class HubTests
 	{
 		BootToHub(dir);
 		Assert.Equal("other", ModeSelect.selectedModeScript.dir.Name);
+	}
+	static void DeletedModeFallsBackToMono(string dir)
+	{
+		Directory.Delete(Path.Combine(dir, "mods", "other"), true);
+		BootToHub(dir);
+		Assert.Equal("mono", ModeSelect.selectedModeScript.dir.Name);
 	}
 
 	// The song browser's search box is cleared by a click, takes typed text through OnGUI, and Enter searches the library.
@@ -209,6 +215,10 @@ public class HubTests
 		Assert.True(Net.Until(() => DemoSongNagPopup.isOpen, 5));
 		Assert.Equal(SteamUserFriends.GameVersions.free, SteamUserFriends.GameVersion);
 		Assert.Equal("Hub", Application.loadedLevelName);
+		// a second launch within 2 s is refused and leaves the launch button showing
+		NavFrame.instance.GoToScene_Gameplay();
+		Net.Until(() => false, 0.5);
+		Assert.True(NavFrame.instance.bottomLaunchButton.activeSelf);
 	}
 
 	[Fact]

@@ -58,4 +58,12 @@ error('skin broke')";
 		Assert.DoesNotContain(errors, e => e.StartsWith("LuaModError"));
 		Assert.True(Game.Instance.gameIsRunning);
 	}
+
+	// A skin whose script file is gone: the error is logged and the ride starts with no skin code.
+	[Fact]
+	public void MissingSkinScriptStillStartsTheRide()
+	{
+		Launch("mono", "", "gone", "", dir => File.Delete(Path.Combine(dir, "skins", "gone", "gone.lua")));
+		Assert.True(Game.Instance.gameIsRunning);
+	}
 }
