@@ -71,41 +71,41 @@ public class Highway
         {
             return this.currentIntensity;
         }
-        float num = SongSync.Playhead.ringPos;
-        float num2 = Mathf.Floor(num);
-        float t = Mathf.Clamp01(num - num2);
-        int num3 = Mathf.Max(0, (int)num2);
-        int num4 = Mathf.Min(this.rings.Length - 1, num3 + 1);
-        this.currentIntensity = Mathf.Lerp(this.rings[num3].intensityNormalized, this.rings[num4].intensityNormalized, t);
+        float ringPos = SongSync.Playhead.ringPos;
+        float ringFloor = Mathf.Floor(ringPos);
+        float t = Mathf.Clamp01(ringPos - ringFloor);
+        int ring = Mathf.Max(0, (int)ringFloor);
+        int nextRing = Mathf.Min(this.rings.Length - 1, ring + 1);
+        this.currentIntensity = Mathf.Lerp(this.rings[ring].intensityNormalized, this.rings[nextRing].intensityNormalized, t);
         this.currentIntensityUpdateFrame = Time.frameCount;
         return this.currentIntensity;
     }
 
     public int GetRingFromElapsedTime(float elapsedTime)
     {
-        int num = 0;
-        int num2;
+        int ring = 0;
+        int searchEnd;
         for (int i = 0; i < this.rings.Length; i+=40)
         {
             if (this.rings[i].seconds > elapsedTime)
             {
                 break;
             }
-            num = i;
+            ring = i;
         }
         {
-            num2 = Mathf.Min(this.rings.Length, num + 40);
-            int i = num;
-            for (; i < num2; i++)
+            searchEnd = Mathf.Min(this.rings.Length, ring + 40);
+            int i = ring;
+            for (; i < searchEnd; i++)
             {
                 if (this.rings[i].seconds > elapsedTime)
                 {
                     break;
                 }
-                num = i;
+                ring = i;
             }
         }
-        return num;
+        return ring;
     }
 
     public struct TwoInts
@@ -127,19 +127,19 @@ public class Highway
     {
         int start = iCurrentRing;
         int end = iCurrentRing;
-        float num = this.rings[iCurrentRing].seconds + prescanTime;
+        float startSeconds = this.rings[iCurrentRing].seconds + prescanTime;
         for (int i = iCurrentRing; i >= 0; i--)
         {
-            if (this.rings[i].seconds <= num)
+            if (this.rings[i].seconds <= startSeconds)
             {
                 start = i;
                 break;
             }
         }
-        float num2 = this.rings[iCurrentRing].seconds + postscanTime;
+        float endSeconds = this.rings[iCurrentRing].seconds + postscanTime;
         for (int i = iCurrentRing; i < this.rings.Length; i++)
         {
-            if (this.rings[i].seconds >= num2)
+            if (this.rings[i].seconds >= endSeconds)
             {
                 end = i;
                 break;
@@ -153,33 +153,33 @@ public class Highway
         TwoInts twoInts = this.FindStartEndSpanForDuration(iCurrentRing, prescanTime, postscanTime);
         int start = twoInts.start;
         int end = twoInts.end;
-        bool flag = false;
-        int num = Mathf.Max(0, iCurrentRing - 10);
-        int num2 = Mathf.Min(this.rings.Length - 1, iCurrentRing + 10);
-        for (int i = num; i <= num2; i++)
+        bool optimalJumpNearby = false;
+        int nearStart = Mathf.Max(0, iCurrentRing - 10);
+        int nearEnd = Mathf.Min(this.rings.Length - 1, iCurrentRing + 10);
+        for (int i = nearStart; i <= nearEnd; i++)
         {
             if (this.rings[i].isOptimalJump)
             {
-                flag = true;
+                optimalJumpNearby = true;
             }
         }
-        if (flag)
+        if (optimalJumpNearby)
         {
-            start = Mathf.Min(start, num);
-            end = Mathf.Max(end, num2);
+            start = Mathf.Min(start, nearStart);
+            end = Mathf.Max(end, nearEnd);
         }
-        float num3 = 9999f;
-        int num4 = 0;
+        float bestAirTimeDiff = 9999f;
+        int bestRing = 0;
         for (int i = start; i <= end; i++)
         {
-            float num5 = Mathf.Abs(targetAirTime - this.rings[i].jumpSeconds);
-            if (num5 < num3)
+            float airTimeDiff = Mathf.Abs(targetAirTime - this.rings[i].jumpSeconds);
+            if (airTimeDiff < bestAirTimeDiff)
             {
-                num3 = num5;
-                num4 = i;
+                bestAirTimeDiff = airTimeDiff;
+                bestRing = i;
             }
         }
-        return this.rings[num4];
+        return this.rings[bestRing];
     }
 
     public void MarkOptimalJumps(FlightPlanPrescanner.JUMPNODE[] bestJumps)
@@ -275,13 +275,13 @@ public class Highway
     public float GetWavingWaterHeight(float objectRingPos, float waterCompressionIgnored = 0f)
     {
         this.mPlayHead.Init(objectRingPos);
-        float guardrailHeight2;
-        float guardrailHeight;
+        float heightHere;
+        float heightNext;
         if (!Game.Instance.useWater)
         {
-            guardrailHeight2 = this.rings[this.mPlayHead.iCurrentRing].pos.y;
-            guardrailHeight = this.rings[this.mPlayHead.iNextRing].pos.y;
-            return guardrailHeight2 + this.mPlayHead.fRingLerp * (guardrailHeight - guardrailHeight2);
+            heightHere = this.rings[this.mPlayHead.iCurrentRing].pos.y;
+            heightNext = this.rings[this.mPlayHead.iNextRing].pos.y;
+            return heightHere + this.mPlayHead.fRingLerp * (heightNext - heightHere);
         }
         if (this.wavingWaterUpdateFrame != Time.frameCount)
         {
@@ -292,13 +292,13 @@ public class Highway
         this.extraReturn_WavingWaterIntensity = this.rings[this.mPlayHead.iCurrentRing].intensity + this.mPlayHead.fRingLerp * (this.rings[this.mPlayHead.iNextRing].intensity - this.rings[this.mPlayHead.iCurrentRing].intensity);
         if (this.mPlayHead.iCurrentRing < this.wavingWater_StartRing + this.numWavingWaterHeights - 1 && this.mPlayHead.iCurrentRing >= this.wavingWater_StartRing)
         {
-            guardrailHeight2 = this.wavingWaterHeights[this.mPlayHead.iCurrentRing - this.wavingWater_StartRing];
-            guardrailHeight = this.wavingWaterHeights[this.mPlayHead.iNextRing - this.wavingWater_StartRing];
-            return guardrailHeight2 + this.mPlayHead.fRingLerp * (guardrailHeight - guardrailHeight2);
+            heightHere = this.wavingWaterHeights[this.mPlayHead.iCurrentRing - this.wavingWater_StartRing];
+            heightNext = this.wavingWaterHeights[this.mPlayHead.iNextRing - this.wavingWater_StartRing];
+            return heightHere + this.mPlayHead.fRingLerp * (heightNext - heightHere);
         }
-        guardrailHeight2 = this.rings[this.mPlayHead.iCurrentRing].pos.y;
-        guardrailHeight = this.rings[this.mPlayHead.iNextRing].pos.y;
-        return guardrailHeight2 + this.mPlayHead.fRingLerp * (guardrailHeight - guardrailHeight2);
+        heightHere = this.rings[this.mPlayHead.iCurrentRing].pos.y;
+        heightNext = this.rings[this.mPlayHead.iNextRing].pos.y;
+        return heightHere + this.mPlayHead.fRingLerp * (heightNext - heightHere);
 	}
 
 	public TrackServer.Node[] CalcGuardrailHeightsOLD()
@@ -569,16 +569,16 @@ public class Highway
 
     public Vector3 GetAverageAngles(float start, float end)
     {
-        float num = start - Mathf.Floor(start);
-        float num2 = end - Mathf.Floor(end);
-        return this.GetAverageAngles((int)Mathf.Floor(start), (int)Mathf.Ceil(end), 1f - num, num2);
+        float startFraction = start - Mathf.Floor(start);
+        float endFraction = end - Mathf.Floor(end);
+        return this.GetAverageAngles((int)Mathf.Floor(start), (int)Mathf.Ceil(end), 1f - startFraction, endFraction);
     }
 
     private Color GetColorFromIntensity(Color[] colors, float intens)
     {
-        float num = Mathf.Clamp01(intens);
-        int num2 = Mathf.Max(0, Mathf.Min(colors.Length - 1, (int)((float)colors.Length * num)));
-        return colors[num2];
+        float intensity = Mathf.Clamp01(intens);
+        int colorIndex = Mathf.Max(0, Mathf.Min(colors.Length - 1, (int)((float)colors.Length * intensity)));
+        return colors[colorIndex];
     }
 
     private Color GetColorFromSlope(Color[] colors, float slope)
