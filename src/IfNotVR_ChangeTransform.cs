@@ -67,18 +67,18 @@ public class IfNotVR_ChangeTransform : MonoBehaviour {
     {
         if (this.allowUserRepositioning && Time.timeScale < 0.5f && Input.GetMouseButtonDown(2))
         {
-            float num = Input.mousePosition.x / (float)Screen.width;
-            num = num * 2f - 1f;
-            float num2 = Input.mousePosition.y / (float)Screen.height;
-            num2 = num2 * 2f - 1f;
-            Debug.Log("mousepos:" + num.ToString() + ", " + num2.ToString());
-            float num3 = num * this.xTargetMax + base.transform.localScale.x / 2f;
-            float num4 = num2 * this.yTargetMax - base.transform.localScale.y / 2f;
-            float num5 = Mathf.Min(this.xAbsoluteBounds.y, Mathf.Max(num3, this.xAbsoluteBounds.x));
-            float num6 = Mathf.Min(this.yAbsoluteBounds.y, Mathf.Max(num4, this.yAbsoluteBounds.x));
-            base.transform.localPosition = new Vector3(num5, num6, base.transform.localPosition.z);
-            PlayerPrefs.SetFloat("videoscreenX", num5);
-            PlayerPrefs.SetFloat("videoscreenY", num6);
+            float mouseX = Input.mousePosition.x / (float)Screen.width;
+            mouseX = mouseX * 2f - 1f;
+            float mouseY = Input.mousePosition.y / (float)Screen.height;
+            mouseY = mouseY * 2f - 1f;
+            Debug.Log("mousepos:" + mouseX.ToString() + ", " + mouseY.ToString());
+            float targetX = mouseX * this.xTargetMax + base.transform.localScale.x / 2f;
+            float targetY = mouseY * this.yTargetMax - base.transform.localScale.y / 2f;
+            float clampedX = Mathf.Min(this.xAbsoluteBounds.y, Mathf.Max(targetX, this.xAbsoluteBounds.x));
+            float clampedY = Mathf.Min(this.yAbsoluteBounds.y, Mathf.Max(targetY, this.yAbsoluteBounds.x));
+            base.transform.localPosition = new Vector3(clampedX, clampedY, base.transform.localPosition.z);
+            PlayerPrefs.SetFloat("videoscreenX", clampedX);
+            PlayerPrefs.SetFloat("videoscreenY", clampedY);
         }
     }
 }

@@ -49,17 +49,17 @@ public class Minimap_Real3D : MonoBehaviour
             return;
         }
         float ringPos = SongSync.Playhead.ringPos;
-        int num = (int)ringPos; //floats to int just drops the remainder
-        int num2 = Mathf.Min(this.rings.Length - 1, num + 1);
-        Vector3 startPos = this.rings[num].straightPos;
-        Vector3 endPos = this.rings[num2].straightPos;
-        Vector3 vector = Vector3.Lerp(startPos, endPos, ringPos - (float)num);
+        int ring = (int)ringPos; //floats to int just drops the remainder
+        int nextRing = Mathf.Min(this.rings.Length - 1, ring + 1);
+        Vector3 startPos = this.rings[ring].straightPos;
+        Vector3 endPos = this.rings[nextRing].straightPos;
+        Vector3 markerPos = Vector3.Lerp(startPos, endPos, ringPos - (float)ring);
         if (surfer.isJumping)
         {
-            vector.y += surfer.jumpHeight;
+            markerPos.y += surfer.jumpHeight;
         }
-        cam.transform.localPosition = new Vector3(camX, vector.y, vector.z + camExtraZ);
-        this.surferMarker.transform.localPosition = vector;
+        cam.transform.localPosition = new Vector3(camX, markerPos.y, markerPos.z + camExtraZ);
+        this.surferMarker.transform.localPosition = markerPos;
 
         float proposedWidth = Mathf.Min(minimapMarker.transform.localPosition.x * 2, maxScreenSizePercentage);
         float proposedHeight = Mathf.Min((1 - ((minimapMarker.transform.localPosition.y + yScreenOffset))) * 2, maxScreenSizePercentage); //RECTS are weird, top and left corner starts, bottom and right corner contract, because of course that's how they work

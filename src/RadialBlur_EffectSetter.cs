@@ -34,14 +34,14 @@ public class RadialBlur_EffectSetter : MonoBehaviour
     {
         while (true)
         {
-            float num = cameraTricky.GetCurrentCamBias();
-            float num2 = ((!(num < 0.6f)) ? ((num - 0.6f) * 5f) : 0f);
-            num2 = Mathf.Min(1.5f, num2);
+            float camBias = cameraTricky.GetCurrentCamBias();
+            float blurStrength = ((!(camBias < 0.6f)) ? ((camBias - 0.6f) * 5f) : 0f);
+            blurStrength = Mathf.Min(1.5f, blurStrength);
             if (surfer.isJumping)
             {
-                num2 = 0f;
+                blurStrength = 0f;
             }
-            radialBlur.blurStrength = num2 * strengthScaler;
+            radialBlur.blurStrength = blurStrength * strengthScaler;
             radialBlur.blurWidth = 0.5f;
             yield return null;
         }

@@ -129,10 +129,10 @@ public class TextInput : MonoBehaviour
         {
             // With a song pane set, the search string is written only while the hub is in the
             // songs state. Without one, the comment or e-mail address is written.
-            bool flag = songPane != null && HubManager.currentState == HubManager.HubState.songs;
+            bool inSongsState = songPane != null && HubManager.currentState == HubManager.HubState.songs;
             if (songPane != null)
             {
-                if (flag)
+                if (inSongsState)
                 {
                     SongSelector_SongPane.searchString = str;
                 }
@@ -156,8 +156,8 @@ public class TextInput : MonoBehaviour
     {
         if (base.enabled && base.gameObject.activeInHierarchy)
         {
-            bool flag = songPane != null && HubManager.currentState == HubManager.HubState.songs;
-            if (songPane == null || flag)
+            bool inSongsState = songPane != null && HubManager.currentState == HubManager.HubState.songs;
+            if (songPane == null || inSongsState)
             {
                 gamepadEnteredText = str;
                 useGamepadEnteredText = true;
@@ -213,24 +213,24 @@ public class TextInput : MonoBehaviour
         // it is hidden on the songs screen. An e-mail instance is also hidden while any
         // leaderboard tab is open, and every instance is hidden while the SoundCloud login window
         // shows.
-        bool flag = true;
+        bool visible = true;
         if (songPane != null)
         {
-            flag = SongSelector_SongPane.isSearching;
+            visible = SongSelector_SongPane.isSearching;
         }
         if (HubManager.currentState == HubManager.HubState.songs && songPane == null)
         {
-            flag = false;
+            visible = false;
         }
         if (songPane == null && leaderboardBoard == null && (HubManager.currentState == HubManager.HubState.songs || Leaderboard.currentTab != Leaderboard.tab.none))
         {
-            flag = false;
+            visible = false;
         }
         if (SoundCloud.ShowingLoginWindow)
         {
-            flag = false;
+            visible = false;
         }
-        if (flag)
+        if (visible)
         {
             string name = "TextInputBox";
             if (songPane != null)
@@ -331,10 +331,10 @@ public class TextInput : MonoBehaviour
             }
             // Baseline coordinates are scaled to the AspectUtility screen size and shifted by its
             // offsets; x=10 on a 1920-wide screen gives xOffset+15.
-            float num = AspectUtility.xOffset + AspectUtility.screenWidth * (x / baselineWidth);
-            float num2 = AspectUtility.yOffset + AspectUtility.screenHeight * (y / baselineHeight);
-            float num3 = AspectUtility.screenWidth * (width / baselineWidth);
-            float num4 = AspectUtility.screenHeight * (height / baselineHeight);
+            float left = AspectUtility.xOffset + AspectUtility.screenWidth * (x / baselineWidth);
+            float top = AspectUtility.yOffset + AspectUtility.screenHeight * (y / baselineHeight);
+            float fieldWidth = AspectUtility.screenWidth * (width / baselineWidth);
+            float fieldHeight = AspectUtility.screenHeight * (height / baselineHeight);
             // The name has to be set before TextField is called so that FocusControl below can
             // find this control.
             GUI.SetNextControlName(name);
@@ -343,26 +343,26 @@ public class TextInput : MonoBehaviour
                 // The field is moved far off-screen, so it is never seen but still takes keyboard
                 // input while focused; search text is capped at 256 characters in YouTube-URL mode
                 // and at 35 otherwise.
-                num = 9999999f;
+                left = 9999999f;
                 if (SearchUI.searchMode == SearchUI.SearchMode.youtube_url)
                 {
-                    SongSelector_SongPane.searchString = GUI.TextField(new Rect(num, num2, num3, num4), SongSelector_SongPane.searchString, 256);
+                    SongSelector_SongPane.searchString = GUI.TextField(new Rect(left, top, fieldWidth, fieldHeight), SongSelector_SongPane.searchString, 256);
                 }
                 else
                 {
-                    SongSelector_SongPane.searchString = GUI.TextField(new Rect(num, num2, num3, num4), SongSelector_SongPane.searchString, 35);
+                    SongSelector_SongPane.searchString = GUI.TextField(new Rect(left, top, fieldWidth, fieldHeight), SongSelector_SongPane.searchString, 35);
                 }
             }
             else if (leaderboardBoard != null)
             {
-                num = 9999999f;
-                LeaderboardBoard.commentTextInput = GUI.TextField(new Rect(num, num2, num3, num4), LeaderboardBoard.commentTextInput, 140);
+                left = 9999999f;
+                LeaderboardBoard.commentTextInput = GUI.TextField(new Rect(left, top, fieldWidth, fieldHeight), LeaderboardBoard.commentTextInput, 140);
             }
             else
             {
                 // Comments and e-mail addresses are capped at 140 characters.
-                num = 99999f;
-                emailAddress = GUI.TextField(new Rect(num, num2, num3, num4), emailAddress, 140);
+                left = 99999f;
+                emailAddress = GUI.TextField(new Rect(left, top, fieldWidth, fieldHeight), emailAddress, 140);
             }
             GUI.FocusControl(name);
             // isActive becomes true on the first visible call and is reset to false in the else

@@ -337,22 +337,22 @@ public class Vehicle : MonoBehaviour
 		{
 			TransformToGround();
 		}
-		float num = surfer.strafe;
+		float targetStrafe = surfer.strafe;
 		if (Game.Instance.GetIsMouseControl())
 		{
 			// Mouse input is followed exactly; other input is eased. Example: cosmeticStrafeSpeed
 			// 11 at a 0.02 s frame closes 22% of the gap per frame.
-			strafe = num;
+			strafe = targetStrafe;
 		}
 		else
 		{
-			strafe += (num - strafe) * cosmeticStrafeSpeed * Time.deltaTime;
+			strafe += (targetStrafe - strafe) * cosmeticStrafeSpeed * Time.deltaTime;
 		}
 		Vector3 localPosition = base.transform.localPosition;
 		localPosition.x = strafe;
 		base.transform.localPosition = localPosition;
 		ApplyDynamicHeight();
-		float num2 = 0f;
+		float trickRoll = 0f;
 		// Trick spins apply only while airborne. Example: trick 2 at an age of 0.5 gives 0.5 × 3 ×
 		// 360 = 540 degrees of extra roll.
 		if (surferTricks.trickID > 0 && isJumping)
@@ -361,20 +361,20 @@ public class Vehicle : MonoBehaviour
 			switch (surferTricks.trickID)
 			{
 			case 1:
-				num2 = trickAge * 1f * 360f;
+				trickRoll = trickAge * 1f * 360f;
 				break;
 			case 2:
-				num2 = trickAge * 3f * 360f;
+				trickRoll = trickAge * 3f * 360f;
 				break;
 			case 3:
-				num2 = trickAge * 5f * 360f;
+				trickRoll = trickAge * 5f * 360f;
 				break;
 			case 4:
-				num2 = trickAge * 11f * 360f;
+				trickRoll = trickAge * 11f * 360f;
 				break;
 			}
 		}
-		ApplyRotationFromStrafeDelta(num2);
+		ApplyRotationFromStrafeDelta(trickRoll);
 		if (useWaterRooster)
 		{
 			rooster.strafe = strafe;
@@ -416,28 +416,28 @@ public class Vehicle : MonoBehaviour
 		{
 			return;
 		}
-		float num = 0f;
+		float strafeSpeed = 0f;
 		// A zero deltaTime, as when paused, counts as no strafe speed instead of dividing by zero.
 		if (Time.deltaTime > 0f)
 		{
-			num = (strafe - prevStrafe) / Time.deltaTime;
+			strafeSpeed = (strafe - prevStrafe) / Time.deltaTime;
 		}
-		float num2 = num * rollAngleScaler;
-		num2 = Mathf.Max(0f - maxRollAngle, Mathf.Min(maxRollAngle, num2));
+		float targetRoll = strafeSpeed * rollAngleScaler;
+		targetRoll = Mathf.Max(0f - maxRollAngle, Mathf.Min(maxRollAngle, targetRoll));
 		// Eases toward a target roll proportional to strafe speed, faster when strafing fast.
 		// Example: speed 1.5/s, scaler 1, dt 0.02 gives target 1.5° and an easing factor of 11 ×
 		// 0.02 × 2.5 = 0.55.
-		rollAngle += (num2 - rollAngle) * rollAngleSpeed * Time.deltaTime * (1f + Mathf.Abs(num) * rollAngleSpeed_strafeScaler);
+		rollAngle += (targetRoll - rollAngle) * rollAngleSpeed * Time.deltaTime * (1f + Mathf.Abs(strafeSpeed) * rollAngleSpeed_strafeScaler);
 		rollAngle = Mathf.Max(0f - maxRollAngle, Mathf.Min(maxRollAngle, rollAngle));
-		Quaternion quaternion = Quaternion.AngleAxis(rollAngle + trickRollAngle, Vector3.forward);
-		float num3 = num * panAngleScaler;
-		num3 = Mathf.Max(0f - maxPanAngle, Mathf.Min(maxPanAngle, num3));
-		panAngle += (num3 - panAngle) * rollAngleSpeed * Time.deltaTime * (1f + Mathf.Abs(num) * rollAngleSpeed_strafeScaler);
+		Quaternion rollRotation = Quaternion.AngleAxis(rollAngle + trickRollAngle, Vector3.forward);
+		float targetPan = strafeSpeed * panAngleScaler;
+		targetPan = Mathf.Max(0f - maxPanAngle, Mathf.Min(maxPanAngle, targetPan));
+		panAngle += (targetPan - panAngle) * rollAngleSpeed * Time.deltaTime * (1f + Mathf.Abs(strafeSpeed) * rollAngleSpeed_strafeScaler);
 		panAngle = Mathf.Max(0f - maxPanAngle, Mathf.Min(maxPanAngle, panAngle));
-		Quaternion quaternion2 = Quaternion.AngleAxis(panAngle, Vector3.up);
+		Quaternion panRotation = Quaternion.AngleAxis(panAngle, Vector3.up);
 		// Roll about forward and pan about up are composed, and the trick spin is added only to
 		// roll.
-		vehicle.transform.localRotation = quaternion * quaternion2;
+		vehicle.transform.localRotation = rollRotation * panRotation;
 	}
 
 	private void ApplyDynamicHeight()
