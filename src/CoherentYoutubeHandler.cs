@@ -343,7 +343,7 @@ public class CoherentYoutubeHandler : MonoBehaviour
         {
             System.IO.BinaryWriter yashWriter = new System.IO.BinaryWriter(outfile);
             // ReadYashLocally reads this exact layout, so both must change together.
-            yashWriter.Write((int)1); // version #1
+            yashWriter.Write(1); // version #1
             yashWriter.Write((float)duration); // length of the video for future comparison
             yashWriter.Write((int)(sums.Length));
             for (int i = 0; i < sums.Length; i++)
