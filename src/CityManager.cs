@@ -247,6 +247,7 @@ public class CityManager : MonoBehaviour
 				}
 				
 
+				Plane[] frustum = Camera.main != null ? GeometryUtility.CalculateFrustumPlanes(Camera.main) : null;
 				if(CollidesWithAnotherBuilding(i))
 				{
 					buildingRenderers[i].enabled = false;
@@ -260,7 +261,7 @@ public class CityManager : MonoBehaviour
 					
 					objectRings[i] = 0;
 				}
-				else if(Camera.main != null && (GeometryUtility.TestPlanesAABB(GeometryUtility.CalculateFrustumPlanes(Camera.main), buildingRenderers[i].bounds) || GeometryUtility.TestPlanesAABB(GeometryUtility.CalculateFrustumPlanes(Camera.main), pedestalRenderers[i].bounds)))
+				else if(frustum != null && (GeometryUtility.TestPlanesAABB(frustum, buildingRenderers[i].bounds) || GeometryUtility.TestPlanesAABB(frustum, pedestalRenderers[i].bounds)))
 				{
 					buildingRenderers[i].enabled = false;
 					pedestalRenderers[i].enabled = false;
