@@ -392,7 +392,7 @@ public class HubCard : MonoBehaviour
 
             }
         }
-        else
+        else if (currentSong != null)
         {
             //show current song first. Radio will play later if it starts playing.
 
@@ -544,6 +544,11 @@ public class HubCard : MonoBehaviour
                 }
             }
         } // end null check
+
+        for (; quickButtonIndex < quickButtons.Length; quickButtonIndex++)
+        {
+            quickButtons[quickButtonIndex].gameObject.SetActive(false);
+        }
 
         //songs hacks on end of songs
 

@@ -75,7 +75,7 @@ public class HubTests
 	}
 
 	[Fact]
-	public void HubPanelsQuickButtonsAndLastModeRestored() { InFreshGames(nameof(PickModeByQuickButton), nameof(ModeRestored), nameof(DeletedModeFallsBackToMono)); }
+	public void HubPanelsQuickButtonsAndLastModeRestored() { InFreshGames(nameof(PickModeByQuickButton), nameof(ModeRestored), nameof(DeletedModeFallsBackToMono), nameof(SongCardRefreshes)); }
 	static void PickModeByQuickButton(string dir)
 	{
 		Directory.CreateDirectory(Path.Combine(dir, "mods", "other"));
@@ -102,6 +102,31 @@ public class HubTests
 		Directory.Delete(Path.Combine(dir, "mods", "other"), true);
 		BootToHub(dir);
 		Assert.Equal("mono", ModeSelect.selectedModeScript.dir.Name);
+	}
+	// The song card shown again with no song picked, then its quick buttons after a pick of a recent song shortens the list.
+	static void SongCardRefreshes(string dir)
+	{
+		BootToHub(dir);
+		Click(Find<UIButton>("2.Songs"));
+		Click(Find<UIButton>("1.Hub"));
+		Assert.True(Net.Until(() => Application.loadedLevelName == "Hub" && NavFrame.instance != null, 10));
+		Net.Until(() => false, 0.5);
+		HubCard card = Find<HubCard>("SongCard");
+		Assert.Equal("CURRENT SONG", card.heading.GetComponent<GUIText>().text);
+		var mode = new ModeSelect.Mode { dir = new DirectoryInfo(Path.Combine(dir, "mods", "mono")) };
+		foreach (string name in new[] { "A", "B", "C", "D", "Picked" })
+		{
+			Net.Wav(Path.Combine(dir, name + ".wav"), 3f);
+			Song song = Music.Instance.GetSongWithMetaData(Path.Combine(dir, name + ".wav"));
+			Music.Instance.SetCurrentSong(song);
+			Assert.True(Net.Until(() => !SongLoader.busy));
+			if (name != "Picked") ASDatabase.instance.RecordRideSettings(song, mode, "skins/Classic");
+		}
+		Assert.True(Net.Until(() => !SongLoader.busy && card.quickButtons.All(q => q.gameObject.activeSelf)));
+		Click(card.quickButtons[3].GetComponentInChildren<UIButton>());
+		Net.Until(() => false, 0.5);
+		Assert.True(Net.Until(() => !SongLoader.busy));
+		Assert.Equal(3, card.quickButtons.Count(q => q.gameObject.activeSelf));
 	}
 
 	// The song browser's search box is cleared by a click, takes typed text through OnGUI, and Enter searches the library.
