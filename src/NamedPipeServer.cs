@@ -38,57 +38,64 @@ public class NamedPipeServer : MonoBehaviour
 				System.Net.HttpListenerContext context = listener.GetContext();
 				System.Net.HttpListenerResponse response = context.Response;
 
-				if (!gameReady) {
-					response.StatusCode = 503;
-					response.Close();
-					continue;
-				}
-
-				response.StatusCode = 200;
-				response.ContentType = "application/json";
-
-				response.Headers.Add("PatchVersion", AS2.Globals.GetResource<string>("Version"));
-				response.Headers.Add("PatchBranch", AS2.Globals.GetResource<string>("DevBranch"));
-				
-				if (context.Request.Url.AbsolutePath.ToLower() == "/songs/current") {
-					var song = Music.Instance.GetCurrentSong();
-					var isGameplayScene = Application.loadedLevelName == "GameplayTricky";
-
-					var result = new AS2.ExtendedEntities.CurrentSongResult() {
-						IsGameplayScene = isGameplayScene,
-						Song = song
-					};
-					
-					using (StreamWriter sw = new StreamWriter(response.OutputStream))
-					{
-						var json = Newtonsoft.Json.JsonConvert.SerializeObject(result);
-						sw.WriteLine(json);
+				try
+				{
+					if (!gameReady) {
+						response.StatusCode = 503;
+						response.Close();
+						continue;
 					}
-				}
-				else if (context.Request.Url.AbsolutePath.ToLower() == "/songs/recent") {
-					var queryParams = ParseQueryString(context.Request.Url.Query);
+
+					response.StatusCode = 200;
+					response.ContentType = "application/json";
+
+					response.Headers.Add("PatchVersion", AS2.Globals.GetResource<string>("Version"));
+					response.Headers.Add("PatchBranch", AS2.Globals.GetResource<string>("DevBranch"));
+				
+					if (context.Request.Url.AbsolutePath.ToLower() == "/songs/current") {
+						var song = Music.Instance.GetCurrentSong();
+						var isGameplayScene = loadedLevelName == "GameplayTricky";
+
+						var result = new AS2.ExtendedEntities.CurrentSongResult() {
+							IsGameplayScene = isGameplayScene,
+							Song = song
+						};
 					
-					int limit = 5;
-					int parsedLimit;
-					if (queryParams.Get("limit") != null && int.TryParse(queryParams.Get("limit"), out parsedLimit))
-						limit = parsedLimit;
-
-					var songs = ASDatabase.instance.GetRecentSongs(limit, false);
-					var isGameplayScene = Application.loadedLevelName == "GameplayTricky";
-
-					var result = new AS2.ExtendedEntities.RecentSongsResult() {
-						IsGameplayScene = isGameplayScene,
-						Songs = songs.ToList()
-					};
+						using (StreamWriter sw = new StreamWriter(response.OutputStream))
+						{
+							var json = Newtonsoft.Json.JsonConvert.SerializeObject(result);
+							sw.WriteLine(json);
+						}
+					}
+					else if (context.Request.Url.AbsolutePath.ToLower() == "/songs/recent") {
+						var queryParams = ParseQueryString(context.Request.Url.Query);
 					
-					using (StreamWriter sw = new StreamWriter(response.OutputStream))
-					{
-						var json = Newtonsoft.Json.JsonConvert.SerializeObject(result);
-						sw.WriteLine(json);
-					}						
-				}
+						int limit = 5;
+						int parsedLimit;
+						if (queryParams.Get("limit") != null && int.TryParse(queryParams.Get("limit"), out parsedLimit))
+							limit = parsedLimit;
 
-				response.Close();
+						var songs = ASDatabase.instance.GetRecentSongs(limit, false);
+						var isGameplayScene = loadedLevelName == "GameplayTricky";
+
+						var result = new AS2.ExtendedEntities.RecentSongsResult() {
+							IsGameplayScene = isGameplayScene,
+							Songs = songs.ToList()
+						};
+					
+						using (StreamWriter sw = new StreamWriter(response.OutputStream))
+						{
+							var json = Newtonsoft.Json.JsonConvert.SerializeObject(result);
+							sw.WriteLine(json);
+						}						
+					}
+
+					response.Close();
+				}
+				catch (Exception e)
+				{
+					Console.WriteLine("[HTTP Listener] "+e);
+				}
 			}
 		}
 		catch (Exception e)
@@ -124,6 +131,14 @@ public class NamedPipeServer : MonoBehaviour
 		DontDestroyOnLoad(this);
 	}
 	
+	// The scene's name, read on the main thread for the listener's thread.
+	private static volatile string loadedLevelName;
+
+	void Update()
+	{
+		loadedLevelName = Application.loadedLevelName;
+	}
+
 	private static volatile string threadCommand;
 	private static volatile bool threadCommandIsWaiting = false;
 	private static object lockOnMe = new object();
