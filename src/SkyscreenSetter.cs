@@ -84,6 +84,7 @@ public class SkyscreenSetter : MonoBehaviour
         
         if (targetRenderers != null && Game.Instance.gameplayStarted)
         {
+            intensityTime += Time.deltaTime * MusicStats.intensity;
 
             for (int i = 0; i<targetRenderers.Count; i++)
             {
@@ -105,7 +106,6 @@ public class SkyscreenSetter : MonoBehaviour
                     targetRenderer.sharedMaterial.SetFloat("iIntensitySmooth", MusicStats.smoothIntensity);
                     targetRenderer.sharedMaterial.SetFloat("iFloorHeight", Highway.Instance.trackBounds_Min.y);
                     targetRenderer.sharedMaterial.SetFloat("iCeilingHeight", Highway.Instance.trackBounds_Max.y);
-                    intensityTime += Time.deltaTime * MusicStats.intensity;
                     targetRenderer.sharedMaterial.SetFloat("iIntensityTime", intensityTime);
 
                     //pass some numbers to the skyscreen so it knows the extents of the level

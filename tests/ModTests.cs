@@ -64,6 +64,7 @@ public abstract class LuaRide : IDisposable
 		sm.defaultLight = new GameObject("DefaultLight").AddComponent<Light>();
 		sm.defaultHotloadHolder = new GameObject("Hotload");
 		sm.setMaterialColorHolder = new GameObject("SetMaterialColors");
+		sm.skyscreenSetter = new GameObject("Skyscreen").AddComponent<SkyscreenSetter>();
 		var lc = new GameObject("LuaController");
 		lc.AddComponent<LuaController>().sm = sm;
 		CodeEditor ce = lc.AddComponent<CodeEditor>();

@@ -13,7 +13,8 @@ public class SkinTests : LuaRide
 	{
 		const string skin = @"
 CreateObject{ globalName = 'box', gameobject = { mesh = 'tri.obj', transform = { pos = {0, 5, 10} } } }
-CreateRail{ globalName = 'rail1', positionOffset = {3, 0}, crossSectionShape = { {0, 0}, {1, 0} }, material = BuildMaterial{ shader = 'VertexColorUnlit' } }
+CreateRail{ globalName = 'rail1', positionOffset = {3, 0}, crossSectionShape = { {0, 0}, {1, 0} }, material = BuildMaterial{ shader = 'VertexColorUnlit' }, skyScreen_TrackOffset = {0, 0, 0} }
+CreateRail{ globalName = 'rail2', positionOffset = {-3, 0}, crossSectionShape = { {0, 0}, {1, 0} }, material = BuildMaterial{ shader = 'VertexColorUnlit' }, skyScreen_TrackOffset = {0, 0, 0} }
 lightIndex = CreateLight{ globalName = 'sun', type = 'directional', intensity = 0.8, color = {r = 1, g = 0.5, b = 0} }
 frames = 0
 function Update(dt, trackLocation) frames = frames + 1 end";
@@ -32,6 +33,13 @@ function Update(dt, trackLocation) frames = frames + 1 end";
 		Assert.Equal(0.0, (double)LuaController.lua["lightIndex"]);
 		for (int i = 0; i < 10; i++) EngineLoop.Frame();
 		Assert.InRange((double)LuaController.lua["frames"], 10, 12);
+		// the two sky screens, as the camera's pre-render pass sets them each frame: one intensity time for both
+		Material rail2Material = GameObject.Find("rail2").GetComponent<MeshRenderer>().sharedMaterial;
+		MusicStats.intensity = 0.5f;
+		for (int i = 0; i < 3; i++) { EngineLoop.Frame(); SceneManager.instance.skyscreenSetter.UpdateShadersIfNeeded(); }
+		MusicStats.intensity = 0f;
+		Assert.True(railMaterial.GetFloat("iIntensityTime") > 0);
+		Assert.Equal(railMaterial.GetFloat("iIntensityTime"), rail2Material.GetFloat("iIntensityTime"));
 
 		EndSong();
 		Assert.False(sun);
