@@ -226,7 +226,11 @@ public class Puzzle : MonoBehaviour
     void OnDisable()
     {
         instance = null;
+    }
 
+    // Init adds these once, so they are kept while the puzzle is disabled and enabled again
+    void OnDestroy()
+    {
         Messenger<float>.RemoveListener("PlayerJumped", new Callback<float>(OnPlayerJumped));
         Messenger<int, float>.RemoveListener("PlayerLandedFromDistanceTime", new Callback<int, float>(OnPlayerLandedFromDistance));
         Messenger.RemoveListener("PlayerCrashLanded", new Callback(OnPlayerCrashLanded));
