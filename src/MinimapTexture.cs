@@ -47,6 +47,7 @@ public class MinimapTexture : MonoBehaviour
         Messenger<List<TrackMarker>>.RemoveListener("AddTrackMarkers", new Callback<List<TrackMarker>>(this.OnAddTrackMarkers));
         Messenger.RemoveListener("EndCleanup", new Callback(this.OnEndCleanup));
         Messenger.RemoveListener("AboutToLoadGameplayScene", new Callback(this.OnAboutToLoadGameplayScene));
+        Messenger.RemoveListener("LobbyClose", new Callback(this.OnLobbyClose));
         if (!this.displayOnStart)
         {
             Messenger.RemoveListener("GameplayStart", new Callback(this.OnGameplayStart));
