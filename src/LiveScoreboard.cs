@@ -91,7 +91,6 @@ public class LiveScoreboard : MonoBehaviour
 	
 	public void SetScore(string competitorName, uint competitorScore)
 	{
-		usingForLocalScores = true;
 		SetScore(competitorName, competitorScore, null, null, false, null);
 	}
 
