@@ -677,7 +677,7 @@ public class SongLoader : MonoBehaviour {
                     * 44100f / 1024;
 
                 bool keepWorking = true;
-                while (keepWorking)
+                while (keepWorking && !((BackgroundWorker)sender).CancellationPending)
                 {
                     // get next sum of stream
                     float val = FastDecodeStepAsync(fft);

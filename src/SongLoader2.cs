@@ -368,7 +368,7 @@ public class SongLoader2 : MonoBehaviour {
                 float asSeen = 0;
                 float effDur = ((SongLoader2.ThreadedDecodeParams)e.Argument).durationSeconds;
                 float expectedLength = effDur * 44100 / 1024;
-                while (true) {
+                while (!((BackgroundWorker)sender).CancellationPending) {
                     float val = FastDecodeStepAsync(fft);
                     if (val < 0) {
                         return;

@@ -646,7 +646,7 @@ public class SongLoaderLatest : MonoBehaviour
 				bool keepGoing = true; 
 				
 				// Get dB sums
-				while (keepGoing)
+				while (keepGoing && !((BackgroundWorker)sender).CancellationPending)
 				{
 					float prescanVal = FastDecodeStepAsync(fft);
 					if (prescanVal < 0)
