@@ -200,12 +200,13 @@ public class HubTests
 		Assert.Equal("8x", settings.contents[9].GetComponentsInChildren<GUIText>().Last().text);
 	}
 
-	// Down moves the focus from the first row of the options to the next; Right then raises that row's slider.
+	// Down moves the focus from the first row of the options to the next; Right then raises that row's slider. The options
+	// open after the hub card's first fill, which takes the focus to its browse button (late on a busy machine).
 	[Fact]
 	public void DownAndRightKeysRaiseTheSecondOptionsRow()
 	{
-		string output = PlayerRun.Run(PlayerRun.NewFolder(), "+noperformancetest", "--seconds", "11", "--click", "7", "5.Options",
-			"--at", "9", "DownArrow", "--at", "9.5", "RightArrow", "--screen", "10");
+		string output = PlayerRun.Run(PlayerRun.NewFolder(), "+noperformancetest", "--seconds", "15", "--click", "12", "5.Options",
+			"--at", "13.5", "DownArrow", "--at", "14", "RightArrow", "--screen", "14.5");
 		Assert.Contains("Name: Music Volume\n  Value: 100%\n  Name: Sound Effects Volume\n  Value: 60%", output);
 	}
 
