@@ -116,6 +116,7 @@ public class MinimapTexture : MonoBehaviour
         if (this.hideInLobby && GameSocket.Instance.inLobby)
         {
             renderLine = false;
+            Messenger.RemoveListener("LobbyClose", new Callback(this.OnLobbyClose));
             Messenger.AddListener("LobbyClose", new Callback(this.OnLobbyClose));
         }
         this.BuildVector(rings, renderLine);
