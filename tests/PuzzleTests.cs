@@ -124,5 +124,13 @@ public class PuzzleTests : IDisposable
 		Assert.Equal(1, overfill);
 		Assert.True(forced, "the mode was not told the collection is forced");
 		Assert.Equal(0, puzzle.numFilledCells);
+
+		// a crash landing empties the grid as an overfill, also after the puzzle was disabled and enabled again
+		puzzle.gameObject.SetActive(false);
+		puzzle.gameObject.SetActive(true);
+		Messenger<int>.AddListener("PuzzleOverfill", onOverfill);
+		Messenger.Broadcast("PlayerCrashLanded");
+		Messenger<int>.RemoveListener("PuzzleOverfill", onOverfill);
+		Assert.Equal(-1, overfill);
 	}
 }
